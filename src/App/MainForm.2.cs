@@ -1,0 +1,546 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+using Localization;
+
+namespace App
+{
+    internal sealed partial class MainForm : Form
+    {
+        private void LayoutControls2()
+        {
+            // Leaves a 28 px margin and keeps a 260 px floor. This value is not passed through
+            // ScaleValue, unlike most sizes below.
+            int contentWidth = Math.Max(260, ClientSize.Width - 28);
+            if (headerPanel != null && TitleLabel != null && SubtitleLabel != null)
+            {
+                int headerTextWidth = Math.Max(ScaleValue(180), ClientSize.Width - ScaleValue(36));
+                int titleHeight = TitleLabel.PreferredHeight;
+                TitleLabel.SetBounds(ScaleValue(20), ScaleValue(13), headerTextWidth, titleHeight);
+
+                // Takes the taller of the preferred height and the wrapped text height, so a long
+                // subtitle wraps to headerTextWidth and is not cut off.
+                int subtitleHeight = Math.Max(SubtitleLabel.PreferredHeight, TextRenderer.MeasureText(
+                    SubtitleLabel.Text,
+                    SubtitleLabel.Font,
+                    new Size(headerTextWidth, 0),
+                    TextFormatFlags.NoPrefix).Height + ScaleValue(2));
+                SubtitleLabel.SetBounds(
+                    ScaleValue(21),
+                    TitleLabel.Bottom + ScaleValue(3),
+                    Math.Max(ScaleValue(180), ClientSize.Width - ScaleValue(44)),
+                    subtitleHeight);
+                // The header grows to fit the subtitle, so everything laid out below depends on
+                // the measurement above.
+                headerPanel.Height = SubtitleLabel.Bottom + ScaleValue(10);
+            }
+            Panel filter = BrowseTab.Controls.OfType<Panel>().FirstOrDefault(IsTopDockPanel);
+            if (filter != null)
+            {
+                LayoutActionPanel(filter, contentWidth);
+            }
+            if (HeadingLabel != null) HeadingLabel.Width = contentWidth;
+            if (StatusLabel != null) StatusLabel.Width = contentWidth;
+            if (searchBox != null) searchBox.Width = contentWidth;
+            if (cardPanel != null) cardPanel.Width = contentWidth;
+            ResizeItemCards();
+            TabPage p2 = ActionTab;
+
+            Size introSize = TextRenderer.MeasureText(IntroLabel.Text, IntroLabel.Font, new Size(contentWidth, 0), TextFormatFlags.WordBreak);
+            int introHeight = introSize.Height + ScaleValue(4);
+            IntroLabel.SetBounds(0, ScaleValue(4), contentWidth, introHeight);
+            descriptionBox.SetBounds(0, IntroLabel.Bottom + ScaleValue(4), contentWidth, Math.Max(ScaleValue(28), descriptionBox.PreferredHeight));
+            Button bSelectAll = p2.Controls.OfType<Button>().FirstOrDefault(MatchesFirstButtonText);
+            Button bClear = p2.Controls.OfType<Button>().FirstOrDefault(MatchesSecondButtonText);
+            Button bSafeSelect = p2.Controls.OfType<Button>().FirstOrDefault(MatchesThirdButtonText);
+            Button bExport = p2.Controls.OfType<Button>().FirstOrDefault(MatchesFourthButtonText);
+            Button bApply = p2.Controls.OfType<Button>().FirstOrDefault(MatchesFifthButtonText);
+            Button openLog = p2.Controls.OfType<Button>().FirstOrDefault(MatchesSixthButtonText);
+            Button uninstallDetails = p2.Controls.OfType<Button>().FirstOrDefault(MatchesSeventhButtonText);
+            // Runs only when all five selector buttons are found by their text. If any is missing,
+            // the detail list and the lower buttons keep their old bounds.
+            if (bSelectAll != null && bClear != null && bSafeSelect != null && bExport != null && bApply != null)
+            {
+                int rowHeight = MeasureButtonHeight(bSelectAll);
+                int rowY = descriptionBox.Bottom + ScaleValue(8);
+                int x = 0;
+                Button[] selectorButtons = { bSelectAll, bClear, bSafeSelect, bExport, bApply };
+                foreach (Button b in selectorButtons)
+                {
+                    int w = Math.Min(contentWidth, Math.Max(ScaleValue(58), TextRenderer.MeasureText(b.Text, b.Font).Width + ScaleValue(24)));
+                    // Wraps to a new row only when the button would overflow and is not already
+                    // first in the row, so a button wider than the row still gets a row to itself.
+                    // w is capped at contentWidth.
+                    if (x > 0 && x + w > contentWidth)
+                    {
+                        x = 0;
+                        rowY += rowHeight + ScaleValue(6);
+                    }
+
+                    b.SetBounds(x, rowY, w, rowHeight);
+                    x += w + ScaleValue(6);
+                }
+
+                int tabsY = rowY + rowHeight + ScaleValue(8);
+                // Keeps 82 px below the list for the lower buttons, with a 150 px floor. On a
+                // short window the list can push those buttons past the bottom edge.
+                int tabsHeight = Math.Max(ScaleValue(150), ClientSize.Height - tabsY - ScaleValue(82));
+                detailList.SetBounds(0, tabsY, contentWidth, tabsHeight);
+
+                int openLogWidth = openLog == null ? 0 : Math.Max(ScaleValue(88), TextRenderer.MeasureText(openLog.Text, openLog.Font).Width + ScaleValue(24));
+                int uninstallWidth = uninstallDetails == null ? 0 : Math.Max(ScaleValue(88), TextRenderer.MeasureText(uninstallDetails.Text, uninstallDetails.Font).Width + ScaleValue(24));
+                if (openLog != null)
+                    openLog.SetBounds(0, tabsY + tabsHeight + ScaleValue(10), Math.Min(openLogWidth, contentWidth), rowHeight);
+                if (uninstallDetails != null)
+                    uninstallDetails.SetBounds(Math.Min(contentWidth, openLogWidth + ScaleValue(8)), tabsY + tabsHeight + ScaleValue(10), Math.Min(uninstallWidth, Math.Max(0, contentWidth - openLogWidth - ScaleValue(8))), rowHeight);
+
+                int detailsWidth = Math.Max(ScaleValue(160), detailList.ClientSize.Width - ScaleValue(12));
+                // ReloadEntries is costly, so it runs only when the usable width changes, or in
+                // compact mode once the handle exists and no load is running.
+                if (lastDetailWidth != detailsWidth || (isCompact && detailList.IsHandleCreated && !isLoading))
+                {
+                    lastDetailWidth = detailsWidth;
+                    ReloadEntries();
+                }
+            }
+
+            TabPage p3 = DetailsTab;
+            if (WarningLabel != null)
+            {
+                int noticeHeight = NoticeLabel == null ? 0 : NoticeLabel.PreferredHeight;
+                if (NoticeLabel != null)
+                {
+                    NoticeLabel.SetBounds(0, ScaleValue(12), contentWidth, noticeHeight);
+                }
+
+                WarningLabel.MaximumSize = new Size(contentWidth, 0);
+                Size warningSize = TextRenderer.MeasureText(
+                    WarningLabel.Text,
+                    WarningLabel.Font,
+                    new Size(contentWidth, 0),
+                    TextFormatFlags.WordBreak);
+                int warningHeight = warningSize.Height + ScaleValue(6);
+                int warningTop = NoticeLabel == null ? ScaleValue(12) : NoticeLabel.Bottom + ScaleValue(8);
+                WarningLabel.SetBounds(0, warningTop, contentWidth, warningHeight);
+
+                int rowTop = WarningLabel.Bottom + ScaleValue(8);
+                int rowHeight = ExtraLabel == null
+                    ? 0
+                    : TextRenderer.MeasureText(
+                        ExtraLabel.Text,
+                        ExtraLabel.Font,
+                        new Size(contentWidth, 0),
+                        TextFormatFlags.WordBreak).Height + ScaleValue(2);
+                if (ExtraLabel != null)
+                {
+                    // Positioned at 0,0 inside actionPanel, so it sits in panel coordinates;
+                    // actionPanel itself is placed at rowTop.
+                    ExtraLabel.SetBounds(0, 0, contentWidth, rowHeight);
+                }
+                if (ActionButton != null)
+                {
+                    int abWidth = Math.Min(
+                        contentWidth,
+                        Math.Max(
+                            ScaleValue(130),
+                            TextRenderer.MeasureText(
+                                ActionButton.Text,
+                                ActionButton.Font,
+                                Size.Empty,
+                                TextFormatFlags.NoPadding).Width + ScaleValue(24)));
+                    int abHeight = Math.Max(
+                        ScaleValue(36),
+                        TextRenderer.MeasureText(
+                            ActionButton.Text,
+                            ActionButton.Font,
+                            Size.Empty,
+                            TextFormatFlags.NoPadding).Height + ScaleValue(12));
+                    ActionButton.SetBounds(0, rowHeight + ScaleValue(5), abWidth, abHeight);
+                }
+                // The panel's height depends on ActionButton.Bottom, so the button must be laid
+                // out before this line.
+                actionPanel.SetBounds(0, rowTop, contentWidth, (ActionButton == null ? rowHeight : ActionButton.Bottom) + ScaleValue(2));
+
+                int footerHeight = TextRenderer.MeasureText(
+                    FooterLabel.Text,
+                    FooterLabel.Font,
+                    new Size(contentWidth, 0),
+                    TextFormatFlags.WordBreak).Height + ScaleValue(6);
+                FooterLabel.SetBounds(0, actionPanel.Bottom + ScaleValue(8), contentWidth, Math.Max(ScaleValue(30), footerHeight));
+            }
+
+            Button accessButton = p3.Controls.OfType<Panel>().SelectMany(GetPanelButtons).FirstOrDefault(MatchesEighthButtonText);
+            if (accessButton != null)
+            {
+                Size accessSize = TextRenderer.MeasureText(accessButton.Text, accessButton.Font, Size.Empty, TextFormatFlags.NoPadding);
+                int accessWidth = Math.Min(contentWidth, Math.Max(ScaleValue(104), accessSize.Width + ScaleValue(24)));
+                int accessHeight = Math.Max(ScaleValue(36), accessSize.Height + ScaleValue(12));
+                // Right-aligned in the row; nameBox then shrinks to end 8 px left of this button.
+                accessButton.SetBounds(Math.Max(0, contentWidth - accessWidth), ScaleValue(22), accessWidth, accessHeight);
+                nameBox.Width = Math.Max(ScaleValue(100), accessButton.Left - nameBox.Left - ScaleValue(8));
+            }
+            else
+            {
+                nameBox.Width = Math.Max(ScaleValue(120), contentWidth - ScaleValue(116));
+            }
+
+            int accessTop = (FooterLabel != null ? FooterLabel.Bottom : ScaleValue(148)) + ScaleValue(8);
+            accessPanel.SetBounds(0, accessTop, contentWidth, ScaleValue(235));
+            notesBox.Width = Math.Max(ScaleValue(180), contentWidth - ScaleValue(40));
+            FooterLabel.Width = contentWidth;
+
+            Button optionButton = accessPanel.Controls.OfType<Button>().FirstOrDefault(MatchesNinthButtonText);
+            if (optionButton != null)
+            {
+                Size optionSize = TextRenderer.MeasureText(optionButton.Text, optionButton.Font, Size.Empty, TextFormatFlags.NoPadding);
+                int optionWidth = Math.Min(contentWidth, Math.Max(ScaleValue(130), optionSize.Width + ScaleValue(28)));
+                int optionHeight = Math.Max(ScaleValue(40), optionSize.Height + ScaleValue(14));
+                optionButton.SetBounds(ScaleValue(20), ScaleValue(188), optionWidth, optionHeight);
+                accessPanel.Height = optionButton.Bottom + ScaleValue(10);
+            }
+
+            Button hiddenButton = p3.Controls.OfType<Button>().FirstOrDefault(MatchesTenthButtonText);
+            if (hiddenButton != null)
+            {
+                Size hiddenSize = TextRenderer.MeasureText(hiddenButton.Text, hiddenButton.Font, Size.Empty, TextFormatFlags.NoPadding);
+                int hiddenWidth = Math.Min(contentWidth, Math.Max(ScaleValue(160), hiddenSize.Width + ScaleValue(28)));
+                int hiddenHeight = Math.Max(ScaleValue(40), hiddenSize.Height + ScaleValue(14));
+                // Goes below accessPanel only when that panel is visible; otherwise it goes under
+                // the footer.
+                int hiddenTop = accessPanel.Visible ? accessPanel.Bottom + ScaleValue(10) : FooterLabel.Bottom + ScaleValue(10);
+                hiddenButton.SetBounds(0, hiddenTop, hiddenWidth, hiddenHeight);
+            }
+            // Sets the scroll extent to the lowest control on the Details tab, so the tab scrolls
+            // when the window is shorter than its content.
+            p3.AutoScrollMinSize = new Size(contentWidth, hiddenButton == null ? accessPanel.Bottom + ScaleValue(10) : hiddenButton.Bottom + ScaleValue(12));
+            LayoutControls();
+        }
+
+        private int MeasureButtonHeight(Button button)
+        {
+            // Falls back to the form's font when no button is given. The height is measured on
+            // fixed text, so every button in a row gets the same height whatever its label.
+            Font font = button == null ? Font : button.Font;
+            return Math.Max(ScaleValue(32), TextRenderer.MeasureText(StringDecoder.GetString595(), font).Height + ScaleValue(12));
+        }
+
+        private void LayoutActionPanel(Panel panel, int contentWidth)
+        {
+            int x = 0;
+            int y = ScaleValue(4);
+            int rowHeight = ScaleValue(36);
+            Button[] buttons = { RefreshButton, InstallButton, UpdateButton, RemoveButton };
+            foreach (Button b in buttons)
+            {
+                Size textSize = TextRenderer.MeasureText(b.Text, b.Font, Size.Empty, TextFormatFlags.NoPadding);
+                // The refresh button gets a wider minimum, 104 against 74, and no button is wider
+                // than contentWidth.
+                int w = Math.Min(contentWidth, Math.Max(b == RefreshButton ? ScaleValue(104) : ScaleValue(74), textSize.Width + ScaleValue(24)));
+                int h = Math.Max(ScaleValue(36), textSize.Height + ScaleValue(14));
+                if (x > 0 && x + w > contentWidth)
+                {
+                    x = 0;
+                    y += rowHeight + ScaleValue(6);
+                    // Each new row restarts at the 36 px base and grows to its tallest button, so
+                    // a tall button does not stretch the rows after it.
+                    rowHeight = ScaleValue(36);
+                }
+
+                b.SetBounds(x, y, w, h);
+                ApplyRoundedCorners(b, ScaleValue(8));
+                rowHeight = Math.Max(rowHeight, h);
+                x += w + ScaleValue(6);
+            }
+
+            int textY = y + rowHeight + ScaleValue(8);
+            Size titleSize = TextRenderer.MeasureText(HeadingLabel.Text, HeadingLabel.Font, new Size(contentWidth, 0), TextFormatFlags.WordBreak);
+            int titleHeight = Math.Max(ScaleValue(32), titleSize.Height + ScaleValue(6));
+            HeadingLabel.SetBounds(0, textY, contentWidth, titleHeight);
+            Size hintSize = TextRenderer.MeasureText(StatusLabel.Text, StatusLabel.Font, new Size(contentWidth, 0), TextFormatFlags.WordBreak);
+            int hintHeight = Math.Max(ScaleValue(26), hintSize.Height + ScaleValue(4));
+            StatusLabel.SetBounds(0, HeadingLabel.Bottom + ScaleValue(2), contentWidth, hintHeight);
+
+            int filterY = StatusLabel.Bottom + ScaleValue(4);
+            // The panel is first given a 200 px height so the FlowLayoutPanel has room to wrap.
+            // Its real height is set below, from the lowest button after PerformLayout.
+            FilterPanel.WrapContents = true;
+            FilterPanel.SetBounds(0, filterY, contentWidth, ScaleValue(200));
+            foreach (Button b in FilterPanel.Controls.OfType<Button>())
+            {
+                Size s = TextRenderer.MeasureText(b.Text, b.Font);
+                b.AutoSize = false;
+                b.SetBounds(b.Left, b.Top, Math.Max(ScaleValue(58), s.Width + ScaleValue(18)), Math.Max(ScaleValue(34), s.Height + ScaleValue(12)));
+                ApplyRoundedCorners(b, ScaleValue(8));
+            }
+            // Forces the flow layout now, so the button positions read just below are current.
+            FilterPanel.PerformLayout();
+
+            int rowBottom = FilterPanel.Controls.Count > 0
+                ? FilterPanel.Controls.OfType<Control>().Max(GetControlBottom)
+                : 0;
+            int filterRowBottom = rowBottom;
+
+            // At least 38 px even with no filter buttons, since rowBottom is 0 when the panel is
+            // empty.
+            int filterHeight = Math.Max(ScaleValue(38), filterRowBottom + ScaleValue(8));
+            FilterPanel.Height = filterHeight;
+            panel.Height = FilterPanel.Bottom + ScaleValue(10);
+        }
+
+        private void ShowProgress(int percent, string text)
+        {
+            if (footerPanel == null || progressBar == null)
+            {
+                return;
+            }
+
+            // When called from a worker thread, the update is re-posted to the UI thread and this
+            // call returns at once, so the update happens later and not in order with the caller.
+            if (InvokeRequired)
+            {
+                BeginInvoke(new Action(() => ShowProgress(percent, text)));
+                return;
+            }
+
+            LayoutControls();
+            // A negative percent means progress is unknown and shows a moving marquee. Values from
+            // 0 to 99 show a bar, with the value clamped to 0..100.
+            if (percent < 0)
+            {
+                progressBar.Style = ProgressBarStyle.Marquee;
+                progressBar.MarqueeAnimationSpeed = 30;
+                progressLabel.Text = string.IsNullOrWhiteSpace(text) ? string.Empty : text;
+                footerPanel.Visible = true;
+                footerPanel.BringToFront();
+                return;
+            }
+
+            progressBar.Style = ProgressBarStyle.Blocks;
+            progressBar.MarqueeAnimationSpeed = 0;
+            progressBar.Value = Math.Max(0, Math.Min(100, percent));
+            progressLabel.Text = string.IsNullOrWhiteSpace(text) ? string.Empty : text;
+            // 100 or more hides the footer and resets the bar to 0, so the next run starts from
+            // empty.
+            if (percent >= 100)
+            {
+                footerPanel.Visible = false;
+                progressBar.Value = 0;
+            }
+            else
+            {
+                footerPanel.Visible = true;
+                footerPanel.BringToFront();
+            }
+            footerPanel.Invalidate();
+        }
+
+        private static int CompareVersions(string a, string b)
+        {
+            int[] va = ParseVersion(a);
+            int[] vb = ParseVersion(b);
+            for (int i = 0; i < 3; i++)
+            {
+                if (va[i] != vb[i])
+                {
+                    return va[i].CompareTo(vb[i]);
+                }
+            }
+            // Both arrays hold at least three entries (see ParseVersion), so indexes 0 to 2 above
+            // are always in range; only the fourth and later parts need a length check.
+            bool aReleased = va.Length > 3 && va[3] > 0;
+            bool bReleased = vb.Length > 3 && vb[3] > 0;
+            if (aReleased != bReleased)
+            {
+                return aReleased ? -1 : 1;
+            }
+            // Neither side has a positive fourth part, so any parts after it are ignored:
+            // "1.2.3.0.9" equals "1.2.3".
+            if (!aReleased)
+            {
+                return 0;
+            }
+            int maxLength = Math.Max(va.Length, vb.Length);
+            for (int i = 3; i < maxLength; i++)
+            {
+                int ai = i < va.Length ? va[i] : 0;
+                int bi = i < vb.Length ? vb[i] : 0;
+                if (ai != bi)
+                {
+                    return ai.CompareTo(bi);
+                }
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// Always returns at least three numbers, padded with 0. Null or blank input gives [0,0,0].
+        /// A part that is not an integer, such as "beta" or an empty part from "1..2", becomes 0,
+        /// so "1.x.3" parses as [1,0,3].
+        /// </summary>
+        private static int[] ParseVersion(string version)
+        {
+            string text = (version ?? string.Empty).Trim();
+            string[] array = text.Split('.');
+            int[] array2 = new int[Math.Max(3, array.Length)];
+            int value;
+            for (int i = 0; i < array.Length; i++)
+            {
+                array2[i] = (int.TryParse(array[i], out value) ? value : 0);
+            }
+            return array2;
+        }
+
+        private void RebuildFilters()
+        {
+            // Bumping the generation makes any AddItemsBatch call queued with the old value stop
+            // at its first check instead of adding stale cards.
+            pendingRows = pendingRows + 1;
+            cardPanel.SuspendLayout();
+            cardPanel.Controls.Clear();
+            int okCount = 0;
+            int problemCount = 0;
+            int missingCount = 0;
+            int emptyCount = 0;
+            foreach (ImportStatus item in entries2)
+            {
+                if (item.IsEmpty)
+                {
+                    emptyCount++;
+                    continue;
+                }
+                // An entry counts as an error only when its primary record failed and also has a
+                // message. A failure with a blank message falls through to the missing check
+                // below.
+                bool hasError = item.PrimaryRecord != null && !item.PrimaryRecord.IsSuccess && !string.IsNullOrWhiteSpace(item.PrimaryRecord.Message);
+                // Each entry lands in exactly one bucket, checked in this order: empty, problem,
+                // missing, then ok or problem by state. The order matters because an entry can
+                // match more than one test.
+                if (item.IsUnknown || item.IsPlaceholder || item.IsFallback || hasError)
+                {
+                    problemCount++;
+                    continue;
+                }
+                if ((item.PrimaryRecord == null || !item.PrimaryRecord.IsSuccess) && item.SecondaryRecord == null)
+                {
+                    missingCount++;
+                    continue;
+                }
+                if (GetItemState(item) == StringDecoder.GetString315())
+                    okCount++;
+                else
+                    problemCount++;
+            }
+            foreach (Control c in FilterPanel.Controls)
+            {
+                Button b = c as Button;
+                if (b != null)
+                {
+                    string tag = Convert.ToString(b.Tag);
+                    int num;
+                    // A tag matching no known filter gets the tracking-number count and the last
+                    // label. The "all" filter counts entries that are not hidden, not
+                    // entries2.Count.
+                    if (tag != StringDecoder.GetString205())
+                    {
+                        num = ((tag == StringDecoder.GetString312())
+                            ? okCount
+                            : (tag == StringDecoder.GetString17()
+                                ? problemCount
+                                : (tag == StringDecoder.GetString6() ? missingCount : (tag == StringDecoder.GetString580() ? emptyCount : entries2.Count(IsTrackingNumber)))));
+                    }
+                    else
+                    {
+                        num = entries2.Count(IsNotHidden);
+                    }
+                    int count = num;
+                    string label = ((tag == StringDecoder.GetString205()) ? StringDecoder.GetString401() : ((tag == StringDecoder.GetString312()) ? StringDecoder.GetString315() : ((tag == StringDecoder.GetString17()) ? StringDecoder.GetString403() : ((tag == StringDecoder.GetString6()) ? StringDecoder.GetString397() : ((tag == StringDecoder.GetString580()) ? StringDecoder.GetString628() : StringDecoder.GetString627())))));
+                    b.Text = label + StringDecoder.GetString234() + count;
+                    // The button whose tag equals activeFilter is drawn highlighted. All others
+                    // share the plain colours.
+                    b.BackColor = ((tag == activeFilter) ? Color.FromArgb(220, 235, 255) : Color.White);
+                    b.ForeColor = ((tag == activeFilter) ? Color.FromArgb(21, 101, 204) : Color.FromArgb(43, 68, 98));
+                    b.FlatAppearance.BorderColor = ((tag == activeFilter) ? Color.FromArgb(92, 151, 225) : Color.FromArgb(158, 183, 213));
+                }
+            }
+            // The counts above cover every entry, while the list shows only those passing the
+            // current filter and search.
+            List<ImportStatus> filtered = entries2.Where(ShouldShowItem).ToList();
+            int trackingCount = entries2.Count(IsTrackingNumber);
+            StatusLabel.Text = string.Format(StringDecoder.GetString629(), entries2.Count(IsVisibleEntry), okCount, problemCount, missingCount, trackingCount);
+            // Rebuilding clears the selection and search text, and disables both selection buttons
+            // until something is selected again.
+            selectedEntry = null;
+            searchBox.Clear();
+            SelectAllButton.Enabled = (DeselectAllButton.Enabled = false);
+            itemList.Visible = true;
+            cardPanel.Visible = false;
+            itemList.BeginUpdate();
+            itemList.Items.Clear();
+            foreach (ImportStatus item in filtered)
+            {
+                itemList.Items.Add(item);
+            }
+            itemList.EndUpdate();
+            // Called right after the list is cleared and refilled, so this usually picks up no
+            // selection (-1).
+            lastOpenedIndex = itemList.SelectedIndex;
+            RefreshItemHeights();
+            cardPanel.ResumeLayout(false);
+            // Uses the Browse tab's own width, less 24, with the same 260 floor as the main
+            // layout, so filter buttons wrap to the tab and not to the form.
+            int homeWidth = Math.Max(260, BrowseTab.ClientSize.Width - 24);
+            Panel p = BrowseTab.Controls.OfType<Panel>().FirstOrDefault(IsHeaderPanel);
+            if (p != null)
+            {
+                LayoutActionPanel(p, homeWidth);
+            }
+            ResizeItemCards();
+            if (IsHandleCreated)
+            {
+                BeginInvoke(new MethodInvoker(ReloadResults));
+            }
+        }
+
+        /// <summary>
+        /// Adds up to 40 cards from index start, then queues the next batch through BeginInvoke so
+        /// the UI thread can paint and handle input between batches. v is the pendingRows value the
+        /// run began with; a newer rebuild makes older runs quit.
+        /// </summary>
+        private void AddItemsBatch(List<ImportStatus> all, int start, int v)
+        {
+            if (v != pendingRows || IsDisposed || Disposing)
+            {
+                return;
+            }
+
+            int size = Math.Min(all.Count, start + 40);
+            cardPanel.SuspendLayout();
+            for (int i = start; i < size; i++)
+            {
+                cardPanel.Controls.Add(BuildItemCard(all[i]));
+            }
+            cardPanel.ResumeLayout(true);
+            // Only the first batch highlights the first card, so later batches leave the highlight
+            // alone.
+            if (start == 0 && cardPanel.Controls.Count > 0)
+            {
+                HighlightCard((Panel)cardPanel.Controls[0]);
+            }
+            // When the handle is gone no further batch is queued, so the card list may stay short;
+            // the final ResizeItemCards still runs.
+            if (size < all.Count && IsHandleCreated)
+            {
+                BeginInvoke(new MethodInvoker(delegate
+                {
+                    AddItemsBatch(all, size, v);
+                }));
+            }
+            else
+            {
+                ResizeItemCards();
+            }
+        }
+    }
+}

@@ -1,0 +1,327 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Net;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Localization;
+
+namespace App
+{
+    internal sealed partial class MainForm : Form
+    {
+        private async Task RefreshEntriesAsync()
+        {
+            // The record is read before the guard so SyncStandardsAsync uses the enabled state as
+            // it was when the refresh began.
+            TimedRecord record = this.access.GetRecord();
+            // isDirty guards against re-entry while a refresh is awaiting; the finally block
+            // always clears it, including on the empty-document return.
+            if (this.isDirty)
+            {
+                return;
+            }
+
+            this.isDirty = true;
+            this.RefreshButton.Enabled = false;
+            this.HeadingLabel.Text = StringDecoder.GetString1203();
+            this.HeadingLabel.ForeColor = Color.FromArgb(23, 105, 210);
+            try
+            {
+                this.ShowProgress(0, StringDecoder.GetString1204());
+                List<BookMetadata> metadata = this.host.CollectMetadata();
+                if (metadata.Count == 0)
+                {
+                    this.entries2.Clear();
+                    this.RebuildFilters();
+                    this.HeadingLabel.Text = StringDecoder.GetString1205();
+                    this.ShowProgress(100, string.Empty);
+                    return;
+                }
+
+                this.ShowProgress(15, StringDecoder.GetString1206() + metadata.Count + StringDecoder.GetString1207());
+                // The set is case-insensitive, so citations differing only in case or in raw
+                // spelling that normalizes to the same text are queried once.
+                HashSet<string> hashSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                foreach (BookMetadata item in metadata)
+                {
+                    hashSet.Add(CitationText.Normalize(item.Summary));
+                }
+
+                await this.refresher.SyncStandardsAsync(record.IsEnabled, StringDecoder.GetString1195(), hashSet, metadata.Select(GetCaption));
+                Dictionary<string, ImportRecord> dictionary = new Dictionary<string, ImportRecord>(StringComparer.OrdinalIgnoreCase);
+                List<string> list = new List<string>();
+                int cachedCount = 0;
+                foreach (string item2 in hashSet)
+                {
+                    CacheItem cached = this.notifier.FindItemByKey(item2);
+                    if (cached != null)
+                    {
+                        dictionary[item2] = ItemStore.ToImportRecord(cached, item2);
+                        cachedCount++;
+                    }
+                    else
+                    {
+                        list.Add(item2);
+                    }
+                }
+
+                // Progress text for the cache phase: with 12 keys and 9 cache hits it reports 9
+                // cached and 3 to look up; with no misses it omits the lookup part.
+                this.ShowProgress(30, (list.Count <= 0) ? (StringDecoder.GetString1208() + cachedCount + StringDecoder.GetString1209()) : (StringDecoder.GetString1208() + cachedCount + StringDecoder.GetString1210() + list.Count + StringDecoder.GetString1211()));
+                if (list.Count > 0)
+                {
+                    this.ShowProgress(45, StringDecoder.GetString1212() + list.Count + StringDecoder.GetString1213());
+                    Dictionary<string, ImportRecord> dictionary2 = await this.refresher.LookupStandardsAsync(list);
+                    foreach (KeyValuePair<string, ImportRecord> item3 in dictionary2)
+                    {
+                        // Cache hits win over service results for the same key; service records
+                        // still get imported below, even for keys that were already cached.
+                        if (!dictionary.ContainsKey(item3.Key))
+                        {
+                            dictionary[item3.Key] = item3.Value;
+                        }
+                    }
+
+                    this.notifier.ImportRecords(dictionary2.Values);
+                }
+                else
+                {
+                    this.ShowProgress(45, StringDecoder.GetString1214());
+                }
+
+                this.ShowProgress(60, StringDecoder.GetString1215());
+                Dictionary<string, HashSet<string>> dictionary4 = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
+                foreach (BookMetadata item4 in metadata)
+                {
+                    string text = CitationText.Normalize(item4.Summary);
+                    if (Regex.IsMatch(text, StringDecoder.GetString801(), RegexOptions.IgnoreCase))
+                    {
+                        string key = Regex.Replace(text, StringDecoder.GetString801(), string.Empty, RegexOptions.IgnoreCase);
+                        if (!dictionary4.ContainsKey(key))
+                        {
+                            dictionary4[key] = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                        }
+
+                        dictionary4[key].Add(text);
+                    }
+                }
+
+                Dictionary<string, ImportRecord> dictionary3 = new Dictionary<string, ImportRecord>(StringComparer.OrdinalIgnoreCase);
+                foreach (KeyValuePair<string, HashSet<string>> item5 in dictionary4)
+                {
+                    // A base key gets an alias record only when exactly one cited variant maps to
+                    // it and that variant resolved validly; with two or more variants the target
+                    // would be ambiguous, so none of them borrows a record.
+                    if (item5.Value.Count == 1 && dictionary.TryGetValue(item5.Value.First(), out var value) && value != null && value.IsValid)
+                    {
+                        dictionary3[item5.Key] = value;
+                    }
+                }
+
+                // Citations whose lookup hit a same-name record under a different variant are
+                // flagged unknown, and the record goes in SecondaryRecord, not PrimaryRecord, so
+                // the view can show what replaced the cited edition.
+                this.entries2 = metadata.Select(v =>
+                {
+                    ImportRecord found;
+                    // The lookup uses the raw Summary, while the dictionary was keyed by
+                    // normalized text, so a citation whose normalized form differs from its raw
+                    // text finds nothing here and can only resolve through the base-key alias
+                    // below.
+                    dictionary.TryGetValue(v.Summary, out found);
+                    if (found != null && found.IsValid && CitationText.IsSameNameDifferentVariant(v.Summary, found.RawKey))
+                    {
+                        return new ImportStatus
+                        {
+                            Metadata = v,
+                            PrimaryRecord = null,
+                            SecondaryRecord = found,
+                            IsFallback = false,
+                            IsUnknown = true,
+                            IsEmpty = CitationText.IsSupersededBy(v.Summary, found.RawKey),
+                            IsPlaceholder = !string.IsNullOrWhiteSpace(v.ArchiveNote)
+                        };
+                    }
+
+                    bool hasNote = !string.IsNullOrWhiteSpace(v.ArchiveNote);
+                    // The alias is tried only when the direct lookup failed or gave an invalid
+                    // record, so a valid direct hit is never replaced by the base-key record.
+                    if (found == null || !found.IsValid)
+                    {
+                        string normalized = CitationText.Normalize(v.Summary);
+                        string baseKey = Regex.Replace(normalized, StringDecoder.GetString801(), string.Empty, RegexOptions.IgnoreCase);
+                        ImportRecord alias;
+                        if (dictionary3.TryGetValue(baseKey, out alias))
+                        {
+                            found = alias;
+                        }
+                    }
+
+                    return new ImportStatus
+                    {
+                        Metadata = v,
+                        PrimaryRecord = found,
+                        IsFallback = found != null && found.IsValid && !string.IsNullOrWhiteSpace(v.Publisher) && !string.IsNullOrWhiteSpace(found.RawState) && !string.Equals(CitationText.CleanQuotes(v.Publisher), CitationText.CleanQuotes(found.RawState), StringComparison.OrdinalIgnoreCase),
+                        IsPlaceholder = hasNote
+                    };
+                }).ToList();
+                await this.LoadItemsAsync(this.entries2);
+                this.ShowProgress(80, StringDecoder.GetString1216());
+                // Install is enabled only when at least one entry passes IsSelectable.
+                this.InstallButton.Enabled = this.entries2.Any(IsSelectable);
+                this.RebuildFilters();
+                this.HeadingLabel.Text = StringDecoder.GetString1217() + metadata.Count + StringDecoder.GetString1218() + cachedCount + StringDecoder.GetString602() + ((list.Count > 0) ? StringDecoder.GetString1219() + list.Count + StringDecoder.GetString602() : StringDecoder.GetString254()) + StringDecoder.GetString110();
+                this.HeadingLabel.ForeColor = Color.SeaGreen;
+                this.RefreshStatus();
+                this.ShowProgress(100, string.Empty);
+            }
+            catch (WebException ex)
+            {
+                this.HeadingLabel.Text = StringDecoder.GetString1220() + DescribeWebError(ex);
+                this.HeadingLabel.ForeColor = Color.Firebrick;
+                this.ShowProgress(100, string.Empty);
+            }
+            catch (Exception ex2)
+            {
+                this.HeadingLabel.Text = StringDecoder.GetString1221() + DescribeError(ex2);
+                this.HeadingLabel.ForeColor = Color.Firebrick;
+                this.ShowProgress(100, string.Empty);
+            }
+            finally
+            {
+                this.RefreshButton.Enabled = true;
+                this.isDirty = false;
+                this.RefreshPackages();
+            }
+        }
+
+        private async void OnActivateClicked(object sender, EventArgs e)
+        {
+            if (!this.access.TryValidateKey(this.notesBox.Text, out var record))
+            {
+                this.ShowStatus(StringDecoder.GetString1202(), true);
+                return;
+            }
+
+            // Licence registration errors are swallowed, so a key that TryValidateKey accepted is
+            // treated as activated even if the server call fails.
+            try
+            {
+                await this.refresher.RegisterLicenseAsync();
+            }
+            catch
+            {
+            }
+
+            this.notesBox.Clear();
+            this.RefreshStatus();
+            MessageBox.Show(this, StringDecoder.GetString1201(), StringDecoder.GetString558(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+        }
+
+        private async void CheckVersionAndRefreshStatus()
+        {
+            await this.refresher.CheckClientVersionAsync();
+            // The version check can finish after the form has closed, so status is refreshed only
+            // while the form still exists.
+            if (!this.IsDisposed && !this.Disposing)
+            {
+                this.RefreshStatus();
+            }
+        }
+
+        private async Task UpdateStoredItemsAsync()
+        {
+            List<CacheItem> items = this.notifier.GetAllItems();
+            if (items.Count == 0)
+            {
+                MessageBox.Show(this, StringDecoder.GetString1196(), StringDecoder.GetString558(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                return;
+            }
+
+            TimedRecord record = this.access.GetRecord();
+            // The bulk update needs the enabled record; it passes true to the sync because the
+            // check above has already confirmed it.
+            if (!record.IsEnabled)
+            {
+                MessageBox.Show(this, StringDecoder.GetString1197(), StringDecoder.GetString558(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                return;
+            }
+
+            try
+            {
+                await this.refresher.SyncStandardsAsync(true, StringDecoder.GetString1195(), null, null);
+                Dictionary<string, ImportRecord> dictionary = await this.refresher.LookupStandardsAsync(items.Select(ReadQueryText));
+                int importedCount = this.notifier.ImportRecords(dictionary.Values);
+                this.ReloadEntries();
+                MessageBox.Show(this, StringDecoder.GetString1198() + importedCount + StringDecoder.GetString1199(), StringDecoder.GetString558(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, StringDecoder.GetString1200() + DescribeError(ex), StringDecoder.GetString558(), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+            }
+        }
+
+        private async Task CheckServerDateAsync()
+        {
+            try
+            {
+                ClientInfo info = await this.refresher.FetchClientInfoAsync();
+                DateTime date;
+                // The server date arrives in ClientId; only a parsable value moves referenceDate
+                // and expires cached items, and any failure leaves local state untouched.
+                if (info != null && DateFormatting.TryParseDate(info.ClientId, out date))
+                {
+                    this.referenceDate = date.Date;
+                    int expiredCount = this.notifier.ExpireItems(date.Date);
+                    this.ReloadEntries();
+                    if (expiredCount > 0)
+                    {
+                        this.HeadingLabel.Text = StringDecoder.GetString1222() + expiredCount + StringDecoder.GetString1223();
+                        this.HeadingLabel.ForeColor = Color.SeaGreen;
+                    }
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        private async Task SyncDailyAsync()
+        {
+            try
+            {
+                string stamp = DateTime.Now.ToString(StringDecoder.GetString325());
+                // The sync token holds the current local date in the stamp format, so the daily
+                // sync runs at most once per calendar day and never when the cache is empty.
+                if (this.notifier.GetAllItems().Count == 0 || string.Equals(this.notifier.ReadSyncToken(), stamp, StringComparison.Ordinal))
+                {
+                    return;
+                }
+
+                TimedRecord record = this.access.GetRecord();
+                if (!record.IsEnabled)
+                {
+                    return;
+                }
+
+                await this.refresher.SyncStandardsAsync(record.IsEnabled, StringDecoder.GetString1195(), null, null);
+                List<string> names = this.notifier.GetAllItems().Select(GetItemTitle).ToList();
+                Dictionary<string, ImportRecord> fetched = await this.refresher.LookupStandardsAsync(names);
+                this.notifier.ImportRecords(fetched.Values);
+                // The token is written only after the import succeeds, so a failed lookup does not
+                // leave stale data marked as synced for today.
+                this.notifier.WriteSyncToken(stamp);
+                this.ReloadEntries();
+            }
+            catch
+            {
+                // A failure still stamps today, so a broken or offline service is retried the next
+                // day rather than on every call.
+                this.notifier.WriteSyncToken(DateTime.Now.ToString(StringDecoder.GetString325()));
+            }
+        }
+    }
+}

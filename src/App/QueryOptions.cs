@@ -1,0 +1,19 @@
+namespace App
+{
+    /// <summary>
+    /// Plain option holder; Position -1 marks it unset.
+    /// </summary>
+    internal sealed class QueryOptions
+    {
+        public string Id;
+        public string Label;
+        public string Kind;
+        public string Detail;
+        public string[] Aliases;
+        public string Source;
+        public string Link;
+        public int Position = -1;
+        public int MinValue;
+        public int MaxValue;
+    }
+}
