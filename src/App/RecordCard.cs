@@ -97,7 +97,7 @@ namespace App
                      | ControlStyles.AllPaintingInWmPaint
                      | ControlStyles.OptimizedDoubleBuffer, true);
             TabStop = false;
-            BackColor = panel == null ? Color.White : panel.Background();
+            BackColor = panel == null ? Color.White : panel.Background;
             Margin = new Padding(0, 0, 0, Math.Max(4, unit / 2));
 
             StyleButton(primaryButton, StringDecoder.GetString1(), !isSpecial, false);
@@ -225,10 +225,10 @@ namespace App
             }
             // Buttons and body text share the panel body font, so button height follows the same
             // text size.
-            buttonFont = owner.BodyFont();
-            bodyFont = owner.BodyFont();
-            headingFont = owner.HeadingFont();
-            titleFont = owner.TitleFont();
+            buttonFont = owner.BodyFont;
+            bodyFont = owner.BodyFont;
+            headingFont = owner.HeadingFont;
+            titleFont = owner.TitleFont;
             Button[] buttons = AllButtons();
             foreach (Button button in buttons)
             {
@@ -245,7 +245,7 @@ namespace App
 
         private void StyleButton(Button button, string text, bool filled, bool useError)
         {
-            Color color = owner == null ? Color.SteelBlue : (useError ? owner.Error() : owner.Accent());
+            Color color = owner == null ? Color.SteelBlue : (useError ? owner.Error : owner.Accent);
             button.Text = text;
             button.FlatStyle = FlatStyle.Flat;
             button.UseVisualStyleBackColor = false;
@@ -261,13 +261,13 @@ namespace App
             }
             else
             {
-                button.BackColor = owner == null ? Color.White : owner.Surface();
+                button.BackColor = owner == null ? Color.White : owner.Surface;
                 button.ForeColor = color;
-                button.FlatAppearance.BorderColor = owner == null ? Color.Gray : owner.Border();
+                button.FlatAppearance.BorderColor = owner == null ? Color.Gray : owner.Border;
             }
 
             button.FlatAppearance.BorderSize = 1;
-            button.FlatAppearance.MouseOverBackColor = owner == null ? Color.WhiteSmoke : owner.Hover();
+            button.FlatAppearance.MouseOverBackColor = owner == null ? Color.WhiteSmoke : owner.Hover;
         }
 
         /// <summary>
@@ -503,53 +503,53 @@ namespace App
             List<Section> sections = new List<Section>();
 
             Font font = panel.Font;
-            Font heading = panel.HeadingFont();
-            Font title = panel.TitleFont();
+            Font heading = panel.HeadingFont;
+            Font title = panel.TitleFont;
             int spacing = Math.Max(3, scale / 3);
 
             if (source == null)
             {
-                sections.Add(MakeSection(StringDecoder.GetString9(), font, panel.MutedText(), 0));
+                sections.Add(MakeSection(StringDecoder.GetString9(), font, panel.MutedText, 0));
                 return sections;
             }
 
             Section first = new Section();
-            first.runs.Add(MakeBadge(source.Name, font, panel.Hover(), panel.Accent(), 0));
-            first.runs.Add(MakeRun(source.Id, title, panel.Text(), spacing));
+            first.runs.Add(MakeBadge(source.Name, font, panel.Hover, panel.Accent, 0));
+            first.runs.Add(MakeRun(source.Id, title, panel.Text, spacing));
             // The code is shown only when it adds something, meaning it is present and differs
             // from Id.
             bool hasCode = !string.IsNullOrEmpty(source.Code) && source.Code != source.Id;
             if (hasCode)
             {
-                first.runs.Add(MakeRun(StringDecoder.GetString10(), font, panel.MutedText(), Math.Max(4, scale / 2)));
-                first.runs.Add(MakeRun(source.Code, heading, panel.Accent(), spacing));
+                first.runs.Add(MakeRun(StringDecoder.GetString10(), font, panel.MutedText, Math.Max(4, scale / 2)));
+                first.runs.Add(MakeRun(source.Code, heading, panel.Accent, spacing));
             }
 
             first.runs.Add(MakeBadge(Resolver.GetStatusText(source.Source), font, KindFill(source.Source, panel), KindText(source.Source, panel), spacing * 2));
             if (showMode)
             {
                 string mode = source.Footer == StringDecoder.GetString11() ? StringDecoder.GetString13() : StringDecoder.GetString12();
-                first.runs.Add(MakeBadge(mode, font, panel.Hover(), panel.Accent(), spacing));
+                first.runs.Add(MakeBadge(mode, font, panel.Hover, panel.Accent, spacing));
             }
             sections.Add(first);
 
             string lines = DescribeLines(source);
-            sections.Add(MakeSection(lines, font, panel.MutedText(), spacing));
+            sections.Add(MakeSection(lines, font, panel.MutedText, spacing));
 
             if (!string.IsNullOrEmpty(source.Label))
             {
-                sections.Add(MakeSection(StringDecoder.GetString14() + source.Label, font, panel.MutedText(), spacing));
+                sections.Add(MakeSection(StringDecoder.GetString14() + source.Label, font, panel.MutedText, spacing));
             }
 
             string group = DescribeGroup(source);
             if (group.Length > 0)
             {
-                sections.Add(MakeSection(group, font, panel.MutedText(), spacing));
+                sections.Add(MakeSection(group, font, panel.MutedText, spacing));
             }
 
             if (!string.IsNullOrEmpty(source.Header))
             {
-                sections.Add(MakeSection(StringDecoder.GetString15() + source.Header, font, panel.Warning(), spacing));
+                sections.Add(MakeSection(StringDecoder.GetString15() + source.Header, font, panel.Warning, spacing));
             }
 
             if (names != null)
@@ -567,9 +567,9 @@ namespace App
                     notice.headerFont = font;
                     notice.height = spacing;
                     bool isError = name.Title == StringDecoder.GetString16() || name.Title == StringDecoder.GetString17();
-                    notice.fillColor = isError ? panel.ErrorFill() : WarningFill;
-                    notice.lineColor = isError ? panel.Error() : panel.Warning();
-                    notice.labelColor = isError ? panel.Error() : panel.Warning();
+                    notice.fillColor = isError ? panel.ErrorFill : WarningFill;
+                    notice.lineColor = isError ? panel.Error : panel.Warning;
+                    notice.labelColor = isError ? panel.Error : panel.Warning;
                     sections.Add(notice);
                 }
             }
@@ -649,7 +649,7 @@ namespace App
         {
             if (kind == StringDecoder.GetString25() || kind == StringDecoder.GetString26())
             {
-                return panel.Hover();
+                return panel.Hover;
             }
             if (kind == StringDecoder.GetString27() || kind == StringDecoder.GetString7())
             {
@@ -657,7 +657,7 @@ namespace App
             }
             if (kind == StringDecoder.GetString6())
             {
-                return panel.ErrorFill();
+                return panel.ErrorFill;
             }
             return NeutralFill;
         }
@@ -666,17 +666,17 @@ namespace App
         {
             if (kind == StringDecoder.GetString25() || kind == StringDecoder.GetString26())
             {
-                return panel.Accent();
+                return panel.Accent;
             }
             if (kind == StringDecoder.GetString27() || kind == StringDecoder.GetString7())
             {
-                return panel.Warning();
+                return panel.Warning;
             }
             if (kind == StringDecoder.GetString6())
             {
-                return panel.Error();
+                return panel.Error;
             }
-            return panel.MutedText();
+            return panel.MutedText;
         }
 
         private static TextRun MakeRun(string text, Font font, Color color, int gap)
@@ -872,13 +872,13 @@ namespace App
             Rectangle bounds = new Rectangle(0, 0, Math.Max(1, Width - 1), Math.Max(1, Height - 1));
             using (GraphicsPath path = RoundedRect(bounds, Math.Max(4, unit / 2)))
             {
-                using (SolidBrush brush = new SolidBrush(owner == null ? Color.White : owner.Surface()))
+                using (SolidBrush brush = new SolidBrush(owner == null ? Color.White : owner.Surface))
                 {
                     graphics.FillPath(brush, path);
                 }
                 Color border = hovered
-                            ? (owner == null ? Color.SteelBlue : owner.Accent())
-                            : (owner == null ? Color.Gainsboro : owner.Border());
+                            ? (owner == null ? Color.SteelBlue : owner.Accent)
+                            : (owner == null ? Color.Gainsboro : owner.Border);
                 using (Pen pen = new Pen(border))
                 {
                     graphics.DrawPath(pen, path);
@@ -1000,17 +1000,17 @@ namespace App
 
             if (decision == StringDecoder.GetString30())
             {
-                return owner.Error();
+                return owner.Error;
             }
 
             // The success colour applies only when clearing is available. Otherwise the default
             // accent is used.
             if (decision == StringDecoder.GetString31() && canClear)
             {
-                return owner.Success();
+                return owner.Success;
             }
 
-            return owner.Accent();
+            return owner.Accent;
         }
 
         private static GraphicsPath RoundedRect(Rectangle bounds, int radius)

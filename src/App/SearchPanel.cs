@@ -880,7 +880,7 @@ internal sealed class SearchPanel : UserControl
     }
     if (page.Group != null)
     {
-      foreach (PageRecord member in page.Group.Members)
+      foreach (PageRecord member in page.Group.Entries)
       {
         foreach (HazardEntry entry in member.Lines)
         {

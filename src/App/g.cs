@@ -190,4 +190,49 @@ namespace App
 
         public string Path = string.Empty;
     }
+
+    internal sealed class BookMetadata
+    {
+        public string Title = null;
+        public string Summary = null;
+        public string Author = null;
+        public int AuthorCount = 0;
+        public string Locale = null;
+        public int LocaleCode = 0;
+        public string Publisher = null;
+        public int PublisherCount = 0;
+        public int PageCount = 0;
+        public int ChapterCount = 0;
+        public string Edition = null;
+        public int EditionNumber = 0;
+        public int Year = 0;
+        public int Month = 0;
+        public int Day = 0;
+        public int Hour = 0;
+        public int Minute = 0;
+        public int Second = 0;
+        public bool IsArchived = false;
+        public string ArchiveNote = null;
+    }
+
+    internal sealed class TimedRecord
+    {
+        public bool IsEnabled = false;
+        public string Reason = null;
+        public string Message = null;
+        public DateTime? ExpiresAt = null;
+    }
+
+    internal sealed class SyncOptions
+    {
+        public int MaxCount = 0;
+        public string Prefix = null;
+        public string Suffix = null;
+        public string Separator = null;
+        public bool IsPartial = false;
+        public bool IsFull = false;
+        public bool IsRequired = false;
+        public bool IsCompact = false;
+        public int StartIndex = 0;
+    }
 }
