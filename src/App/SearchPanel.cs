@@ -990,17 +990,13 @@ internal sealed class SearchPanel : UserControl
   private List<string> CollectForcedIds()
   {
     List<string> ids = new List<string>();
-    if (_lastBuild == null)
-    {
-      return ids;
-    }
-    foreach (PageRecord page in _lastBuild.Pages)
+    foreach (KeyValuePair<string, string> pair in _overrides)
     {
       // Only pages whose stored decision equals this particular value are passed to the resolver
       // as forced ids.
-      if (_overrides.ContainsKey(page.Body) && _overrides[page.Body] == StringDecoder.GetString30())
+      if (pair.Value == StringDecoder.GetString30())
       {
-        ids.Add(page.Body);
+        ids.Add(pair.Key);
       }
     }
     return ids;
@@ -1085,12 +1081,13 @@ internal sealed class SearchPanel : UserControl
     // The report is rebuilt with the forced ids and choices, and restamped with the current
     // revision, so the package always reflects the latest decisions. The package text becomes the
     // preview source.
-    Catalog build = Resolver.BuildReportWithOverrides(_catalog, _briefBox.Text, CollectForcedIds(), _choices);
+    List<string> forced = CollectForcedIds();
+    Catalog build = Resolver.BuildReportWithOverrides(_catalog, _briefBox.Text, forced, _choices);
     _lastBuild = build;
     _lastBuildRevision = _revision;
     _previewSource = build.Path;
     _previewBox.Text = _previewSource;
-    int forcedCount = CollectForcedIds().Count;
+    int forcedCount = forced.Count;
     string message = StringDecoder.GetString252() + build.Groups.Count + StringDecoder.GetString253()
       + (forcedCount != 0 ? StringDecoder.GetString255() + forcedCount + StringDecoder.GetString256() : StringDecoder.GetString254())
       + (_choices.Count != 0 ? StringDecoder.GetString93() + _choices.Count + StringDecoder.GetString257() : StringDecoder.GetString254());
