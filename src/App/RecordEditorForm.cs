@@ -31,7 +31,7 @@ internal sealed class RecordEditorForm : Form
     MaximizeBox = false;
     ShowInTaskbar = false;
     Font = new Font(StringDecoder.GetString36(), 9F);
-    ClientSize = new Size(460, 300);
+    ClientSize = new Size(460, 260);
 
     _rootBox.Text = shown.Root;
     _themeBox.Text = shown.Theme;
