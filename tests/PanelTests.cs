@@ -48,6 +48,7 @@ public class PanelTests
         finally
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldData);
+            Directory.Delete(data, true);
         }
     }
 
