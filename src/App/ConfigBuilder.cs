@@ -70,7 +70,10 @@ namespace App
             }
             foreach (KeyValuePair<string, List<KeyValuePair<string, string>>> section in CollectSections(detail))
             {
-                lines.Add(string.Empty);
+                if (lines.Count > 0)
+                {
+                    lines.Add(string.Empty);
+                }
                 if (section.Key.Length > 0)
                 {
                     lines.Add(section.Key);
