@@ -16,7 +16,7 @@ namespace App
         {
             // The record is read before the guard so SyncStandardsAsync uses the enabled state as
             // it was when the refresh began.
-            TimedRecord record = this.access.GetRecord();
+            TimedRecord record = this.access.LoadLicense();
             // isDirty guards against re-entry while a refresh is awaiting; the finally block
             // always clears it, including on the empty-document return.
             if (this.isDirty)
@@ -31,7 +31,7 @@ namespace App
             try
             {
                 this.ShowProgress(0, StringDecoder.GetString1204());
-                List<BookMetadata> metadata = this.host.CollectMetadata();
+                List<BookMetadata> metadata = this.host.FindAllMatches();
                 if (metadata.Count == 0)
                 {
                     this.entries2.Clear();
@@ -200,7 +200,7 @@ namespace App
 
         private async void OnActivateClicked(object sender, EventArgs e)
         {
-            if (!this.access.TryValidateKey(this.notesBox.Text, out var record))
+            if (!this.access.SaveLicense(this.notesBox.Text, out var record))
             {
                 this.ShowStatus(StringDecoder.GetString1202(), true);
                 return;
@@ -223,7 +223,14 @@ namespace App
 
         private async void CheckVersionAndRefreshStatus()
         {
-            await this.refresher.CheckClientVersionAsync();
+            try
+            {
+                await this.refresher.CheckClientVersionAsync();
+            }
+            catch
+            {
+            }
+
             // The version check can finish after the form has closed, so status is refreshed only
             // while the form still exists.
             if (!this.IsDisposed && !this.Disposing)
@@ -241,7 +248,7 @@ namespace App
                 return;
             }
 
-            TimedRecord record = this.access.GetRecord();
+            TimedRecord record = this.access.LoadLicense();
             // The bulk update needs the enabled record; it passes true to the sync because the
             // check above has already confirmed it.
             if (!record.IsEnabled)
@@ -301,7 +308,7 @@ namespace App
                     return;
                 }
 
-                TimedRecord record = this.access.GetRecord();
+                TimedRecord record = this.access.LoadLicense();
                 if (!record.IsEnabled)
                 {
                     return;

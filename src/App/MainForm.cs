@@ -175,7 +175,7 @@ namespace App
             DetailsTab = new TabPage(Localization.StringDecoder.GetString573()) { BackColor = BackColor, Padding = new Padding(18) };
             profileTab = new TabPage(Localization.StringDecoder.GetString388()) { BackColor = BackColor, Padding = new Padding(8) };
             profileView = new RecordsPanel(host, new FenlenixApiClient(access));
-            profileView.AddLoaded(new EventHandler(OnCheckAccess));
+            profileView.Loaded += OnCheckAccess;
             profileTab.Controls.Add(profileView);
             accountTab = new TabPage(Localization.StringDecoder.GetString572()) { BackColor = BackColor, Padding = new Padding(8) };
             accountTab.Controls.Add(profileView.BuildListPage());
@@ -257,7 +257,7 @@ namespace App
             // with a secondary record come before placeholders, then the secondary record's flag,
             // then the primary record. A primary record with a blank B falls back to a default
             // text.
-            if(v.IsEmpty&&v.SecondaryRecord!=null){return Localization.StringDecoder.GetString583()+v.SecondaryRecord.ady+Localization.StringDecoder.GetString110();}if(v.IsUnknown&&v.SecondaryRecord!=null){return Localization.StringDecoder.GetString584()+v.Metadata.Summary+Localization.StringDecoder.GetString585()+v.SecondaryRecord.ady+Localization.StringDecoder.GetString110();} if(v.IsPlaceholder&&v.Metadata!=null){return Localization.StringDecoder.GetString586()+v.Metadata.Summary+Localization.StringDecoder.GetString110();}if(v.SecondaryRecord!=null&&v.SecondaryRecord.adx){return Localization.StringDecoder.GetString587()+v.SecondaryRecord.ady;}if(v.PrimaryRecord!=null&&v.PrimaryRecord.adx){return string.IsNullOrWhiteSpace(v.PrimaryRecord.B)?Localization.StringDecoder.GetString588():v.PrimaryRecord.B;}if(v.PrimaryRecord!=null&&!string.IsNullOrWhiteSpace(v.PrimaryRecord.g)){return Localization.StringDecoder.GetString589()+v.PrimaryRecord.g+(string.IsNullOrWhiteSpace(v.PrimaryRecord.H)?string.Empty:Localization.StringDecoder.GetString109()+v.PrimaryRecord.H+Localization.StringDecoder.GetString110());}return Localization.StringDecoder.GetString590();
+            if(v.IsEmpty&&v.SecondaryRecord!=null){return Localization.StringDecoder.GetString583()+v.SecondaryRecord.RawKey+Localization.StringDecoder.GetString110();}if(v.IsUnknown&&v.SecondaryRecord!=null){return Localization.StringDecoder.GetString584()+v.Metadata.Summary+Localization.StringDecoder.GetString585()+v.SecondaryRecord.RawKey+Localization.StringDecoder.GetString110();} if(v.IsPlaceholder&&v.Metadata!=null){return Localization.StringDecoder.GetString586()+v.Metadata.Summary+Localization.StringDecoder.GetString110();}if(v.SecondaryRecord!=null&&v.SecondaryRecord.IsValid){return Localization.StringDecoder.GetString587()+v.SecondaryRecord.RawKey;}if(v.PrimaryRecord!=null&&v.PrimaryRecord.IsValid){return string.IsNullOrWhiteSpace(v.PrimaryRecord.RawState)?Localization.StringDecoder.GetString588():v.PrimaryRecord.RawState;}if(v.PrimaryRecord!=null&&!string.IsNullOrWhiteSpace(v.PrimaryRecord.LatestCode)){return Localization.StringDecoder.GetString589()+v.PrimaryRecord.LatestCode+(string.IsNullOrWhiteSpace(v.PrimaryRecord.LatestName)?string.Empty:Localization.StringDecoder.GetString109()+v.PrimaryRecord.LatestName+Localization.StringDecoder.GetString110());}return Localization.StringDecoder.GetString590();
         }
     }
 }

@@ -1,0 +1,131 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Security.Cryptography;
+using System.Text;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using App;
+using Localization;
+using Xunit;
+
+public class MainFormTests
+{
+    // Mono reads XDG_DATA_HOME on every LocalApplicationData lookup, so each test gets its own
+    // LicenseStore and ItemStore folder.
+    static string UseFreshDataFolder()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+        Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringDecoder.dU()));
+        return folder;
+    }
+
+    // One trial copy in LicenseStore's own layout. With the stand-in format the checksum text
+    // does not depend on the hash, and a last-seen time of now keeps the store from rewriting it.
+    static void WriteTrialStart(DateTime start)
+    {
+        long now = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+        string json = new JavaScriptSerializer().Serialize(new Dictionary<string, object>
+        {
+            { StringDecoder.eQ(), 2 }, { StringDecoder.eP(), start.ToString("o") }, { StringDecoder.ep(), now }, { StringDecoder.eq(), 0u.ToString(StringDecoder.eo()) }
+        });
+        byte[] data = ProtectedData.Protect(Encoding.UTF8.GetBytes(json), null, DataProtectionScope.CurrentUser);
+        File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringDecoder.dU(), StringDecoder.eF()), Convert.ToBase64String(data));
+    }
+
+    static T Get<T>(MainForm form, string field)
+    {
+        return (T)typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+    }
+
+    static void Call(MainForm form, string method, params object[] args)
+    {
+        try
+        {
+            typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
+        }
+        catch (TargetInvocationException e)
+        {
+            ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+        }
+    }
+
+    static void ClickTab(MainForm form, string page)
+    {
+        TabPage target = Get<TabPage>(form, page);
+        Get<List<SelectableButton>>(form, "tabButtons").Single(b => b.Tag == target).PerformClick();
+    }
+
+    [Fact]
+    public void TabButtonsSwitchPagesWhileTheTrialRuns()
+    {
+        UseFreshDataFolder();
+        using (MainForm form = new MainForm(null))
+        {
+            form.Show();
+            TabControl tabs = Get<TabControl>(form, "tabs");
+            foreach (string page in new[] { "historyTab", "archiveTab", "profileTab", "ActionTab", "accountTab", "DetailsTab", "BrowseTab" })
+            {
+                ClickTab(form, page);
+                Assert.Same(Get<TabPage>(form, page), tabs.SelectedTab);
+            }
+        }
+    }
+
+    [Fact]
+    public void ExpiredTrialSendsGatedTabToTheLicencePage()
+    {
+        UseFreshDataFolder();
+        WriteTrialStart(DateTime.UtcNow.AddDays(-3));
+        using (MainForm form = new MainForm(null))
+        {
+            form.Show();
+            TabControl tabs = Get<TabControl>(form, "tabs");
+            ClickTab(form, "historyTab");
+            Assert.Same(Get<TabPage>(form, "DetailsTab"), tabs.SelectedTab);
+            Assert.StartsWith(StringDecoder.eK(), Get<Label>(form, "FooterLabel").Text);
+            ClickTab(form, "ActionTab");
+            Assert.Same(Get<TabPage>(form, "ActionTab"), tabs.SelectedTab);
+        }
+    }
+
+    [Fact]
+    public void RefreshStatusShowsTheTrialDaysLeft()
+    {
+        UseFreshDataFolder();
+        WriteTrialStart(DateTime.UtcNow.AddHours(-1));
+        using (MainForm form = new MainForm(null))
+        {
+            Call(form, "RefreshStatus");
+            Assert.Equal(StringDecoder.ei() + StringDecoder.GetString234() + StringDecoder.eM() + 2 + StringDecoder.em(), Get<Label>(form, "FooterLabel").Text);
+        }
+    }
+
+    [Fact]
+    public void LibraryTabAddsDeletesExportsAndImportsAnEntry()
+    {
+        string folder = UseFreshDataFolder();
+        using (MainForm form = new MainForm(null))
+        {
+            ListBox list = Get<ListBox>(form, "detailList");
+            Assert.Throws<InvalidDataException>(() => Call(form, "AddEntry", " ", "x"));
+            Assert.Empty(Get<List<CacheItem>>(form, "entries"));
+
+            Call(form, "AddEntry", "GB 50016-2014", "Fire code");
+            Assert.StartsWith("GB 50016-2014", list.Items[0].ToString());
+            string backup = Path.Combine(folder, "backup.json");
+            Call(form, "ExportEntries", backup);
+
+            Call(form, "RemoveEntry", Get<List<CacheItem>>(form, "entries")[0]);
+            Assert.Empty(Get<List<CacheItem>>(form, "entries"));
+
+            Call(form, "ImportEntries", backup);
+            Assert.Equal("Fire code", Get<List<CacheItem>>(form, "entries").Single().Name);
+            Assert.Single(list.Items.Cast<object>());
+        }
+    }
+}
