@@ -206,7 +206,7 @@ namespace App
                 return;
             }
 
-            // Licence registration errors are swallowed, so a key that TryValidateKey accepted is
+            // Licence registration errors are swallowed, so a key that SaveLicense accepted is
             // treated as activated even if the server call fails.
             try
             {
