@@ -1,0 +1,33 @@
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using App;
+using Fenlenix.OfficeNative;
+using Localization;
+using WordHost;
+using Xunit;
+
+public class StartTests
+{
+    [Fact]
+    public void OpenFenlenixShowsTheMainWindowAndOpenHazardSelectsItsPage()
+    {
+        string path = Path.GetTempFileName();
+        File.WriteAllText(path, "a");
+        using (var host = new HostForm(path))
+        {
+            host.Show();
+            var addIn = (FenlenixOfficeAddin)host.AddIn;
+
+            addIn.OpenFenlenix(null);
+            MainForm form = Application.OpenForms.OfType<MainForm>().Single();
+            Assert.True(form.Visible);
+
+            addIn.OpenHazard(null);
+            Assert.Equal(StringDecoder.GetString570(), form.Controls.OfType<TabControl>().Single().SelectedTab.Text);
+
+            host.Close();
+            Assert.True(form.IsDisposed);
+        }
+    }
+}
