@@ -63,6 +63,8 @@ namespace WordHost
         {
             var pane = new TaskPane(CTPTitle, (Control)Create(AddIn.GetType().Assembly, CTPAxID));
             Controls.Add(pane);
+            // Docked after the ribbon, before the document takes the rest.
+            Controls.SetChildIndex(pane, 1);
             return pane;
         }
 
