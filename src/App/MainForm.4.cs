@@ -25,7 +25,7 @@ namespace App
         private const string ImportEntriesText = "导入备份";
         private const string CopyInstallIdText = "复制机器码";
         private const string ActivateText = "验签并激活";
-        private const string WebsiteText = "打开鲁班标准官网";
+        private const string WebsiteText = "打开官网";
         private const string WebsiteAddress = "https://standards.example/download";
         private const string ContactId = "vendor_contact";
         private const string CopySuggestionText = "复制建议内容";
@@ -712,7 +712,7 @@ namespace App
                 return "请求超时，请稍后重试";
             }
 
-            return error.Status == WebExceptionStatus.TrustFailure ? "HTTPS 证书验证失败" : "无法连接鲁班标准服务器";
+            return error.Status == WebExceptionStatus.TrustFailure ? "HTTPS 证书验证失败" : "无法连接标准服务器";
         }
 
         private static string DescribeError(Exception error)
@@ -884,7 +884,7 @@ namespace App
 
         private void OnExportClicked(object sender, EventArgs e)
         {
-            using (SaveFileDialog dialog = new SaveFileDialog { Filter = BackupFilter, FileName = "鲁班标准Office本地库_" + DateTime.Now.ToString(StringDecoder.GetString325()) + ".json" })
+            using (SaveFileDialog dialog = new SaveFileDialog { Filter = BackupFilter, FileName = "Office本地库_" + DateTime.Now.ToString(StringDecoder.GetString325()) + ".json" })
             {
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                 {
@@ -950,12 +950,12 @@ namespace App
 
         private void BuildSettingsTab(TabPage tab)
         {
-            this.NoticeLabel = new Label { Text = "关于鲁班标准", AutoSize = true, Font = new Font(this.Font.FontFamily, 15f, FontStyle.Bold), ForeColor = Color.FromArgb(24, 79, 145) };
+            this.NoticeLabel = new Label { Text = "关于" + StringDecoder.GetString558(), AutoSize = true, Font = new Font(this.Font.FontFamily, 15f, FontStyle.Bold), ForeColor = Color.FromArgb(24, 79, 145) };
             this.WarningLabel = new Label
             {
                 Text = "打开需要核查的 Word 报告，点击“开始核查当前文档”。" + "单击结果行可定位原文；有替代建议时使用“复制建议内容”后人工修改。"
                     + "\r\n\r\n授权价格：月卡 20 元（30 天），年卡 168 元（365 天），永久卡 388 元（永久有效）。"
-                    + "公司集体采购可进行商谈。Office 与 WPS 使用同一机器码和 RB4 签名授权，激活码会自动识别授权类型。",
+                    + "公司集体采购可进行商谈。Office 与 WPS 使用同一机器码授权，激活码会自动识别授权类型。",
                 ForeColor = Color.DimGray
             };
             this.ExtraLabel = new Label { Text = "请添加微信 " + ContactId + " 联系授权", ForeColor = Color.FromArgb(24, 79, 145), Font = new Font(this.Font.FontFamily, 10f, FontStyle.Bold) };
