@@ -61,7 +61,7 @@ public class MainFormTests
     }
 
     [Fact]
-    public void TabButtonsSwitchPagesWhileTheTrialRuns()
+    public void TabButtonsSwitchPagesWhileTheTrialRuns() => Ui.Run(() =>
     {
         UseFreshDataFolder();
         using (MainForm form = new MainForm(null))
@@ -74,10 +74,10 @@ public class MainFormTests
                 Assert.Same(Get<TabPage>(form, page), tabs.SelectedTab);
             }
         }
-    }
+    });
 
     [Fact]
-    public void ExpiredTrialSendsGatedTabToTheLicencePage()
+    public void ExpiredTrialSendsGatedTabToTheLicencePage() => Ui.Run(() =>
     {
         UseFreshDataFolder();
         WriteTrialStart(DateTime.UtcNow.AddDays(-3));
@@ -91,10 +91,10 @@ public class MainFormTests
             ClickTab(form, "ActionTab");
             Assert.Same(Get<TabPage>(form, "ActionTab"), tabs.SelectedTab);
         }
-    }
+    });
 
     [Fact]
-    public void RefreshStatusShowsTheTrialDaysLeft()
+    public void RefreshStatusShowsTheTrialDaysLeft() => Ui.Run(() =>
     {
         UseFreshDataFolder();
         WriteTrialStart(DateTime.UtcNow.AddHours(-1));
@@ -103,10 +103,10 @@ public class MainFormTests
             Call(form, "RefreshStatus");
             Assert.Equal(StringDecoder.ei() + StringDecoder.GetString234() + StringDecoder.eM() + 2 + StringDecoder.em(), Get<Label>(form, "FooterLabel").Text);
         }
-    }
+    });
 
     [Fact]
-    public void LibraryTabAddsDeletesExportsAndImportsAnEntry()
+    public void LibraryTabAddsDeletesExportsAndImportsAnEntry() => Ui.Run(() =>
     {
         string folder = UseFreshDataFolder();
         using (MainForm form = new MainForm(null))
@@ -127,5 +127,5 @@ public class MainFormTests
             Assert.Equal("Fire code", Get<List<CacheItem>>(form, "entries").Single().Name);
             Assert.Single(list.Items.Cast<object>());
         }
-    }
+    });
 }

@@ -11,7 +11,7 @@ using Xunit;
 public class PanelTests
 {
     [Fact]
-    public void ListPageRefusesEmptyTitleAndDeletedRowStaysDeleted()
+    public void ListPageRefusesEmptyTitleAndDeletedRowStaysDeleted() => Ui.Run(() =>
     {
         string data = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         string oldData = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
@@ -50,10 +50,10 @@ public class PanelTests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldData);
             Directory.Delete(data, true);
         }
-    }
+    });
 
     [Fact]
-    public void ExcludedPageStaysOutOfThePackageOnEveryBuild()
+    public void ExcludedPageStaysOutOfThePackageOnEveryBuild() => Ui.Run(() =>
     {
         SearchPanel panel = NewSearchPanel();
         using (Host(panel))
@@ -73,10 +73,10 @@ public class PanelTests
                 Assert.Contains(StringDecoder.GetString255() + 1 + StringDecoder.GetString256(), Find<Label>(panel, l => l.Text.StartsWith(StringDecoder.GetString252())).Text);
             }
         }
-    }
+    });
 
     [Fact]
-    public void EditorOverrideResolvesUnknownTermAndEmptyCodeRemovesIt()
+    public void EditorOverrideResolvesUnknownTermAndEmptyCodeRemovesIt() => Ui.Run(() =>
     {
         SearchPanel panel = NewSearchPanel();
         using (Host(panel))
@@ -106,7 +106,7 @@ public class PanelTests
             Assert.Equal("Substance A", shown);
             Assert.Equal(StringDecoder.GetString6(), panel.CurrentResult.Pages.Single().Source);
         }
-    }
+    });
 
     private static RecordsPanel NewRecordsPanel(string data)
     {

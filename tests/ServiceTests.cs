@@ -203,7 +203,7 @@ public class ServiceTests : IClassFixture<ServiceFixture>
     }
 
     [Fact]
-    public void LookupPanelSearchesAndOpensDetail()
+    public void LookupPanelSearchesAndOpensDetail() => Ui.Run(() =>
     {
         ApiClient2 session = new ApiClient2(service.Store, new FenlenixApiClient(service.Store));
         using (LookupPanel panel = new LookupPanel(new ApiClient(session), session))
@@ -218,15 +218,12 @@ public class ServiceTests : IClassFixture<ServiceFixture>
             Assert.Equal("Solvent A", Member<Label>(panel, "detailTitleLabel").Text);
             Assert.Contains("Boiling point: 56 C", ConfigBuilder.RenderFlat(Member<Dictionary<string, object>>(panel, "currentDetail"), false));
         }
-    }
+    });
 
     // The panel's awaits resume on the Windows Forms context, so its messages are pumped here.
     private static void Pump(Task task)
     {
-        while (!task.IsCompleted)
-        {
-            Application.DoEvents();
-        }
+        Ui.Pump(() => task.IsCompleted);
         task.GetAwaiter().GetResult();
     }
 

@@ -10,7 +10,7 @@ using Xunit;
 public class StartTests
 {
     [Fact]
-    public void OpenFenlenixShowsTheMainWindowAndOpenHazardSelectsItsPage()
+    public void OpenFenlenixShowsTheMainWindowAndOpenHazardSelectsItsPage() => Ui.Run(() =>
     {
         string path = Path.GetTempFileName();
         File.WriteAllText(path, "a");
@@ -29,5 +29,5 @@ public class StartTests
             host.Close();
             Assert.True(form.IsDisposed);
         }
-    }
+    });
 }
