@@ -128,4 +128,26 @@ public class MainFormTests
             Assert.Single(list.Items.Cast<object>());
         }
     });
+
+    [Fact]
+    public void CheckReportsTheCitationFoundInTheDocument() => Ui.Run(() =>
+    {
+        UseFreshDataFolder();
+        string path = Path.GetTempFileName();
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/sample-document.txt"), path, true);
+        // The sample's third item is the one citation the placeholder pattern finds.
+        string citation = File.ReadAllLines(path).Single(line => line.StartsWith("3 ")).Substring(2);
+        using (new ServiceFixture())
+        using (MainForm form = new MainForm(new WordHost.WordApplication(path)))
+        {
+            // Raised as the button's click raises it: on a shown form Mono would also lay out the
+            // result card, which takes it some 20 seconds for the 22,833-character citation.
+            Button check = Get<Button>(form, "RefreshButton");
+            Call(form, "OnRequestAccessAsync", check, EventArgs.Empty);
+            Ui.Pump(() => check.Enabled);
+            Assert.Equal(StringDecoder.GetString1217() + 1 + StringDecoder.GetString1218() + 0 + StringDecoder.GetString602() + StringDecoder.GetString1219() + 1 + StringDecoder.GetString602() + StringDecoder.GetString110(), Get<Label>(form, "HeadingLabel").Text);
+            ImportStatus found = (ImportStatus)Get<ListBox>(form, "itemList").Items.Cast<object>().Single();
+            Assert.Equal(citation, found.Metadata.Summary, ignoreCase: true);
+        }
+    });
 }
