@@ -61,7 +61,7 @@ public class MainFormTests
     }
 
     [Fact]
-    public void TabButtonsSwitchPagesWhileTheTrialRuns()
+    public void TabButtonsSwitchPagesWhileTheTrialRuns() => Ui.Run(() =>
     {
         UseFreshDataFolder();
         using (MainForm form = new MainForm(null))
@@ -74,10 +74,10 @@ public class MainFormTests
                 Assert.Same(Get<TabPage>(form, page), tabs.SelectedTab);
             }
         }
-    }
+    });
 
     [Fact]
-    public void ExpiredTrialSendsGatedTabToTheLicencePage()
+    public void ExpiredTrialSendsGatedTabToTheLicencePage() => Ui.Run(() =>
     {
         UseFreshDataFolder();
         WriteTrialStart(DateTime.UtcNow.AddDays(-3));
@@ -91,10 +91,10 @@ public class MainFormTests
             ClickTab(form, "ActionTab");
             Assert.Same(Get<TabPage>(form, "ActionTab"), tabs.SelectedTab);
         }
-    }
+    });
 
     [Fact]
-    public void RefreshStatusShowsTheTrialDaysLeft()
+    public void RefreshStatusShowsTheTrialDaysLeft() => Ui.Run(() =>
     {
         UseFreshDataFolder();
         WriteTrialStart(DateTime.UtcNow.AddHours(-1));
@@ -103,10 +103,10 @@ public class MainFormTests
             Call(form, "RefreshStatus");
             Assert.Equal(StringDecoder.ei() + StringDecoder.GetString234() + StringDecoder.eM() + 2 + StringDecoder.em(), Get<Label>(form, "FooterLabel").Text);
         }
-    }
+    });
 
     [Fact]
-    public void LibraryTabAddsDeletesExportsAndImportsAnEntry()
+    public void LibraryTabAddsDeletesExportsAndImportsAnEntry() => Ui.Run(() =>
     {
         string folder = UseFreshDataFolder();
         using (MainForm form = new MainForm(null))
@@ -127,5 +127,27 @@ public class MainFormTests
             Assert.Equal("Fire code", Get<List<CacheItem>>(form, "entries").Single().Name);
             Assert.Single(list.Items.Cast<object>());
         }
-    }
+    });
+
+    [Fact]
+    public void CheckReportsTheCitationFoundInTheDocument() => Ui.Run(() =>
+    {
+        UseFreshDataFolder();
+        string path = Path.GetTempFileName();
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/sample-document.txt"), path, true);
+        // The sample's third item is the one citation the placeholder pattern finds.
+        string citation = File.ReadAllLines(path).Single(line => line.StartsWith("3 ")).Substring(2);
+        using (new ServiceFixture())
+        using (MainForm form = new MainForm(new WordHost.WordApplication(path)))
+        {
+            // Raised as the button's click raises it: on a shown form Mono would also lay out the
+            // result card, which takes it some 20 seconds for the 22,833-character citation.
+            Button check = Get<Button>(form, "RefreshButton");
+            Call(form, "OnRequestAccessAsync", check, EventArgs.Empty);
+            Ui.Pump(() => check.Enabled);
+            Assert.Equal(StringDecoder.GetString1217() + 1 + StringDecoder.GetString1218() + 0 + StringDecoder.GetString602() + StringDecoder.GetString1219() + 1 + StringDecoder.GetString602() + StringDecoder.GetString110(), Get<Label>(form, "HeadingLabel").Text);
+            ImportStatus found = (ImportStatus)Get<ListBox>(form, "itemList").Items.Cast<object>().Single();
+            Assert.Equal(citation, found.Metadata.Summary, ignoreCase: true);
+        }
+    });
 }
