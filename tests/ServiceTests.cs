@@ -60,7 +60,7 @@ public class ServiceTests : IClassFixture<ServiceFixture>
         Dictionary<string, ImportRecord> found = await client.LookupStandardsAsync(new[] { "gb 1000-2020", "GB 1000-2010", "GB 1000-2010" });
         Assert.Equal(2, found.Count);
         Assert.True(found["GB 1000-2020"].IsSuccess);
-        Assert.Equal("current", found["GB 1000-2020"].Status);
+        Assert.Equal(StringDecoder.GetString312(), found["GB 1000-2020"].Status);
         Assert.Equal("GB 1000-2020", found["gb 1000-2010"].LatestCode);
     }
 

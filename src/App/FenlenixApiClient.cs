@@ -125,8 +125,8 @@ namespace App
                         return actual.Contains(expectedName) || expectedName.Contains(actual);
                     }).ToList();
                 }
-                result[i] = nameMatches.FirstOrDefault(item => item.Status == "current")
-                    ?? nameMatches.FirstOrDefault(item => item.Status != "abolished")
+                result[i] = nameMatches.FirstOrDefault(item => item.Status == Localization.StringDecoder.GetString312())
+                    ?? nameMatches.FirstOrDefault(item => item.Status != Localization.StringDecoder.GetString316())
                     ?? nameMatches.FirstOrDefault();
             }
             return result;
