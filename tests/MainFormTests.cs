@@ -118,7 +118,7 @@ public class MainFormTests
             Call(form, "AddEntry", "GB 50016-2014", "Fire code");
             Assert.StartsWith("GB 50016-2014", list.Items[0].ToString());
             string backup = Path.Combine(folder, "backup.json");
-            Call(form, "ExportEntries", backup);
+            Get<ItemStore>(form, "notifier").Export(backup);
 
             Call(form, "RemoveEntry", Get<List<CacheItem>>(form, "entries")[0]);
             Assert.Empty(Get<List<CacheItem>>(form, "entries"));

@@ -38,7 +38,7 @@ public sealed class ServiceFixture : IDisposable
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable(FenlenixApiClient.ServiceUrlVariable, null);
+        Environment.SetEnvironmentVariable(FenlenixApiClient.ServiceUrlVariable, Ui.NoService);
         listener.Close();
     }
 }
@@ -137,11 +137,12 @@ public class ServiceTests : IClassFixture<ServiceFixture>
         silent.Start();
         try
         {
-            await AtPort(((IPEndPoint)silent.LocalEndpoint).Port, () =>
+            await AtPort(((IPEndPoint)silent.LocalEndpoint).Port, async () =>
             {
                 Task<ClientInfo> pending = client.CheckClientVersionAsync();
                 client.CancelAll();
-                return Assert.ThrowsAsync<WebException>(() => pending);
+                WebException error = await Assert.ThrowsAsync<WebException>(() => pending);
+                Assert.Equal(WebExceptionStatus.RequestCanceled, error.Status);
             });
         }
         finally

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using App;
 using Xunit;
 
 // Mono's WindowsFormsSynchronizationContext posts every continuation through one control, made on
@@ -12,10 +13,18 @@ using Xunit;
 // Word keeps the add-in's forms on its UI thread.
 static class Ui
 {
+    // A shown main window calls the service at once; without the stand-in it gets a closed port
+    // of this machine.
+    internal const string NoService = "http://127.0.0.1:9/";
+
     static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
 
     static Ui()
     {
+        if (Environment.GetEnvironmentVariable(FenlenixApiClient.ServiceUrlVariable) == null)
+        {
+            Environment.SetEnvironmentVariable(FenlenixApiClient.ServiceUrlVariable, NoService);
+        }
         Thread thread = new Thread(() =>
         {
             foreach (Action action in work.GetConsumingEnumerable())

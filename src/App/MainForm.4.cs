@@ -338,6 +338,11 @@ namespace App
             e.ItemHeight = e.Index < 0 || e.Index >= this.itemList.Items.Count ? DefaultRowHeight : this.MeasureItemHeight(this.itemList.Items[e.Index] as ImportStatus, this.GetItemWidth());
         }
 
+        private Color GetStateColor(ImportStatus item, string state)
+        {
+            return this.IsSelectable(item) ? Color.FromArgb(154, 103, 0) : state == StringDecoder.GetString315() ? Color.FromArgb(6, 118, 71) : Color.FromArgb(180, 35, 24);
+        }
+
         /// <summary>
         /// Mirrors MeasureItemHeight: the state badge with the title beside it, the body under the
         /// title at full width, then the suggestion line.
@@ -352,7 +357,7 @@ namespace App
 
             string state = this.GetItemState(item);
             bool selected = (e.State & DrawItemState.Selected) != 0;
-            Color tone = this.IsSelectable(item) ? Color.FromArgb(154, 103, 0) : state == StringDecoder.GetString315() ? Color.FromArgb(6, 118, 71) : Color.FromArgb(180, 35, 24);
+            Color tone = this.GetStateColor(item, state);
             Rectangle card = new Rectangle(e.Bounds.Left + 2, e.Bounds.Top + 2, Math.Max(1, e.Bounds.Width - 5), Math.Max(1, e.Bounds.Height - 5));
             using (SolidBrush back = new SolidBrush(this.itemList.BackColor))
             using (SolidBrush fill = new SolidBrush(selected ? Color.FromArgb(226, 239, 255) : Color.White))
@@ -508,7 +513,7 @@ namespace App
             Panel card = new Panel { Width = cardWidth, Height = 80, Margin = new Padding(0, 0, 0, 8), Padding = new Padding(10), BackColor = this.IsSelectable(item) ? Color.FromArgb(255, 251, 235) : GetCardColor(state), BorderStyle = BorderStyle.FixedSingle, Tag = item, Cursor = Cursors.Hand };
             TableLayoutPanel body = new TableLayoutPanel { Dock = DockStyle.Top, ColumnCount = 1, Margin = new Padding(0), Padding = new Padding(0) };
             body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-            body.Controls.Add(new Label { Text = item.Metadata.Title + "  ·  " + state, AutoSize = true, Font = this.CreateScaledFont(9f, FontStyle.Bold), ForeColor = this.IsSelectable(item) ? Color.FromArgb(154, 103, 0) : state == StringDecoder.GetString315() ? Color.FromArgb(6, 118, 71) : Color.FromArgb(180, 35, 24), Margin = new Padding(0, 0, 0, 5) });
+            body.Controls.Add(new Label { Text = item.Metadata.Title + "  ·  " + state, AutoSize = true, Font = this.CreateScaledFont(9f, FontStyle.Bold), ForeColor = this.GetStateColor(item, state), Margin = new Padding(0, 0, 0, 5) });
             body.Controls.Add(new Label { Text = this.ItemText(item), AutoSize = true, ForeColor = Color.FromArgb(52, 64, 84), Margin = new Padding(0, 0, 0, 2) });
             if (!string.IsNullOrWhiteSpace(item.ComposedTitle()))
             {
@@ -888,14 +893,9 @@ namespace App
             {
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                 {
-                    this.RunLibraryAction(delegate { this.ExportEntries(dialog.FileName); }, "本地库备份已导出。", "导出失败");
+                    this.RunLibraryAction(delegate { this.notifier.Export(dialog.FileName); }, "本地库备份已导出。", "导出失败");
                 }
             }
-        }
-
-        private void ExportEntries(string path)
-        {
-            this.notifier.Export(path);
         }
 
         private void OnImportClicked(object sender, EventArgs e)
@@ -975,9 +975,7 @@ namespace App
             this.notesBox.ScrollBars = ScrollBars.Vertical;
             this.notesBox.MaxLength = 2048;
             Button activate = CreateButton(ActivateText, this.OnActivateClicked);
-            activate.BackColor = Color.FromArgb(23, 105, 210);
-            activate.ForeColor = Color.White;
-            activate.FlatStyle = FlatStyle.Flat;
+            StyleButton(activate, ActivateText, true);
             this.accessPanel.Controls.AddRange(new Control[]
             {
                 new Label { Text = "机器码", Left = 20, Top = 0, AutoSize = true }, this.nameBox,
