@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -94,14 +95,21 @@ public class MainFormTests
     });
 
     [Fact]
-    public void RefreshStatusShowsTheTrialDaysLeft() => Ui.Run(() =>
+    public void RefreshStatusShowsTheTrialDaysLeftAndARefusedKey() => Ui.Run(() =>
     {
         UseFreshDataFolder();
         WriteTrialStart(DateTime.UtcNow.AddHours(-1));
         using (MainForm form = new MainForm(null))
         {
+            Label status = Get<Label>(form, "FooterLabel");
             Call(form, "RefreshStatus");
-            Assert.Equal(StringDecoder.ei() + StringDecoder.GetString234() + StringDecoder.eM() + 2 + StringDecoder.em(), Get<Label>(form, "FooterLabel").Text);
+            Assert.Equal(StringDecoder.ei() + StringDecoder.GetString234() + StringDecoder.eM() + 2 + StringDecoder.em(), status.Text);
+
+            // A key the verifier refuses is shown as refused.
+            Get<TextBox>(form, "notesBox").Text = StringDecoder.eW() + ".abcd.efgh";
+            Call(form, "OnActivateClicked", null, EventArgs.Empty);
+            Assert.Equal(StringDecoder.GetString1202(), status.Text);
+            Assert.Equal(Color.Firebrick, status.ForeColor);
         }
     });
 
