@@ -30,4 +30,19 @@ public class StartTests
             Assert.True(form.IsDisposed);
         }
     });
+
+    [Fact]
+    public void OpenLawAsTheFirstCallShowsTheProfilePage() => Ui.Run(() =>
+    {
+        string path = Path.GetTempFileName();
+        File.WriteAllText(path, "a");
+        using (var host = new HostForm(path))
+        {
+            host.Show();
+            ((FenlenixOfficeAddin)host.AddIn).OpenLaw(null);
+            string page = Application.OpenForms.OfType<MainForm>().Single().Controls.OfType<TabControl>().Single().SelectedTab.Text;
+            host.Close();
+            Assert.Equal(StringDecoder.GetString388(), page);
+        }
+    });
 }

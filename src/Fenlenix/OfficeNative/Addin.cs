@@ -129,8 +129,8 @@ namespace Fenlenix.OfficeNative
                 return;
             }
 
-            // First opening: after OpenFenlenix the view can only be switched if a pane was created;
-            // in the standalone case the new window keeps its default tab.
+            // First opening: after OpenFenlenix the view is switched in the pane if one was created,
+            // else in the new standalone window, as for an already open one.
             OpenFenlenix(control);
             if (taskPane != null)
             {
@@ -139,6 +139,10 @@ namespace Fenlenix.OfficeNative
                 {
                     content.ActivateLaw();
                 }
+            }
+            else if (mainForm != null && !mainForm.IsDisposed)
+            {
+                mainForm.ShowSettingsTab();
             }
         }
 
@@ -177,6 +181,10 @@ namespace Fenlenix.OfficeNative
                     content.ActivateSubstance();
                 }
             }
+            else if (mainForm != null && !mainForm.IsDisposed)
+            {
+                mainForm.ShowHistoryTab();
+            }
         }
 
         public void OpenHazard(IRibbonControl control)
@@ -213,6 +221,10 @@ namespace Fenlenix.OfficeNative
                 {
                     content.ActivateHazard();
                 }
+            }
+            else if (mainForm != null && !mainForm.IsDisposed)
+            {
+                mainForm.ShowListTab();
             }
         }
 
