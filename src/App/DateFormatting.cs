@@ -42,11 +42,11 @@ namespace App
         internal static bool TryParseDate(string text, out DateTime date)
         {
             string value = (text ?? string.Empty).Trim();
-            // Only the first ten characters are kept, so a time after the date is dropped; shorter
-            // text is parsed as it is.
+            // Only the first ten characters, up to a space or 'T', are kept, so a time after the
+            // date is dropped; shorter text is parsed as it is.
             if (value.Length >= 10)
             {
-                value = value.Substring(0, 10).Replace('/', '-').Replace('年', '-').Replace(StringDecoder.GetString322(), StringDecoder.GetString323()).Replace(StringDecoder.GetString324(), string.Empty);
+                value = value.Substring(0, 10).Split(' ', 'T')[0].Replace('/', '-').Replace('年', '-').Replace(StringDecoder.GetString322(), StringDecoder.GetString323()).Replace(StringDecoder.GetString324(), string.Empty);
             }
             return DateTime.TryParseExact(value, new[] { StringDecoder.GetString325(), StringDecoder.GetString326() },
                 CultureInfo.InvariantCulture, DateTimeStyles.None, out date);

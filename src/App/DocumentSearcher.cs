@@ -1198,6 +1198,8 @@ namespace App
                     }
                     else
                     {
+                        if (seen == occurrence)
+                            return probe;
                         seen++;
                     }
                     attempts++;

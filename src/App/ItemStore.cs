@@ -28,6 +28,7 @@ namespace App
     {
         private readonly string path;
         private readonly string tokenPath;
+        private bool unreadable;
         private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 5 * 1024 * 1024 };
         private List<CacheItem> rows = new List<CacheItem>();
 
@@ -56,7 +57,7 @@ namespace App
                     Save();
                 }
             }
-            catch { rows = new List<CacheItem>(); }
+            catch { rows = new List<CacheItem>(); unreadable = File.Exists(path); }
         }
 
         internal List<CacheItem> Search(string query)
@@ -131,7 +132,7 @@ namespace App
                 {
                     // An abolished record is removed and, when it names a successor, that
                     // successor is added as current and counted.
-                    Remove(record.RawKey ?? record.RequestedCode);
+                    Remove(string.IsNullOrWhiteSpace(record.RawKey) ? record.RequestedCode : record.RawKey);
                     if (!string.IsNullOrWhiteSpace(record.LatestCode))
                     {
                         Upsert(new CacheItem { Code = record.LatestCode, Name = record.LatestName, Status = StringDecoder.GetString312(), FromServer = true });
@@ -257,11 +258,12 @@ namespace App
         {
             string tmp = path + ".tmp";
             // Writing to a temp file and swapping it in keeps the previous library intact if
-            // serialization or writing fails.
+            // serialization or writing fails; a file that could not be read is kept as a backup.
             File.WriteAllText(tmp, json.Serialize(rows), new UTF8Encoding(false));
             if (File.Exists(path))
             {
-                File.Replace(tmp, path, null);
+                File.Replace(tmp, path, unreadable ? path + ".bak" : null);
+                unreadable = false;
             }
             else
             {

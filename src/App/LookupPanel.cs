@@ -461,10 +461,10 @@ internal sealed class LookupPanel : UserControl {
 
   private void RenderDetailContent() {
     if (currentDetail == null) return;
-    // Layout is suspended while the old controls are removed and new ones added, so the panel does
-    // not lay out again after every control.
+    // Layout is suspended while the old controls are disposed, which removes them, and new ones
+    // added, so the panel does not lay out again after every control.
     detailContent.SuspendLayout();
-    detailContent.Controls.Clear();
+    while (detailContent.Controls.Count > 0) detailContent.Controls[0].Dispose();
 
     // The scrollbar width is always subtracted, so the content does not need to be reflowed when a
     // vertical scrollbar appears.

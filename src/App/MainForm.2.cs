@@ -26,7 +26,7 @@ namespace App
                     SubtitleLabel.Text,
                     SubtitleLabel.Font,
                     new Size(headerTextWidth, 0),
-                    TextFormatFlags.NoPrefix).Height + ScaleValue(2));
+                    TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak).Height + ScaleValue(2));
                 SubtitleLabel.SetBounds(
                     ScaleValue(21),
                     TitleLabel.Bottom + ScaleValue(3),

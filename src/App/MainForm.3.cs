@@ -127,11 +127,9 @@ namespace App
                 this.entries2 = metadata.Select(v =>
                 {
                     ImportRecord found;
-                    // The lookup uses the raw Summary, while the dictionary was keyed by
-                    // normalized text, so a citation whose normalized form differs from its raw
-                    // text finds nothing here and can only resolve through the base-key alias
-                    // below.
-                    dictionary.TryGetValue(v.Summary, out found);
+                    // The dictionary was keyed by normalized text, so the lookup normalizes the
+                    // Summary the same way.
+                    dictionary.TryGetValue(CitationText.Normalize(v.Summary), out found);
                     if (found != null && found.IsValid && CitationText.IsSameNameDifferentVariant(v.Summary, found.RawKey))
                     {
                         return new ImportStatus

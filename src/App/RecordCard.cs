@@ -1154,13 +1154,14 @@ namespace App
             {
                 int middle = (low + high) / 2;
                 int end = offset + middle;
-                // When the cut would fall inside a surrogate pair, only shorter lengths are tried.
-                // If every shorter length is rejected, best stays 1, and the caller may then cut
-                // the pair after its first half.
-                if (end < text.Length && char.IsHighSurrogate(text[end - 1]) && char.IsLowSurrogate(text[end]))
+                // When the cut would fall inside a surrogate pair, the whole pair is measured, and
+                // if that does not fit, the cut inside it is passed over too. If every shorter
+                // length is rejected, best stays 1, and the caller may then cut the pair after its
+                // first half.
+                bool insidePair = end < text.Length && char.IsHighSurrogate(text[end - 1]) && char.IsLowSurrogate(text[end]);
+                if (insidePair)
                 {
-                    high = middle - 1;
-                    continue;
+                    middle++;
                 }
 
                 if (TextWidth(text.Substring(offset, middle), font) <= maxWidth)
@@ -1170,7 +1171,7 @@ namespace App
                 }
                 else
                 {
-                    high = middle - 1;
+                    high = insidePair ? middle - 2 : middle - 1;
                 }
             }
 

@@ -45,6 +45,7 @@ namespace App
         private readonly Label emptyHint = new Label();
         private string currentFilter = StringDecoder.GetString205();
         private string storePath;
+        private bool storeUnreadable;
         private bool hasLoaded;
         private Action refreshListPage;
         private readonly ToolTip toolTip = new ToolTip();
@@ -304,7 +305,7 @@ namespace App
             // The filter buttons are rebuilt on every summary update. The selected look comes from
             // comparing each button's key with currentFilter.
             filterPanel.SuspendLayout();
-            filterPanel.Controls.Clear();
+            ClearFilterButtons();
             AddFilterButton(StringDecoder.GetString205(), records.Count, StringDecoder.GetString401());
             AddFilterButton(StringDecoder.GetString312(), validCount, StringDecoder.GetString402());
             AddFilterButton(StringDecoder.GetString17(), problemCount, StringDecoder.GetString403());
@@ -314,6 +315,15 @@ namespace App
             // while it is visible.
             filterPanel.Visible = records.Count > 0;
             LayoutControls();
+        }
+
+        private void ClearFilterButtons()
+        {
+            // Disposing a button also takes it out of the panel.
+            while (filterPanel.Controls.Count > 0)
+            {
+                filterPanel.Controls[0].Dispose();
+            }
         }
 
         private void AddFilterButton(string filter, int count, string caption)
@@ -346,7 +356,7 @@ namespace App
                 return IsProblem(record);
             }
 
-            return record.Kind == StringDecoder.GetString331();
+            return record.Kind != StringDecoder.GetString312() && !IsProblem(record);
         }
 
         internal async Task LoadRecordsAsync()
@@ -455,7 +465,7 @@ namespace App
             resetButton.Enabled = false;
             summaryLabel.Text = StringDecoder.GetString390();
             statusLabel.Text = StringDecoder.GetString391();
-            filterPanel.Controls.Clear();
+            ClearFilterButtons();
             filterPanel.Visible = false;
             recordList.Items.Clear();
             recordList.Visible = false;
@@ -501,6 +511,7 @@ namespace App
             }
             catch
             {
+                storeUnreadable = true;
             }
         }
 
@@ -515,6 +526,14 @@ namespace App
                 }
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
+                // A file that could not be read at startup is kept beside the new one before the
+                // first save replaces it.
+                if (storeUnreadable)
+                {
+                    File.Copy(GetStorePath(), GetStorePath() + ".bak", true);
+                    storeUnreadable = false;
+                }
+
                 // The file is written as UTF-8 without a BOM. Any failure is swallowed, so the
                 // rows remain in memory but are not persisted.
                 File.WriteAllText(GetStorePath(), serializer.Serialize(rows), new UTF8Encoding(false));

@@ -493,6 +493,7 @@ internal sealed class SearchPanel : UserControl
     {
       _layoutInProgress = false;
     }
+    UpdateCardWidths();
   }
 
   private int MeasureTextHeight(string text, Font font, int width)
@@ -729,9 +730,15 @@ internal sealed class SearchPanel : UserControl
     try
     {
       // Filter buttons are recreated on every refresh so their counts and active highlight match
-      // the current report and filter. The previous buttons are removed from the panel before new
-      // ones are added.
-      _filterPanel.Controls.Clear();
+      // the current report and filter. The previous buttons and their fonts are disposed, which
+      // also removes them from the panel, before new ones are added.
+      while (_filterPanel.Controls.Count > 0)
+      {
+        Control old = _filterPanel.Controls[0];
+        Font oldFont = old.Font;
+        old.Dispose();
+        oldFont.Dispose();
+      }
       if (_lastBuild == null)
       {
         return;
@@ -791,8 +798,11 @@ internal sealed class SearchPanel : UserControl
     try
     {
       // All cards are rebuilt from the report on each refresh, so a card never holds state the
-      // panel does not also keep.
-      _listPanel.Controls.Clear();
+      // panel does not also keep. Disposing the old ones also removes them from the list.
+      while (_listPanel.Controls.Count > 0)
+      {
+        _listPanel.Controls[0].Dispose();
+      }
 
       if (_lastBuild == null)
       {
@@ -843,7 +853,7 @@ internal sealed class SearchPanel : UserControl
   private void UpdateCardWidths()
   {
     // Card widths are skipped while LayoutUi runs, because the list panel's client width is still
-    // changing there. The next Resize outside layout applies the final width.
+    // changing there. LayoutUi applies the final width when it ends.
     if (_layoutInProgress)
     {
       return;

@@ -44,6 +44,7 @@ namespace Fenlenix.OfficeNative
 
             mainForm = null;
             application = null;
+            FenlenixTaskPaneControl.SharedApplication = null;
         }
 
         public void OnAddInsUpdate(ref Array custom)
@@ -104,15 +105,20 @@ namespace Fenlenix.OfficeNative
             if (taskPane != null)
             {
                 // When a pane exists it always wins, even if it has no usable content; the view
-                // switch is done before the pane is shown.
+                // switch is done before the pane is shown. A pane that throws when shown is
+                // dropped, as in OpenFenlenix, and a new pane or window is opened below.
                 FenlenixTaskPaneControl content = taskPane.ContentControl as FenlenixTaskPaneControl;
                 if (content != null)
                 {
                     content.ActivateLaw();
                 }
 
-                try { taskPane.Visible = true; } catch { }
-                return;
+                try { taskPane.Visible = true; return; }
+                catch (Exception ex)
+                {
+                    Log(StringDecoder.FR(), ex);
+                    taskPane = null;
+                }
             }
 
             // Without a pane, an already open standalone window is reused and brought forward
@@ -123,6 +129,11 @@ namespace Fenlenix.OfficeNative
                 if (!mainForm.Visible)
                 {
                     mainForm.Show();
+                }
+
+                if (mainForm.WindowState == FormWindowState.Minimized)
+                {
+                    mainForm.WindowState = FormWindowState.Normal;
                 }
 
                 mainForm.Activate();
@@ -156,8 +167,12 @@ namespace Fenlenix.OfficeNative
                     content.ActivateSubstance();
                 }
 
-                try { taskPane.Visible = true; } catch { }
-                return;
+                try { taskPane.Visible = true; return; }
+                catch (Exception ex)
+                {
+                    Log(StringDecoder.FR(), ex);
+                    taskPane = null;
+                }
             }
 
             if (mainForm != null && !mainForm.IsDisposed)
@@ -166,6 +181,11 @@ namespace Fenlenix.OfficeNative
                 if (!mainForm.Visible)
                 {
                     mainForm.Show();
+                }
+
+                if (mainForm.WindowState == FormWindowState.Minimized)
+                {
+                    mainForm.WindowState = FormWindowState.Normal;
                 }
 
                 mainForm.Activate();
@@ -197,8 +217,12 @@ namespace Fenlenix.OfficeNative
                     content.ActivateHazard();
                 }
 
-                try { taskPane.Visible = true; } catch { }
-                return;
+                try { taskPane.Visible = true; return; }
+                catch (Exception ex)
+                {
+                    Log(StringDecoder.FR(), ex);
+                    taskPane = null;
+                }
             }
 
             if (mainForm != null && !mainForm.IsDisposed)
@@ -207,6 +231,11 @@ namespace Fenlenix.OfficeNative
                 if (!mainForm.Visible)
                 {
                     mainForm.Show();
+                }
+
+                if (mainForm.WindowState == FormWindowState.Minimized)
+                {
+                    mainForm.WindowState = FormWindowState.Normal;
                 }
 
                 mainForm.Activate();

@@ -1132,8 +1132,8 @@ namespace Fenlenix.OfficeNative
 
         /// <summary>
         /// Re-queries only codes still unresolved, once each, ignoring case. Results with no new
-        /// record keep their earlier object. The others are rebuilt with the new record while
-        /// keeping the earlier mismatch flag and name candidate.
+        /// record keep their earlier object. The others are rebuilt with the new record, its
+        /// mismatch flag worked out as in the first inspection, and the earlier name candidate.
         /// </summary>
         private async Task OnlineQueryAsync()
         {
@@ -1161,7 +1161,10 @@ namespace Fenlenix.OfficeNative
                     {
                         Mention = item.Mention,
                         Record = record,
-                        NameMismatch = item.NameMismatch,
+                        NameMismatch = record != null && record.Found && !string.IsNullOrWhiteSpace(item.Mention.Name)
+                            && !string.IsNullOrWhiteSpace(record.Name)
+                            && !string.Equals(StandardParser.CleanName(item.Mention.Name), StandardParser.CleanName(record.Name),
+                                StringComparison.OrdinalIgnoreCase),
                         NameCandidate = item.NameCandidate
                     };
                 }).ToList();
@@ -1280,7 +1283,9 @@ namespace Fenlenix.OfficeNative
         private void RenderResults()
         {
             _resultCards.SuspendLayout();
-            _resultCards.Controls.Clear();
+            // Disposing the old cards also removes them, with their tables, labels and buttons.
+            while (_resultCards.Controls.Count > 0)
+                _resultCards.Controls[0].Dispose();
 
             int currentCount = 0;
             int warningCount = 0;
@@ -1373,6 +1378,7 @@ namespace Fenlenix.OfficeNative
                     : item.StatusLabel == "现行" ? Color.FromArgb(6, 118, 71) : Color.FromArgb(180, 35, 24),
                 Margin = new Padding(0, 0, 0, 5)
             };
+            title.Disposed += delegate { title.Font.Dispose(); };
             var name = new Label
             {
                 Text = item.NameCandidate != null
@@ -1455,8 +1461,8 @@ namespace Fenlenix.OfficeNative
         }
 
         /// <summary>
-        /// Cards that are not selected are recoloured from StatusLabel only, without the yellow
-        /// used for unknown results at creation time.
+        /// Cards that are not selected are recoloured as at creation time: yellow for unknown
+        /// results, else from StatusLabel.
         /// </summary>
         private void SelectResult(Panel card)
         {
@@ -1467,6 +1473,7 @@ namespace Fenlenix.OfficeNative
                 if (panel == null) continue;
                 InspectionResult item = panel.Tag as InspectionResult;
                 panel.BackColor = panel == card ? Color.FromArgb(226, 239, 255)
+                    : item != null && (item.Record == null || !item.Record.Found) && item.NameCandidate == null ? Color.FromArgb(255, 251, 235)
                     : item != null && item.StatusLabel == "现行" ? Color.White : Color.FromArgb(255, 246, 246);
             }
             ShowSelectedDetail();

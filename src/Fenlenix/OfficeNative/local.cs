@@ -68,11 +68,11 @@ namespace Fenlenix.OfficeNative
         internal static bool TryParseDate(string value, out DateTime date)
         {
             string normalized = (value ?? string.Empty).Trim();
-            // Only the first 10 characters are kept, so a trailing time part is dropped;
-            // "2024年5月1日" maps to "2024-5-1" and parses via the short pattern.
+            // Only the first 10 characters, up to a space or 'T', are kept, so a trailing time
+            // part is dropped; "2024年5月1日" maps to "2024-5-1" and parses via the short pattern.
             if (normalized.Length >= 10)
             {
-                normalized = normalized.Substring(0, 10);
+                normalized = normalized.Substring(0, 10).Split(' ', 'T')[0];
             }
             normalized = normalized.Replace('/', '-').Replace('年', '-').Replace("月", "-").Replace("日", string.Empty);
             return DateTime.TryParseExact(normalized, new string[] { "yyyy-MM-dd", "yyyy-M-d" }, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out date);
@@ -82,6 +82,7 @@ namespace Fenlenix.OfficeNative
     internal sealed class LocalLibraryStore
     {
         private readonly string _path;
+        private bool _unreadable;
         private readonly JavaScriptSerializer _json = new JavaScriptSerializer { MaxJsonLength = 5 * 1024 * 1024 };
         private List<LibraryEntry> _rows = new List<LibraryEntry>();
 
@@ -111,7 +112,7 @@ namespace Fenlenix.OfficeNative
                     Save();
                 }
             }
-            catch { _rows = new List<LibraryEntry>(); }
+            catch { _rows = new List<LibraryEntry>(); _unreadable = File.Exists(_path); }
         }
 
         internal List<LibraryEntry> Search(string query)
@@ -165,7 +166,7 @@ namespace Fenlenix.OfficeNative
                 {
                     // An abolished record is removed and, when it names a successor, that
                     // successor is added as current and counted.
-                    Remove(record.Code ?? record.RequestedCode);
+                    Remove(string.IsNullOrWhiteSpace(record.Code) ? record.RequestedCode : record.Code);
                     if (!string.IsNullOrWhiteSpace(record.SuggestedCode))
                     {
                         Upsert(new LibraryEntry
@@ -289,11 +290,12 @@ namespace Fenlenix.OfficeNative
         {
             string tmp = _path + ".tmp";
             // Writing to a temp file and swapping it in keeps the previous library intact if
-            // serialization or writing fails.
+            // serialization or writing fails; a file that could not be read is kept as a backup.
             File.WriteAllText(tmp, _json.Serialize(_rows), new UTF8Encoding(false));
             if (File.Exists(_path))
             {
-                File.Replace(tmp, _path, null);
+                File.Replace(tmp, _path, _unreadable ? _path + ".bak" : null);
+                _unreadable = false;
             }
             else
             {
