@@ -96,6 +96,12 @@ public class CoreTests
         Assert.Equal(default(DateTime), date);
     }
 
+    [Fact]
+    public void PendingStandardWithATimeAfterItsDateIsInForceOnThatDay()
+    {
+        Assert.Equal("current", Fenlenix.OfficeNative.ImplementationStatus.EffectiveStatus("pending", "2024-5-1 10:00", new DateTime(2024, 5, 1)));
+    }
+
     // LicenseStore runs in its own folder; HOME is a temp dir for the run (ProtectedData keys).
     private static string NewFolder()
     {

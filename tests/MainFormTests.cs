@@ -138,6 +138,24 @@ public class MainFormTests
     });
 
     [Fact]
+    public void LibraryKeepsAnUnreadableFileAndDropsAnAbolishedEntryReturnedWithoutItsCode() => Ui.Run(() =>
+    {
+        UseFreshDataFolder();
+        string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringDecoder.dU(), "office-library.json");
+        File.WriteAllText(file, "[{");
+        using (MainForm form = new MainForm(null))
+        {
+            Assert.Empty(Get<List<CacheItem>>(form, "entries"));
+            Call(form, "AddEntry", "GB 1000-2020", "Sample rules");
+            Assert.Equal("[{", File.ReadAllText(file + ".bak"));
+
+            ItemStore store = Get<ItemStore>(form, "notifier");
+            store.ImportRecords(new[] { new ImportRecord { RequestedCode = "GB 1000-2020", RawKey = string.Empty, IsValid = true, Status = StringDecoder.GetString316() } });
+            Assert.Empty(store.GetAllItems());
+        }
+    });
+
+    [Fact]
     public void CheckReportsTheCitationFoundInTheDocument() => Ui.Run(() =>
     {
         UseFreshDataFolder();

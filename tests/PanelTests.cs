@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using App;
 using Localization;
@@ -76,6 +77,46 @@ public class PanelTests
     });
 
     [Fact]
+    public void FilterClickDisposesReplacedControlsAndResizeWidensTheCards() => Ui.Run(() =>
+    {
+        SearchPanel panel = NewSearchPanel();
+        using (Form host = Host(panel))
+        {
+            Parse(panel, "A1");
+            RecordCard card = Cards(panel).Single();
+            Button all = Find<Button>(panel, b => b.Text.StartsWith(StringDecoder.GetString233()));
+            all.PerformClick();
+            Assert.True(card.IsDisposed);
+            Assert.True(all.IsDisposed);
+
+            int width = Cards(panel).Single().Width;
+            host.Width += 300;
+            Assert.True(Cards(panel).Single().Width > width);
+        }
+    });
+
+    [Fact]
+    public void OtherFilterListsEveryRecordItCounts() => Ui.Run(() =>
+    {
+        RecordsPanel panel = NewRecordsPanel(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+        using (Host(panel))
+        {
+            // Records as a load leaves them: a valid one and one of a kind that is neither valid nor a problem.
+            List<QueryOptions> records = Field<List<QueryOptions>>(panel, "records");
+            records.Add(new QueryOptions { Id = "a", Label = "a", Kind = StringDecoder.GetString312() });
+            records.Add(new QueryOptions { Id = "b", Label = "b", Kind = StringDecoder.GetString223() });
+            typeof(RecordsPanel).GetField("hasLoaded", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(panel, true);
+            typeof(RecordsPanel).GetMethod("RenderRecords", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(panel, null);
+
+            Button other = Find<Button>(panel, b => (string)b.Tag == StringDecoder.GetString331());
+            Assert.StartsWith("1", other.Text);
+            other.PerformClick();
+            Assert.True(other.IsDisposed);
+            Assert.Equal(new object[] { records[1] }, Field<ListBox>(panel, "recordList").Items.Cast<object>());
+        }
+    });
+
+    [Fact]
     public void EditorOverrideResolvesUnknownTermAndEmptyCodeRemovesIt() => Ui.Run(() =>
     {
         SearchPanel panel = NewSearchPanel();
@@ -107,6 +148,11 @@ public class PanelTests
             Assert.Equal(StringDecoder.GetString6(), panel.CurrentResult.Pages.Single().Source);
         }
     });
+
+    private static T Field<T>(object owner, string name)
+    {
+        return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+    }
 
     private static RecordsPanel NewRecordsPanel(string data)
     {

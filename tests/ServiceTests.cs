@@ -218,6 +218,11 @@ public class ServiceTests : IClassFixture<ServiceFixture>
             Pump(Member<Task>(panel, "OpenSelectedDetailAsync"));
             Assert.Equal("Solvent A", Member<Label>(panel, "detailTitleLabel").Text);
             Assert.Contains("Boiling point: 56 C", ConfigBuilder.RenderFlat(Member<Dictionary<string, object>>(panel, "currentDetail"), false));
+
+            // A wider page renders the detail again and disposes what it replaces.
+            Control shown = Member<Panel>(panel, "detailContent").Controls[0];
+            panel.Width += 200;
+            Assert.True(shown.IsDisposed);
         }
     });
 

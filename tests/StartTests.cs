@@ -1,9 +1,12 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using App;
 using Fenlenix.OfficeNative;
 using Localization;
+using Microsoft.Office.Core;
 using WordHost;
 using Xunit;
 
@@ -30,6 +33,54 @@ public class StartTests
             Assert.True(form.IsDisposed);
         }
     });
+
+    [Fact]
+    public void OpenLawReplacesATaskPaneThatFailsToShow() => Ui.Run(() =>
+    {
+        var factory = new PaneFactory();
+        var addIn = new FenlenixOfficeAddin();
+        addIn.CTPFactoryAvailable(factory);
+        addIn.OpenFenlenix(null);
+        factory.Panes[0].Dead = true;
+
+        addIn.OpenLaw(null);
+        Assert.Equal(2, factory.Panes.Count);
+        Assert.True(factory.Panes[1].Visible);
+    });
+
+    // Plays the host's task pane factory; a dead pane throws when it is shown, as a released COM pane does.
+    sealed class PaneFactory : ICTPFactory
+    {
+        internal readonly List<Pane> Panes = new List<Pane>();
+
+        public CustomTaskPane CreateCTP(string id, string title, object parentWindow)
+        {
+            Panes.Add(new Pane());
+            return Panes[Panes.Count - 1];
+        }
+    }
+
+    sealed class Pane : CustomTaskPane
+    {
+        internal bool Dead;
+        bool visible;
+
+        public object ContentControl { get; } = new FenlenixTaskPaneControl();
+
+        public bool Visible
+        {
+            get { return visible; }
+            set { if (Dead) throw new COMException(); visible = value; }
+        }
+
+        public MsoCTPDockPosition DockPosition { get; set; }
+
+        public int Width { get; set; }
+
+        public void Delete()
+        {
+        }
+    }
 
     [Fact]
     public void OpenLawAsTheFirstCallShowsTheProfilePage() => Ui.Run(() =>
