@@ -395,10 +395,14 @@ namespace App
         private void RebuildFilters()
         {
             // Bumping the generation makes any AddItemsBatch call queued with the old value stop
-            // at its first check instead of adding stale cards.
+            // at its first check instead of adding stale cards. Disposing the old cards also
+            // removes them.
             pendingRows = pendingRows + 1;
             cardPanel.SuspendLayout();
-            cardPanel.Controls.Clear();
+            while (cardPanel.Controls.Count > 0)
+            {
+                cardPanel.Controls[0].Dispose();
+            }
             int okCount = 0;
             int problemCount = 0;
             int missingCount = 0;

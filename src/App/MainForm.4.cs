@@ -513,7 +513,9 @@ namespace App
             Panel card = new Panel { Width = cardWidth, Height = 80, Margin = new Padding(0, 0, 0, 8), Padding = new Padding(10), BackColor = this.IsSelectable(item) ? Color.FromArgb(255, 251, 235) : GetCardColor(state), BorderStyle = BorderStyle.FixedSingle, Tag = item, Cursor = Cursors.Hand };
             TableLayoutPanel body = new TableLayoutPanel { Dock = DockStyle.Top, ColumnCount = 1, Margin = new Padding(0), Padding = new Padding(0) };
             body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-            body.Controls.Add(new Label { Text = item.Metadata.Title + "  ·  " + state, AutoSize = true, Font = this.CreateScaledFont(9f, FontStyle.Bold), ForeColor = this.GetStateColor(item, state), Margin = new Padding(0, 0, 0, 5) });
+            Label title = new Label { Text = item.Metadata.Title + "  ·  " + state, AutoSize = true, Font = this.CreateScaledFont(9f, FontStyle.Bold), ForeColor = this.GetStateColor(item, state), Margin = new Padding(0, 0, 0, 5) };
+            title.Disposed += delegate { title.Font.Dispose(); };
+            body.Controls.Add(title);
             body.Controls.Add(new Label { Text = this.ItemText(item), AutoSize = true, ForeColor = Color.FromArgb(52, 64, 84), Margin = new Padding(0, 0, 0, 2) });
             if (!string.IsNullOrWhiteSpace(item.ComposedTitle()))
             {
