@@ -163,7 +163,7 @@ public class PanelTests
     {
         string data = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         LicenseStore access = new LicenseStore(data);
-        ApiClient2 catalogService = new ApiClient2(access, new FenlenixApiClient(access));
+        SessionClient catalogService = new SessionClient(access, new FenlenixApiClient(access));
         return new SearchPanel(new DocumentSearcher(null), catalogService, new ApiClient(catalogService));
     }
 

@@ -180,13 +180,13 @@ public class ServiceTests : IClassFixture<ServiceFixture>
     [Fact]
     public async Task SessionRefreshReportsReady()
     {
-        Assert.True(await new ApiClient2(service.Store, client).RefreshSessionAsync(StringDecoder.LC(), "solvent"));
+        Assert.True(await new SessionClient(service.Store, client).RefreshSessionAsync(StringDecoder.LC(), "solvent"));
     }
 
     [Fact]
     public async Task ResolvedDescriptionRendersAsHtmlAndText()
     {
-        Dictionary<string, object> resolved = await new ApiClient(new ApiClient2(service.Store, client)).FetchAsync("entries/1");
+        Dictionary<string, object> resolved = await new ApiClient(new SessionClient(service.Store, client)).FetchAsync("entries/1");
         Assert.Equal("entries/1", resolved[StringDecoder.LE()]);
         Assert.Contains("Method 2: Infrared", ConfigBuilder.RenderDefaults(resolved));
         Assert.Contains("<td>Infrared</td>", ConfigBuilder.RenderWithFallback(resolved));
@@ -206,7 +206,7 @@ public class ServiceTests : IClassFixture<ServiceFixture>
     [Fact]
     public void LookupPanelSearchesAndOpensDetail() => Ui.Run(() =>
     {
-        ApiClient2 session = new ApiClient2(service.Store, new FenlenixApiClient(service.Store));
+        SessionClient session = new SessionClient(service.Store, new FenlenixApiClient(service.Store));
         using (LookupPanel panel = new LookupPanel(new ApiClient(session), session))
         {
             Member<TextBox>(panel, "queryTextBox").Text = "sample";

@@ -34,7 +34,7 @@ namespace App
     }
 
     /// <summary>
-    /// Client of the standards service. It also carries the request plumbing ApiClient2 and
+    /// Client of the standards service. It also carries the request plumbing SessionClient and
     /// ApiClient send through, so CancelAll aborts their requests too. The service address comes
     /// from FENLENIX_SERVICE_URL, read on every request, and falls back to the older client's one.
     /// </summary>
@@ -341,11 +341,11 @@ namespace App
     /// <summary>
     /// Prepares the service session a search runs in.
     /// </summary>
-    internal sealed class ApiClient2
+    internal sealed class SessionClient
     {
         internal readonly FenlenixApiClient Refresher;
 
-        internal ApiClient2(LicenseStore access, FenlenixApiClient refresher)
+        internal SessionClient(LicenseStore access, FenlenixApiClient refresher)
         {
             Refresher = refresher;
         }
@@ -366,9 +366,9 @@ namespace App
     /// </summary>
     internal sealed class ApiClient
     {
-        private readonly ApiClient2 session;
+        private readonly SessionClient session;
 
-        internal ApiClient(ApiClient2 session)
+        internal ApiClient(SessionClient session)
         {
             this.session = session;
         }

@@ -38,7 +38,7 @@ internal sealed class LookupPanel : UserControl {
   private readonly Label detailNoticeLabel = new Label();
   private readonly Panel detailContent = new Panel();
   private readonly List<Dictionary<String, Object>> results = new List<Dictionary<String, Object>>();
-  private readonly ApiClient2 sessionClient;
+  private readonly SessionClient sessionClient;
 
   private Dictionary<String, Object> currentDetail;
   private Dictionary<String, Object> resolvedDetail;
@@ -53,7 +53,7 @@ internal sealed class LookupPanel : UserControl {
 
   internal LookupPanel(ApiClient ownerForm): this(ownerForm, null) { }
 
-  internal LookupPanel(ApiClient ownerForm, ApiClient2 cliNovel) {
+  internal LookupPanel(ApiClient ownerForm, SessionClient cliNovel) {
     // A lookup client is required; the session client may be null, in which case searches skip the
     // session refresh.
     if (ownerForm == null) throw new ArgumentNullException(StringDecoder.Fk());

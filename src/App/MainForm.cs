@@ -15,7 +15,7 @@ namespace App
         readonly DocumentSearcher host;
         readonly LicenseStore access = new LicenseStore();
         readonly FenlenixApiClient refresher;
-        readonly ApiClient2 catalogService;
+        readonly SessionClient catalogService;
         readonly ItemStore notifier = new ItemStore();
         readonly TabControl tabs = new TabControl();
         readonly Panel footerLine = new Panel(); readonly List<SelectableButton> tabButtons = new List<SelectableButton>(); readonly Button RefreshButton = new Button();
@@ -29,7 +29,7 @@ namespace App
         List<ImportStatus> entries2 = new List<ImportStatus>(); ImportStatus selectedEntry; DateTime? referenceDate; bool isCompact; float currentScale; int pendingRows, lastDetailWidth; bool isLoading, isBusy; int lastClickIndex = -1; DateTime lastClickTime = DateTime.MinValue; int lastOpenedIndex = -1; bool isDirty;
         internal MainForm(object v)
         {
-            host = new DocumentSearcher(v); refresher = new FenlenixApiClient(access); catalogService = new ApiClient2(access, refresher);
+            host = new DocumentSearcher(v); refresher = new FenlenixApiClient(access); catalogService = new SessionClient(access, refresher);
             Text = Localization.StringDecoder.GetString558(); StartPosition = FormStartPosition.CenterScreen; MinimumSize = new Size(900, 700); Size = new Size(1200, 850);
             // BuildTabPages has to run before BuildTabBar, because AddTabButton stores each page
             // in the button's Tag. Built earlier, those Tags would be null and RefreshTabButtons

@@ -33,7 +33,7 @@ internal sealed class SearchPanel : UserControl
 
   private readonly DocumentSearcher _host;
   private readonly HazardCatalog _catalog;
-  private readonly ApiClient2 _options;
+  private readonly SessionClient _options;
   private readonly ApiClient _services;
   private readonly Label _catalogLabel = new Label();
   private readonly Label _briefTitleLabel = new Label();
@@ -73,7 +73,7 @@ internal sealed class SearchPanel : UserControl
   {
   }
 
-  internal SearchPanel(DocumentSearcher host, ApiClient2 options, ApiClient services)
+  internal SearchPanel(DocumentSearcher host, SessionClient options, ApiClient services)
   {
     _host = host;
     _options = options;
@@ -1253,7 +1253,7 @@ internal sealed class SearchPanel : UserControl
 
   internal HazardCatalog Lexicon { get { return _catalog; } }
 
-  internal ApiClient2 Options { get { return _options; } }
+  internal SessionClient Options { get { return _options; } }
 
   internal ApiClient Services { get { return _services; } }
 }

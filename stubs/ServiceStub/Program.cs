@@ -1,4 +1,4 @@
-// Stands in for the standards service that the add-in's clients (App.FenlenixApiClient, ApiClient2
+// Stands in for the standards service that the add-in's clients (App.FenlenixApiClient, SessionClient
 // and ApiClient) call. It listens on http://127.0.0.1:PORT/ and computes every reply from the request
 // and its own data file, service-data.json (embedded). Start it with: mono ServiceStub.exe PORT
 // and point FENLENIX_SERVICE_URL at http://127.0.0.1:PORT/. Response keys that the add-in reads
