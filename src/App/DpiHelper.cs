@@ -71,24 +71,24 @@ namespace App
         }
 
         // 96-DPI pixel size to a point-sized font
-        internal static Font CreateScaledFont(FontFamily family, float pt, FontStyle style)
+        internal static Font CreateScaledFont(FontFamily family, float px, FontStyle style)
         {
             // Converts pixels to points at 96 DPI: 16 px becomes 12 pt. The font then scales with
             // the system DPI.
-            float pts = pt * 72f / 96f;
+            float points = px * 72f / 96f;
             // Clamped to 1 pt so that tiny or zero sizes still give a valid Font.
-            if (pts < 1f) pts = 1f;
-            return new Font(family == null ? FontFamily.GenericSansSerif : family, pts, style, GraphicsUnit.Point);
+            if (points < 1f) points = 1f;
+            return new Font(family == null ? FontFamily.GenericSansSerif : family, points, style, GraphicsUnit.Point);
         }
 
         // Re-create pixel-sized fonts as point-sized fonts.
         internal static void ConvertFontsToPoints(Control root)
         {
             if (root == null) return;
-            Font f = root.Font;
-            if (f != null && f.Unit == GraphicsUnit.Pixel)
+            Font font = root.Font;
+            if (font != null && font.Unit == GraphicsUnit.Pixel)
             {
-                root.Font = CreateScaledFont(f.FontFamily, f.Size, f.Style);
+                root.Font = CreateScaledFont(font.FontFamily, font.Size, font.Style);
             }
             foreach (Control child in root.Controls) ConvertFontsToPoints(child);
         }
@@ -96,16 +96,16 @@ namespace App
         internal static void ScaleControlBounds(Control parent, float scale)
         {
             if (parent == null) return;
-            foreach (Control c in parent.Controls)
+            foreach (Control child in parent.Controls)
             {
-                int l = (int)Math.Round(c.Left * scale);
-                int t = (int)Math.Round(c.Top * scale);
-                int w = (int)Math.Round(c.Width * scale);
-                int h = (int)Math.Round(c.Height * scale);
-                c.SetBounds(l, t, w, h);
+                int left = (int)Math.Round(child.Left * scale);
+                int top = (int)Math.Round(child.Top * scale);
+                int width = (int)Math.Round(child.Width * scale);
+                int height = (int)Math.Round(child.Height * scale);
+                child.SetBounds(left, top, width, height);
                 // Recursion scales nested containers, whose children's positions are relative to
                 // the parent.
-                ScaleControlBounds(c, scale);
+                ScaleControlBounds(child, scale);
             }
         }
     }
