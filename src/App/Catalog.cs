@@ -43,17 +43,17 @@ namespace App
         {
             // 克隆
 
-            SiteConfig v = new SiteConfig();
-            v.Root = this.Root;
-            v.Theme = this.Theme;
-            v.Title = this.Title;
-            v.Description = this.Description;
-            v.DefaultLocale = this.DefaultLocale;
-            v.Mode = this.Mode;
-            v.DefaultPath = this.DefaultPath;
-            v.Owner = this.Owner;
+            SiteConfig copy = new SiteConfig();
+            copy.Root = this.Root;
+            copy.Theme = this.Theme;
+            copy.Title = this.Title;
+            copy.Description = this.Description;
+            copy.DefaultLocale = this.DefaultLocale;
+            copy.Mode = this.Mode;
+            copy.DefaultPath = this.DefaultPath;
+            copy.Owner = this.Owner;
 
-            return v;
+            return copy;
         }
 
         public string Root = string.Empty;
