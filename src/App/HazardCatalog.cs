@@ -32,17 +32,17 @@ namespace App
             {
                 throw new InvalidOperationException(StringDecoder.GetString275());
             }
-            var value = new HazardCatalog();
-            value.Load(jsonText);
-            shared = value;
-            return value;
+            var catalog = new HazardCatalog();
+            catalog.Load(jsonText);
+            shared = catalog;
+            return catalog;
         }
 
         internal static HazardCatalog FromJson(string json)
         {
-            var value = new HazardCatalog();
-            value.Load(json);
-            return value;
+            var catalog = new HazardCatalog();
+            catalog.Load(json);
+            return catalog;
         }
 
         /// <summary>
@@ -172,7 +172,7 @@ namespace App
 
         private static HazardRecord CreateRecord(string code, Dictionary<string, object> fields)
         {
-            var entry = new HazardRecord
+            var record = new HazardRecord
             {
                 Code = code,
                 Name = ReadString(fields, StringDecoder.GetString295()),
@@ -180,10 +180,10 @@ namespace App
                 Summary = ReadString(fields, StringDecoder.GetString297()),
                 IsFlagged = ToBool(GetValue(fields, StringDecoder.GetString7()))
             };
-            ReadLinks(entry.Causes, GetValue(fields, StringDecoder.GetString298()));
-            ReadLinks(entry.Precautions, GetValue(fields, StringDecoder.GetString299()));
-            ReadLinks(entry.Responses, GetValue(fields, StringDecoder.GetString300()));
-            return entry;
+            ReadLinks(record.Causes, GetValue(fields, StringDecoder.GetString298()));
+            ReadLinks(record.Precautions, GetValue(fields, StringDecoder.GetString299()));
+            ReadLinks(record.Responses, GetValue(fields, StringDecoder.GetString300()));
+            return record;
         }
 
         private static void ReadLinks(List<HazardLink> target, object value)
@@ -341,20 +341,20 @@ namespace App
         /// </summary>
         internal List<HazardEntry> CollectEntriesByMask(int mask, string noteSet)
         {
-            var value = new List<HazardEntry>();
+            var result = new List<HazardEntry>();
             Dictionary<string, string> set;
             localNotes.TryGetValue(noteSet ?? string.Empty, out set);
             foreach (string category in Resolver.categoryNames)
             {
                 int bit = this.GetRank(category);
                 if (bit == 0 || (mask & bit) == 0) continue;
-                HazardEntry target = this.GetEntry(category);
+                HazardEntry entry = this.GetEntry(category);
                 var item = new HazardEntry
                 {
                     Code = category,
-                    Name = target != null ? target.Name : category,
-                    Category = target != null ? target.Category : string.Empty,
-                    Summary = target != null ? target.Summary : string.Empty,
+                    Name = entry != null ? entry.Name : category,
+                    Category = entry != null ? entry.Category : string.Empty,
+                    Summary = entry != null ? entry.Summary : string.Empty,
                     LocalNote = string.Empty
                 };
                 if (set != null)
@@ -364,9 +364,9 @@ namespace App
                     // looks up "4".
                     if (set.TryGetValue(bit.ToString(CultureInfo.InvariantCulture), out note)) item.LocalNote = note;
                 }
-                value.Add(item);
+                result.Add(item);
             }
-            return value;
+            return result;
         }
 
         internal static string NormalizeText(string text)
