@@ -133,9 +133,9 @@ namespace App
             return sections.Where(section => section.Value.Count > 0).ToList();
         }
 
-        private static List<KeyValuePair<string, string>> GetItems(Dictionary<string, object> value, string key)
+        private static List<KeyValuePair<string, string>> GetItems(Dictionary<string, object> source, string key)
         {
-            return LookupPanel.GetObjectList(value, key).Select(item => new KeyValuePair<string, string>(LookupPanel.GetStringValue(item, StringDecoder.jn()),
+            return LookupPanel.GetObjectList(source, key).Select(item => new KeyValuePair<string, string>(LookupPanel.GetStringValue(item, StringDecoder.jn()),
                 string.Join(StringDecoder.GetString32(), LookupPanel.SplitDelimited(LookupPanel.GetStringValue(item, StringDecoder.eQ())).ToArray()))).ToList();
         }
     }

@@ -76,11 +76,11 @@ namespace App
             return rows.FirstOrDefault(row => CitationText.Normalize(row.Code) == normalized);
         }
 
-        internal static ImportRecord ToImportRecord(CacheItem item, string key)
+        internal static ImportRecord ToImportRecord(CacheItem item, string requestedCode)
         {
             return new ImportRecord
             {
-                RequestedCode = key,
+                RequestedCode = requestedCode,
                 IsValid = true,
                 IsSuccess = true,
                 RawKey = item.Code,
