@@ -84,31 +84,31 @@ namespace App
             string text = Convert.ToString(ComAccess(tables, StringDecoder.KY())) ?? string.Empty;
             _tableCellOffsets = FindBytePositions(text);
 
-            List<bool> tableSpanMask = null;
-            // The span mask is only read, and the diagnostic line only written, when the text
-            // contains a form feed. Otherwise FindCitations gets a null mask.
+            List<bool> changedPageBreaks = null;
+            // The page-break flags are only read, and the diagnostic line only written, when the
+            // text contains a form feed. Otherwise FindCitations gets null flags.
             if (text.IndexOf('\f') >= 0)
             {
-                string maskDiag = null;
-                try { maskDiag = Convert.ToString(ComAccess(content, StringDecoder.Ky())); }
+                string documentPath = null;
+                try { documentPath = Convert.ToString(ComAccess(content, StringDecoder.Ky())); }
                 catch { }
-                // maskDiag may be null here when the property read failed.
-                tableSpanMask = CitationText.ReadZipFlags(maskDiag);
+                // documentPath may be null here when the property read failed.
+                changedPageBreaks = CitationText.ReadZipFlags(documentPath);
                 try
                 {
-                    string f = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringDecoder.ec());
-                    Directory.CreateDirectory(f);
-                    File.AppendAllText(Path.Combine(f, StringDecoder.GJ()),
+                    string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringDecoder.ec());
+                    Directory.CreateDirectory(folder);
+                    File.AppendAllText(Path.Combine(folder, StringDecoder.GJ()),
                         string.Format(StringDecoder.KZ(),
                             DateTime.Now.ToString(StringDecoder.Gi()),
-                            maskDiag ?? string.Empty,
-                            tableSpanMask == null ? -1 : tableSpanMask.Count,
+                            documentPath ?? string.Empty,
+                            changedPageBreaks == null ? -1 : changedPageBreaks.Count,
                             Environment.NewLine));
                 }
                 catch { }
             }
 
-            List<BookMetadata> result = CitationText.FindCitations(text, tableSpanMask);
+            List<BookMetadata> result = CitationText.FindCitations(text, changedPageBreaks);
             BuildCellLayout(content);
             BuildLengthCheckpoints(content);
             return result;
@@ -163,32 +163,32 @@ namespace App
                 // The initial capacity is capped so that a huge reported cell count does not
                 // preallocate a large list.
                 var list = new List<KeyValuePair<int, int>>(Math.Min(total, 30000));
-                for (int t = 1; t <= total; t++)
+                for (int i = 1; i <= total; i++)
                 {
                     object cell;
-                    int sr, er;
+                    int cellStart, cellEnd;
                     try
                     {
-                        cell = ComInvoke(cells, StringDecoder.ka(), t);
-                        sr = Convert.ToInt32(ComAccess(cell, StringDecoder.kB()));
-                        er = Convert.ToInt32(ComAccess(cell, StringDecoder.kb()));
+                        cell = ComInvoke(cells, StringDecoder.ka(), i);
+                        cellStart = Convert.ToInt32(ComAccess(cell, StringDecoder.kB()));
+                        cellEnd = Convert.ToInt32(ComAccess(cell, StringDecoder.kb()));
                     }
                     catch { continue; }
 
-                    int dlen = 0;
+                    int textLength = 0;
                     try
                     {
-                        object dr = ComAccess(cell, StringDecoder.kC());
-                        string dt = Convert.ToString(ComAccess(dr, StringDecoder.KY())) ?? string.Empty;
-                        dlen = dt.Length;
+                        object textRange = ComAccess(cell, StringDecoder.kC());
+                        string cellText = Convert.ToString(ComAccess(textRange, StringDecoder.KY())) ?? string.Empty;
+                        textLength = cellText.Length;
                     }
                     catch { }
 
                     // Example: a cell with start 100, end 108 and 6 text characters leaves a
                     // residue of 2. A residue of zero or less adds nothing.
-                    int residue = er - sr - dlen;
+                    int residue = cellEnd - cellStart - textLength;
                     if (residue > 0)
-                        list.Add(new KeyValuePair<int, int>(sr, residue));
+                        list.Add(new KeyValuePair<int, int>(cellStart, residue));
                 }
                 if (list.Count == 0) { LogCellLayout(-2); return; }
                 // Translate and SpanWithLayout stop at the first key past their bound, so the list
