@@ -127,10 +127,10 @@ namespace App
         /// pattern tolerate something between the characters of a name. With a three-character name
         /// the result has three escaped characters, each followed by that fragment.
         /// </summary>
-        private static string ToFlexiblePattern(string q)
+        private static string ToFlexiblePattern(string name)
         {
             StringBuilder builder = new StringBuilder();
-            foreach (char c in q)
+            foreach (char c in name)
             {
                 builder.Append(Regex.Escape(c.ToString()));
                 builder.Append(StringDecoder.GetString780());
@@ -586,12 +586,12 @@ namespace App
                         clean = Normalize(clean + StringDecoder.GetString796() + headingYear + StringDecoder.GetString797());
                     }
                     string contextAfter = Regex.Replace(clean, StringDecoder.GetString801(), string.Empty, RegexOptions.IgnoreCase);
-                    bool isAbstract = ContainsInvisibleChars(matchValue);
+                    bool hasInvisibleChars = ContainsInvisibleChars(matchValue);
                     int displayFamilyCount = 0;
                     int cleanFamilyCount = 0;
                     // Matches containing control or invisible characters are left out of the
                     // display and clean-family counts. Their ordinals stay 0.
-                    if (!isAbstract)
+                    if (!hasInvisibleChars)
                     {
                         displayFamilyCount = displayFamilyCounts.ContainsKey(display) ? displayFamilyCounts[display] : 0;
                         displayFamilyCounts[display] = displayFamilyCount + 1;
@@ -646,7 +646,7 @@ namespace App
                     item.Hour = matchColumn;
                     item.Minute = startLine;
                     item.Second = startColumn;
-                    item.IsArchived = isAbstract;
+                    item.IsArchived = hasInvisibleChars;
                     item.ArchiveNote = GetPrefix(matchValue);
                     matches.Add(item);
                     // The position is advanced past the extended matchValue, not just
@@ -748,7 +748,7 @@ namespace App
         /// read-only. The copy is always deleted afterwards, and any error during deletion is
         /// ignored.
         /// </summary>
-        internal static List<bool> ReadZipFlags(string path)
+        internal static List<bool> ReadChangedPageBreaks(string path)
         {
             string copiedPath = null;
             try
@@ -1062,9 +1062,9 @@ namespace App
         /// U+FF21 minus 65248 gives U+0041. This is only correct for characters in the full-width
         /// ASCII block, which the calling pattern must select.
         /// </summary>
-        private static string ToHalfWidth(Match value)
+        private static string ToHalfWidth(Match match)
         {
-            return ((char)(value.Value[0] - 65248)).ToString();
+            return ((char)(match.Value[0] - 65248)).ToString();
         }
 
         /// <summary>

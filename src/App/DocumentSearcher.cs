@@ -93,7 +93,7 @@ namespace App
                 try { documentPath = Convert.ToString(ComAccess(content, StringDecoder.Ky())); }
                 catch { }
                 // documentPath may be null here when the property read failed.
-                changedPageBreaks = CitationText.ReadZipFlags(documentPath);
+                changedPageBreaks = CitationText.ReadChangedPageBreaks(documentPath);
                 try
                 {
                     string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringDecoder.ec());
