@@ -22,7 +22,7 @@ namespace App
         /// </summary>
         private static readonly bool DiagnosticsEnabled = string.Equals(Environment.GetEnvironmentVariable(StringDecoder.Lb()), StringDecoder.KH(), StringComparison.OrdinalIgnoreCase);
 
-        private readonly object _document;
+        private readonly object _application;
         /// <summary>
         /// Entries are (cell range start, residue), sorted by start. The residue is how many
         /// positions a cell's Word range covers beyond its text length. Null means no table data,
@@ -39,17 +39,17 @@ namespace App
         /// starting at (0, 0) with positions ascending. Null means MapToNative falls back to
         /// Translate.
         /// </summary>
-        private List<KeyValuePair<int, int>> _commentParaBytePositions;
+        private List<KeyValuePair<int, int>> _lengthCheckpoints;
         /// <summary>
         /// Cached Find progress per needle, compared case-insensitively. Any edit or reload must
         /// clear it, because the stored positions belong to the old text.
         /// </summary>
         private readonly Dictionary<string, SearchState> _textScans = new Dictionary<string, SearchState>(StringComparer.OrdinalIgnoreCase);
-        private readonly object _findVerifiedTextCacheLock = new object();
+        private readonly object _textScansLock = new object();
 
-        internal DocumentSearcher(object document)
+        internal DocumentSearcher(object application)
         {
-            _document = document;
+            _application = application;
         }
 
         /// <summary>
@@ -58,17 +58,17 @@ namespace App
         /// </summary>
         internal string LoadText()
         {
-            object content = ComAccess(_document, StringDecoder.KX());
-            object tables = ComAccess(content, StringDecoder.Kx());
-            string text = Convert.ToString(ComAccess(tables, StringDecoder.KY())) ?? string.Empty;
+            object document = ComAccess(_application, StringDecoder.KX());
+            object content = ComAccess(document, StringDecoder.Kx());
+            string text = Convert.ToString(ComAccess(content, StringDecoder.KY())) ?? string.Empty;
             _textScans.Clear();
             // Cleared before the rebuild, so a failed rebuild leaves null rather than stale
             // checkpoints.
-            _commentParaBytePositions = null;
+            _lengthCheckpoints = null;
             _tableLayout = null;
-            _tableCellOffsets = FindBytePositions(text);
-            BuildCellLayout(content);
-            BuildLengthCheckpoints(content);
+            _tableCellOffsets = FindCellMarkers(text);
+            BuildCellLayout(document);
+            BuildLengthCheckpoints(document);
             return text;
         }
 
@@ -79,10 +79,10 @@ namespace App
         internal List<BookMetadata> FindAllMatches()
         {
             _textScans.Clear();
-            object content = ComAccess(_document, StringDecoder.KX());
-            object tables = ComAccess(content, StringDecoder.Kx());
-            string text = Convert.ToString(ComAccess(tables, StringDecoder.KY())) ?? string.Empty;
-            _tableCellOffsets = FindBytePositions(text);
+            object document = ComAccess(_application, StringDecoder.KX());
+            object content = ComAccess(document, StringDecoder.Kx());
+            string text = Convert.ToString(ComAccess(content, StringDecoder.KY())) ?? string.Empty;
+            _tableCellOffsets = FindCellMarkers(text);
 
             List<bool> changedPageBreaks = null;
             // The page-break flags are only read, and the diagnostic line only written, when the
@@ -90,7 +90,7 @@ namespace App
             if (text.IndexOf('\f') >= 0)
             {
                 string documentPath = null;
-                try { documentPath = Convert.ToString(ComAccess(content, StringDecoder.Ky())); }
+                try { documentPath = Convert.ToString(ComAccess(document, StringDecoder.Ky())); }
                 catch { }
                 // documentPath may be null here when the property read failed.
                 changedPageBreaks = CitationText.ReadChangedPageBreaks(documentPath);
@@ -109,16 +109,16 @@ namespace App
             }
 
             List<BookMetadata> result = CitationText.FindCitations(text, changedPageBreaks);
-            BuildCellLayout(content);
-            BuildLengthCheckpoints(content);
+            BuildCellLayout(document);
+            BuildLengthCheckpoints(document);
             return result;
         }
 
         /// <summary>
-        /// Empty or null text yields an empty list, which makes MapJsToByte return 0 for every
-        /// offset.
+        /// Empty or null text yields an empty list, which makes CountCellMarkersBefore return 0 for
+        /// every offset.
         /// </summary>
-        private static List<int> FindBytePositions(string text)
+        private static List<int> FindCellMarkers(string text)
         {
             var positions = new List<int>();
             if (string.IsNullOrEmpty(text))
@@ -136,7 +136,7 @@ namespace App
         /// give 2, and js = 20 gives 3. The BinarySearch complement gives the insertion index when
         /// js is not itself a marker.
         /// </summary>
-        private int MapJsToByte(int js)
+        private int CountCellMarkersBefore(int js)
         {
             if (_tableCellOffsets == null || _tableCellOffsets.Count == 0 || js <= 0)
                 return 0;
@@ -152,12 +152,12 @@ namespace App
         /// add those extra positions back in. A cell that cannot be read is skipped, not treated as
         /// fatal.
         /// </summary>
-        private void BuildCellLayout(object content)
+        private void BuildCellLayout(object document)
         {
             _tableLayout = null;
             try
             {
-                object cells = ComAccess(content, StringDecoder.Kz());
+                object cells = ComAccess(document, StringDecoder.Kz());
                 int total = Convert.ToInt32(ComAccess(cells, StringDecoder.kA()));
                 if (total <= 0) { LogCellLayout(0); return; }
                 // The initial capacity is capped so that a huge reported cell count does not
@@ -220,7 +220,7 @@ namespace App
         /// </summary>
         private int Translate(int js)
         {
-            int mapped = js - MapJsToByte(js);
+            int mapped = js - CountCellMarkersBefore(js);
             if (_tableLayout != null)
             {
                 foreach (KeyValuePair<int, int> rec in _tableLayout)
@@ -237,15 +237,15 @@ namespace App
         /// Samples prefix text lengths at evenly spaced positions so that MapToNative can start
         /// close to the target.
         /// </summary>
-        private void BuildLengthCheckpoints(object content)
+        private void BuildLengthCheckpoints(object document)
         {
             try
             {
-                object range = ComAccess(content, StringDecoder.Kx());
+                object range = ComAccess(document, StringDecoder.Kx());
                 int end = Convert.ToInt32(ComAccess(range, StringDecoder.kb()));
                 if (end <= 0)
                 {
-                    _commentParaBytePositions = null;
+                    _lengthCheckpoints = null;
                     return;
                 }
 
@@ -259,11 +259,11 @@ namespace App
                     // The multiplication is done in long, so end * step cannot overflow int on
                     // large documents.
                     int position = (int)((long)end * step / steps);
-                    object prefix = ComInvoke(content, StringDecoder.kD(), 0, position);
+                    object prefix = ComInvoke(document, StringDecoder.kD(), 0, position);
                     string prefixText = Convert.ToString(ComAccess(prefix, StringDecoder.KY())) ?? string.Empty;
                     checkpoints.Add(new KeyValuePair<int, int>(position, prefixText.Length));
                 }
-                _commentParaBytePositions = checkpoints;
+                _lengthCheckpoints = checkpoints;
 
                 try
                 {
@@ -281,7 +281,7 @@ namespace App
             }
             catch
             {
-                _commentParaBytePositions = null;
+                _lengthCheckpoints = null;
             }
         }
 
@@ -292,30 +292,30 @@ namespace App
         /// </summary>
         private int MapToNative(int js)
         {
-            if (_commentParaBytePositions == null || _commentParaBytePositions.Count < 2)
+            if (_lengthCheckpoints == null || _lengthCheckpoints.Count < 2)
                 return Translate(js);
 
             int low = 0;
-            int high = _commentParaBytePositions.Count - 1;
+            int high = _lengthCheckpoints.Count - 1;
             while (low < high)
             {
                 // The midpoint rounds up so that low = mid always moves forward, and the loop ends
                 // with low at the last qualifying checkpoint.
                 int mid = (low + high + 1) / 2;
-                if (_commentParaBytePositions[mid].Value <= js)
+                if (_lengthCheckpoints[mid].Value <= js)
                     low = mid;
                 else
                     high = mid - 1;
             }
 
-            int basePosition = _commentParaBytePositions[low].Key;
-            int baseLength = _commentParaBytePositions[low].Value;
+            int basePosition = _lengthCheckpoints[low].Key;
+            int baseLength = _lengthCheckpoints[low].Value;
             int remaining = js - baseLength;
             int guess = basePosition + remaining;
-            int maxPosition = _commentParaBytePositions[_commentParaBytePositions.Count - 1].Key;
+            int maxPosition = _lengthCheckpoints[_lengthCheckpoints.Count - 1].Key;
 
             object document = null;
-            try { document = ComAccess(_document, StringDecoder.KX()); }
+            try { document = ComAccess(_application, StringDecoder.KX()); }
             catch { }
             if (document == null)
                 return guess;
@@ -372,7 +372,7 @@ namespace App
             Stopwatch watch = Stopwatch.StartNew();
             LogStep(para, StringDecoder.kE());
             string foundText;
-            object target = FindOTTargetRange(para, out foundText);
+            object target = FindTargetRange(para, out foundText);
             if (target == null)
             {
                 LogResult(para, -1, -1, false, foundText, StringDecoder.ke(), watch.ElapsedMilliseconds);
@@ -450,14 +450,14 @@ namespace App
                 return false;
 
             string foundText;
-            object target = FindOTTargetRange(para, out foundText);
+            object target = FindTargetRange(para, out foundText);
             if (target == null)
                 return false;
 
             object undoRecord = null;
             try
             {
-                undoRecord = ComAccess(_document, StringDecoder.ki());
+                undoRecord = ComAccess(_application, StringDecoder.ki());
                 ComInvoke(undoRecord, StringDecoder.kJ(), StringDecoder.kj());
             }
             catch
@@ -498,7 +498,7 @@ namespace App
             object document;
             try
             {
-                document = ComAccess(_document, StringDecoder.KX());
+                document = ComAccess(_application, StringDecoder.KX());
             }
             catch
             {
@@ -510,7 +510,7 @@ namespace App
             object undoRecord = null;
             try
             {
-                undoRecord = ComAccess(_document, StringDecoder.ki());
+                undoRecord = ComAccess(_application, StringDecoder.ki());
                 ComInvoke(undoRecord, StringDecoder.kJ(), StringDecoder.kk());
             }
             catch
@@ -545,17 +545,17 @@ namespace App
         /// whole-document occurrences. The first range that passes its check wins. foundText names
         /// the strategy that succeeded, for the log.
         /// </summary>
-        private object FindOTTargetRange(BookMetadata para, out string foundText)
+        private object FindTargetRange(BookMetadata para, out string foundText)
         {
             foundText = StringDecoder.kI();
-            object document = ComAccess(_document, StringDecoder.KX());
+            object document = ComAccess(_application, StringDecoder.KX());
             object content = ComAccess(document, StringDecoder.Kx());
             if (para == null)
                 return null;
 
             // Checkpoints may have been dropped by an earlier failure, so they are rebuilt on
             // demand.
-            if (_commentParaBytePositions == null)
+            if (_lengthCheckpoints == null)
                 BuildLengthCheckpoints(document);
 
             if (para.PublisherCount >= 0 && para.PageCount > 0)
@@ -618,11 +618,11 @@ namespace App
             // it equals Title, the ordered search below covers it.
             if (IsUsableNeedle(primaryNeedle) && !string.Equals(primaryNeedle, para.Title, StringComparison.Ordinal))
             {
-                object soxExactRange = FindOccurrence(document, content, primaryNeedle, Math.Max(0, para.Month));
-                if (soxExactRange != null)
+                object primaryRange = FindOccurrence(document, content, primaryNeedle, Math.Max(0, para.Month));
+                if (primaryRange != null)
                 {
                     foundText = StringDecoder.kN();
-                    return soxExactRange;
+                    return primaryRange;
                 }
             }
 
@@ -847,7 +847,7 @@ namespace App
         /// </summary>
         private object FindOccurrence(object document, object content, string needle, int occurrence)
         {
-            lock (_findVerifiedTextCacheLock)
+            lock (_textScansLock)
             {
                 return FindOccurrenceCore(document, content, needle, occurrence);
             }
@@ -1024,9 +1024,9 @@ namespace App
         {
             try
             {
-                object window = ComAccess(_document, StringDecoder.Fr());
+                object window = ComAccess(_application, StringDecoder.Fr());
                 ComInvoke(window, StringDecoder.kW(), range, true);
-                try { ComInvoke(_document, StringDecoder.kw()); }
+                try { ComInvoke(_application, StringDecoder.kw()); }
                 catch { }
             }
             catch
@@ -1042,7 +1042,7 @@ namespace App
         {
             try
             {
-                object selection = ComAccess(_document, StringDecoder.kX());
+                object selection = ComAccess(_application, StringDecoder.kX());
                 int start = Convert.ToInt32(ComAccess(range, StringDecoder.kB()));
                 int end = Convert.ToInt32(ComAccess(range, StringDecoder.kb()));
                 ComInvoke(selection, StringDecoder.kx(), start, end);
@@ -1064,7 +1064,7 @@ namespace App
 
             try
             {
-                object selection = ComAccess(_document, StringDecoder.kX());
+                object selection = ComAccess(_application, StringDecoder.kX());
                 ComInvoke(selection, StringDecoder.ky(), 6);
                 object find = ComAccess(selection, StringDecoder.kp());
                 ConfigureFind(find, needle);
@@ -1186,7 +1186,7 @@ namespace App
                             MatchRange match = cellMatches[occurrence - seen];
                             try
                             {
-                                object document = ComAccess(_document, StringDecoder.KX());
+                                object document = ComAccess(_application, StringDecoder.KX());
                                 return ComInvoke(document, StringDecoder.kD(), match.Start, match.End);
                             }
                             catch
@@ -1329,7 +1329,7 @@ namespace App
 
             try
             {
-                object document = ComAccess(_document, StringDecoder.KX());
+                object document = ComAccess(_application, StringDecoder.KX());
                 return ComInvoke(document, StringDecoder.kD(), best.Start, best.End);
             }
             catch
@@ -1361,7 +1361,7 @@ namespace App
                     return null;
                 }
 
-                object document = ComAccess(_document, StringDecoder.KX());
+                object document = ComAccess(_application, StringDecoder.KX());
                 var matches = new List<MatchRange>(Math.Min(cellCount, 128));
                 for (int i = 1; i <= cellCount; i++)
                 {
