@@ -235,14 +235,14 @@ namespace App
             // Counter key uses source plus normalised term, so spelling variants that normalise
             // alike share one counter.
             string key = source + StringDecoder.GetString76() + HazardCatalog.NormalizeText(value);
-            int value2;
-            // TryGetValue leaves value2 at 0 for an unseen key, which is the attempt number of the
+            int attempt;
+            // TryGetValue leaves attempt at 0 for an unseen key, which is the attempt number of the
             // first occurrence.
-            attemptMap.TryGetValue(key, out value2);
-            attemptMap[key] = value2 + 1;
+            attemptMap.TryGetValue(key, out attempt);
+            attemptMap[key] = attempt + 1;
             results.Add(new PageRecord
             {
-                Body = BuildKey(source, value, value2),
+                Body = BuildKey(source, value, attempt),
                 Key = source,
                 Name = GetSectionLabel(source),
                 Id = value
@@ -1089,8 +1089,8 @@ namespace App
 
             list.AddRange(dictionary.Values);
             list.Sort(CompareSuggestions);
-            int num = ((maxResults > 0) ? maxResults : 20);
-            return list.GetRange(0, Math.Min(num, list.Count));
+            int limit = ((maxResults > 0) ? maxResults : 20);
+            return list.GetRange(0, Math.Min(limit, list.Count));
         }
 
         private static void AddSuggestion(HazardCatalog catalog, Dictionary<string, ReportConfig> results, string matchedCode, string normalized, string normalizedUserInput, bool isTitle)
@@ -1103,26 +1103,26 @@ namespace App
             // Rank 0 is an exact match of the key, 1 a prefix match, 2 a substring elsewhere;
             // ranking always compares against the normalised input, even when the canonical form
             // found the key.
-            int num = ((matchedCode == normalizedUserInput) ? 0 : (matchedCode.StartsWith(normalizedUserInput, StringComparison.Ordinal) ? 1 : 2));
+            int rank = ((matchedCode == normalizedUserInput) ? 0 : (matchedCode.StartsWith(normalizedUserInput, StringComparison.Ordinal) ? 1 : 2));
             ReportConfig value;
             // Keeps one suggestion per code with the best (lowest) rank; on a tie the first one
             // found stays, so name matches beat title matches of equal rank.
-            if (results.TryGetValue(normalized, out value) && value.Height <= num)
+            if (results.TryGetValue(normalized, out value) && value.Height <= rank)
             {
                 return;
             }
 
-            int num2 = catalog.GetOrder(normalized);
+            int order = catalog.GetOrder(normalized);
             ReportConfig suggestion = new ReportConfig();
             suggestion.Name = normalized;
             suggestion.Alias = (isTitle ? matchedCode : string.Empty);
             suggestion.Header = (catalog.GetName(normalized) ?? string.Empty);
-            suggestion.Width = num2;
-            suggestion.Rows = catalog.CollectEntriesByMask(num2, normalized);
+            suggestion.Width = order;
+            suggestion.Rows = catalog.CollectEntriesByMask(order, normalized);
             suggestion.Description = GetNote(catalog, normalized);
             suggestion.Theme = StringDecoder.GetString62();
             suggestion.Notes = matchedCode;
-            suggestion.Height = num;
+            suggestion.Height = rank;
             suggestion.IsVisible = isTitle;
             results[normalized] = suggestion;
         }
@@ -1166,51 +1166,51 @@ namespace App
             {
                 return StringDecoder.GetString129();
             }
-            int num = 0;
-            int num2 = 0;
-            int num3 = 0;
-            int num4 = 0;
-            int num5 = 0;
-            int num6 = 0;
+            int hitCount = 0;
+            int conditionalCount = 0;
+            int groupedCount = 0;
+            int flaggedCount = 0;
+            int keywordCount = 0;
+            int unknownCount = 0;
             foreach (PageRecord item in report.Pages)
             {
                 if (item.Source == StringDecoder.GetString25())
                 {
-                    num++;
+                    hitCount++;
                 }
                 else if (item.Source == StringDecoder.GetString27())
                 {
-                    num2++;
+                    conditionalCount++;
                 }
                 else if (item.Source == StringDecoder.GetString26())
                 {
-                    num3++;
+                    groupedCount++;
                 }
                 else if (item.Source == StringDecoder.GetString7())
                 {
-                    num4++;
+                    flaggedCount++;
                 }
                 else if (item.Source == StringDecoder.GetString64())
                 {
-                    num5++;
+                    keywordCount++;
                 }
                 else
                 {
-                    num6++;
+                    unknownCount++;
                 }
             }
 
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(StringDecoder.GetString96()).Append(count).Append(StringDecoder.GetString130())
-                .Append(num)
+                .Append(hitCount)
                 .Append(StringDecoder.GetString131())
-                .Append(num2)
+                .Append(conditionalCount)
                 .Append(StringDecoder.GetString132())
-                .Append(num3 + num4)
+                .Append(groupedCount + flaggedCount)
                 .Append(StringDecoder.GetString133())
-                .Append(num5)
+                .Append(keywordCount)
                 .Append(StringDecoder.GetString134())
-                .Append(num6);
+                .Append(unknownCount);
             if (report.Version != 0)
             {
                 stringBuilder.Append(StringDecoder.GetString135()).Append(report.Version).Append(StringDecoder.GetString136());
