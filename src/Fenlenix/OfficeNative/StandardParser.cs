@@ -86,7 +86,7 @@ namespace Fenlenix.OfficeNative
             foreach (string prefix in Prefixes) alternatives.Add(Spaced(prefix));
             // The TSG, DB-with-area-digits and DB/T families are written by hand because their
             // shape is not a fixed literal.
-            string prefix_alternation =
+            string prefixAlternation =
                 @"(?:T\s*S\s*G\s*(?:Z\s*F\s*|D\s*|R\s*|G\s*)?|D\s*B\s*\d{2,4}\s*/\s*T\s*|D\s*B\s*\d{2}\s*|" +
                 String.Join("|", alternatives.ToArray()) + @")";
             string suffix =
@@ -94,7 +94,7 @@ namespace Fenlenix.OfficeNative
             // The number may be dotted, such as 3.2. The dash may be ASCII or any of the wide and
             // full-width dashes that Canonical later folds to '-'.
             string pattern =
-                prefix_alternation + @"\d+(?:\s*\.\s*\d+)?\s*[-—–－﹣]\s*" + suffix;
+                prefixAlternation + @"\d+(?:\s*\.\s*\d+)?\s*[-—–－﹣]\s*" + suffix;
             return new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.Compiled);
         }
         /// <summary>
@@ -102,26 +102,26 @@ namespace Fenlenix.OfficeNative
         /// </summary>
         private static string Spaced(string value)
         {
-            var out_ = new StringBuilder();
+            var builder = new StringBuilder();
             foreach (char ch in value)
             {
-                out_.Append(Regex.Escape(ch.ToString()));
-                out_.Append(@"\s*");
+                builder.Append(Regex.Escape(ch.ToString()));
+                builder.Append(@"\s*");
             }
-            return out_.ToString();
+            return builder.ToString();
         }
         internal static string Canonical(string value)
         {
             if (value == null) return String.Empty;
             // Whitespace is removed before anything else, so "GB 50016 — 2014" and "GB50016-2014"
             // give the same key.
-            string s = Regex.Replace(value, @"\s+", String.Empty)
+            string normalized = Regex.Replace(value, @"\s+", String.Empty)
                             .Replace('—', '-').Replace('–', '-').Replace('－', '-').Replace('﹣', '-')
                             .Replace('（', '(').Replace('）', ')')
                             .ToUpperInvariant();
             // The comma spelling of an edition becomes the parenthesised one, so both forms
             // compare equal. For example, "GB 50016—2014，2018年版" becomes "GB50016-2014(2018年版)".
-            return Regex.Replace(s, @"[,，](\d{4})年版$", "($1年版)");
+            return Regex.Replace(normalized, @"[,，](\d{4})年版$", "($1年版)");
         }
         private static readonly Regex ReferencePattern = new Regex(
             @"^(?<series>.+?)(?<number>\d+(?:\.\d+)?)-(?<year>\d{4})" +
@@ -185,12 +185,12 @@ namespace Fenlenix.OfficeNative
                 string snippet = value.Substring(Math.Max(0, match.Index - 120), Math.Min(120, match.Index));
                 // The name must sit in 《》 directly before the code, optionally followed by an
                 // opening bracket. Any other text in between means no name is found.
-                var nm = NamePattern.Match(snippet);
+                var nameMatch = NamePattern.Match(snippet);
                 int edition = 0;
                 // The edition is looked for only inside the title, for example "《…（2018年版）》".
                 // Without a title it stays 0.
-                var edition_match = EditionPattern.Match(nm.Success ? nm.Groups[1].Value : String.Empty);
-                if (edition_match.Success) edition = Int32.Parse(edition_match.Groups["edition"].Value);
+                var editionMatch = EditionPattern.Match(nameMatch.Success ? nameMatch.Groups[1].Value : String.Empty);
+                if (editionMatch.Success) edition = Int32.Parse(editionMatch.Groups["edition"].Value);
                 string code = Canonical(match.Value);
                 // A year-edition carried by the title is appended only when the code itself has
                 // none, so an explicit edition in the code takes precedence.
@@ -200,7 +200,7 @@ namespace Fenlenix.OfficeNative
                 {
                     Raw = match.Value,
                     Code = code,
-                    Name = nm.Success ? nm.Groups[1].Value.Trim() : String.Empty,
+                    Name = nameMatch.Success ? nameMatch.Groups[1].Value.Trim() : String.Empty,
                     Start = match.Index,
                     Length = match.Length,
                     Occurrence = seen
@@ -212,8 +212,8 @@ namespace Fenlenix.OfficeNative
         {
             // Edition markers are stripped first, then brackets, spaces and punctuation. The
             // result is meant for comparing names, not for display.
-            string s = Regex.Replace(value ?? String.Empty, @"\d{4}年版", String.Empty);
-            return Regex.Replace(s, @"[《》()（）\s·,，。]", String.Empty).Trim();
+            string withoutEdition = Regex.Replace(value ?? String.Empty, @"\d{4}年版", String.Empty);
+            return Regex.Replace(withoutEdition, @"[《》()（）\s·,，。]", String.Empty).Trim();
         }
     }
 }
