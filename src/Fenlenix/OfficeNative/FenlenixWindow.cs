@@ -1254,22 +1254,22 @@ namespace Fenlenix.OfficeNative
         /// </summary>
         private static int CompareVersion(string left, string right)
         {
-            int[] a = (left ?? string.Empty).Split('.').Select(delegate(string value)
+            int[] leftParts = (left ?? string.Empty).Split('.').Select(delegate(string value)
             {
                 int number;
                 return int.TryParse(value, out number) ? number : 0;
             }).ToArray();
-            int[] b = (right ?? string.Empty).Split('.').Select(delegate(string value)
+            int[] rightParts = (right ?? string.Empty).Split('.').Select(delegate(string value)
             {
                 int number;
                 return int.TryParse(value, out number) ? number : 0;
             }).ToArray();
-            int count = Math.Max(a.Length, b.Length);
+            int count = Math.Max(leftParts.Length, rightParts.Length);
             for (int i = 0; i < count; i++)
             {
-                int left_value = i < a.Length ? a[i] : 0;
-                int right_value = i < b.Length ? b[i] : 0;
-                if (left_value != right_value) return left_value.CompareTo(right_value);
+                int leftPart = i < leftParts.Length ? leftParts[i] : 0;
+                int rightPart = i < rightParts.Length ? rightParts[i] : 0;
+                if (leftPart != rightPart) return leftPart.CompareTo(rightPart);
             }
             return 0;
         }
