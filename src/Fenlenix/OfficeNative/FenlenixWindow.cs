@@ -824,15 +824,15 @@ namespace Fenlenix.OfficeNative
                     subtitleHeight);
                 _headerPanel.Height = _headerSubtitle.Bottom + 7;
             }
-            Panel tab0Toolbar = _tabs.TabPages[0].Controls.OfType<Panel>().FirstOrDefault(p => p.Dock == DockStyle.Top);
-            if (tab0Toolbar != null) LayoutInspectionToolbar(tab0Toolbar, pageWidth);
+            Panel inspectionToolbar = _tabs.TabPages[0].Controls.OfType<Panel>().FirstOrDefault(p => p.Dock == DockStyle.Top);
+            if (inspectionToolbar != null) LayoutInspectionToolbar(inspectionToolbar, pageWidth);
             if (_status != null) _status.Width = pageWidth;
             if (_stats != null) _stats.Width = pageWidth;
             if (_detail != null) _detail.Width = pageWidth;
             if (_resultCards != null) _resultCards.Width = pageWidth;
             ResizeResultCards();
 
-            TabPage tab1 = _tabs.TabPages[1];
+            TabPage libraryTab = _tabs.TabPages[1];
             if (_librarySummary != null && _librarySearch != null)
             {
                 Size summarySize = TextRenderer.MeasureText(_librarySummary.Text, _librarySummary.Font, new Size(pageWidth, 0), TextFormatFlags.WordBreak);
@@ -843,13 +843,13 @@ namespace Fenlenix.OfficeNative
                 // Buttons on the library and about tabs are found by their display text. Renaming
                 // any caption here without also renaming it where the button is created makes the
                 // lookup return null, and that block of layout is skipped.
-                Button refresh = tab1.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "刷新");
-                Button add = tab1.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "添加");
-                Button delete = tab1.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "删除");
-                Button sync = tab1.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "在线同步");
-                Button cleanup = tab1.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "清理在线数据");
-                Button export = tab1.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "导出备份");
-                Button import = tab1.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "导入备份");
+                Button refresh = libraryTab.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "刷新");
+                Button add = libraryTab.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "添加");
+                Button delete = libraryTab.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "删除");
+                Button sync = libraryTab.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "在线同步");
+                Button cleanup = libraryTab.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "清理在线数据");
+                Button export = libraryTab.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "导出备份");
+                Button import = libraryTab.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "导入备份");
                 if (refresh != null && add != null && delete != null && sync != null && cleanup != null)
                 {
                     int rowTop = _librarySearch.Bottom + 8;
@@ -897,7 +897,7 @@ namespace Fenlenix.OfficeNative
                 }
             }
 
-            TabPage tab2 = _tabs.TabPages[2];
+            TabPage aboutTab = _tabs.TabPages[2];
             int licenseWidth = pageWidth;
             if (_licenseIntro != null)
             {
@@ -932,7 +932,7 @@ namespace Fenlenix.OfficeNative
                 _licenseStatus.SetBounds(0, _wechatPanel.Bottom + 8, licenseWidth, Math.Max(30, licenseMessageHeight));
             }
             // 机器码复制按钮 — 右靠
-            Button copyMachine = tab2.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<Button>())
+            Button copyMachine = aboutTab.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<Button>())
                 .FirstOrDefault(b => b.Text == "复制机器码");
             if (copyMachine != null)
             {
@@ -962,7 +962,7 @@ namespace Fenlenix.OfficeNative
                 activate.SetBounds(20, 188, activateWidth, activateHeight);
                 _activationPanel.Height = activate.Bottom + 10;
             }
-            Button website = tab2.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "打开鲁班标准官网");
+            Button website = aboutTab.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "打开鲁班标准官网");
             if (website != null)
             {
                 int websiteWidth = Math.Min(licenseWidth, Math.Max(160, TextRenderer.MeasureText(
@@ -978,7 +978,7 @@ namespace Fenlenix.OfficeNative
             }
             // Sets how far the about tab can scroll, since its children are placed by hand and not
             // docked.
-            tab2.AutoScrollMinSize = new Size(licenseWidth, website == null
+            aboutTab.AutoScrollMinSize = new Size(licenseWidth, website == null
                 ? _activationPanel.Bottom + 10
                 : website.Bottom + 12);
         }
