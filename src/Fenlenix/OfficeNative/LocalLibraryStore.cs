@@ -253,10 +253,10 @@ namespace Fenlenix.OfficeNative
             {
                 throw new InvalidDataException("备份格式不正确");
             }
-            string rows = _json.Serialize(envelope["rows"]);
+            string rowsJson = _json.Serialize(envelope["rows"]);
             // Rows are round-tripped through JSON to turn the loose dictionary into typed entries,
             // then normalized like a normal load; the whole library is replaced.
-            _rows = Normalize(_json.Deserialize<List<LibraryEntry>>(rows) ?? new List<LibraryEntry>());
+            _rows = Normalize(_json.Deserialize<List<LibraryEntry>>(rowsJson) ?? new List<LibraryEntry>());
             Save();
         }
 
