@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 
 namespace Fenlenix.OfficeNative
 {
