@@ -1023,8 +1023,7 @@ namespace Fenlenix.OfficeNative
             }
             _filters.PerformLayout();
             int filterBottom = _filters.Controls.Count == 0 ? 0 : _filters.Controls.OfType<Control>().Max(control => control.Bottom);
-            int filterHeight = Math.Max(38, filterBottom + 8);
-            _filters.Height = filterHeight;
+            _filters.Height = Math.Max(38, filterBottom + 8);
             toolbar.Height = _filters.Bottom + 10;
         }
 
