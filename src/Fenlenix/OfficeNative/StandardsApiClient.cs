@@ -32,6 +32,7 @@ namespace Fenlenix.OfficeNative {
       var result = new Dictionary<string, StandardRecord>(StringComparer.OrdinalIgnoreCase);
       if (cleaned.Count == 0) return result;
       var request = CreateRequest(Endpoint, "POST");
+      request.Method = "POST";
       request.ContentType = "application/json; charset=utf-8";
       var body = Encoding.UTF8.GetBytes(_json.Serialize(new Dictionary<string, object> { { "codes", cleaned } }));
       request.ContentLength = body.Length;
