@@ -1,3 +1,6 @@
+using System;
+using System.Windows.Forms;
+
 namespace Fenlenix.OfficeNative
 {
     internal sealed class ClientVersionInfo

@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 
 namespace Fenlenix.OfficeNative
 {

@@ -1,3 +1,7 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Web.Script.Serialization;
+
 namespace Fenlenix.OfficeNative
 {
     /// <summary>
