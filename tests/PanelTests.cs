@@ -130,7 +130,7 @@ public class PanelTests
                 Find<TextBox>(dialog, t => true).Text = "Substance A";
                 ((Button)dialog.AcceptButton).PerformClick();
             });
-            Cards(panel).Single().GetToggleButton().PerformClick();
+            Cards(panel).Single().GetEditButton().PerformClick();
             PageRecord page = panel.CurrentResult.Pages.Single();
             Assert.Equal("A1", page.Code);
             Assert.Equal(StringDecoder.GetString25(), page.Source);
@@ -143,7 +143,7 @@ public class PanelTests
                 root.Text = string.Empty;
                 ((Button)dialog.AcceptButton).PerformClick();
             });
-            Cards(panel).Single().GetToggleButton().PerformClick();
+            Cards(panel).Single().GetEditButton().PerformClick();
             Assert.Equal("Substance A", shown);
             Assert.Equal(StringDecoder.GetString6(), panel.CurrentResult.Pages.Single().Source);
         }

@@ -32,7 +32,7 @@ namespace App
         private readonly Button primaryButton = new Button();
         private readonly Button secondaryButton = new Button();
         private readonly Button clearButton = new Button();
-        private readonly Button toggleButton = new Button();
+        private readonly Button editButton = new Button();
         private readonly Button deleteButton = new Button();
 
         internal sealed class TextRun
@@ -85,7 +85,7 @@ namespace App
             allowDelete = showDelete;
             canClear = showClear;
             // A record is special only when delete is not offered and its Source matches one of
-            // two values. This decides the primary button fill, the toggle fill and the button
+            // two values. This decides the primary button fill, the edit button fill and the button
             // order.
             isSpecial = ComputeIsSpecial(record, showDelete);
             // unit is the base spacing that all padding, gaps and minimum sizes scale from. It is
@@ -127,8 +127,8 @@ namespace App
                 }
             };
 
-            StyleButton(toggleButton, StringDecoder.GetString4(), isSpecial, false);
-            toggleButton.Click += delegate
+            StyleButton(editButton, StringDecoder.GetString4(), isSpecial, false);
+            editButton.Click += delegate
             {
                 if (owner != null)
                 {
@@ -145,7 +145,7 @@ namespace App
                 }
             };
 
-            Controls.AddRange(new Control[] { primaryButton, secondaryButton, clearButton, toggleButton, deleteButton });
+            Controls.AddRange(new Control[] { primaryButton, secondaryButton, clearButton, editButton, deleteButton });
 
             MouseEnter += delegate
             {
@@ -193,9 +193,9 @@ namespace App
             return secondaryButton;
         }
 
-        internal Button GetToggleButton()
+        internal Button GetEditButton()
         {
-            return toggleButton;
+            return editButton;
         }
 
         internal Button GetDeleteButton()
@@ -240,7 +240,7 @@ namespace App
 
         private Button[] AllButtons()
         {
-            return new Button[] { primaryButton, secondaryButton, clearButton, toggleButton, deleteButton };
+            return new Button[] { primaryButton, secondaryButton, clearButton, editButton, deleteButton };
         }
 
         private void StyleButton(Button button, string text, bool filled, bool useError)
@@ -363,15 +363,15 @@ namespace App
         }
 
         /// <summary>
-        /// The order here is the visual order of the flowed buttons. Special records put the toggle
-        /// first and never show it a second time at the end.
+        /// The order here is the visual order of the flowed buttons. Special records put the edit
+        /// button first and never show it a second time at the end.
         /// </summary>
         private List<Button> VisibleButtons()
         {
             List<Button> buttons = new List<Button>();
             if (isSpecial)
             {
-                buttons.Add(toggleButton);
+                buttons.Add(editButton);
                 buttons.Add(primaryButton);
                 buttons.Add(secondaryButton);
             }
@@ -386,7 +386,7 @@ namespace App
             }
             if (!isSpecial)
             {
-                buttons.Add(toggleButton);
+                buttons.Add(editButton);
             }
             if (allowDelete)
             {
