@@ -61,9 +61,9 @@ public class PanelTests
         {
             Parse(panel, "A1" + StringDecoder.GetString72() + "B2");
             RecordCard card = Cards(panel).Single(c => c.GetRecord().Id == "B2");
-            Assert.Equal(StringDecoder.GetString31(), card.GetTitle());
+            Assert.Equal(StringDecoder.GetString31(), card.GetDecision());
             card.GetSecondaryButton().PerformClick();
-            Assert.Equal(StringDecoder.GetString30(), Cards(panel).Single(c => c.GetRecord().Id == "B2").GetTitle());
+            Assert.Equal(StringDecoder.GetString30(), Cards(panel).Single(c => c.GetRecord().Id == "B2").GetDecision());
 
             for (int i = 0; i < 2; i++)
             {

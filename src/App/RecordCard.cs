@@ -76,12 +76,12 @@ namespace App
             internal int paddingY;
         }
 
-        internal RecordCard(SearchPanel panel, PageRecord pageRecord, string title, List<NameRecord> names, bool showDelete, bool showClear)
+        internal RecordCard(SearchPanel panel, PageRecord pageRecord, string state, List<NameRecord> names, bool showDelete, bool showClear)
         {
             owner = panel;
             record = pageRecord;
             notices = names == null ? new List<NameRecord>() : names;
-            decision = title ?? string.Empty;
+            decision = state ?? string.Empty;
             allowDelete = showDelete;
             canClear = showClear;
             // A record is special only when delete is not offered and its Source matches one of
@@ -173,7 +173,7 @@ namespace App
             return record;
         }
 
-        internal string GetTitle()
+        internal string GetDecision()
         {
             return decision;
         }
