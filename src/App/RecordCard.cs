@@ -49,7 +49,7 @@ namespace App
         internal sealed class Section
         {
             internal readonly List<TextRun> runs = new List<TextRun>();
-            internal int height;
+            internal int spacing;
             internal bool isHeader;
             internal string header = string.Empty;
             internal Font headerFont;
@@ -565,7 +565,7 @@ namespace App
                     notice.isHeader = true;
                     notice.header = name.Prefix;
                     notice.headerFont = font;
-                    notice.height = spacing;
+                    notice.spacing = spacing;
                     bool isError = name.Title == StringDecoder.GetString16() || name.Title == StringDecoder.GetString17();
                     notice.fillColor = isError ? panel.ErrorFill : WarningFill;
                     notice.lineColor = isError ? panel.Error : panel.Warning;
@@ -702,10 +702,10 @@ namespace App
             return run;
         }
 
-        private static Section MakeSection(string text, Font font, Color color, int height)
+        private static Section MakeSection(string text, Font font, Color color, int spacing)
         {
             Section section = new Section();
-            section.height = height;
+            section.spacing = spacing;
             section.runs.Add(MakeRun(text, font, color, 0));
             return section;
         }
@@ -717,7 +717,7 @@ namespace App
 
         /// <summary>
         /// Stacks the sections from top to bottom and returns the height used, measured from start.
-        /// Each section's height value is added above it as spacing, not as its own height. The
+        /// Each section's spacing is added above it, not counted as its own height. The
         /// same routine serves both measuring (placements null) and painting, so the height
         /// computed in Relayout matches what OnPaint draws.
         /// </summary>
@@ -726,7 +726,7 @@ namespace App
             int top = start;
             foreach (Section section in sections)
             {
-                top = top + section.height;
+                top = top + section.spacing;
                 if (section.isHeader)
                 {
                     int padX = Math.Max(3, scale / 2);
