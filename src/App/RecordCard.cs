@@ -50,9 +50,9 @@ namespace App
         {
             internal readonly List<TextRun> runs = new List<TextRun>();
             internal int spacing;
-            internal bool isHeader;
-            internal string header = string.Empty;
-            internal Font headerFont;
+            internal bool isNotice;
+            internal string noticeText = string.Empty;
+            internal Font noticeFont;
             internal Color fillColor = Color.White;
             internal Color lineColor = Color.Gray;
             internal Color labelColor = Color.Black;
@@ -562,9 +562,9 @@ namespace App
                     }
 
                     Section notice = new Section();
-                    notice.isHeader = true;
-                    notice.header = name.Prefix;
-                    notice.headerFont = font;
+                    notice.isNotice = true;
+                    notice.noticeText = name.Prefix;
+                    notice.noticeFont = font;
                     notice.spacing = spacing;
                     bool isError = name.Title == StringDecoder.GetString16() || name.Title == StringDecoder.GetString17();
                     notice.fillColor = isError ? panel.ErrorFill : WarningFill;
@@ -727,13 +727,13 @@ namespace App
             foreach (Section section in sections)
             {
                 top = top + section.spacing;
-                if (section.isHeader)
+                if (section.isNotice)
                 {
                     int padX = Math.Max(3, scale / 2);
                     int padY = Math.Max(3, scale / 2);
                     int textWidth = Math.Max(scale * 4, width - padX * 2);
-                    List<string> lines = WrapText(section.header, section.headerFont, textWidth);
-                    int lineHeight = LineHeight(section.headerFont);
+                    List<string> lines = WrapText(section.noticeText, section.noticeFont, textWidth);
+                    int lineHeight = LineHeight(section.noticeFont);
 
                     Placement box = new Placement();
                     box.isBox = true;
@@ -748,7 +748,7 @@ namespace App
                     box.fillColor = section.fillColor;
                     box.borderColor = section.lineColor;
                     box.textColor = section.labelColor;
-                    box.font = section.headerFont;
+                    box.font = section.noticeFont;
                     box.paddingX = padX;
                     box.paddingY = padY;
                     if (placements != null)
