@@ -1042,7 +1042,7 @@ namespace App
                 QueryOptions record = GetRecordAt(index);
                 if (record != null)
                 {
-                    recordList.SendListMessage(index, MeasureRecordHeight(record, width));
+                    recordList.SetItemHeight(index, MeasureRecordHeight(record, width));
                 }
             }
 
@@ -1642,7 +1642,7 @@ namespace App
             /// the item has been added. The call is skipped until the native handle exists, because
             /// Handle would otherwise force handle creation.
             /// </summary>
-            internal void SendListMessage(int index, int height)
+            internal void SetItemHeight(int index, int height)
             {
                 if (IsHandleCreated)
                 {
