@@ -229,8 +229,7 @@ namespace App
             bodyFont = owner.BodyFont;
             headingFont = owner.HeadingFont;
             titleFont = owner.TitleFont;
-            Button[] buttons = AllButtons();
-            foreach (Button button in buttons)
+            foreach (Button button in AllButtons())
             {
                 button.Font = buttonFont;
                 button.Height = ButtonHeight();
@@ -533,8 +532,7 @@ namespace App
             }
             sections.Add(first);
 
-            string lines = DescribeLines(source);
-            sections.Add(MakeSection(lines, font, panel.MutedText, spacing));
+            sections.Add(MakeSection(DescribeLines(source), font, panel.MutedText, spacing));
 
             if (!string.IsNullOrEmpty(source.Label))
             {
