@@ -156,8 +156,7 @@ namespace App
             int importWidth = Math.Min(width, Math.Max(112, TextRenderer.MeasureText(importButton.Text, importButton.Font).Width + 24));
             importButton.SetBounds(left, loadButton.Bottom + 7, importWidth, buttonHeight);
             int summaryTop = loadButton.Bottom + 12;
-            Size summarySize = TextRenderer.MeasureText(summaryLabel.Text, summaryLabel.Font, new Size(width, 0), TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
-            int summaryHeight = summarySize.Height + 2;
+            int summaryHeight = TextRenderer.MeasureText(summaryLabel.Text, summaryLabel.Font, new Size(width, 0), TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak).Height + 2;
             summaryLabel.SetBounds(left, summaryTop, width, Math.Max(22, summaryHeight));
             int nextTop = summaryLabel.Bottom + 7;
             if (filterPanel.Visible)
@@ -1338,8 +1337,7 @@ namespace App
 
             try
             {
-                BookMetadata metadata = ToBookMetadata(record);
-                if (!searcher.HighlightMatch(metadata))
+                if (!searcher.HighlightMatch(ToBookMetadata(record)))
                 {
                     ShowStatus(StringDecoder.GetString444() + record.Id + StringDecoder.GetString330());
                 }
@@ -1618,8 +1616,7 @@ namespace App
                 TextRenderer.DrawText(e.Graphics, Text, Font, bounds, textColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
                 if (Focused && ShowFocusCues)
                 {
-                    Rectangle focusBounds = Rectangle.Inflate(bounds, -4, -4);
-                    ControlPaint.DrawFocusRectangle(e.Graphics, focusBounds, textColor, fillColor);
+                    ControlPaint.DrawFocusRectangle(e.Graphics, Rectangle.Inflate(bounds, -4, -4), textColor, fillColor);
                 }
             }
         }
