@@ -17,7 +17,7 @@ internal sealed class RecordEditorForm : Form
   private readonly ComboBox _pathBox = new ComboBox();
   private readonly CheckBox _localeBox = new CheckBox();
 
-  internal RecordEditorForm(SearchPanel owner, PageRecord record, HazardCatalog catalog, SessionClient options, ApiClient services)
+  internal RecordEditorForm(SearchPanel owner, PageRecord record, HazardCatalog catalog, SessionClient sessionClient, ApiClient apiClient)
   {
     _record = record;
     // The fields start from the override already stored for this page, or from SiteConfig's own
