@@ -61,9 +61,9 @@ public class PanelTests
         {
             Parse(panel, "A1" + StringDecoder.GetString72() + "B2");
             RecordCard card = Cards(panel).Single(c => c.GetRecord().Id == "B2");
-            Assert.Equal(StringDecoder.GetString31(), card.GetTitle());
+            Assert.Equal(StringDecoder.GetString31(), card.GetDecision());
             card.GetSecondaryButton().PerformClick();
-            Assert.Equal(StringDecoder.GetString30(), Cards(panel).Single(c => c.GetRecord().Id == "B2").GetTitle());
+            Assert.Equal(StringDecoder.GetString30(), Cards(panel).Single(c => c.GetRecord().Id == "B2").GetDecision());
 
             for (int i = 0; i < 2; i++)
             {
@@ -130,7 +130,7 @@ public class PanelTests
                 Find<TextBox>(dialog, t => true).Text = "Substance A";
                 ((Button)dialog.AcceptButton).PerformClick();
             });
-            Cards(panel).Single().GetToggleButton().PerformClick();
+            Cards(panel).Single().GetEditButton().PerformClick();
             PageRecord page = panel.CurrentResult.Pages.Single();
             Assert.Equal("A1", page.Code);
             Assert.Equal(StringDecoder.GetString25(), page.Source);
@@ -143,7 +143,7 @@ public class PanelTests
                 root.Text = string.Empty;
                 ((Button)dialog.AcceptButton).PerformClick();
             });
-            Cards(panel).Single().GetToggleButton().PerformClick();
+            Cards(panel).Single().GetEditButton().PerformClick();
             Assert.Equal("Substance A", shown);
             Assert.Equal(StringDecoder.GetString6(), panel.CurrentResult.Pages.Single().Source);
         }

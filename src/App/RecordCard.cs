@@ -32,7 +32,7 @@ namespace App
         private readonly Button primaryButton = new Button();
         private readonly Button secondaryButton = new Button();
         private readonly Button clearButton = new Button();
-        private readonly Button toggleButton = new Button();
+        private readonly Button editButton = new Button();
         private readonly Button deleteButton = new Button();
 
         internal sealed class TextRun
@@ -49,10 +49,10 @@ namespace App
         internal sealed class Section
         {
             internal readonly List<TextRun> runs = new List<TextRun>();
-            internal int height;
-            internal bool isHeader;
-            internal string header = string.Empty;
-            internal Font headerFont;
+            internal int spacing;
+            internal bool isNotice;
+            internal string noticeText = string.Empty;
+            internal Font noticeFont;
             internal Color fillColor = Color.White;
             internal Color lineColor = Color.Gray;
             internal Color labelColor = Color.Black;
@@ -76,16 +76,16 @@ namespace App
             internal int paddingY;
         }
 
-        internal RecordCard(SearchPanel panel, PageRecord pageRecord, string title, List<NameRecord> names, bool showDelete, bool showClear)
+        internal RecordCard(SearchPanel panel, PageRecord pageRecord, string state, List<NameRecord> names, bool showDelete, bool showClear)
         {
             owner = panel;
             record = pageRecord;
             notices = names == null ? new List<NameRecord>() : names;
-            decision = title ?? string.Empty;
+            decision = state ?? string.Empty;
             allowDelete = showDelete;
             canClear = showClear;
             // A record is special only when delete is not offered and its Source matches one of
-            // two values. This decides the primary button fill, the toggle fill and the button
+            // two values. This decides the primary button fill, the edit button fill and the button
             // order.
             isSpecial = ComputeIsSpecial(record, showDelete);
             // unit is the base spacing that all padding, gaps and minimum sizes scale from. It is
@@ -127,8 +127,8 @@ namespace App
                 }
             };
 
-            StyleButton(toggleButton, StringDecoder.GetString4(), isSpecial, false);
-            toggleButton.Click += delegate
+            StyleButton(editButton, StringDecoder.GetString4(), isSpecial, false);
+            editButton.Click += delegate
             {
                 if (owner != null)
                 {
@@ -145,7 +145,7 @@ namespace App
                 }
             };
 
-            Controls.AddRange(new Control[] { primaryButton, secondaryButton, clearButton, toggleButton, deleteButton });
+            Controls.AddRange(new Control[] { primaryButton, secondaryButton, clearButton, editButton, deleteButton });
 
             MouseEnter += delegate
             {
@@ -173,7 +173,7 @@ namespace App
             return record;
         }
 
-        internal string GetTitle()
+        internal string GetDecision()
         {
             return decision;
         }
@@ -193,9 +193,9 @@ namespace App
             return secondaryButton;
         }
 
-        internal Button GetToggleButton()
+        internal Button GetEditButton()
         {
-            return toggleButton;
+            return editButton;
         }
 
         internal Button GetDeleteButton()
@@ -229,8 +229,7 @@ namespace App
             bodyFont = owner.BodyFont;
             headingFont = owner.HeadingFont;
             titleFont = owner.TitleFont;
-            Button[] buttons = AllButtons();
-            foreach (Button button in buttons)
+            foreach (Button button in AllButtons())
             {
                 button.Font = buttonFont;
                 button.Height = ButtonHeight();
@@ -240,7 +239,7 @@ namespace App
 
         private Button[] AllButtons()
         {
-            return new Button[] { primaryButton, secondaryButton, clearButton, toggleButton, deleteButton };
+            return new Button[] { primaryButton, secondaryButton, clearButton, editButton, deleteButton };
         }
 
         private void StyleButton(Button button, string text, bool filled, bool useError)
@@ -363,15 +362,15 @@ namespace App
         }
 
         /// <summary>
-        /// The order here is the visual order of the flowed buttons. Special records put the toggle
-        /// first and never show it a second time at the end.
+        /// The order here is the visual order of the flowed buttons. Special records put the edit
+        /// button first and never show it a second time at the end.
         /// </summary>
         private List<Button> VisibleButtons()
         {
             List<Button> buttons = new List<Button>();
             if (isSpecial)
             {
-                buttons.Add(toggleButton);
+                buttons.Add(editButton);
                 buttons.Add(primaryButton);
                 buttons.Add(secondaryButton);
             }
@@ -386,7 +385,7 @@ namespace App
             }
             if (!isSpecial)
             {
-                buttons.Add(toggleButton);
+                buttons.Add(editButton);
             }
             if (allowDelete)
             {
@@ -533,8 +532,7 @@ namespace App
             }
             sections.Add(first);
 
-            string lines = DescribeLines(source);
-            sections.Add(MakeSection(lines, font, panel.MutedText, spacing));
+            sections.Add(MakeSection(DescribeLines(source), font, panel.MutedText, spacing));
 
             if (!string.IsNullOrEmpty(source.Label))
             {
@@ -562,10 +560,10 @@ namespace App
                     }
 
                     Section notice = new Section();
-                    notice.isHeader = true;
-                    notice.header = name.Prefix;
-                    notice.headerFont = font;
-                    notice.height = spacing;
+                    notice.isNotice = true;
+                    notice.noticeText = name.Prefix;
+                    notice.noticeFont = font;
+                    notice.spacing = spacing;
                     bool isError = name.Title == StringDecoder.GetString16() || name.Title == StringDecoder.GetString17();
                     notice.fillColor = isError ? panel.ErrorFill : WarningFill;
                     notice.lineColor = isError ? panel.Error : panel.Warning;
@@ -702,10 +700,10 @@ namespace App
             return run;
         }
 
-        private static Section MakeSection(string text, Font font, Color color, int height)
+        private static Section MakeSection(string text, Font font, Color color, int spacing)
         {
             Section section = new Section();
-            section.height = height;
+            section.spacing = spacing;
             section.runs.Add(MakeRun(text, font, color, 0));
             return section;
         }
@@ -717,7 +715,7 @@ namespace App
 
         /// <summary>
         /// Stacks the sections from top to bottom and returns the height used, measured from start.
-        /// Each section's height value is added above it as spacing, not as its own height. The
+        /// Each section's spacing is added above it, not counted as its own height. The
         /// same routine serves both measuring (placements null) and painting, so the height
         /// computed in Relayout matches what OnPaint draws.
         /// </summary>
@@ -726,14 +724,14 @@ namespace App
             int top = start;
             foreach (Section section in sections)
             {
-                top = top + section.height;
-                if (section.isHeader)
+                top = top + section.spacing;
+                if (section.isNotice)
                 {
                     int padX = Math.Max(3, scale / 2);
                     int padY = Math.Max(3, scale / 2);
                     int textWidth = Math.Max(scale * 4, width - padX * 2);
-                    List<string> lines = WrapText(section.header, section.headerFont, textWidth);
-                    int lineHeight = LineHeight(section.headerFont);
+                    List<string> lines = WrapText(section.noticeText, section.noticeFont, textWidth);
+                    int lineHeight = LineHeight(section.noticeFont);
 
                     Placement box = new Placement();
                     box.isBox = true;
@@ -748,7 +746,7 @@ namespace App
                     box.fillColor = section.fillColor;
                     box.borderColor = section.lineColor;
                     box.textColor = section.labelColor;
-                    box.font = section.headerFont;
+                    box.font = section.noticeFont;
                     box.paddingX = padX;
                     box.paddingY = padY;
                     if (placements != null)
