@@ -51,14 +51,14 @@ internal sealed class LookupPanel : UserControl {
   private Boolean isShowingDetail;
   private Int32 renderedWidth = -1;
 
-  internal LookupPanel(ApiClient ownerForm): this(ownerForm, null) { }
+  internal LookupPanel(ApiClient client): this(client, null) { }
 
-  internal LookupPanel(ApiClient ownerForm, SessionClient cliNovel) {
+  internal LookupPanel(ApiClient client, SessionClient session) {
     // A lookup client is required; the session client may be null, in which case searches skip the
     // session refresh.
-    if (ownerForm == null) throw new ArgumentNullException(StringDecoder.Fk());
-    apiClient = ownerForm;
-    sessionClient = cliNovel;
+    if (client == null) throw new ArgumentNullException(StringDecoder.Fk());
+    apiClient = client;
+    sessionClient = session;
 
     Dock = DockStyle.Fill;
     BackColor = PageBackColor;
