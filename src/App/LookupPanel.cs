@@ -166,7 +166,7 @@ internal sealed class LookupPanel : UserControl {
   }
 
   private Int32 Scale(Int32 size) {
-    return DpiHelper.ScaleValue(this, (Single)size);
+    return DpiHelper.ScaleValue(this, size);
   }
 
   private void ApplyResponsiveFonts() {
@@ -315,8 +315,7 @@ internal sealed class LookupPanel : UserControl {
       }
       statusLabel.Text = StringDecoder.mc();
       try {
-        Dictionary<String, Object> v = await apiClient.SearchAsync(query, 1);
-        Dictionary<String, Object> data = v;
+        Dictionary<String, Object> data = await apiClient.SearchAsync(query, 1);
         // Both the backing list and the ListBox are cleared and refilled together, because drawing
         // and opening use the ListBox index to read from the backing list, and the two must stay
         // the same length and order.
@@ -357,8 +356,7 @@ internal sealed class LookupPanel : UserControl {
     SetBusy(true);
     statusLabel.Text = StringDecoder.mg();
     try {
-      Dictionary<String, Object> v = await apiClient.LookupAsync(url);
-      currentDetail = v;
+      currentDetail = await apiClient.LookupAsync(url);
       // The resolved content belongs to the previous entry, so it is dropped together with it.
       resolvedDetail = null;
       ShowDetailPage();

@@ -102,7 +102,7 @@ internal sealed class SearchPanel : UserControl
 
   internal string InitError { get { return _initError; } }
 
-  private int Pad(int value) { return DpiHelper.ScaleValue(this, (float)value); }
+  private int Pad(int value) { return DpiHelper.ScaleValue(this, value); }
 
   private void BuildUi()
   {
@@ -846,8 +846,7 @@ internal sealed class SearchPanel : UserControl
 
   private int CardWidthForPanel()
   {
-    int available = Math.Max(Pad(200), _listPanel.ClientSize.Width - Pad(20));
-    return available;
+    return Math.Max(Pad(200), _listPanel.ClientSize.Width - Pad(20));
   }
 
   private void UpdateCardWidths()
