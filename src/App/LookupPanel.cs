@@ -240,13 +240,13 @@ internal sealed class LookupPanel : UserControl {
   private void LayoutDetailToolbar() {
     Int32 pageWidth = Math.Max(Scale(220), detailPage.ClientSize.Width);
     Int32 contentWidth = Math.Max(Scale(160), pageWidth - Scale(PageMargin) * 2);
-    Int32 x = Scale(PageMargin);
+    Int32 y = Scale(PageMargin);
     // The toolbar row height follows the button font, with at least 34 scaled pixels so the
     // buttons stay large enough to click.
     Int32 height = Math.Max(Scale(34), TextRenderer.MeasureText(backButton.Text, backButton.Font, Size.Empty, TextFormatFlags.NoPadding).Height + Scale(12));
 
     Int32 buttonWidth = Math.Max(Scale(84), MeasureString(backButton.Text, backButton.Font) + Scale(24));
-    backButton.SetBounds(Scale(PageMargin), x, buttonWidth, height);
+    backButton.SetBounds(Scale(PageMargin), y, buttonWidth, height);
 
     Boolean localDetail = IsLocalResolvedDetail();
     // The description button's state is refreshed on each layout, because a new entry can change
@@ -255,30 +255,30 @@ internal sealed class LookupPanel : UserControl {
 
     Int32 nextX = backButton.Right + Scale(8);
     Int32 descWidth = Math.Max(Scale(130), MeasureString(descriptionButton.Text, descriptionButton.Font) + Scale(24));
-    descriptionButton.SetBounds(nextX, x, descWidth, height);
+    descriptionButton.SetBounds(nextX, y, descWidth, height);
     nextX = descriptionButton.Right + Scale(8);
 
-    Int32 copyRichWidth = Math.Max(Scale(112), MeasureString(copyTextButton.Text, copyTextButton.Font) + Scale(22));
-    copyTextButton.SetBounds(nextX, x, copyRichWidth, height);
+    Int32 copyTextWidth = Math.Max(Scale(112), MeasureString(copyTextButton.Text, copyTextButton.Font) + Scale(22));
+    copyTextButton.SetBounds(nextX, y, copyTextWidth, height);
     nextX = copyTextButton.Right + Scale(8);
 
-    Int32 copyTextWidth = Math.Max(Scale(100), MeasureString(copyRichButton.Text, copyRichButton.Font) + Scale(22));
-    copyRichButton.SetBounds(nextX, x, copyTextWidth, height);
+    Int32 copyRichWidth = Math.Max(Scale(100), MeasureString(copyRichButton.Text, copyRichButton.Font) + Scale(22));
+    copyRichButton.SetBounds(nextX, y, copyRichWidth, height);
 
-    x = backButton.Bottom + Scale(8);
-    detailTitleLabel.SetBounds(Scale(PageMargin), x, contentWidth, Math.Max(Scale(26), detailTitleLabel.PreferredHeight));
-    x = detailTitleLabel.Bottom + Scale(2);
+    y = backButton.Bottom + Scale(8);
+    detailTitleLabel.SetBounds(Scale(PageMargin), y, contentWidth, Math.Max(Scale(26), detailTitleLabel.PreferredHeight));
+    y = detailTitleLabel.Bottom + Scale(2);
     detailNoticeLabel.Visible = !localDetail;
     // The notice line takes up space only when it is shown; otherwise the toolbar ends directly
     // below the title.
     if (!localDetail && currentDetail != null) {
       detailNoticeLabel.Text = GetBoolValue(currentDetail, StringDecoder.jj()) ? StringDecoder.jk() : StringDecoder.jK();
-      detailNoticeLabel.SetBounds(Scale(PageMargin), x, contentWidth, MeasureTextHeight(detailNoticeLabel.Text, detailNoticeLabel.Font, contentWidth) + Scale(4));
-      x = detailNoticeLabel.Bottom;
+      detailNoticeLabel.SetBounds(Scale(PageMargin), y, contentWidth, MeasureTextHeight(detailNoticeLabel.Text, detailNoticeLabel.Font, contentWidth) + Scale(4));
+      y = detailNoticeLabel.Bottom;
     }
     // The toolbar height follows its last visible row, and the content panel is placed right under
     // it, taking the remaining height with a minimum of 40 scaled pixels.
-    detailToolbar.SetBounds(0, 0, pageWidth, x + Scale(6));
+    detailToolbar.SetBounds(0, 0, pageWidth, y + Scale(6));
     detailContent.SetBounds(0, detailToolbar.Bottom, pageWidth, Math.Max(Scale(40), detailPage.ClientSize.Height - detailToolbar.Bottom));
   }
 
@@ -401,7 +401,7 @@ internal sealed class LookupPanel : UserControl {
       // Passing true keeps the data on the clipboard after this process exits.
       Clipboard.SetDataObject(data, true);
       // The count shown here comes from the resolved content, not from the entry summary.
-      statusLabel.Text = StringDecoder.mi() + GetIntValue(resolvedDetail).ToString(CultureInfo.InvariantCulture) + StringDecoder.mJ();
+      statusLabel.Text = StringDecoder.mi() + CountMethods(resolvedDetail).ToString(CultureInfo.InvariantCulture) + StringDecoder.mJ();
     } catch (Exception ex) {
       statusLabel.Text = StringDecoder.jt() + ex.Message;
     } finally {
@@ -495,10 +495,10 @@ internal sealed class LookupPanel : UserControl {
       if (value != null) executionTypes.Add(Convert.ToString(value));
     }
     if (executionTypes.Count > 0) {
-      Int32 authCode = (Int32)GetDoubleValue(currentDetail, StringDecoder.jP());
+      Int32 count = (Int32)GetDoubleValue(currentDetail, StringDecoder.jP());
       // A positive count from the entry is used as given; otherwise the title falls back to the
       // number of listed types.
-      String title = StringDecoder.jp() + (authCode > 0 ? authCode : executionTypes.Count).ToString(CultureInfo.InvariantCulture) + StringDecoder.GetString136();
+      String title = StringDecoder.jp() + (count > 0 ? count : executionTypes.Count).ToString(CultureInfo.InvariantCulture) + StringDecoder.GetString136();
       List<KeyValuePair<String, String>> items = new List<KeyValuePair<String, String>>();
       foreach (String value in executionTypes) items.Add(new KeyValuePair<String, String>(StringDecoder.GetString254(), StringDecoder.jQ() + value));
       y = AddSection(title, items, contentWidth, y);
@@ -582,7 +582,7 @@ internal sealed class LookupPanel : UserControl {
   /// Counts the listed methods whose status string differs from one specific value; a missing list
   /// gives 0.
   /// </summary>
-  private static Int32 GetIntValue(Dictionary<String, Object> value) {
+  private static Int32 CountMethods(Dictionary<String, Object> value) {
     Int32 count = 0;
     foreach (Dictionary<String, Object> method in GetObjectList(value, StringDecoder.FG())) {
       if (GetStringValue(method, StringDecoder.hP()) != StringDecoder.jr()) count++;
