@@ -33,8 +33,8 @@ internal sealed class SearchPanel : UserControl
 
   private readonly DocumentSearcher _host;
   private readonly HazardCatalog _catalog;
-  private readonly SessionClient _options;
-  private readonly ApiClient _services;
+  private readonly SessionClient _session;
+  private readonly ApiClient _client;
   private readonly Label _catalogLabel = new Label();
   private readonly Label _briefTitleLabel = new Label();
   private readonly Label _briefCountsLabel = new Label();
@@ -73,11 +73,11 @@ internal sealed class SearchPanel : UserControl
   {
   }
 
-  internal SearchPanel(DocumentSearcher host, SessionClient options, ApiClient services)
+  internal SearchPanel(DocumentSearcher host, SessionClient session, ApiClient client)
   {
     _host = host;
-    _options = options;
-    _services = services;
+    _session = session;
+    _client = client;
     Dock = DockStyle.Fill;
     BackColor = SurfaceBackground;
     Font = new Font(StringDecoder.GetString36(), 9F);
@@ -1174,7 +1174,7 @@ internal sealed class SearchPanel : UserControl
 
   internal RecordEditorForm CreateEditor(RecordCard card)
   {
-    return new RecordEditorForm(this, card == null ? null : card.GetRecord(), _catalog, _options, _services);
+    return new RecordEditorForm(this, card == null ? null : card.GetRecord(), _catalog, _session, _client);
   }
 
   internal void EditEntry(RecordCard card)
@@ -1252,8 +1252,8 @@ internal sealed class SearchPanel : UserControl
 
   internal HazardCatalog Lexicon { get { return _catalog; } }
 
-  internal SessionClient Options { get { return _options; } }
+  internal SessionClient Session { get { return _session; } }
 
-  internal ApiClient Services { get { return _services; } }
+  internal ApiClient Client { get { return _client; } }
 }
 }
