@@ -412,7 +412,7 @@ internal sealed class SearchPanel : UserControl
 
       // The counts, coverage bar and filters show only for a current report. When the report is
       // stale they shrink to zero height and the stale warning shows in their place.
-      bool hasResult = _lastBuild != null && !IsBusy();
+      bool hasResult = _lastBuild != null && !IsStale();
       _countsSummaryLabel.Visible = hasResult;
       _coverageBar.Visible = hasResult;
       _filterPanel.Visible = hasResult;
@@ -434,7 +434,7 @@ internal sealed class SearchPanel : UserControl
         _filterPanel.SetBounds(Pad(12), y, innerWidth, 0);
       }
 
-      _staleLabel.Visible = _lastBuild != null && IsBusy();
+      _staleLabel.Visible = _lastBuild != null && IsStale();
       if (_staleLabel.Visible)
       {
         _staleLabel.SetBounds(Pad(12), y, innerWidth, MeasureTextHeight(_staleLabel.Text, _staleLabel.Font, innerWidth) + Pad(10));
@@ -519,7 +519,7 @@ internal sealed class SearchPanel : UserControl
     SetStatus(message, MutedTextColor);
   }
 
-  private bool IsBusy()
+  private bool IsStale()
   {
     // Stale means a report exists but the brief has changed since it was built. With no report the
     // panel is never stale, so the first parse is never blocked.
@@ -534,7 +534,7 @@ internal sealed class SearchPanel : UserControl
     UpdateBriefCounts();
     // Once stale, the preview no longer matches the brief, so it is cleared rather than left
     // showing an outdated package.
-    if (_lastBuild != null && IsBusy())
+    if (_lastBuild != null && IsStale())
     {
       _previewSource = string.Empty;
       _previewBox.Text = string.Empty;
@@ -943,7 +943,7 @@ internal sealed class SearchPanel : UserControl
     }
     // Decisions are refused on a stale report, because the page bodies they would be stored under
     // may no longer match the brief.
-    if (IsBusy())
+    if (IsStale())
     {
       SetStatus(StringDecoder.GetString237(), WarningColor);
       return;
@@ -1030,7 +1030,7 @@ internal sealed class SearchPanel : UserControl
       SetStatus(StringDecoder.GetString243(), WarningColor);
       return;
     }
-    if (IsBusy())
+    if (IsStale())
     {
       SetStatus(StringDecoder.GetString244(), WarningColor);
       return;
@@ -1067,7 +1067,7 @@ internal sealed class SearchPanel : UserControl
       SetStatus(StringDecoder.GetString243(), WarningColor);
       return;
     }
-    if (IsBusy())
+    if (IsStale())
     {
       SetStatus(StringDecoder.GetString248(), WarningColor);
       return;
@@ -1183,7 +1183,7 @@ internal sealed class SearchPanel : UserControl
     {
       return;
     }
-    if (IsBusy())
+    if (IsStale())
     {
       SetStatus(StringDecoder.GetString265(), WarningColor);
       return;
