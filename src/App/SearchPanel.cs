@@ -57,7 +57,7 @@ internal sealed class SearchPanel : UserControl
   private readonly Button _writePackageButton = new Button();
   private readonly List<Button> _actionButtons = new List<Button>();
   private readonly List<Button> _menuButtons = new List<Button>();
-  private readonly Dictionary<string, string> _overrides = new Dictionary<string, string>(StringComparer.Ordinal);
+  private readonly Dictionary<string, string> _decisions = new Dictionary<string, string>(StringComparer.Ordinal);
   private readonly Dictionary<string, SiteConfig> _choices = new Dictionary<string, SiteConfig>(StringComparer.Ordinal);
   private string _initError = string.Empty;
   private Catalog _lastBuild;
@@ -579,7 +579,7 @@ internal sealed class SearchPanel : UserControl
     string stored;
     // An explicit decision stored for the page body wins over the computed state. An empty stored
     // value counts as no decision.
-    if (_overrides.TryGetValue(page.Body, out stored) && !String.IsNullOrEmpty(stored))
+    if (_decisions.TryGetValue(page.Body, out stored) && !String.IsNullOrEmpty(stored))
     {
       return stored;
     }
@@ -599,7 +599,7 @@ internal sealed class SearchPanel : UserControl
       return false;
     }
     string value;
-    return _overrides.TryGetValue(key, out value) && !String.IsNullOrEmpty(value);
+    return _decisions.TryGetValue(key, out value) && !String.IsNullOrEmpty(value);
   }
 
   private void ReparseBrief()
@@ -617,7 +617,7 @@ internal sealed class SearchPanel : UserControl
     }
     // A fresh parse throws away all decisions and editor choices, because they are keyed by page
     // body, and bodies from the old brief may not exist in the new report.
-    _overrides.Clear();
+    _decisions.Clear();
     _choices.Clear();
     // Stamping the revision straight after the build marks this report as current for the brief
     // text as it is now.
@@ -951,11 +951,11 @@ internal sealed class SearchPanel : UserControl
     if (String.IsNullOrEmpty(value))
     {
       // A null or empty value removes the decision, so the page goes back to its computed state.
-      _overrides.Remove(page.Body);
+      _decisions.Remove(page.Body);
     }
     else
     {
-      _overrides[page.Body] = value;
+      _decisions[page.Body] = value;
     }
     // Any change to decisions makes an existing preview outdated, so the preview is cleared before
     // the refresh.
@@ -999,7 +999,7 @@ internal sealed class SearchPanel : UserControl
   private List<string> CollectForcedIds()
   {
     List<string> ids = new List<string>();
-    foreach (KeyValuePair<string, string> pair in _overrides)
+    foreach (KeyValuePair<string, string> pair in _decisions)
     {
       // Only pages whose stored decision equals this particular value are passed to the resolver
       // as forced ids.
@@ -1017,7 +1017,7 @@ internal sealed class SearchPanel : UserControl
     _lastBuildRevision = _revision;
     if (resetDecisions)
     {
-      _overrides.Clear();
+      _decisions.Clear();
       _choices.Clear();
     }
     RefreshAll();
@@ -1041,7 +1041,7 @@ internal sealed class SearchPanel : UserControl
       // Only pages still undecided are changed. Decisions the user already made are left alone.
       if (EntryStateOf(page) == StringDecoder.GetString223())
       {
-        _overrides[page.Body] = StringDecoder.GetString31();
+        _decisions[page.Body] = StringDecoder.GetString31();
         count++;
       }
     }
@@ -1158,7 +1158,7 @@ internal sealed class SearchPanel : UserControl
     _lastBuild = null;
     // Resetting the revision marker to -1 means no report is held, so the panel is not stale.
     _lastBuildRevision = -1;
-    _overrides.Clear();
+    _decisions.Clear();
     _choices.Clear();
     _previewSource = string.Empty;
     // Clearing the brief raises TextChanged, which moves the revision forward. Since _lastBuild is
