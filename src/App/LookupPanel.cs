@@ -532,7 +532,7 @@ internal sealed class LookupPanel : UserControl {
 
   private Int32 AddSection(String title, List<KeyValuePair<String, String>> items, Int32 contentWidth, Int32 y) {
     Panel card = new Panel();
-    card.BackColor = Color.White;
+    card.BackColor = CardBackColor;
     card.BorderStyle = BorderStyle.FixedSingle;
 
     Int32 innerX = Scale(11);
@@ -542,7 +542,7 @@ internal sealed class LookupPanel : UserControl {
     if (!String.IsNullOrEmpty(title)) {
       Label titleLabel = new Label();
       titleLabel.AutoSize = false;
-      titleLabel.ForeColor = Color.FromArgb(24, 49, 78);
+      titleLabel.ForeColor = TextColor;
       titleLabel.Font = sectionTitleFont;
       titleLabel.Text = title;
       titleLabel.SetBounds(innerX, innerY, innerWidth, MeasureTextHeight(titleLabel.Text, titleLabel.Font, innerWidth) + Scale(2));
@@ -555,7 +555,7 @@ internal sealed class LookupPanel : UserControl {
         Label keyLabel = new Label();
         keyLabel.AutoSize = false;
         keyLabel.Font = Font;
-        keyLabel.ForeColor = Color.FromArgb(21, 101, 204);
+        keyLabel.ForeColor = AccentColor;
         keyLabel.Text = item.Key;
         keyLabel.SetBounds(innerX, innerY, innerWidth, MeasureTextHeight(keyLabel.Text, keyLabel.Font, innerWidth) + Scale(2));
         card.Controls.Add(keyLabel);
@@ -564,7 +564,7 @@ internal sealed class LookupPanel : UserControl {
       Label valueLabel = new Label();
       valueLabel.AutoSize = false;
       valueLabel.Font = Font;
-      valueLabel.ForeColor = Color.FromArgb(24, 49, 78);
+      valueLabel.ForeColor = TextColor;
       valueLabel.Text = String.Join(StringDecoder.GetString32(), SplitDelimited(item.Value).ToArray());
       valueLabel.SetBounds(innerX, innerY, innerWidth, MeasureTextHeight(valueLabel.Text, valueLabel.Font, innerWidth) + Scale(2));
       card.Controls.Add(valueLabel);
@@ -625,8 +625,8 @@ internal sealed class LookupPanel : UserControl {
       e.Graphics.DrawRectangle(borderPen, bounds.X, bounds.Y, bounds.Width - 1, bounds.Height - 1);
     }
 
-    String sentenceText = GetStringValue(item, StringDecoder.GetString301());
-    if (sentenceText.Length == 0) sentenceText = GetStringValue(item, StringDecoder.jL());
+    String title = GetStringValue(item, StringDecoder.GetString301());
+    if (title.Length == 0) title = GetStringValue(item, StringDecoder.jL());
     String description = GetStringValue(item, StringDecoder.jU());
     String appearCount = GetStringValue(item, StringDecoder.ju());
     String tags = GetStringValue(item, StringDecoder.jV());
@@ -648,10 +648,10 @@ internal sealed class LookupPanel : UserControl {
 
     // The title stops short of the badge column, so long titles get an ellipsis instead of running
     // under the badge.
-    Rectangle sentenceRect = new Rectangle(bounds.X + Scale(11), bounds.Y + itemPadding, Math.Max(Scale(60), bounds.Width - badgeWidth - Scale(22)), itemTitleHeight);
-    TextRenderer.DrawText(e.Graphics, sentenceText, itemTitleFont, sentenceRect, TextColor, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+    Rectangle titleRect = new Rectangle(bounds.X + Scale(11), bounds.Y + itemPadding, Math.Max(Scale(60), bounds.Width - badgeWidth - Scale(22)), itemTitleHeight);
+    TextRenderer.DrawText(e.Graphics, title, itemTitleFont, titleRect, TextColor, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
 
-    Rectangle subtitleRect = new Rectangle(bounds.X + Scale(11), sentenceRect.Bottom, Math.Max(Scale(60), bounds.Width - Scale(22)), itemSubtitleHeight);
+    Rectangle subtitleRect = new Rectangle(bounds.X + Scale(11), titleRect.Bottom, Math.Max(Scale(60), bounds.Width - Scale(22)), itemSubtitleHeight);
     TextRenderer.DrawText(e.Graphics, subtitle.ToString(), Font, subtitleRect, MutedTextColor, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
 
     Rectangle badgeRect = new Rectangle(bounds.Right - badgeWidth - Scale(9), bounds.Y + itemPadding + Scale(1), badgeWidth, itemSubtitleHeight);
