@@ -9,7 +9,7 @@ namespace App
 internal sealed class SearchPanel : UserControl
 {
   private const int BasePadding = 12;
-  private const float BaseFontSize = 11.25F;
+  private const float MinimumFontPixels = 11.25F;
   private static readonly Color SurfaceBackground = Color.FromArgb(244, 248, 253);
   private static readonly Color CardBackground = Color.White;
   private static readonly Color TextColor = Color.FromArgb(24, 49, 78);
@@ -318,14 +318,14 @@ internal sealed class SearchPanel : UserControl
       // For point-sized fonts the size is turned into pixels (96/72) and checked against the
       // 11.25px floor. A size below that returns 8.4375pt, which is 11.25px. For example, 8pt
       // gives about 10.67px, so it becomes 8.4375pt.
-      if (scaledSize * 96F / 72F < BaseFontSize)
+      if (scaledSize * 96F / 72F < MinimumFontPixels)
       {
         return 8.4375F;
       }
     }
-    else if (source.Unit == GraphicsUnit.Pixel && scaledSize < BaseFontSize)
+    else if (source.Unit == GraphicsUnit.Pixel && scaledSize < MinimumFontPixels)
     {
-      return BaseFontSize;
+      return MinimumFontPixels;
     }
     return scaledSize;
   }
@@ -814,7 +814,7 @@ internal sealed class SearchPanel : UserControl
       foreach (PageRecord page in _lastBuild.Pages)
       {
         string baseState = EntryStateOf(page);
-        if (StatementVisible(page, baseState))
+        if (PageVisible(page, baseState))
         {
           List<NameRecord> matches;
           // Matches are indexed by name suffix and looked up by page body, with null treated as an
@@ -868,7 +868,7 @@ internal sealed class SearchPanel : UserControl
     }
   }
 
-  private bool StatementVisible(PageRecord page, string baseState)
+  private bool PageVisible(PageRecord page, string baseState)
   {
     if (_filter == StringDecoder.GetString205())
     {
