@@ -102,7 +102,7 @@ internal sealed class SearchPanel : UserControl
 
   internal string InitError { get { return _initError; } }
 
-  private int Pad(int value) { return DpiHelper.ScaleValue(this, value); }
+  private int Scale(int value) { return DpiHelper.ScaleValue(this, value); }
 
   private void BuildUi()
   {
@@ -267,7 +267,7 @@ internal sealed class SearchPanel : UserControl
     button.FlatAppearance.MouseOverBackColor = ActiveBackground;
     button.Cursor = Cursors.Hand;
     button.AutoSize = false;
-    button.Margin = new Padding(0, 0, Pad(4), Pad(4));
+    button.Margin = new Padding(0, 0, Scale(4), Scale(4));
     _actionButtons.Add(button);
     return button;
   }
@@ -334,7 +334,7 @@ internal sealed class SearchPanel : UserControl
   {
     // Button height is at least 22 scaled pixels and otherwise one line of text plus padding, so
     // large fonts do not clip.
-    int height = Math.Max(Pad(22), MeasureTextHeight(StringDecoder.GetString8(), Font, 400) + Pad(8));
+    int height = Math.Max(Scale(22), MeasureTextHeight(StringDecoder.GetString8(), Font, 400) + Scale(8));
     foreach (Button button in _menuButtons)
     {
       SizeButton(button, height);
@@ -354,7 +354,7 @@ internal sealed class SearchPanel : UserControl
   private void SizeButton(Button button, int height)
   {
     button.Height = height;
-    button.Width = TextRenderer.MeasureText(button.Text, button.Font).Width + Pad(16);
+    button.Width = TextRenderer.MeasureText(button.Text, button.Font).Width + Scale(16);
   }
 
   protected override void OnFontChanged(EventArgs e)
@@ -365,7 +365,7 @@ internal sealed class SearchPanel : UserControl
 
   private int MeasureButtonHeight()
   {
-    return Math.Max(Pad(28), MeasureTextHeight(StringDecoder.GetString8(), _parseButton.Font, 400) + Pad(14));
+    return Math.Max(Scale(28), MeasureTextHeight(StringDecoder.GetString8(), _parseButton.Font, 400) + Scale(14));
   }
 
   private void LayoutUi()
@@ -381,34 +381,34 @@ internal sealed class SearchPanel : UserControl
     _layoutInProgress = true;
     try
     {
-      int width = Math.Max(Pad(240), ClientSize.Width);
-      int innerWidth = Math.Max(Pad(160), width - Pad(12) * 2);
-      int y = Pad(12);
+      int width = Math.Max(Scale(240), ClientSize.Width);
+      int innerWidth = Math.Max(Scale(160), width - Scale(12) * 2);
+      int y = Scale(12);
       int actionHeight = MeasureButtonHeight();
-      int gap = Pad(6);
+      int gap = Scale(6);
 
-      _catalogLabel.SetBounds(Pad(12), y, innerWidth, MeasureTextHeight(_catalogLabel.Text, _catalogLabel.Font, innerWidth) + Pad(10));
-      y = _catalogLabel.Bottom + Pad(6);
+      _catalogLabel.SetBounds(Scale(12), y, innerWidth, MeasureTextHeight(_catalogLabel.Text, _catalogLabel.Font, innerWidth) + Scale(10));
+      y = _catalogLabel.Bottom + Scale(6);
 
-      int inset = Pad(8);
-      _briefTitleLabel.SetBounds(Pad(12) + inset, y + inset, innerWidth / 2, MeasureTextHeight(StringDecoder.GetString8(), _briefTitleLabel.Font, 400) + Pad(2));
-      _briefCountsLabel.SetBounds(Pad(12) + innerWidth / 2 - inset, y + inset + Pad(2), innerWidth / 2 - inset * 2, MeasureTextHeight(StringDecoder.GetString8(), _briefCountsLabel.Font, 400) + Pad(2));
+      int inset = Scale(8);
+      _briefTitleLabel.SetBounds(Scale(12) + inset, y + inset, innerWidth / 2, MeasureTextHeight(StringDecoder.GetString8(), _briefTitleLabel.Font, 400) + Scale(2));
+      _briefCountsLabel.SetBounds(Scale(12) + innerWidth / 2 - inset, y + inset + Scale(2), innerWidth / 2 - inset * 2, MeasureTextHeight(StringDecoder.GetString8(), _briefCountsLabel.Font, 400) + Scale(2));
       int headerBottom = Math.Max(_briefTitleLabel.Bottom, _briefCountsLabel.Bottom);
 
-      int briefHeight = Math.Max(Pad(76), MeasureTextHeight(StringDecoder.GetString8(), _briefBox.Font, 400) * 5 + Pad(10));
-      _briefBox.SetBounds(Pad(12) + inset, headerBottom + Pad(6), innerWidth - inset * 2, briefHeight);
+      int briefHeight = Math.Max(Scale(76), MeasureTextHeight(StringDecoder.GetString8(), _briefBox.Font, 400) * 5 + Scale(10));
+      _briefBox.SetBounds(Scale(12) + inset, headerBottom + Scale(6), innerWidth - inset * 2, briefHeight);
 
-      _addMenuPanel.SetBounds(Pad(12) + inset, _briefBox.Bottom + Pad(6), innerWidth - inset * 2, _addMenuPanel.PreferredSize.Height);
+      _addMenuPanel.SetBounds(Scale(12) + inset, _briefBox.Bottom + Scale(6), innerWidth - inset * 2, _addMenuPanel.PreferredSize.Height);
       int addMenuBottom = _addMenuPanel.Bottom + inset;
-      y = addMenuBottom + Pad(6);
-      _parseButton.SetBounds(Pad(12), y, innerWidth, actionHeight);
-      y = _parseButton.Bottom + Pad(6);
+      y = addMenuBottom + Scale(6);
+      _parseButton.SetBounds(Scale(12), y, innerWidth, actionHeight);
+      y = _parseButton.Bottom + Scale(6);
 
-      _statusLabel.SetBounds(Pad(12), y, innerWidth, MeasureTextHeight(_statusLabel.Text, _statusLabel.Font, innerWidth) + Pad(4));
-      y = _statusLabel.Bottom + Pad(2);
+      _statusLabel.SetBounds(Scale(12), y, innerWidth, MeasureTextHeight(_statusLabel.Text, _statusLabel.Font, innerWidth) + Scale(4));
+      y = _statusLabel.Bottom + Scale(2);
 
-      _summaryLabel.SetBounds(Pad(12), y, innerWidth, MeasureTextHeight(_summaryLabel.Text, _summaryLabel.Font, innerWidth) + Pad(4));
-      y = _summaryLabel.Bottom + Pad(4);
+      _summaryLabel.SetBounds(Scale(12), y, innerWidth, MeasureTextHeight(_summaryLabel.Text, _summaryLabel.Font, innerWidth) + Scale(4));
+      y = _summaryLabel.Bottom + Scale(4);
 
       // The counts, coverage bar and filters show only for a current report. When the report is
       // stale they shrink to zero height and the stale warning shows in their place.
@@ -418,40 +418,40 @@ internal sealed class SearchPanel : UserControl
       _filterPanel.Visible = hasResult;
       if (hasResult)
       {
-        _countsSummaryLabel.SetBounds(Pad(12), y, innerWidth, MeasureTextHeight(_countsSummaryLabel.Text, _countsSummaryLabel.Font, innerWidth) + Pad(2));
-        y = _countsSummaryLabel.Bottom + Pad(2);
+        _countsSummaryLabel.SetBounds(Scale(12), y, innerWidth, MeasureTextHeight(_countsSummaryLabel.Text, _countsSummaryLabel.Font, innerWidth) + Scale(2));
+        y = _countsSummaryLabel.Bottom + Scale(2);
 
-        _coverageBar.SetBounds(Pad(12), y, innerWidth, Pad(6));
-        y = _coverageBar.Bottom + Pad(6);
+        _coverageBar.SetBounds(Scale(12), y, innerWidth, Scale(6));
+        y = _coverageBar.Bottom + Scale(6);
 
-        _filterPanel.SetBounds(Pad(12), y, innerWidth, _filterPanel.PreferredSize.Height);
-        y = _filterPanel.Bottom + Pad(4);
+        _filterPanel.SetBounds(Scale(12), y, innerWidth, _filterPanel.PreferredSize.Height);
+        y = _filterPanel.Bottom + Scale(4);
       }
       else
       {
-        _countsSummaryLabel.SetBounds(Pad(12), y, innerWidth, 0);
-        _coverageBar.SetBounds(Pad(12), y, innerWidth, 0);
-        _filterPanel.SetBounds(Pad(12), y, innerWidth, 0);
+        _countsSummaryLabel.SetBounds(Scale(12), y, innerWidth, 0);
+        _coverageBar.SetBounds(Scale(12), y, innerWidth, 0);
+        _filterPanel.SetBounds(Scale(12), y, innerWidth, 0);
       }
 
       _staleLabel.Visible = _lastBuild != null && IsStale();
       if (_staleLabel.Visible)
       {
-        _staleLabel.SetBounds(Pad(12), y, innerWidth, MeasureTextHeight(_staleLabel.Text, _staleLabel.Font, innerWidth) + Pad(10));
-        y = _staleLabel.Bottom + Pad(6);
+        _staleLabel.SetBounds(Scale(12), y, innerWidth, MeasureTextHeight(_staleLabel.Text, _staleLabel.Font, innerWidth) + Scale(10));
+        y = _staleLabel.Bottom + Scale(6);
       }
 
-      int lineHeight = Math.Max(Pad(14), MeasureTextHeight(StringDecoder.GetString8(), _previewBox.Font, 400));
-      int previewLabelHeight = MeasureTextHeight(_previewTitleLabel.Text, _previewTitleLabel.Font, innerWidth) + Pad(4);
-      int minPreviewHeight = Math.Max(Pad(80), lineHeight * 5 + Pad(10));
+      int lineHeight = Math.Max(Scale(14), MeasureTextHeight(StringDecoder.GetString8(), _previewBox.Font, 400));
+      int previewLabelHeight = MeasureTextHeight(_previewTitleLabel.Text, _previewTitleLabel.Font, innerWidth) + Scale(4);
+      int minPreviewHeight = Math.Max(Scale(80), lineHeight * 5 + Scale(10));
       // The list is always at least two cards tall, measured from the first page, or from an empty
       // card when there is no report, plus a small gap.
-      int minListHeight = RecordCard.MeasureHeight(_lastBuild == null || _lastBuild.Pages.Count == 0 ? null : _lastBuild.Pages[0], Pad(9), innerWidth, this) * 2 + Pad(6);
-      int preferredListHeight = Math.Max(minListHeight, Pad(300));
-      int preferredPreviewHeight = Math.Max(minPreviewHeight, lineHeight * 8 + Pad(10));
+      int minListHeight = RecordCard.MeasureHeight(_lastBuild == null || _lastBuild.Pages.Count == 0 ? null : _lastBuild.Pages[0], Scale(9), innerWidth, this) * 2 + Scale(6);
+      int preferredListHeight = Math.Max(minListHeight, Scale(300));
+      int preferredPreviewHeight = Math.Max(minPreviewHeight, lineHeight * 8 + Scale(10));
       // Height taken below the list: the withhold button, the preview title, the gaps and the
       // bottom action row. The list and the preview share whatever is left.
-      int reservedHeight = Pad(6) + actionHeight + Pad(8) + previewLabelHeight + Pad(4) + Pad(6) + actionHeight + Pad(12);
+      int reservedHeight = Scale(6) + actionHeight + Scale(8) + previewLabelHeight + Scale(4) + Scale(6) + actionHeight + Scale(12);
       int availableForLists = ClientSize.Height - y - reservedHeight;
       int listHeight;
       int previewHeight;
@@ -471,23 +471,23 @@ internal sealed class SearchPanel : UserControl
       }
       listHeight = Math.Max(listHeight, minListHeight);
 
-      _listPanel.SetBounds(Pad(12), y, innerWidth, listHeight);
-      y = _listPanel.Bottom + Pad(6);
-      _withholdButton.SetBounds(Pad(12), y, innerWidth, actionHeight);
-      y = _withholdButton.Bottom + Pad(8);
-      _previewTitleLabel.SetBounds(Pad(12), y, innerWidth, previewLabelHeight);
-      y = _previewTitleLabel.Bottom + Pad(4);
-      _previewBox.SetBounds(Pad(12), y, innerWidth, previewHeight);
-      y = _previewBox.Bottom + Pad(6);
+      _listPanel.SetBounds(Scale(12), y, innerWidth, listHeight);
+      y = _listPanel.Bottom + Scale(6);
+      _withholdButton.SetBounds(Scale(12), y, innerWidth, actionHeight);
+      y = _withholdButton.Bottom + Scale(8);
+      _previewTitleLabel.SetBounds(Scale(12), y, innerWidth, previewLabelHeight);
+      y = _previewTitleLabel.Bottom + Scale(4);
+      _previewBox.SetBounds(Scale(12), y, innerWidth, previewHeight);
+      y = _previewBox.Bottom + Scale(6);
 
-      int buttonWidth = Math.Max(Pad(60), (innerWidth - gap * 2) / 3);
-      _buildPackageButton.SetBounds(Pad(12), y, buttonWidth, actionHeight);
+      int buttonWidth = Math.Max(Scale(60), (innerWidth - gap * 2) / 3);
+      _buildPackageButton.SetBounds(Scale(12), y, buttonWidth, actionHeight);
       _copyPreviewButton.SetBounds(_buildPackageButton.Right + gap, y, buttonWidth, actionHeight);
       _writePackageButton.SetBounds(_copyPreviewButton.Right + gap, y, buttonWidth, actionHeight);
 
       // The scroll extent follows the last laid-out control, so a short pane still scrolls down to
       // the package buttons.
-      AutoScrollMinSize = new Size(0, _writePackageButton.Bottom + Pad(12));
+      AutoScrollMinSize = new Size(0, _writePackageButton.Bottom + Scale(12));
     }
     finally
     {
@@ -500,7 +500,7 @@ internal sealed class SearchPanel : UserControl
   {
     if (font == null)
     {
-      return Pad(18);
+      return Scale(18);
     }
 
     int wrapWidth = Math.Max(40, width);
@@ -773,10 +773,10 @@ internal sealed class SearchPanel : UserControl
         button.ForeColor = active ? PrimaryColor : MutedTextColor;
         button.FlatAppearance.BorderColor = active ? PrimaryColor : BorderColor;
         button.Cursor = Cursors.Hand;
-        button.Margin = new Padding(0, 0, Pad(4), Pad(4));
+        button.Margin = new Padding(0, 0, Scale(4), Scale(4));
         button.Font = FontWithSize(Font, 0.9F, FontStyle.Regular);
-        button.Height = Math.Max(Pad(22), MeasureTextHeight(StringDecoder.GetString8(), button.Font, 400) + Pad(8));
-        button.Width = TextRenderer.MeasureText(button.Text, button.Font).Width + Pad(16);
+        button.Height = Math.Max(Scale(22), MeasureTextHeight(StringDecoder.GetString8(), button.Font, 400) + Scale(8));
+        button.Width = TextRenderer.MeasureText(button.Text, button.Font).Width + Scale(16);
         button.Click += delegate(object sender, EventArgs e) {
           _filter = currentFilter;
           RebuildFilterButtons();
@@ -834,7 +834,7 @@ internal sealed class SearchPanel : UserControl
         empty.AutoSize = false;
         empty.ForeColor = MutedTextColor;
         empty.Text = StringDecoder.GetString236();
-        empty.SetBounds(0, Pad(6), cardWidth, MeasureTextHeight(empty.Text, Font, cardWidth) + Pad(8));
+        empty.SetBounds(0, Scale(6), cardWidth, MeasureTextHeight(empty.Text, Font, cardWidth) + Scale(8));
         _listPanel.Controls.Add(empty);
       }
     }
@@ -846,7 +846,7 @@ internal sealed class SearchPanel : UserControl
 
   private int CardWidthForPanel()
   {
-    return Math.Max(Pad(200), _listPanel.ClientSize.Width - Pad(20));
+    return Math.Max(Scale(200), _listPanel.ClientSize.Width - Scale(20));
   }
 
   private void UpdateCardWidths()
@@ -1245,7 +1245,7 @@ internal sealed class SearchPanel : UserControl
 
   internal int ScaleValue(int value)
   {
-    return Pad(value);
+    return Scale(value);
   }
 
   internal Catalog CurrentResult { get { return _lastBuild; } }
