@@ -95,7 +95,7 @@ internal sealed class LookupPanel : UserControl {
     resultList.DrawMode = DrawMode.OwnerDrawFixed;
     resultList.ItemHeight = 62;
     resultList.DrawItem += OnListDrawItem;
-    resultList.DoubleClick += OnDetailClick;
+    resultList.DoubleClick += OnListDoubleClick;
     resultList.KeyDown += OnListKeyDown;
 
     detailTitleLabel.AutoSize = false;
@@ -753,7 +753,7 @@ internal sealed class LookupPanel : UserControl {
   private async void OnSearchClick(Object sender, EventArgs e) { await PerformSearchAsync(); }
   private void OnBackClick(Object sender, EventArgs e) { ResetToSearchPage(); }
   private async void OnDescriptionClick(Object sender, EventArgs e) { await CopyResolvedAsync(); }
-  private async void OnDetailClick(Object sender, EventArgs e) { await OpenSelectedDetailAsync(); }
+  private async void OnListDoubleClick(Object sender, EventArgs e) { await OpenSelectedDetailAsync(); }
   private void OnCopyRichClick(Object sender, EventArgs e) { CopyBasicInfo(true); }
   private void OnCopyTextClick(Object sender, EventArgs e) { CopyBasicInfo(false); }
   private void OnListDrawItem(Object sender, DrawItemEventArgs e) { DrawResultItem(e); }
