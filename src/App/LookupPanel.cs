@@ -51,14 +51,14 @@ internal sealed class LookupPanel : UserControl {
   private Boolean isShowingDetail;
   private Int32 renderedWidth = -1;
 
-  internal LookupPanel(ApiClient ownerForm): this(ownerForm, null) { }
+  internal LookupPanel(ApiClient client): this(client, null) { }
 
-  internal LookupPanel(ApiClient ownerForm, SessionClient cliNovel) {
+  internal LookupPanel(ApiClient client, SessionClient session) {
     // A lookup client is required; the session client may be null, in which case searches skip the
     // session refresh.
-    if (ownerForm == null) throw new ArgumentNullException(StringDecoder.Fk());
-    apiClient = ownerForm;
-    sessionClient = cliNovel;
+    if (client == null) throw new ArgumentNullException(StringDecoder.Fk());
+    apiClient = client;
+    sessionClient = session;
 
     Dock = DockStyle.Fill;
     BackColor = PageBackColor;
@@ -95,7 +95,7 @@ internal sealed class LookupPanel : UserControl {
     resultList.DrawMode = DrawMode.OwnerDrawFixed;
     resultList.ItemHeight = 62;
     resultList.DrawItem += OnListDrawItem;
-    resultList.DoubleClick += OnDetailClick;
+    resultList.DoubleClick += OnListDoubleClick;
     resultList.KeyDown += OnListKeyDown;
 
     detailTitleLabel.AutoSize = false;
@@ -166,7 +166,7 @@ internal sealed class LookupPanel : UserControl {
   }
 
   private Int32 Scale(Int32 size) {
-    return DpiHelper.ScaleValue(this, (Single)size);
+    return DpiHelper.ScaleValue(this, size);
   }
 
   private void ApplyResponsiveFonts() {
@@ -240,13 +240,13 @@ internal sealed class LookupPanel : UserControl {
   private void LayoutDetailToolbar() {
     Int32 pageWidth = Math.Max(Scale(220), detailPage.ClientSize.Width);
     Int32 contentWidth = Math.Max(Scale(160), pageWidth - Scale(PageMargin) * 2);
-    Int32 x = Scale(PageMargin);
+    Int32 y = Scale(PageMargin);
     // The toolbar row height follows the button font, with at least 34 scaled pixels so the
     // buttons stay large enough to click.
     Int32 height = Math.Max(Scale(34), TextRenderer.MeasureText(backButton.Text, backButton.Font, Size.Empty, TextFormatFlags.NoPadding).Height + Scale(12));
 
     Int32 buttonWidth = Math.Max(Scale(84), MeasureString(backButton.Text, backButton.Font) + Scale(24));
-    backButton.SetBounds(Scale(PageMargin), x, buttonWidth, height);
+    backButton.SetBounds(Scale(PageMargin), y, buttonWidth, height);
 
     Boolean localDetail = IsLocalResolvedDetail();
     // The description button's state is refreshed on each layout, because a new entry can change
@@ -255,30 +255,30 @@ internal sealed class LookupPanel : UserControl {
 
     Int32 nextX = backButton.Right + Scale(8);
     Int32 descWidth = Math.Max(Scale(130), MeasureString(descriptionButton.Text, descriptionButton.Font) + Scale(24));
-    descriptionButton.SetBounds(nextX, x, descWidth, height);
+    descriptionButton.SetBounds(nextX, y, descWidth, height);
     nextX = descriptionButton.Right + Scale(8);
 
-    Int32 copyRichWidth = Math.Max(Scale(112), MeasureString(copyTextButton.Text, copyTextButton.Font) + Scale(22));
-    copyTextButton.SetBounds(nextX, x, copyRichWidth, height);
+    Int32 copyTextWidth = Math.Max(Scale(112), MeasureString(copyTextButton.Text, copyTextButton.Font) + Scale(22));
+    copyTextButton.SetBounds(nextX, y, copyTextWidth, height);
     nextX = copyTextButton.Right + Scale(8);
 
-    Int32 copyTextWidth = Math.Max(Scale(100), MeasureString(copyRichButton.Text, copyRichButton.Font) + Scale(22));
-    copyRichButton.SetBounds(nextX, x, copyTextWidth, height);
+    Int32 copyRichWidth = Math.Max(Scale(100), MeasureString(copyRichButton.Text, copyRichButton.Font) + Scale(22));
+    copyRichButton.SetBounds(nextX, y, copyRichWidth, height);
 
-    x = backButton.Bottom + Scale(8);
-    detailTitleLabel.SetBounds(Scale(PageMargin), x, contentWidth, Math.Max(Scale(26), detailTitleLabel.PreferredHeight));
-    x = detailTitleLabel.Bottom + Scale(2);
+    y = backButton.Bottom + Scale(8);
+    detailTitleLabel.SetBounds(Scale(PageMargin), y, contentWidth, Math.Max(Scale(26), detailTitleLabel.PreferredHeight));
+    y = detailTitleLabel.Bottom + Scale(2);
     detailNoticeLabel.Visible = !localDetail;
     // The notice line takes up space only when it is shown; otherwise the toolbar ends directly
     // below the title.
     if (!localDetail && currentDetail != null) {
       detailNoticeLabel.Text = GetBoolValue(currentDetail, StringDecoder.jj()) ? StringDecoder.jk() : StringDecoder.jK();
-      detailNoticeLabel.SetBounds(Scale(PageMargin), x, contentWidth, MeasureTextHeight(detailNoticeLabel.Text, detailNoticeLabel.Font, contentWidth) + Scale(4));
-      x = detailNoticeLabel.Bottom;
+      detailNoticeLabel.SetBounds(Scale(PageMargin), y, contentWidth, MeasureTextHeight(detailNoticeLabel.Text, detailNoticeLabel.Font, contentWidth) + Scale(4));
+      y = detailNoticeLabel.Bottom;
     }
     // The toolbar height follows its last visible row, and the content panel is placed right under
     // it, taking the remaining height with a minimum of 40 scaled pixels.
-    detailToolbar.SetBounds(0, 0, pageWidth, x + Scale(6));
+    detailToolbar.SetBounds(0, 0, pageWidth, y + Scale(6));
     detailContent.SetBounds(0, detailToolbar.Bottom, pageWidth, Math.Max(Scale(40), detailPage.ClientSize.Height - detailToolbar.Bottom));
   }
 
@@ -315,8 +315,7 @@ internal sealed class LookupPanel : UserControl {
       }
       statusLabel.Text = StringDecoder.mc();
       try {
-        Dictionary<String, Object> v = await apiClient.SearchAsync(query, 1);
-        Dictionary<String, Object> data = v;
+        Dictionary<String, Object> data = await apiClient.SearchAsync(query, 1);
         // Both the backing list and the ListBox are cleared and refilled together, because drawing
         // and opening use the ListBox index to read from the backing list, and the two must stay
         // the same length and order.
@@ -357,8 +356,7 @@ internal sealed class LookupPanel : UserControl {
     SetBusy(true);
     statusLabel.Text = StringDecoder.mg();
     try {
-      Dictionary<String, Object> v = await apiClient.LookupAsync(url);
-      currentDetail = v;
+      currentDetail = await apiClient.LookupAsync(url);
       // The resolved content belongs to the previous entry, so it is dropped together with it.
       resolvedDetail = null;
       ShowDetailPage();
@@ -403,7 +401,7 @@ internal sealed class LookupPanel : UserControl {
       // Passing true keeps the data on the clipboard after this process exits.
       Clipboard.SetDataObject(data, true);
       // The count shown here comes from the resolved content, not from the entry summary.
-      statusLabel.Text = StringDecoder.mi() + GetIntValue(resolvedDetail).ToString(CultureInfo.InvariantCulture) + StringDecoder.mJ();
+      statusLabel.Text = StringDecoder.mi() + CountMethods(resolvedDetail).ToString(CultureInfo.InvariantCulture) + StringDecoder.mJ();
     } catch (Exception ex) {
       statusLabel.Text = StringDecoder.jt() + ex.Message;
     } finally {
@@ -497,10 +495,10 @@ internal sealed class LookupPanel : UserControl {
       if (value != null) executionTypes.Add(Convert.ToString(value));
     }
     if (executionTypes.Count > 0) {
-      Int32 authCode = (Int32)GetDoubleValue(currentDetail, StringDecoder.jP());
+      Int32 count = (Int32)GetDoubleValue(currentDetail, StringDecoder.jP());
       // A positive count from the entry is used as given; otherwise the title falls back to the
       // number of listed types.
-      String title = StringDecoder.jp() + (authCode > 0 ? authCode : executionTypes.Count).ToString(CultureInfo.InvariantCulture) + StringDecoder.GetString136();
+      String title = StringDecoder.jp() + (count > 0 ? count : executionTypes.Count).ToString(CultureInfo.InvariantCulture) + StringDecoder.GetString136();
       List<KeyValuePair<String, String>> items = new List<KeyValuePair<String, String>>();
       foreach (String value in executionTypes) items.Add(new KeyValuePair<String, String>(StringDecoder.GetString254(), StringDecoder.jQ() + value));
       y = AddSection(title, items, contentWidth, y);
@@ -534,7 +532,7 @@ internal sealed class LookupPanel : UserControl {
 
   private Int32 AddSection(String title, List<KeyValuePair<String, String>> items, Int32 contentWidth, Int32 y) {
     Panel card = new Panel();
-    card.BackColor = Color.White;
+    card.BackColor = CardBackColor;
     card.BorderStyle = BorderStyle.FixedSingle;
 
     Int32 innerX = Scale(11);
@@ -544,7 +542,7 @@ internal sealed class LookupPanel : UserControl {
     if (!String.IsNullOrEmpty(title)) {
       Label titleLabel = new Label();
       titleLabel.AutoSize = false;
-      titleLabel.ForeColor = Color.FromArgb(24, 49, 78);
+      titleLabel.ForeColor = TextColor;
       titleLabel.Font = sectionTitleFont;
       titleLabel.Text = title;
       titleLabel.SetBounds(innerX, innerY, innerWidth, MeasureTextHeight(titleLabel.Text, titleLabel.Font, innerWidth) + Scale(2));
@@ -557,7 +555,7 @@ internal sealed class LookupPanel : UserControl {
         Label keyLabel = new Label();
         keyLabel.AutoSize = false;
         keyLabel.Font = Font;
-        keyLabel.ForeColor = Color.FromArgb(21, 101, 204);
+        keyLabel.ForeColor = AccentColor;
         keyLabel.Text = item.Key;
         keyLabel.SetBounds(innerX, innerY, innerWidth, MeasureTextHeight(keyLabel.Text, keyLabel.Font, innerWidth) + Scale(2));
         card.Controls.Add(keyLabel);
@@ -566,7 +564,7 @@ internal sealed class LookupPanel : UserControl {
       Label valueLabel = new Label();
       valueLabel.AutoSize = false;
       valueLabel.Font = Font;
-      valueLabel.ForeColor = Color.FromArgb(24, 49, 78);
+      valueLabel.ForeColor = TextColor;
       valueLabel.Text = String.Join(StringDecoder.GetString32(), SplitDelimited(item.Value).ToArray());
       valueLabel.SetBounds(innerX, innerY, innerWidth, MeasureTextHeight(valueLabel.Text, valueLabel.Font, innerWidth) + Scale(2));
       card.Controls.Add(valueLabel);
@@ -584,7 +582,7 @@ internal sealed class LookupPanel : UserControl {
   /// Counts the listed methods whose status string differs from one specific value; a missing list
   /// gives 0.
   /// </summary>
-  private static Int32 GetIntValue(Dictionary<String, Object> value) {
+  private static Int32 CountMethods(Dictionary<String, Object> value) {
     Int32 count = 0;
     foreach (Dictionary<String, Object> method in GetObjectList(value, StringDecoder.FG())) {
       if (GetStringValue(method, StringDecoder.hP()) != StringDecoder.jr()) count++;
@@ -627,8 +625,8 @@ internal sealed class LookupPanel : UserControl {
       e.Graphics.DrawRectangle(borderPen, bounds.X, bounds.Y, bounds.Width - 1, bounds.Height - 1);
     }
 
-    String sentenceText = GetStringValue(item, StringDecoder.GetString301());
-    if (sentenceText.Length == 0) sentenceText = GetStringValue(item, StringDecoder.jL());
+    String title = GetStringValue(item, StringDecoder.GetString301());
+    if (title.Length == 0) title = GetStringValue(item, StringDecoder.jL());
     String description = GetStringValue(item, StringDecoder.jU());
     String appearCount = GetStringValue(item, StringDecoder.ju());
     String tags = GetStringValue(item, StringDecoder.jV());
@@ -650,10 +648,10 @@ internal sealed class LookupPanel : UserControl {
 
     // The title stops short of the badge column, so long titles get an ellipsis instead of running
     // under the badge.
-    Rectangle sentenceRect = new Rectangle(bounds.X + Scale(11), bounds.Y + itemPadding, Math.Max(Scale(60), bounds.Width - badgeWidth - Scale(22)), itemTitleHeight);
-    TextRenderer.DrawText(e.Graphics, sentenceText, itemTitleFont, sentenceRect, TextColor, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+    Rectangle titleRect = new Rectangle(bounds.X + Scale(11), bounds.Y + itemPadding, Math.Max(Scale(60), bounds.Width - badgeWidth - Scale(22)), itemTitleHeight);
+    TextRenderer.DrawText(e.Graphics, title, itemTitleFont, titleRect, TextColor, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
 
-    Rectangle subtitleRect = new Rectangle(bounds.X + Scale(11), sentenceRect.Bottom, Math.Max(Scale(60), bounds.Width - Scale(22)), itemSubtitleHeight);
+    Rectangle subtitleRect = new Rectangle(bounds.X + Scale(11), titleRect.Bottom, Math.Max(Scale(60), bounds.Width - Scale(22)), itemSubtitleHeight);
     TextRenderer.DrawText(e.Graphics, subtitle.ToString(), Font, subtitleRect, MutedTextColor, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
 
     Rectangle badgeRect = new Rectangle(bounds.Right - badgeWidth - Scale(9), bounds.Y + itemPadding + Scale(1), badgeWidth, itemSubtitleHeight);
@@ -755,7 +753,7 @@ internal sealed class LookupPanel : UserControl {
   private async void OnSearchClick(Object sender, EventArgs e) { await PerformSearchAsync(); }
   private void OnBackClick(Object sender, EventArgs e) { ResetToSearchPage(); }
   private async void OnDescriptionClick(Object sender, EventArgs e) { await CopyResolvedAsync(); }
-  private async void OnDetailClick(Object sender, EventArgs e) { await OpenSelectedDetailAsync(); }
+  private async void OnListDoubleClick(Object sender, EventArgs e) { await OpenSelectedDetailAsync(); }
   private void OnCopyRichClick(Object sender, EventArgs e) { CopyBasicInfo(true); }
   private void OnCopyTextClick(Object sender, EventArgs e) { CopyBasicInfo(false); }
   private void OnListDrawItem(Object sender, DrawItemEventArgs e) { DrawResultItem(e); }

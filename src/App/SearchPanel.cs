@@ -9,7 +9,7 @@ namespace App
 internal sealed class SearchPanel : UserControl
 {
   private const int BasePadding = 12;
-  private const float BaseFontSize = 11.25F;
+  private const float MinimumFontPixels = 11.25F;
   private static readonly Color SurfaceBackground = Color.FromArgb(244, 248, 253);
   private static readonly Color CardBackground = Color.White;
   private static readonly Color TextColor = Color.FromArgb(24, 49, 78);
@@ -33,8 +33,8 @@ internal sealed class SearchPanel : UserControl
 
   private readonly DocumentSearcher _host;
   private readonly HazardCatalog _catalog;
-  private readonly SessionClient _options;
-  private readonly ApiClient _services;
+  private readonly SessionClient _session;
+  private readonly ApiClient _client;
   private readonly Label _catalogLabel = new Label();
   private readonly Label _briefTitleLabel = new Label();
   private readonly Label _briefCountsLabel = new Label();
@@ -57,7 +57,7 @@ internal sealed class SearchPanel : UserControl
   private readonly Button _writePackageButton = new Button();
   private readonly List<Button> _actionButtons = new List<Button>();
   private readonly List<Button> _menuButtons = new List<Button>();
-  private readonly Dictionary<string, string> _overrides = new Dictionary<string, string>(StringComparer.Ordinal);
+  private readonly Dictionary<string, string> _decisions = new Dictionary<string, string>(StringComparer.Ordinal);
   private readonly Dictionary<string, SiteConfig> _choices = new Dictionary<string, SiteConfig>(StringComparer.Ordinal);
   private string _initError = string.Empty;
   private Catalog _lastBuild;
@@ -73,11 +73,11 @@ internal sealed class SearchPanel : UserControl
   {
   }
 
-  internal SearchPanel(DocumentSearcher host, SessionClient options, ApiClient services)
+  internal SearchPanel(DocumentSearcher host, SessionClient session, ApiClient client)
   {
     _host = host;
-    _options = options;
-    _services = services;
+    _session = session;
+    _client = client;
     Dock = DockStyle.Fill;
     BackColor = SurfaceBackground;
     Font = new Font(StringDecoder.GetString36(), 9F);
@@ -102,7 +102,7 @@ internal sealed class SearchPanel : UserControl
 
   internal string InitError { get { return _initError; } }
 
-  private int Pad(int value) { return DpiHelper.ScaleValue(this, (float)value); }
+  private int Scale(int value) { return DpiHelper.ScaleValue(this, value); }
 
   private void BuildUi()
   {
@@ -267,7 +267,7 @@ internal sealed class SearchPanel : UserControl
     button.FlatAppearance.MouseOverBackColor = ActiveBackground;
     button.Cursor = Cursors.Hand;
     button.AutoSize = false;
-    button.Margin = new Padding(0, 0, Pad(4), Pad(4));
+    button.Margin = new Padding(0, 0, Scale(4), Scale(4));
     _actionButtons.Add(button);
     return button;
   }
@@ -318,14 +318,14 @@ internal sealed class SearchPanel : UserControl
       // For point-sized fonts the size is turned into pixels (96/72) and checked against the
       // 11.25px floor. A size below that returns 8.4375pt, which is 11.25px. For example, 8pt
       // gives about 10.67px, so it becomes 8.4375pt.
-      if (scaledSize * 96F / 72F < BaseFontSize)
+      if (scaledSize * 96F / 72F < MinimumFontPixels)
       {
         return 8.4375F;
       }
     }
-    else if (source.Unit == GraphicsUnit.Pixel && scaledSize < BaseFontSize)
+    else if (source.Unit == GraphicsUnit.Pixel && scaledSize < MinimumFontPixels)
     {
-      return BaseFontSize;
+      return MinimumFontPixels;
     }
     return scaledSize;
   }
@@ -334,7 +334,7 @@ internal sealed class SearchPanel : UserControl
   {
     // Button height is at least 22 scaled pixels and otherwise one line of text plus padding, so
     // large fonts do not clip.
-    int height = Math.Max(Pad(22), MeasureTextHeight(StringDecoder.GetString8(), Font, 400) + Pad(8));
+    int height = Math.Max(Scale(22), MeasureTextHeight(StringDecoder.GetString8(), Font, 400) + Scale(8));
     foreach (Button button in _menuButtons)
     {
       SizeButton(button, height);
@@ -354,7 +354,7 @@ internal sealed class SearchPanel : UserControl
   private void SizeButton(Button button, int height)
   {
     button.Height = height;
-    button.Width = TextRenderer.MeasureText(button.Text, button.Font).Width + Pad(16);
+    button.Width = TextRenderer.MeasureText(button.Text, button.Font).Width + Scale(16);
   }
 
   protected override void OnFontChanged(EventArgs e)
@@ -365,7 +365,7 @@ internal sealed class SearchPanel : UserControl
 
   private int MeasureButtonHeight()
   {
-    return Math.Max(Pad(28), MeasureTextHeight(StringDecoder.GetString8(), _parseButton.Font, 400) + Pad(14));
+    return Math.Max(Scale(28), MeasureTextHeight(StringDecoder.GetString8(), _parseButton.Font, 400) + Scale(14));
   }
 
   private void LayoutUi()
@@ -381,77 +381,77 @@ internal sealed class SearchPanel : UserControl
     _layoutInProgress = true;
     try
     {
-      int width = Math.Max(Pad(240), ClientSize.Width);
-      int innerWidth = Math.Max(Pad(160), width - Pad(12) * 2);
-      int y = Pad(12);
+      int width = Math.Max(Scale(240), ClientSize.Width);
+      int innerWidth = Math.Max(Scale(160), width - Scale(12) * 2);
+      int y = Scale(12);
       int actionHeight = MeasureButtonHeight();
-      int gap = Pad(6);
+      int gap = Scale(6);
 
-      _catalogLabel.SetBounds(Pad(12), y, innerWidth, MeasureTextHeight(_catalogLabel.Text, _catalogLabel.Font, innerWidth) + Pad(10));
-      y = _catalogLabel.Bottom + Pad(6);
+      _catalogLabel.SetBounds(Scale(12), y, innerWidth, MeasureTextHeight(_catalogLabel.Text, _catalogLabel.Font, innerWidth) + Scale(10));
+      y = _catalogLabel.Bottom + Scale(6);
 
-      int inset = Pad(8);
-      _briefTitleLabel.SetBounds(Pad(12) + inset, y + inset, innerWidth / 2, MeasureTextHeight(StringDecoder.GetString8(), _briefTitleLabel.Font, 400) + Pad(2));
-      _briefCountsLabel.SetBounds(Pad(12) + innerWidth / 2 - inset, y + inset + Pad(2), innerWidth / 2 - inset * 2, MeasureTextHeight(StringDecoder.GetString8(), _briefCountsLabel.Font, 400) + Pad(2));
+      int inset = Scale(8);
+      _briefTitleLabel.SetBounds(Scale(12) + inset, y + inset, innerWidth / 2, MeasureTextHeight(StringDecoder.GetString8(), _briefTitleLabel.Font, 400) + Scale(2));
+      _briefCountsLabel.SetBounds(Scale(12) + innerWidth / 2 - inset, y + inset + Scale(2), innerWidth / 2 - inset * 2, MeasureTextHeight(StringDecoder.GetString8(), _briefCountsLabel.Font, 400) + Scale(2));
       int headerBottom = Math.Max(_briefTitleLabel.Bottom, _briefCountsLabel.Bottom);
 
-      int briefHeight = Math.Max(Pad(76), MeasureTextHeight(StringDecoder.GetString8(), _briefBox.Font, 400) * 5 + Pad(10));
-      _briefBox.SetBounds(Pad(12) + inset, headerBottom + Pad(6), innerWidth - inset * 2, briefHeight);
+      int briefHeight = Math.Max(Scale(76), MeasureTextHeight(StringDecoder.GetString8(), _briefBox.Font, 400) * 5 + Scale(10));
+      _briefBox.SetBounds(Scale(12) + inset, headerBottom + Scale(6), innerWidth - inset * 2, briefHeight);
 
-      _addMenuPanel.SetBounds(Pad(12) + inset, _briefBox.Bottom + Pad(6), innerWidth - inset * 2, _addMenuPanel.PreferredSize.Height);
+      _addMenuPanel.SetBounds(Scale(12) + inset, _briefBox.Bottom + Scale(6), innerWidth - inset * 2, _addMenuPanel.PreferredSize.Height);
       int addMenuBottom = _addMenuPanel.Bottom + inset;
-      y = addMenuBottom + Pad(6);
-      _parseButton.SetBounds(Pad(12), y, innerWidth, actionHeight);
-      y = _parseButton.Bottom + Pad(6);
+      y = addMenuBottom + Scale(6);
+      _parseButton.SetBounds(Scale(12), y, innerWidth, actionHeight);
+      y = _parseButton.Bottom + Scale(6);
 
-      _statusLabel.SetBounds(Pad(12), y, innerWidth, MeasureTextHeight(_statusLabel.Text, _statusLabel.Font, innerWidth) + Pad(4));
-      y = _statusLabel.Bottom + Pad(2);
+      _statusLabel.SetBounds(Scale(12), y, innerWidth, MeasureTextHeight(_statusLabel.Text, _statusLabel.Font, innerWidth) + Scale(4));
+      y = _statusLabel.Bottom + Scale(2);
 
-      _summaryLabel.SetBounds(Pad(12), y, innerWidth, MeasureTextHeight(_summaryLabel.Text, _summaryLabel.Font, innerWidth) + Pad(4));
-      y = _summaryLabel.Bottom + Pad(4);
+      _summaryLabel.SetBounds(Scale(12), y, innerWidth, MeasureTextHeight(_summaryLabel.Text, _summaryLabel.Font, innerWidth) + Scale(4));
+      y = _summaryLabel.Bottom + Scale(4);
 
       // The counts, coverage bar and filters show only for a current report. When the report is
       // stale they shrink to zero height and the stale warning shows in their place.
-      bool hasResult = _lastBuild != null && !IsBusy();
+      bool hasResult = _lastBuild != null && !IsStale();
       _countsSummaryLabel.Visible = hasResult;
       _coverageBar.Visible = hasResult;
       _filterPanel.Visible = hasResult;
       if (hasResult)
       {
-        _countsSummaryLabel.SetBounds(Pad(12), y, innerWidth, MeasureTextHeight(_countsSummaryLabel.Text, _countsSummaryLabel.Font, innerWidth) + Pad(2));
-        y = _countsSummaryLabel.Bottom + Pad(2);
+        _countsSummaryLabel.SetBounds(Scale(12), y, innerWidth, MeasureTextHeight(_countsSummaryLabel.Text, _countsSummaryLabel.Font, innerWidth) + Scale(2));
+        y = _countsSummaryLabel.Bottom + Scale(2);
 
-        _coverageBar.SetBounds(Pad(12), y, innerWidth, Pad(6));
-        y = _coverageBar.Bottom + Pad(6);
+        _coverageBar.SetBounds(Scale(12), y, innerWidth, Scale(6));
+        y = _coverageBar.Bottom + Scale(6);
 
-        _filterPanel.SetBounds(Pad(12), y, innerWidth, _filterPanel.PreferredSize.Height);
-        y = _filterPanel.Bottom + Pad(4);
+        _filterPanel.SetBounds(Scale(12), y, innerWidth, _filterPanel.PreferredSize.Height);
+        y = _filterPanel.Bottom + Scale(4);
       }
       else
       {
-        _countsSummaryLabel.SetBounds(Pad(12), y, innerWidth, 0);
-        _coverageBar.SetBounds(Pad(12), y, innerWidth, 0);
-        _filterPanel.SetBounds(Pad(12), y, innerWidth, 0);
+        _countsSummaryLabel.SetBounds(Scale(12), y, innerWidth, 0);
+        _coverageBar.SetBounds(Scale(12), y, innerWidth, 0);
+        _filterPanel.SetBounds(Scale(12), y, innerWidth, 0);
       }
 
-      _staleLabel.Visible = _lastBuild != null && IsBusy();
+      _staleLabel.Visible = _lastBuild != null && IsStale();
       if (_staleLabel.Visible)
       {
-        _staleLabel.SetBounds(Pad(12), y, innerWidth, MeasureTextHeight(_staleLabel.Text, _staleLabel.Font, innerWidth) + Pad(10));
-        y = _staleLabel.Bottom + Pad(6);
+        _staleLabel.SetBounds(Scale(12), y, innerWidth, MeasureTextHeight(_staleLabel.Text, _staleLabel.Font, innerWidth) + Scale(10));
+        y = _staleLabel.Bottom + Scale(6);
       }
 
-      int lineHeight = Math.Max(Pad(14), MeasureTextHeight(StringDecoder.GetString8(), _previewBox.Font, 400));
-      int previewLabelHeight = MeasureTextHeight(_previewTitleLabel.Text, _previewTitleLabel.Font, innerWidth) + Pad(4);
-      int minPreviewHeight = Math.Max(Pad(80), lineHeight * 5 + Pad(10));
+      int lineHeight = Math.Max(Scale(14), MeasureTextHeight(StringDecoder.GetString8(), _previewBox.Font, 400));
+      int previewLabelHeight = MeasureTextHeight(_previewTitleLabel.Text, _previewTitleLabel.Font, innerWidth) + Scale(4);
+      int minPreviewHeight = Math.Max(Scale(80), lineHeight * 5 + Scale(10));
       // The list is always at least two cards tall, measured from the first page, or from an empty
       // card when there is no report, plus a small gap.
-      int minListHeight = RecordCard.MeasureHeight(_lastBuild == null || _lastBuild.Pages.Count == 0 ? null : _lastBuild.Pages[0], Pad(9), innerWidth, this) * 2 + Pad(6);
-      int preferredListHeight = Math.Max(minListHeight, Pad(300));
-      int preferredPreviewHeight = Math.Max(minPreviewHeight, lineHeight * 8 + Pad(10));
+      int minListHeight = RecordCard.MeasureHeight(_lastBuild == null || _lastBuild.Pages.Count == 0 ? null : _lastBuild.Pages[0], Scale(9), innerWidth, this) * 2 + Scale(6);
+      int preferredListHeight = Math.Max(minListHeight, Scale(300));
+      int preferredPreviewHeight = Math.Max(minPreviewHeight, lineHeight * 8 + Scale(10));
       // Height taken below the list: the withhold button, the preview title, the gaps and the
       // bottom action row. The list and the preview share whatever is left.
-      int reservedHeight = Pad(6) + actionHeight + Pad(8) + previewLabelHeight + Pad(4) + Pad(6) + actionHeight + Pad(12);
+      int reservedHeight = Scale(6) + actionHeight + Scale(8) + previewLabelHeight + Scale(4) + Scale(6) + actionHeight + Scale(12);
       int availableForLists = ClientSize.Height - y - reservedHeight;
       int listHeight;
       int previewHeight;
@@ -471,23 +471,23 @@ internal sealed class SearchPanel : UserControl
       }
       listHeight = Math.Max(listHeight, minListHeight);
 
-      _listPanel.SetBounds(Pad(12), y, innerWidth, listHeight);
-      y = _listPanel.Bottom + Pad(6);
-      _withholdButton.SetBounds(Pad(12), y, innerWidth, actionHeight);
-      y = _withholdButton.Bottom + Pad(8);
-      _previewTitleLabel.SetBounds(Pad(12), y, innerWidth, previewLabelHeight);
-      y = _previewTitleLabel.Bottom + Pad(4);
-      _previewBox.SetBounds(Pad(12), y, innerWidth, previewHeight);
-      y = _previewBox.Bottom + Pad(6);
+      _listPanel.SetBounds(Scale(12), y, innerWidth, listHeight);
+      y = _listPanel.Bottom + Scale(6);
+      _withholdButton.SetBounds(Scale(12), y, innerWidth, actionHeight);
+      y = _withholdButton.Bottom + Scale(8);
+      _previewTitleLabel.SetBounds(Scale(12), y, innerWidth, previewLabelHeight);
+      y = _previewTitleLabel.Bottom + Scale(4);
+      _previewBox.SetBounds(Scale(12), y, innerWidth, previewHeight);
+      y = _previewBox.Bottom + Scale(6);
 
-      int buttonWidth = Math.Max(Pad(60), (innerWidth - gap * 2) / 3);
-      _buildPackageButton.SetBounds(Pad(12), y, buttonWidth, actionHeight);
+      int buttonWidth = Math.Max(Scale(60), (innerWidth - gap * 2) / 3);
+      _buildPackageButton.SetBounds(Scale(12), y, buttonWidth, actionHeight);
       _copyPreviewButton.SetBounds(_buildPackageButton.Right + gap, y, buttonWidth, actionHeight);
       _writePackageButton.SetBounds(_copyPreviewButton.Right + gap, y, buttonWidth, actionHeight);
 
       // The scroll extent follows the last laid-out control, so a short pane still scrolls down to
       // the package buttons.
-      AutoScrollMinSize = new Size(0, _writePackageButton.Bottom + Pad(12));
+      AutoScrollMinSize = new Size(0, _writePackageButton.Bottom + Scale(12));
     }
     finally
     {
@@ -500,7 +500,7 @@ internal sealed class SearchPanel : UserControl
   {
     if (font == null)
     {
-      return Pad(18);
+      return Scale(18);
     }
 
     int wrapWidth = Math.Max(40, width);
@@ -519,7 +519,7 @@ internal sealed class SearchPanel : UserControl
     SetStatus(message, MutedTextColor);
   }
 
-  private bool IsBusy()
+  private bool IsStale()
   {
     // Stale means a report exists but the brief has changed since it was built. With no report the
     // panel is never stale, so the first parse is never blocked.
@@ -534,7 +534,7 @@ internal sealed class SearchPanel : UserControl
     UpdateBriefCounts();
     // Once stale, the preview no longer matches the brief, so it is cleared rather than left
     // showing an outdated package.
-    if (_lastBuild != null && IsBusy())
+    if (_lastBuild != null && IsStale())
     {
       _previewSource = string.Empty;
       _previewBox.Text = string.Empty;
@@ -579,7 +579,7 @@ internal sealed class SearchPanel : UserControl
     string stored;
     // An explicit decision stored for the page body wins over the computed state. An empty stored
     // value counts as no decision.
-    if (_overrides.TryGetValue(page.Body, out stored) && !String.IsNullOrEmpty(stored))
+    if (_decisions.TryGetValue(page.Body, out stored) && !String.IsNullOrEmpty(stored))
     {
       return stored;
     }
@@ -599,7 +599,7 @@ internal sealed class SearchPanel : UserControl
       return false;
     }
     string value;
-    return _overrides.TryGetValue(key, out value) && !String.IsNullOrEmpty(value);
+    return _decisions.TryGetValue(key, out value) && !String.IsNullOrEmpty(value);
   }
 
   private void ReparseBrief()
@@ -617,7 +617,7 @@ internal sealed class SearchPanel : UserControl
     }
     // A fresh parse throws away all decisions and editor choices, because they are keyed by page
     // body, and bodies from the old brief may not exist in the new report.
-    _overrides.Clear();
+    _decisions.Clear();
     _choices.Clear();
     // Stamping the revision straight after the build marks this report as current for the brief
     // text as it is now.
@@ -773,10 +773,10 @@ internal sealed class SearchPanel : UserControl
         button.ForeColor = active ? PrimaryColor : MutedTextColor;
         button.FlatAppearance.BorderColor = active ? PrimaryColor : BorderColor;
         button.Cursor = Cursors.Hand;
-        button.Margin = new Padding(0, 0, Pad(4), Pad(4));
+        button.Margin = new Padding(0, 0, Scale(4), Scale(4));
         button.Font = FontWithSize(Font, 0.9F, FontStyle.Regular);
-        button.Height = Math.Max(Pad(22), MeasureTextHeight(StringDecoder.GetString8(), button.Font, 400) + Pad(8));
-        button.Width = TextRenderer.MeasureText(button.Text, button.Font).Width + Pad(16);
+        button.Height = Math.Max(Scale(22), MeasureTextHeight(StringDecoder.GetString8(), button.Font, 400) + Scale(8));
+        button.Width = TextRenderer.MeasureText(button.Text, button.Font).Width + Scale(16);
         button.Click += delegate(object sender, EventArgs e) {
           _filter = currentFilter;
           RebuildFilterButtons();
@@ -814,7 +814,7 @@ internal sealed class SearchPanel : UserControl
       foreach (PageRecord page in _lastBuild.Pages)
       {
         string baseState = EntryStateOf(page);
-        if (StatementVisible(page, baseState))
+        if (PageVisible(page, baseState))
         {
           List<NameRecord> matches;
           // Matches are indexed by name suffix and looked up by page body, with null treated as an
@@ -834,7 +834,7 @@ internal sealed class SearchPanel : UserControl
         empty.AutoSize = false;
         empty.ForeColor = MutedTextColor;
         empty.Text = StringDecoder.GetString236();
-        empty.SetBounds(0, Pad(6), cardWidth, MeasureTextHeight(empty.Text, Font, cardWidth) + Pad(8));
+        empty.SetBounds(0, Scale(6), cardWidth, MeasureTextHeight(empty.Text, Font, cardWidth) + Scale(8));
         _listPanel.Controls.Add(empty);
       }
     }
@@ -846,8 +846,7 @@ internal sealed class SearchPanel : UserControl
 
   private int CardWidthForPanel()
   {
-    int available = Math.Max(Pad(200), _listPanel.ClientSize.Width - Pad(20));
-    return available;
+    return Math.Max(Scale(200), _listPanel.ClientSize.Width - Scale(20));
   }
 
   private void UpdateCardWidths()
@@ -869,7 +868,7 @@ internal sealed class SearchPanel : UserControl
     }
   }
 
-  private bool StatementVisible(PageRecord page, string baseState)
+  private bool PageVisible(PageRecord page, string baseState)
   {
     if (_filter == StringDecoder.GetString205())
     {
@@ -944,7 +943,7 @@ internal sealed class SearchPanel : UserControl
     }
     // Decisions are refused on a stale report, because the page bodies they would be stored under
     // may no longer match the brief.
-    if (IsBusy())
+    if (IsStale())
     {
       SetStatus(StringDecoder.GetString237(), WarningColor);
       return;
@@ -952,11 +951,11 @@ internal sealed class SearchPanel : UserControl
     if (String.IsNullOrEmpty(value))
     {
       // A null or empty value removes the decision, so the page goes back to its computed state.
-      _overrides.Remove(page.Body);
+      _decisions.Remove(page.Body);
     }
     else
     {
-      _overrides[page.Body] = value;
+      _decisions[page.Body] = value;
     }
     // Any change to decisions makes an existing preview outdated, so the preview is cleared before
     // the refresh.
@@ -1000,7 +999,7 @@ internal sealed class SearchPanel : UserControl
   private List<string> CollectForcedIds()
   {
     List<string> ids = new List<string>();
-    foreach (KeyValuePair<string, string> pair in _overrides)
+    foreach (KeyValuePair<string, string> pair in _decisions)
     {
       // Only pages whose stored decision equals this particular value are passed to the resolver
       // as forced ids.
@@ -1018,7 +1017,7 @@ internal sealed class SearchPanel : UserControl
     _lastBuildRevision = _revision;
     if (resetDecisions)
     {
-      _overrides.Clear();
+      _decisions.Clear();
       _choices.Clear();
     }
     RefreshAll();
@@ -1031,7 +1030,7 @@ internal sealed class SearchPanel : UserControl
       SetStatus(StringDecoder.GetString243(), WarningColor);
       return;
     }
-    if (IsBusy())
+    if (IsStale())
     {
       SetStatus(StringDecoder.GetString244(), WarningColor);
       return;
@@ -1042,7 +1041,7 @@ internal sealed class SearchPanel : UserControl
       // Only pages still undecided are changed. Decisions the user already made are left alone.
       if (EntryStateOf(page) == StringDecoder.GetString223())
       {
-        _overrides[page.Body] = StringDecoder.GetString31();
+        _decisions[page.Body] = StringDecoder.GetString31();
         count++;
       }
     }
@@ -1068,7 +1067,7 @@ internal sealed class SearchPanel : UserControl
       SetStatus(StringDecoder.GetString243(), WarningColor);
       return;
     }
-    if (IsBusy())
+    if (IsStale())
     {
       SetStatus(StringDecoder.GetString248(), WarningColor);
       return;
@@ -1159,7 +1158,7 @@ internal sealed class SearchPanel : UserControl
     _lastBuild = null;
     // Resetting the revision marker to -1 means no report is held, so the panel is not stale.
     _lastBuildRevision = -1;
-    _overrides.Clear();
+    _decisions.Clear();
     _choices.Clear();
     _previewSource = string.Empty;
     // Clearing the brief raises TextChanged, which moves the revision forward. Since _lastBuild is
@@ -1175,7 +1174,7 @@ internal sealed class SearchPanel : UserControl
 
   internal RecordEditorForm CreateEditor(RecordCard card)
   {
-    return new RecordEditorForm(this, card == null ? null : card.GetRecord(), _catalog, _options, _services);
+    return new RecordEditorForm(this, card == null ? null : card.GetRecord(), _catalog, _session, _client);
   }
 
   internal void EditEntry(RecordCard card)
@@ -1184,7 +1183,7 @@ internal sealed class SearchPanel : UserControl
     {
       return;
     }
-    if (IsBusy())
+    if (IsStale())
     {
       SetStatus(StringDecoder.GetString265(), WarningColor);
       return;
@@ -1246,15 +1245,15 @@ internal sealed class SearchPanel : UserControl
 
   internal int ScaleValue(int value)
   {
-    return Pad(value);
+    return Scale(value);
   }
 
   internal Catalog CurrentResult { get { return _lastBuild; } }
 
   internal HazardCatalog Lexicon { get { return _catalog; } }
 
-  internal SessionClient Options { get { return _options; } }
+  internal SessionClient Session { get { return _session; } }
 
-  internal ApiClient Services { get { return _services; } }
+  internal ApiClient Client { get { return _client; } }
 }
 }
