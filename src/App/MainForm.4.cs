@@ -152,7 +152,7 @@ namespace App
 
             int width = this.ClientSize.Width;
             this.headerPanel.SetBounds(0, 0, width, this.headerPanel.Height);
-            this.footerLine.SetBounds(0, this.headerPanel.Bottom, width, this.CalculateTabRows(width));
+            this.footerLine.SetBounds(0, this.headerPanel.Bottom, width, this.CalculateTabBarHeight(width));
             this.LayoutTabButtons();
             this.tabs.SetBounds(0, this.footerLine.Bottom, width, Math.Max(0, this.ClientSize.Height - this.footerLine.Bottom));
             this.footerPanel.SetBounds(0, this.ClientSize.Height - this.footerPanel.Height, width, this.footerPanel.Height);

@@ -11,7 +11,7 @@ namespace App
         const string AppVersion = "6.1.0"; const int DefaultRowHeight = 40;
         const float MinimumScale = 1f;
         const float MinimumFontSize = 12f;
-        const float DefaultPadding = 12f;
+        const float ButtonFontSize = 12f;
         readonly DocumentSearcher host;
         readonly LicenseStore access = new LicenseStore();
         readonly FenlenixApiClient refresher;
@@ -27,9 +27,9 @@ namespace App
         Panel headerPanel; Label TitleLabel, SubtitleLabel, NoticeLabel, WarningLabel, ExtraLabel; Button ActionButton; string activeFilter = Localization.StringDecoder.GetString205(); RecordsPanel profileView; LookupPanel historyView; SearchPanel listView;
         TabPage BrowseTab, ActionTab, DetailsTab, profileTab, accountTab, historyTab, archiveTab;
         List<ImportStatus> entries2 = new List<ImportStatus>(); ImportStatus selectedEntry; DateTime? referenceDate; bool isCompact; float currentScale; int pendingRows, lastDetailWidth; bool isLoading, isBusy; int lastClickIndex = -1; DateTime lastClickTime = DateTime.MinValue; int lastOpenedIndex = -1; bool isDirty;
-        internal MainForm(object v)
+        internal MainForm(object application)
         {
-            host = new DocumentSearcher(v); refresher = new FenlenixApiClient(access); catalogService = new SessionClient(access, refresher);
+            host = new DocumentSearcher(application); refresher = new FenlenixApiClient(access); catalogService = new SessionClient(access, refresher);
             Text = Localization.StringDecoder.GetString558(); StartPosition = FormStartPosition.CenterScreen; MinimumSize = new Size(900, 700); Size = new Size(1200, 850);
             // BuildTabPages has to run before BuildTabBar, because AddTabButton stores each page
             // in the button's Tag. Built earlier, those Tags would be null and RefreshTabButtons
@@ -70,62 +70,62 @@ namespace App
             LayoutControls2();
         }
 
-        static void ScaleFontsRecursive(Control v)
+        static void ScaleFontsRecursive(Control control)
         {
-            if (v is Button)
+            if (control is Button)
             {
-                // Buttons always get a fixed pixel font of DefaultPadding, whatever their current
+                // Buttons always get a fixed pixel font of ButtonFontSize, whatever their current
                 // unit. That keeps button text the same size in the narrow docked pane.
-                v.Font = new Font(v.Font.FontFamily, DefaultPadding, v.Font.Style, GraphicsUnit.Pixel);
+                control.Font = new Font(control.Font.FontFamily, ButtonFontSize, control.Font.Style, GraphicsUnit.Pixel);
             }
-            else if (v.Font != null && v.Font.Unit != GraphicsUnit.Pixel)
+            else if (control.Font != null && control.Font.Unit != GraphicsUnit.Pixel)
             {
-                Font w = v.Font;
+                Font font = control.Font;
                 // Points become pixels at 96 DPI: 9pt gives 12px, and 12pt gives 16px. Nothing
-                // falls below DefaultPadding pixels. Fonts already in pixels are skipped, so a
+                // falls below MinimumFontSize pixels. Fonts already in pixels are skipped, so a
                 // second call does not shrink them again.
-                float x = Math.Max(DefaultPadding, w.SizeInPoints * 96f / 72f * MinimumScale);
-                v.Font = new Font(w.FontFamily, x, w.Style, GraphicsUnit.Pixel);
+                float size = Math.Max(MinimumFontSize, font.SizeInPoints * 96f / 72f * MinimumScale);
+                control.Font = new Font(font.FontFamily, size, font.Style, GraphicsUnit.Pixel);
             }
-            foreach (Control y in v.Controls) { ScaleFontsRecursive(y); }
+            foreach (Control child in control.Controls) { ScaleFontsRecursive(child); }
         }
         void ApplyDpiScale()
         {
-            float v = DpiHelper.GetScaleFactor(this);
-            if (v <= 0)
+            float scale = DpiHelper.GetScaleFactor(this);
+            if (scale <= 0)
             {
                 return;
             }
             // The first call sees currentScale at zero or below and so always runs through, even
             // at 100%, to convert fonts and set a baseline scale.
-            bool w = currentScale <= 0;
-            float x = w ? 1f : currentScale;
-            float y = v / x;
+            bool firstCall = currentScale <= 0;
+            float previous = firstCall ? 1f : currentScale;
+            float ratio = scale / previous;
             // Changes of less than 2% from the last applied scale are ignored, so rounding between
             // repeated calls does not keep rescaling bounds and cascading small errors.
-            bool z = Math.Abs(y - 1f) >= 0.02f;
-            if (!w && !z)
+            bool changed = Math.Abs(ratio - 1f) >= 0.02f;
+            if (!firstCall && !changed)
             {
                 return;
             }
             DpiHelper.ConvertFontsToPoints(this);
             // Bounds are scaled by the ratio to the last applied factor, not by the absolute
             // factor, so going from 1.25 to 1.5 multiplies by 1.2 instead of applying 1.5 again.
-            if (z) { DpiHelper.ScaleControlBounds(this, y); }
-            currentScale = v;
+            if (changed) { DpiHelper.ScaleControlBounds(this, ratio); }
+            currentScale = scale;
             // Row heights were measured with the old fonts, so they are discarded, and the stored
             // width is reset so the next measurement cannot match it.
             heightCache.Clear();
             cachedWidth = 0;
         }
         protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); ApplyDpiScale(); }
-        int ScaleValue(int v) { return DpiHelper.ScaleValue(this, v); }
+        int ScaleValue(int value) { return DpiHelper.ScaleValue(this, value); }
         /// <summary>
         /// Outside compact mode this returns a plain point-sized font. In compact mode the size is
         /// converted to pixels with a 12-pixel floor, and bold gets an extra 0.8. So 9pt regular
         /// becomes max(12, 12)=12, and 9pt bold becomes 12.8.
         /// </summary>
-        Font CreateScaledFont(float v, FontStyle w) { if (!isCompact) { return new Font(Font.FontFamily, v, w, GraphicsUnit.Point); } float x = Math.Max(12f, v * 96f / 72f * MinimumScale + (w == FontStyle.Bold ? .8f : 0f)); return DpiHelper.CreateScaledFont(Font.FontFamily, x, w); }
+        Font CreateScaledFont(float size, FontStyle style) { if (!isCompact) { return new Font(Font.FontFamily, size, style, GraphicsUnit.Point); } float pixels = Math.Max(MinimumFontSize, size * 96f / 72f * MinimumScale + (style == FontStyle.Bold ? .8f : 0f)); return DpiHelper.CreateScaledFont(Font.FontFamily, pixels, style); }
         void BuildHeader()
         {
             headerPanel = new Panel {Dock=DockStyle.None, Height=92, BackColor=Color.FromArgb(27, 105, 194)}; headerPanel.Paint += PaintHeader; TitleLabel = new Label {Text=Localization.StringDecoder.GetString558(), AutoSize = true, Left = 20, Top = 15, Font = new Font(Font.FontFamily, isCompact ? 14f : 20f, FontStyle.Bold), ForeColor = Color.White, BackColor = Color.Transparent}; headerPanel.Controls.Add(TitleLabel); SubtitleLabel = new Label {Text=Localization.StringDecoder.GetString567(), AutoSize = false, Left = 21, Top = 55, Height = 25, ForeColor = Color.FromArgb(226, 239,255), BackColor = Color.Transparent, AutoEllipsis = true, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right}; headerPanel.Controls.Add(SubtitleLabel); Controls.Add(headerPanel);
@@ -137,34 +137,34 @@ namespace App
             AddTabButton(Localization.StringDecoder.GetString568(),BrowseTab);AddTabButton(Localization.StringDecoder.GetString388(),profileTab);AddTabButton(Localization.StringDecoder.GetString569(),historyTab);AddTabButton(Localization.StringDecoder.GetString570(),archiveTab);AddTabButton(Localization.StringDecoder.GetString571(),ActionTab);AddTabButton(Localization.StringDecoder.GetString572(),accountTab);AddTabButton(Localization.StringDecoder.GetString573(),DetailsTab);
             Controls.Add(footerLine);footerLine.BringToFront();RefreshTabButtons();
         }
-        void AddTabButton(string v,TabPage w){TabSelectHandler x=new TabSelectHandler();x.Owner=this;x.Button=new SelectableButton{Text=v,Tag=w,Font=new Font(Localization.StringDecoder.GetString36(),18f,FontStyle.Regular,GraphicsUnit.Pixel)};x.Button.Click+=x.SelectOwnerTab;tabButtons.Add(x.Button);footerLine.Controls.Add(x.Button);}
-        void RefreshTabButtons(){foreach(SelectableButton v in tabButtons){v.SetSelected(ReferenceEquals(v.Tag,tabs.SelectedTab));}}
+        void AddTabButton(string text,TabPage page){TabSelectHandler handler=new TabSelectHandler();handler.Owner=this;handler.Button=new SelectableButton{Text=text,Tag=page,Font=new Font(Localization.StringDecoder.GetString36(),18f,FontStyle.Regular,GraphicsUnit.Pixel)};handler.Button.Click+=handler.SelectOwnerTab;tabButtons.Add(handler.Button);footerLine.Controls.Add(handler.Button);}
+        void RefreshTabButtons(){foreach(SelectableButton button in tabButtons){button.SetSelected(ReferenceEquals(button.Tag,tabs.SelectedTab));}}
         void LayoutTabButtons()
         {
             if (tabButtons.Count == 0) { return; }
-            int v = 0, w = 0; int[] x = new int[tabButtons.Count];
+            int left = 0, totalWidth = 0; int[] widths = new int[tabButtons.Count];
             // Measures each caption in a bold copy of its font, so a button keeps its width when
             // SetSelected switches it to the selected look. The temporary font is disposed right
-            // away; the summed width in w is not read afterwards.
-            for (int y = 0; y < x.Length; y++) { SelectableButton z = tabButtons[y]; using (Font aa = new Font(z.Font, FontStyle.Bold)) { x[y] = TextRenderer.MeasureText(z.Text, aa).Width; } w += x[y]; }
+            // away; the summed width in totalWidth is not read afterwards.
+            for (int i = 0; i < widths.Length; i++) { SelectableButton button = tabButtons[i]; using (Font boldFont = new Font(button.Font, FontStyle.Bold)) { widths[i] = TextRenderer.MeasureText(button.Text, boldFont).Width; } totalWidth += widths[i]; }
             // Greedy wrap: a button that would pass the bar's client width starts a new 48-pixel
             // row, but the first button of a row is never moved, so one caption wider than the bar
             // still gets a row of its own. Each button is its measured width plus 12; with
             // captions of 100, 120 and 90 on a 250-wide bar, the first two take 112+132=244, and
             // the third starts row two at top 48.
-            int ab = 0; for (int z = 0; z < x.Length; z++) { int aa = x[z] + 12; if (v > 0 && v + aa > footerLine.ClientSize.Width) { v = 0; ab += 48; } tabButtons[z].SetBounds(v, ab, aa, 48); v += aa; }
+            int top = 0; for (int i = 0; i < widths.Length; i++) { int width = widths[i] + 12; if (left > 0 && left + width > footerLine.ClientSize.Width) { left = 0; top += 48; } tabButtons[i].SetBounds(left, top, width, 48); left += width; }
         }
         /// <summary>
         /// Computes the bar height for a given width using the same wrap rule as LayoutTabButtons,
-        /// but with DPI-scaled padding and row height. Starting y at one row height means an empty
+        /// but with DPI-scaled padding and row height. Starting at one row height means an empty
         /// button list still yields one row. A narrower width can only add rows.
         /// </summary>
-        int CalculateTabRows(int v){int w=MeasureTabButtonHeight(),x=0,y=w;foreach(SelectableButton z in tabButtons){using(Font ab=new Font(z.Font,FontStyle.Bold)){int aa=TextRenderer.MeasureText(z.Text,ab).Width+ScaleValue(12);if(x>0&&x+aa>v){x=0;y+=w;}x+=aa;}}return y;}
+        int CalculateTabBarHeight(int width){int rowHeight=MeasureTabButtonHeight(),left=0,height=rowHeight;foreach(SelectableButton button in tabButtons){using(Font boldFont=new Font(button.Font,FontStyle.Bold)){int buttonWidth=TextRenderer.MeasureText(button.Text,boldFont).Width+ScaleValue(12);if(left>0&&left+buttonWidth>width){left=0;height+=rowHeight;}left+=buttonWidth;}}return height;}
         /// <summary>
         /// The row height is at least the scaled 48 pixels, and grows if the first button's font
         /// needs more than its text height plus 12 scaled pixels.
         /// </summary>
-        int MeasureTabButtonHeight(){Font v=tabButtons.Count>0?tabButtons[0].Font:Font;return Math.Max(ScaleValue(48),TextRenderer.MeasureText(Localization.StringDecoder.GetString574(),v).Height+ScaleValue(12));}
+        int MeasureTabButtonHeight(){Font font=tabButtons.Count>0?tabButtons[0].Font:Font;return Math.Max(ScaleValue(48),TextRenderer.MeasureText(Localization.StringDecoder.GetString574(),font).Height+ScaleValue(12));}
         void BuildTabPages()
         {
             // A fixed 0x1 item size hides the built-in tab strip. Pages are switched only through
@@ -188,28 +188,28 @@ namespace App
             BrowseTab.AutoScroll = ActionTab.AutoScroll = DetailsTab.AutoScroll = true;
             // The order of pages here matches the order of the buttons in BuildTabBar.
             tabs.TabPages.AddRange(new[] { BrowseTab, profileTab, historyTab, archiveTab, ActionTab, accountTab, DetailsTab });
-            BuildPage(BrowseTab); BuildListTab(ActionTab); BuildSettingsTab(DetailsTab);
+            BuildCheckTab(BrowseTab); BuildListTab(ActionTab); BuildSettingsTab(DetailsTab);
         }
         internal void ShowSettingsTab(){if(profileTab!=null){tabs.SelectedTab=profileTab;}}
         internal void ShowHistoryTab(){if(historyTab!=null&&EnsureTabAccess(historyTab)){tabs.SelectedTab=historyTab;}}
         internal void ShowListTab(){if(archiveTab!=null&&EnsureTabAccess(archiveTab)){tabs.SelectedTab=archiveTab;}}
-        void BuildPage(TabPage v)
+        void BuildCheckTab(TabPage page)
         {
             ContextMenuOpeningHandler menuHandler = new ContextMenuOpeningHandler { Host = this };
-            Panel w = new Panel { Dock = DockStyle.Top, Height = 148, Padding = new Padding(0, 4, 0, 4) };
+            Panel toolbar = new Panel { Dock = DockStyle.Top, Height = 148, Padding = new Padding(0, 4, 0, 4) };
             StyleButton(RefreshButton, Localization.StringDecoder.GetString575(), true); RefreshButton.Click += OnRequestAccessAsync; StyleButton(InstallButton, Localization.StringDecoder.GetString576(), false); InstallButton.Enabled = false; InstallButton.Click += OnSubmitAsync;
             StyleButton(UpdateButton, Localization.StringDecoder.GetString48(), false); UpdateButton.Click += OnShowNotice; StyleButton(RemoveButton, Localization.StringDecoder.GetString577(), false); RemoveButton.Click += OnRetryAsync; HeadingLabel.Text = Localization.StringDecoder.GetString578(); HeadingLabel.AutoEllipsis = true; HeadingLabel.ForeColor = Color.DimGray;
             StatusLabel.Text = Localization.StringDecoder.GetString579(); StatusLabel.AutoEllipsis = false; StatusLabel.ForeColor = Color.FromArgb(65, 90, 120);
             FilterPanel.FlowDirection = FlowDirection.LeftToRight; FilterPanel.WrapContents = false;
-            foreach (string x in new[] { Localization.StringDecoder.GetString205(), Localization.StringDecoder.GetString312(), Localization.StringDecoder.GetString17(), Localization.StringDecoder.GetString6(), Localization.StringDecoder.GetString62(), Localization.StringDecoder.GetString580() })
+            foreach (string filter in new[] { Localization.StringDecoder.GetString205(), Localization.StringDecoder.GetString312(), Localization.StringDecoder.GetString17(), Localization.StringDecoder.GetString6(), Localization.StringDecoder.GetString62(), Localization.StringDecoder.GetString580() })
             {
-                ButtonTagHandler y = new ButtonTagHandler { Owner = menuHandler };
-                y.Button = new Button { Tag = x, AutoSize = true, Height = 27, FlatStyle = FlatStyle.Flat, BackColor = Color.White, ForeColor = Color.FromArgb(43, 68, 98), Margin = new Padding(0, 0, 6, 0), UseVisualStyleBackColor = false };
-                y.Button.FlatAppearance.BorderColor = Color.FromArgb(158, 183, 213); y.Button.FlatAppearance.MouseOverBackColor = Color.FromArgb(241, 247, 255);
-                y.Button.Click += y.OnButtonTagClicked;
-                FilterPanel.Controls.Add(y.Button);
+                ButtonTagHandler handler = new ButtonTagHandler { Owner = menuHandler };
+                handler.Button = new Button { Tag = filter, AutoSize = true, Height = 27, FlatStyle = FlatStyle.Flat, BackColor = Color.White, ForeColor = Color.FromArgb(43, 68, 98), Margin = new Padding(0, 0, 6, 0), UseVisualStyleBackColor = false };
+                handler.Button.FlatAppearance.BorderColor = Color.FromArgb(158, 183, 213); handler.Button.FlatAppearance.MouseOverBackColor = Color.FromArgb(241, 247, 255);
+                handler.Button.Click += handler.OnButtonTagClicked;
+                FilterPanel.Controls.Add(handler.Button);
             }
-            w.Controls.AddRange(new Control[] { RefreshButton, InstallButton, UpdateButton, RemoveButton, HeadingLabel, StatusLabel, FilterPanel });
+            toolbar.Controls.AddRange(new Control[] { RefreshButton, InstallButton, UpdateButton, RemoveButton, HeadingLabel, StatusLabel, FilterPanel });
             cardPanel.Dock = DockStyle.Fill; cardPanel.FlowDirection = FlowDirection.TopDown; cardPanel.WrapContents = false; cardPanel.AutoScroll = true; cardPanel.Padding = new Padding(2, 4, 2, 8); cardPanel.BackColor = BackColor; cardPanel.Resize += OnRunRefresh;
             itemList.Dock = DockStyle.Fill; itemList.DrawMode = DrawMode.OwnerDrawVariable; itemList.BorderStyle = BorderStyle.None; itemList.IntegralHeight = false; itemList.HorizontalScrollbar = false; itemList.BackColor = BackColor;
             itemList.MeasureItem += OnMeasureItem; itemList.DrawItem += OnDrawItem; itemList.AddItemClickedHandler(OpenItemAt); itemList.MouseDown += OnItemListClick; itemList.SelectedIndexChanged += OnOpenSelected; itemList.KeyDown += HandleReturnKey;itemList.Resize+=OnHomeClicked;
@@ -217,47 +217,47 @@ namespace App
             itemList.Visible = false;
             // The action panel is laid out for at least 260 pixels, because the page's client
             // width may still be small or zero at this point.
-            v.Controls.Add(cardPanel); v.Controls.Add(itemList); v.Controls.Add(w); LayoutActionPanel(w, Math.Max(260, v.ClientSize.Width - 24));RebuildFilters();
+            page.Controls.Add(cardPanel); page.Controls.Add(itemList); page.Controls.Add(toolbar); LayoutActionPanel(toolbar, Math.Max(260, page.ClientSize.Width - 24));RebuildFilters();
         }
         /// <summary>
         /// The usable width leaves room for a vertical scrollbar whether or not one is showing, and
         /// is never below 180. Horizontal scrolling is turned off, so cards have to fit that width.
         /// </summary>
-        void ResizeItemCards(){if(cardPanel==null){return;}int v=cardPanel.ClientSize.Width-cardPanel.Padding.Horizontal-SystemInformation.VerticalScrollBarWidth-4;int w=Math.Max(180,v);cardPanel.HorizontalScroll.Enabled=false;cardPanel.HorizontalScroll.Visible=false;foreach(Control x in cardPanel.Controls){var y=x as Panel;if(y!=null){FitCardToWidth(y,w);}}cardPanel.PerformLayout();}
+        void ResizeItemCards(){if(cardPanel==null){return;}int available=cardPanel.ClientSize.Width-cardPanel.Padding.Horizontal-SystemInformation.VerticalScrollBarWidth-4;int width=Math.Max(180,available);cardPanel.HorizontalScroll.Enabled=false;cardPanel.HorizontalScroll.Visible=false;foreach(Control control in cardPanel.Controls){var card=control as Panel;if(card!=null){FitCardToWidth(card,width);}}cardPanel.PerformLayout();}
         /// <summary>
         /// Labels get a maximum width so they wrap inside the card. The card height follows the
         /// table's preferred height at that width, plus padding and 2. A card with no
         /// TableLayoutPanel only has its width set.
         /// </summary>
-        static void FitCardToWidth(Panel v,int w){v.Width=w;int x=Math.Max(140,w-v.Padding.Horizontal-2);TableLayoutPanel y=v.Controls.OfType<TableLayoutPanel>().FirstOrDefault();if(y==null){return;}y.Width=x;foreach(Label z in y.Controls.OfType<Label>()){z.MaximumSize=new Size(x,0);}y.PerformLayout();y.Height=y.GetPreferredSize(new Size(x,0)).Height;v.Height=y.Height+v.Padding.Vertical+2;}
-        int MeasureItemHeight(ImportStatus v,int w)
+        static void FitCardToWidth(Panel card,int width){card.Width=width;int innerWidth=Math.Max(140,width-card.Padding.Horizontal-2);TableLayoutPanel table=card.Controls.OfType<TableLayoutPanel>().FirstOrDefault();if(table==null){return;}table.Width=innerWidth;foreach(Label label in table.Controls.OfType<Label>()){label.MaximumSize=new Size(innerWidth,0);}table.PerformLayout();table.Height=table.GetPreferredSize(new Size(innerWidth,0)).Height;card.Height=table.Height+card.Padding.Vertical+2;}
+        int MeasureItemHeight(ImportStatus item,int width)
         {
             // A null item gets a fixed scaled height and is never cached. A change of width drops
             // every cached height, because wrapping depends on width. The cache key joins title,
             // state, subtitle and composed title, so items with the same four texts share one
             // entry.
-            if(v==null){return ScaleValue(64);}if(cachedWidth!=w){cachedWidth=w;heightCache.Clear();}string x=v.Metadata.Title+Localization.StringDecoder.GetString581()+GetItemState(v)+Localization.StringDecoder.GetString581()+BuildItemSubtitle(v)+Localization.StringDecoder.GetString581()+v.ComposedTitle();
-            int y;if(heightCache.TryGetValue(x,out y)){return y;}
-            TextFormatFlags z=TextFormatFlags.NoPrefix|TextFormatFlags.WordBreak|TextFormatFlags.NoPadding;
+            if(item==null){return ScaleValue(64);}if(cachedWidth!=width){cachedWidth=width;heightCache.Clear();}string key=item.Metadata.Title+Localization.StringDecoder.GetString581()+GetItemState(item)+Localization.StringDecoder.GetString581()+BuildItemSubtitle(item)+Localization.StringDecoder.GetString581()+item.ComposedTitle();
+            int height;if(heightCache.TryGetValue(key,out height)){return height;}
+            TextFormatFlags flags=TextFormatFlags.NoPrefix|TextFormatFlags.WordBreak|TextFormatFlags.NoPadding;
             // The state badge is the bold width of the state text plus 18, capped at 200. The
             // title then wraps in what is left, minus 10 more, but never narrower than 80. At
-            // w=400 with a 60-pixel state, the badge is 78 and the title wraps at 312.
-            using(Font aa=CreateScaledFont(9f,FontStyle.Bold))using(Font ab=CreateScaledFont(9f,FontStyle.Regular)){int ac=Math.Min(200,TextRenderer.MeasureText(GetItemState(v),aa,Size.Empty,TextFormatFlags.NoPadding).Width+18);
-                int ad=Math.Max(80,w-ac-10);int ae=TextRenderer.MeasureText(v.Metadata.Title,aa,new Size(ad,0),z).Height;string af=ItemText(v);int ag=TextRenderer.MeasureText(af,ab,new Size(w,0),z).Height;
+            // width=400 with a 60-pixel state, the badge is 78 and the title wraps at 312.
+            using(Font bold=CreateScaledFont(9f,FontStyle.Bold))using(Font regular=CreateScaledFont(9f,FontStyle.Regular)){int badge=Math.Min(200,TextRenderer.MeasureText(GetItemState(item),bold,Size.Empty,TextFormatFlags.NoPadding).Width+18);
+                int titleWidth=Math.Max(80,width-badge-10);int titleHeight=TextRenderer.MeasureText(item.Metadata.Title,bold,new Size(titleWidth,0),flags).Height;string body=ItemText(item);int bodyHeight=TextRenderer.MeasureText(body,regular,new Size(width,0),flags).Height;
                 // The composed-title line adds its own height plus 4 only when that title is not
                 // blank. The total is title plus body plus that line plus 30 scaled pixels, raised
                 // to at least 76 scaled pixels.
-                int ah=string.IsNullOrWhiteSpace(v.ComposedTitle())?0:TextRenderer.MeasureText(Localization.StringDecoder.GetString582()+v.ComposedTitle(),ab,new Size(w,0),z).Height+4;int ai=Math.Max(ScaleValue(76),ae+ag+ah+ScaleValue(30));heightCache[x]=ai;return ai;
+                int suggestionHeight=string.IsNullOrWhiteSpace(item.ComposedTitle())?0:TextRenderer.MeasureText(Localization.StringDecoder.GetString582()+item.ComposedTitle(),regular,new Size(width,0),flags).Height+4;int total=Math.Max(ScaleValue(76),titleHeight+bodyHeight+suggestionHeight+ScaleValue(30));heightCache[key]=total;return total;
             }
         }
 
-        string BuildItemSubtitle(ImportStatus v)
+        string BuildItemSubtitle(ImportStatus item)
         {
             // The checks run in a fixed order and the first match wins. Empty or unknown items
             // with a secondary record come before placeholders, then the secondary record's flag,
-            // then the primary record. A primary record with a blank B falls back to a default
+            // then the primary record. A primary record with a blank RawState falls back to a default
             // text.
-            if(v.IsEmpty&&v.SecondaryRecord!=null){return Localization.StringDecoder.GetString583()+v.SecondaryRecord.RawKey+Localization.StringDecoder.GetString110();}if(v.IsUnknown&&v.SecondaryRecord!=null){return Localization.StringDecoder.GetString584()+v.Metadata.Summary+Localization.StringDecoder.GetString585()+v.SecondaryRecord.RawKey+Localization.StringDecoder.GetString110();} if(v.IsPlaceholder&&v.Metadata!=null){return Localization.StringDecoder.GetString586()+v.Metadata.Summary+Localization.StringDecoder.GetString110();}if(v.SecondaryRecord!=null&&v.SecondaryRecord.IsValid){return Localization.StringDecoder.GetString587()+v.SecondaryRecord.RawKey;}if(v.PrimaryRecord!=null&&v.PrimaryRecord.IsValid){return string.IsNullOrWhiteSpace(v.PrimaryRecord.RawState)?Localization.StringDecoder.GetString588():v.PrimaryRecord.RawState;}if(v.PrimaryRecord!=null&&!string.IsNullOrWhiteSpace(v.PrimaryRecord.LatestCode)){return Localization.StringDecoder.GetString589()+v.PrimaryRecord.LatestCode+(string.IsNullOrWhiteSpace(v.PrimaryRecord.LatestName)?string.Empty:Localization.StringDecoder.GetString109()+v.PrimaryRecord.LatestName+Localization.StringDecoder.GetString110());}return Localization.StringDecoder.GetString590();
+            if(item.IsEmpty&&item.SecondaryRecord!=null){return Localization.StringDecoder.GetString583()+item.SecondaryRecord.RawKey+Localization.StringDecoder.GetString110();}if(item.IsUnknown&&item.SecondaryRecord!=null){return Localization.StringDecoder.GetString584()+item.Metadata.Summary+Localization.StringDecoder.GetString585()+item.SecondaryRecord.RawKey+Localization.StringDecoder.GetString110();} if(item.IsPlaceholder&&item.Metadata!=null){return Localization.StringDecoder.GetString586()+item.Metadata.Summary+Localization.StringDecoder.GetString110();}if(item.SecondaryRecord!=null&&item.SecondaryRecord.IsValid){return Localization.StringDecoder.GetString587()+item.SecondaryRecord.RawKey;}if(item.PrimaryRecord!=null&&item.PrimaryRecord.IsValid){return string.IsNullOrWhiteSpace(item.PrimaryRecord.RawState)?Localization.StringDecoder.GetString588():item.PrimaryRecord.RawState;}if(item.PrimaryRecord!=null&&!string.IsNullOrWhiteSpace(item.PrimaryRecord.LatestCode)){return Localization.StringDecoder.GetString589()+item.PrimaryRecord.LatestCode+(string.IsNullOrWhiteSpace(item.PrimaryRecord.LatestName)?string.Empty:Localization.StringDecoder.GetString109()+item.PrimaryRecord.LatestName+Localization.StringDecoder.GetString110());}return Localization.StringDecoder.GetString590();
         }
     }
 }
