@@ -32,12 +32,12 @@ namespace App
         private const string LibraryHint = "搜索标准号或名称";
         private const string BackupFilter = "JSON 备份 (*.json)|*.json";
 
-        private void OnRetryClicked(object sender, EventArgs e)
+        private void OnResizeLayout(object sender, EventArgs e)
         {
             this.LayoutControls2();
         }
 
-        private void OnReloadClicked(object sender, EventArgs e)
+        private void OnShownLayout(object sender, EventArgs e)
         {
             this.LayoutControls2();
         }
@@ -46,7 +46,7 @@ namespace App
         /// Runs after the layout handler, so a window moved to a screen with another DPI is
         /// rescaled; ApplyDpiScale ignores changes under 2%.
         /// </summary>
-        private void OnRefreshClicked(object sender, EventArgs e)
+        private void OnResizeRescale(object sender, EventArgs e)
         {
             this.ApplyDpiScale();
         }
@@ -74,7 +74,7 @@ namespace App
         /// records it in lastOpenedIndex, so the poll skips it, and nothing is opened while a mouse
         /// button is still down.
         /// </summary>
-        private void OnListSelectionChanged(object sender, EventArgs e)
+        private void OnSelectionPollTick(object sender, EventArgs e)
         {
             int index = this.itemList.SelectedIndex;
             if (index >= 0 && index != this.lastOpenedIndex && Control.MouseButtons == MouseButtons.None)
@@ -89,7 +89,7 @@ namespace App
             this.refreshTimer.Dispose();
         }
 
-        private void OnAccessRecheck(object sender, EventArgs e)
+        private void OnFormActivated(object sender, EventArgs e)
         {
             this.OnCheckAccess(sender, e);
         }
@@ -106,13 +106,13 @@ namespace App
             }
         }
 
-        private async void OnFirstLoadAsync(object sender, EventArgs e)
+        private async void OnShownSyncAsync(object sender, EventArgs e)
         {
             await this.CheckServerDateAsync();
             await this.SyncDailyAsync();
         }
 
-        private void OnDownloadAsync(object sender, EventArgs e)
+        private void OnShownCheckVersion(object sender, EventArgs e)
         {
             this.CheckVersionAndRefreshStatus();
         }
@@ -239,7 +239,7 @@ namespace App
             }
         }
 
-        private async void OnRequestAccessAsync(object sender, EventArgs e)
+        private async void OnCheckClickedAsync(object sender, EventArgs e)
         {
             if (this.EnsureTabAccess(this.BrowseTab))
             {
@@ -251,7 +251,7 @@ namespace App
         /// Asks the service again for the codes still unresolved, once each; entries that get a
         /// record keep their other flags.
         /// </summary>
-        private async void OnSubmitAsync(object sender, EventArgs e)
+        private async void OnLookupOnlineClickedAsync(object sender, EventArgs e)
         {
             List<string> missing = this.entries2.Where(this.IsSelectable).Select(v => v.Metadata.Summary).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             if (missing.Count == 0)
@@ -289,14 +289,14 @@ namespace App
             }
         }
 
-        private void OnShowNotice(object sender, EventArgs e)
+        private void OnCancelRequestsClicked(object sender, EventArgs e)
         {
             this.refresher.CancelAll();
             this.HeadingLabel.Text = "已取消联网请求";
             this.HeadingLabel.ForeColor = Color.DarkOrange;
         }
 
-        private async void OnRetryAsync(object sender, EventArgs e)
+        private async void OnCheckUpdateClickedAsync(object sender, EventArgs e)
         {
             try
             {
@@ -322,7 +322,7 @@ namespace App
             }
         }
 
-        private void OnRunRefresh(object sender, EventArgs e)
+        private void OnCardPanelResize(object sender, EventArgs e)
         {
             this.ResizeItemCards();
         }
@@ -439,7 +439,7 @@ namespace App
         /// <summary>
         /// A right click selects the row under the pointer, so the context menu acts on it.
         /// </summary>
-        private void OnItemListClick(object sender, MouseEventArgs e)
+        private void OnItemListMouseDown(object sender, MouseEventArgs e)
         {
             int index = this.itemList.IndexFromPoint(e.Location);
             if (e.Button == MouseButtons.Right && index >= 0)
@@ -448,7 +448,7 @@ namespace App
             }
         }
 
-        private void OnOpenSelected(object sender, EventArgs e)
+        private void OnItemListSelectedIndexChanged(object sender, EventArgs e)
         {
             this.selectedEntry = this.itemList.SelectedItem as ImportStatus;
             this.ShowEntryDetail();
@@ -478,7 +478,7 @@ namespace App
             }
         }
 
-        private void OnHomeClicked(object sender, EventArgs e)
+        private void OnItemListResize(object sender, EventArgs e)
         {
             this.RefreshItemHeights();
         }

@@ -41,10 +41,10 @@ namespace App
             footerPanel.Controls.Add(progressLabel); footerPanel.Controls.Add(progressBar); footerPanel.Visible = false; Controls.Add(footerPanel); footerPanel.BringToFront();
             // Resize has two handlers, and Shown gets further handlers later in the constructor.
             // They run in the order they are attached.
-            Resize += OnRetryClicked; Shown += OnReloadClicked; RefreshStatus(); Resize += OnRefreshClicked; tabs.SelectedIndexChanged += OnSelectedTabChanged;
+            Resize += OnResizeLayout; Shown += OnShownLayout; RefreshStatus(); Resize += OnResizeRescale; tabs.SelectedIndexChanged += OnSelectedTabChanged;
             // The 80 ms timer starts here and keeps running for the life of the form.
-            refreshTimer.Interval = 80; refreshTimer.Tick += OnListSelectionChanged; refreshTimer.Start(); FormClosed += OnFormClosed;
-            Activated += OnAccessRecheck; Shown += OnFirstLoadAsync; Shown += OnDownloadAsync;
+            refreshTimer.Interval = 80; refreshTimer.Tick += OnSelectionPollTick; refreshTimer.Start(); FormClosed += OnFormClosed;
+            Activated += OnFormActivated; Shown += OnShownSyncAsync; Shown += OnShownCheckVersion;
         }
         internal void EnterCompactMode()
         {
@@ -197,8 +197,8 @@ namespace App
         {
             ContextMenuOpeningHandler menuHandler = new ContextMenuOpeningHandler { Host = this };
             Panel toolbar = new Panel { Dock = DockStyle.Top, Height = 148, Padding = new Padding(0, 4, 0, 4) };
-            StyleButton(RefreshButton, Localization.StringDecoder.GetString575(), true); RefreshButton.Click += OnRequestAccessAsync; StyleButton(InstallButton, Localization.StringDecoder.GetString576(), false); InstallButton.Enabled = false; InstallButton.Click += OnSubmitAsync;
-            StyleButton(UpdateButton, Localization.StringDecoder.GetString48(), false); UpdateButton.Click += OnShowNotice; StyleButton(RemoveButton, Localization.StringDecoder.GetString577(), false); RemoveButton.Click += OnRetryAsync; HeadingLabel.Text = Localization.StringDecoder.GetString578(); HeadingLabel.AutoEllipsis = true; HeadingLabel.ForeColor = Color.DimGray;
+            StyleButton(RefreshButton, Localization.StringDecoder.GetString575(), true); RefreshButton.Click += OnCheckClickedAsync; StyleButton(InstallButton, Localization.StringDecoder.GetString576(), false); InstallButton.Enabled = false; InstallButton.Click += OnLookupOnlineClickedAsync;
+            StyleButton(UpdateButton, Localization.StringDecoder.GetString48(), false); UpdateButton.Click += OnCancelRequestsClicked; StyleButton(RemoveButton, Localization.StringDecoder.GetString577(), false); RemoveButton.Click += OnCheckUpdateClickedAsync; HeadingLabel.Text = Localization.StringDecoder.GetString578(); HeadingLabel.AutoEllipsis = true; HeadingLabel.ForeColor = Color.DimGray;
             StatusLabel.Text = Localization.StringDecoder.GetString579(); StatusLabel.AutoEllipsis = false; StatusLabel.ForeColor = Color.FromArgb(65, 90, 120);
             FilterPanel.FlowDirection = FlowDirection.LeftToRight; FilterPanel.WrapContents = false;
             foreach (string filter in new[] { Localization.StringDecoder.GetString205(), Localization.StringDecoder.GetString312(), Localization.StringDecoder.GetString17(), Localization.StringDecoder.GetString6(), Localization.StringDecoder.GetString62(), Localization.StringDecoder.GetString580() })
@@ -210,9 +210,9 @@ namespace App
                 FilterPanel.Controls.Add(handler.Button);
             }
             toolbar.Controls.AddRange(new Control[] { RefreshButton, InstallButton, UpdateButton, RemoveButton, HeadingLabel, StatusLabel, FilterPanel });
-            cardPanel.Dock = DockStyle.Fill; cardPanel.FlowDirection = FlowDirection.TopDown; cardPanel.WrapContents = false; cardPanel.AutoScroll = true; cardPanel.Padding = new Padding(2, 4, 2, 8); cardPanel.BackColor = BackColor; cardPanel.Resize += OnRunRefresh;
+            cardPanel.Dock = DockStyle.Fill; cardPanel.FlowDirection = FlowDirection.TopDown; cardPanel.WrapContents = false; cardPanel.AutoScroll = true; cardPanel.Padding = new Padding(2, 4, 2, 8); cardPanel.BackColor = BackColor; cardPanel.Resize += OnCardPanelResize;
             itemList.Dock = DockStyle.Fill; itemList.DrawMode = DrawMode.OwnerDrawVariable; itemList.BorderStyle = BorderStyle.None; itemList.IntegralHeight = false; itemList.HorizontalScrollbar = false; itemList.BackColor = BackColor;
-            itemList.MeasureItem += OnMeasureItem; itemList.DrawItem += OnDrawItem; itemList.AddItemClickedHandler(OpenItemAt); itemList.MouseDown += OnItemListClick; itemList.SelectedIndexChanged += OnOpenSelected; itemList.KeyDown += HandleReturnKey;itemList.Resize+=OnHomeClicked;
+            itemList.MeasureItem += OnMeasureItem; itemList.DrawItem += OnDrawItem; itemList.AddItemClickedHandler(OpenItemAt); itemList.MouseDown += OnItemListMouseDown; itemList.SelectedIndexChanged += OnItemListSelectedIndexChanged; itemList.KeyDown += HandleReturnKey;itemList.Resize+=OnItemListResize;
             menuHandler.Menu=new ContextMenuStrip();menuHandler.Menu.Opening+=menuHandler.OnContextMenuOpening;itemList.ContextMenuStrip=menuHandler.Menu;
             itemList.Visible = false;
             // The action panel is laid out for at least 260 pixels, because the page's client
