@@ -9,7 +9,7 @@ namespace App
 {
     internal sealed partial class MainForm : Form
     {
-        private void LayoutControls2()
+        private void ApplyResponsiveLayout()
         {
             // Leaves a 28 px margin and keeps a 260 px floor. This value is not passed through
             // ScaleValue, unlike most sizes below.
@@ -215,7 +215,7 @@ namespace App
             // Sets the scroll extent to the lowest control on the Details tab, so the tab scrolls
             // when the window is shorter than its content.
             p3.AutoScrollMinSize = new Size(contentWidth, hiddenButton == null ? accessPanel.Bottom + ScaleValue(10) : hiddenButton.Bottom + ScaleValue(12));
-            LayoutControls();
+            LayoutFrame();
         }
 
         private int MeasureButtonHeight(Button button)
@@ -304,7 +304,7 @@ namespace App
                 return;
             }
 
-            LayoutControls();
+            LayoutFrame();
             // A negative percent means progress is unknown and shows a moving marquee. Values from
             // 0 to 99 show a bar, with the value clamped to 0..100.
             if (percent < 0)
@@ -407,7 +407,7 @@ namespace App
             int problemCount = 0;
             int missingCount = 0;
             int emptyCount = 0;
-            foreach (ImportStatus item in entries2)
+            foreach (ImportStatus item in results)
             {
                 if (item.IsEmpty)
                 {
@@ -445,18 +445,18 @@ namespace App
                     int num;
                     // A tag matching no known filter gets the tracking-number count and the last
                     // label. The "all" filter counts entries that are not hidden, not
-                    // entries2.Count.
+                    // results.Count.
                     if (tag != StringDecoder.GetString205())
                     {
                         num = ((tag == StringDecoder.GetString312())
                             ? okCount
                             : (tag == StringDecoder.GetString17()
                                 ? problemCount
-                                : (tag == StringDecoder.GetString6() ? missingCount : (tag == StringDecoder.GetString580() ? emptyCount : entries2.Count(IsTrackingNumber)))));
+                                : (tag == StringDecoder.GetString6() ? missingCount : (tag == StringDecoder.GetString580() ? emptyCount : results.Count(IsTrackingNumber)))));
                     }
                     else
                     {
-                        num = entries2.Count(IsNotHidden);
+                        num = results.Count(IsNotHidden);
                     }
                     int count = num;
                     string label = ((tag == StringDecoder.GetString205()) ? StringDecoder.GetString401() : ((tag == StringDecoder.GetString312()) ? StringDecoder.GetString315() : ((tag == StringDecoder.GetString17()) ? StringDecoder.GetString403() : ((tag == StringDecoder.GetString6()) ? StringDecoder.GetString397() : ((tag == StringDecoder.GetString580()) ? StringDecoder.GetString628() : StringDecoder.GetString627())))));
@@ -470,9 +470,9 @@ namespace App
             }
             // The counts above cover every entry, while the list shows only those passing the
             // current filter and search.
-            List<ImportStatus> filtered = entries2.Where(ShouldShowItem).ToList();
-            int trackingCount = entries2.Count(IsTrackingNumber);
-            StatusLabel.Text = string.Format(StringDecoder.GetString629(), entries2.Count(IsVisibleEntry), okCount, problemCount, missingCount, trackingCount);
+            List<ImportStatus> filtered = results.Where(ShouldShowItem).ToList();
+            int trackingCount = results.Count(IsTrackingNumber);
+            StatusLabel.Text = string.Format(StringDecoder.GetString629(), results.Count(IsVisibleEntry), okCount, problemCount, missingCount, trackingCount);
             // Rebuilding clears the selection and search text, and disables both selection buttons
             // until something is selected again.
             selectedEntry = null;

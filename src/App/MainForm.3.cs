@@ -34,7 +34,7 @@ namespace App
                 List<BookMetadata> metadata = this.host.FindAllMatches();
                 if (metadata.Count == 0)
                 {
-                    this.entries2.Clear();
+                    this.results.Clear();
                     this.RebuildFilters();
                     this.HeadingLabel.Text = StringDecoder.GetString1205();
                     this.ShowProgress(100, string.Empty);
@@ -124,7 +124,7 @@ namespace App
                 // Citations whose lookup hit a same-name record under a different variant are
                 // flagged unknown, and the record goes in SecondaryRecord, not PrimaryRecord, so
                 // the view can show what replaced the cited edition.
-                this.entries2 = metadata.Select(v =>
+                this.results = metadata.Select(v =>
                 {
                     ImportRecord found;
                     // The dictionary was keyed by normalized text, so the lookup normalizes the
@@ -166,10 +166,10 @@ namespace App
                         IsPlaceholder = hasNote
                     };
                 }).ToList();
-                await this.LoadItemsAsync(this.entries2);
+                await this.LoadItemsAsync(this.results);
                 this.ShowProgress(80, StringDecoder.GetString1216());
                 // Install is enabled only when at least one entry passes IsSelectable.
-                this.InstallButton.Enabled = this.entries2.Any(IsSelectable);
+                this.InstallButton.Enabled = this.results.Any(IsSelectable);
                 this.RebuildFilters();
                 this.HeadingLabel.Text = StringDecoder.GetString1217() + metadata.Count + StringDecoder.GetString1218() + cachedCount + StringDecoder.GetString602() + ((list.Count > 0) ? StringDecoder.GetString1219() + list.Count + StringDecoder.GetString602() : StringDecoder.GetString254()) + StringDecoder.GetString110();
                 this.HeadingLabel.ForeColor = Color.SeaGreen;

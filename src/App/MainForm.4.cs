@@ -15,7 +15,7 @@ namespace App
 {
     internal sealed partial class MainForm : Form
     {
-        // Captions of the buttons that LayoutControls2 finds again by their text.
+        // Captions of the buttons that ApplyResponsiveLayout finds again by their text.
         private const string ReloadEntriesText = "刷新";
         private const string AddEntryText = "添加";
         private const string DeleteEntryText = "删除";
@@ -34,12 +34,12 @@ namespace App
 
         private void OnResizeLayout(object sender, EventArgs e)
         {
-            this.LayoutControls2();
+            this.ApplyResponsiveLayout();
         }
 
         private void OnShownLayout(object sender, EventArgs e)
         {
-            this.LayoutControls2();
+            this.ApplyResponsiveLayout();
         }
 
         /// <summary>
@@ -60,10 +60,10 @@ namespace App
                 return;
             }
 
-            this.LayoutControls2();
+            this.ApplyResponsiveLayout();
             if (this.IsHandleCreated)
             {
-                this.BeginInvoke(new MethodInvoker(this.LayoutControls2));
+                this.BeginInvoke(new MethodInvoker(this.ApplyResponsiveLayout));
             }
 
             this.RefreshTabButtons();
@@ -143,7 +143,7 @@ namespace App
         /// Header on top, the tab-button bar under it, the pages below; the progress footer lies
         /// over the bottom of the pages while it is shown.
         /// </summary>
-        private void LayoutControls()
+        private void LayoutFrame()
         {
             if (this.headerPanel == null)
             {
@@ -253,7 +253,7 @@ namespace App
         /// </summary>
         private async void OnLookupOnlineClickedAsync(object sender, EventArgs e)
         {
-            List<string> missing = this.entries2.Where(this.IsSelectable).Select(v => v.Metadata.Summary).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            List<string> missing = this.results.Where(this.IsSelectable).Select(v => v.Metadata.Summary).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             if (missing.Count == 0)
             {
                 this.InstallButton.Enabled = false;
@@ -266,7 +266,7 @@ namespace App
                 this.InstallButton.Enabled = false;
                 this.HeadingLabel.Text = "正在在线核查未收录标准…";
                 Dictionary<string, ImportRecord> records = await this.refresher.LookupStandardsAsync(missing);
-                foreach (ImportStatus item in this.entries2)
+                foreach (ImportStatus item in this.results)
                 {
                     ImportRecord record;
                     if (records.TryGetValue(item.Metadata.Summary, out record))
@@ -275,7 +275,7 @@ namespace App
                     }
                 }
 
-                await this.LoadItemsAsync(this.entries2);
+                await this.LoadItemsAsync(this.results);
                 this.RebuildFilters();
                 this.HeadingLabel.Text = "在线核查完成";
             }
@@ -285,7 +285,7 @@ namespace App
             }
             finally
             {
-                this.InstallButton.Enabled = this.entries2.Any(this.IsSelectable);
+                this.InstallButton.Enabled = this.results.Any(this.IsSelectable);
             }
         }
 
@@ -503,7 +503,7 @@ namespace App
         private void ReloadResults()
         {
             this.RefreshItemHeights();
-            this.AddItemsBatch(this.entries2.Where(this.ShouldShowItem).ToList(), 0, this.pendingRows);
+            this.AddItemsBatch(this.results.Where(this.ShouldShowItem).ToList(), 0, this.pendingRows);
         }
 
         private Panel BuildItemCard(ImportStatus item)

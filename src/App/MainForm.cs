@@ -26,7 +26,7 @@ namespace App
         readonly ProgressBar progressBar = new ProgressBar(); readonly Label progressLabel = new Label();
         Panel headerPanel; Label TitleLabel, SubtitleLabel, NoticeLabel, WarningLabel, ExtraLabel; Button ActionButton; string activeFilter = Localization.StringDecoder.GetString205(); RecordsPanel profileView; LookupPanel historyView; SearchPanel listView;
         TabPage BrowseTab, ActionTab, DetailsTab, profileTab, accountTab, historyTab, archiveTab;
-        List<ImportStatus> entries2 = new List<ImportStatus>(); ImportStatus selectedEntry; DateTime? referenceDate; bool isCompact; float currentScale; int pendingRows, lastDetailWidth; bool isLoading, isBusy; int lastClickIndex = -1; DateTime lastClickTime = DateTime.MinValue; int lastOpenedIndex = -1; bool isDirty;
+        List<ImportStatus> results = new List<ImportStatus>(); ImportStatus selectedEntry; DateTime? referenceDate; bool isCompact; float currentScale; int pendingRows, lastDetailWidth; bool isLoading, isBusy; int lastClickIndex = -1; DateTime lastClickTime = DateTime.MinValue; int lastOpenedIndex = -1; bool isDirty;
         internal MainForm(object application)
         {
             host = new DocumentSearcher(application); refresher = new FenlenixApiClient(access); catalogService = new SessionClient(access, refresher);
@@ -67,7 +67,7 @@ namespace App
             // Compact mode changes width and fonts, so cached card heights no longer fit.
             heightCache.Clear();
             cachedWidth = 0;
-            LayoutControls2();
+            ApplyResponsiveLayout();
         }
 
         static void ScaleFontsRecursive(Control control)
