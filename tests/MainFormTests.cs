@@ -168,10 +168,10 @@ public class MainFormTests
         {
             // Raised as the button's click raises it: on a shown form Mono would also lay out the
             // result card, which takes it some 20 seconds for the 22,833-character citation.
-            Button check = Get<Button>(form, "RefreshButton");
+            Button check = Get<Button>(form, "CheckButton");
             Call(form, "OnCheckClickedAsync", check, EventArgs.Empty);
             Ui.Pump(() => check.Enabled);
-            Assert.Equal(StringDecoder.GetString1217() + 1 + StringDecoder.GetString1218() + 0 + StringDecoder.GetString602() + StringDecoder.GetString1219() + 1 + StringDecoder.GetString602() + StringDecoder.GetString110(), Get<Label>(form, "HeadingLabel").Text);
+            Assert.Equal(StringDecoder.GetString1217() + 1 + StringDecoder.GetString1218() + 0 + StringDecoder.GetString602() + StringDecoder.GetString1219() + 1 + StringDecoder.GetString602() + StringDecoder.GetString110(), Get<Label>(form, "StatusLabel").Text);
             ImportStatus found = (ImportStatus)Get<ListBox>(form, "itemList").Items.Cast<object>().Single();
             Assert.Equal(citation, found.Metadata.Summary, ignoreCase: true);
         }

@@ -41,9 +41,9 @@ namespace App
             {
                 LayoutActionPanel(filter, contentWidth);
             }
-            if (HeadingLabel != null) HeadingLabel.Width = contentWidth;
             if (StatusLabel != null) StatusLabel.Width = contentWidth;
-            if (searchBox != null) searchBox.Width = contentWidth;
+            if (SummaryLabel != null) SummaryLabel.Width = contentWidth;
+            if (detailBox != null) detailBox.Width = contentWidth;
             if (cardPanel != null) cardPanel.Width = contentWidth;
             ResizeItemCards();
             TabPage p2 = ActionTab;
@@ -231,13 +231,13 @@ namespace App
             int x = 0;
             int y = ScaleValue(4);
             int rowHeight = ScaleValue(36);
-            Button[] buttons = { RefreshButton, InstallButton, UpdateButton, RemoveButton };
+            Button[] buttons = { CheckButton, LookupOnlineButton, CancelRequestsButton, CheckUpdateButton };
             foreach (Button b in buttons)
             {
                 Size textSize = TextRenderer.MeasureText(b.Text, b.Font, Size.Empty, TextFormatFlags.NoPadding);
-                // The refresh button gets a wider minimum, 104 against 74, and no button is wider
+                // The check button gets a wider minimum, 104 against 74, and no button is wider
                 // than contentWidth.
-                int w = Math.Min(contentWidth, Math.Max(b == RefreshButton ? ScaleValue(104) : ScaleValue(74), textSize.Width + ScaleValue(24)));
+                int w = Math.Min(contentWidth, Math.Max(b == CheckButton ? ScaleValue(104) : ScaleValue(74), textSize.Width + ScaleValue(24)));
                 int h = Math.Max(ScaleValue(36), textSize.Height + ScaleValue(14));
                 if (x > 0 && x + w > contentWidth)
                 {
@@ -255,14 +255,14 @@ namespace App
             }
 
             int textY = y + rowHeight + ScaleValue(8);
-            Size titleSize = TextRenderer.MeasureText(HeadingLabel.Text, HeadingLabel.Font, new Size(contentWidth, 0), TextFormatFlags.WordBreak);
+            Size titleSize = TextRenderer.MeasureText(StatusLabel.Text, StatusLabel.Font, new Size(contentWidth, 0), TextFormatFlags.WordBreak);
             int titleHeight = Math.Max(ScaleValue(32), titleSize.Height + ScaleValue(6));
-            HeadingLabel.SetBounds(0, textY, contentWidth, titleHeight);
-            Size hintSize = TextRenderer.MeasureText(StatusLabel.Text, StatusLabel.Font, new Size(contentWidth, 0), TextFormatFlags.WordBreak);
+            StatusLabel.SetBounds(0, textY, contentWidth, titleHeight);
+            Size hintSize = TextRenderer.MeasureText(SummaryLabel.Text, SummaryLabel.Font, new Size(contentWidth, 0), TextFormatFlags.WordBreak);
             int hintHeight = Math.Max(ScaleValue(26), hintSize.Height + ScaleValue(4));
-            StatusLabel.SetBounds(0, HeadingLabel.Bottom + ScaleValue(2), contentWidth, hintHeight);
+            SummaryLabel.SetBounds(0, StatusLabel.Bottom + ScaleValue(2), contentWidth, hintHeight);
 
-            int filterY = StatusLabel.Bottom + ScaleValue(4);
+            int filterY = SummaryLabel.Bottom + ScaleValue(4);
             // The panel is first given a 200 px height so the FlowLayoutPanel has room to wrap.
             // Its real height is set below, from the lowest button after PerformLayout.
             FilterPanel.WrapContents = true;
@@ -472,12 +472,12 @@ namespace App
             // current filter and search.
             List<ImportStatus> filtered = results.Where(ShouldShowItem).ToList();
             int trackingCount = results.Count(IsTrackingNumber);
-            StatusLabel.Text = string.Format(StringDecoder.GetString629(), results.Count(IsVisibleEntry), okCount, problemCount, missingCount, trackingCount);
+            SummaryLabel.Text = string.Format(StringDecoder.GetString629(), results.Count(IsVisibleEntry), okCount, problemCount, missingCount, trackingCount);
             // Rebuilding clears the selection and search text, and disables both selection buttons
             // until something is selected again.
             selectedEntry = null;
-            searchBox.Clear();
-            SelectAllButton.Enabled = (DeselectAllButton.Enabled = false);
+            detailBox.Clear();
+            LocateButton.Enabled = (CopySuggestionButton.Enabled = false);
             itemList.Visible = true;
             cardPanel.Visible = false;
             itemList.BeginUpdate();

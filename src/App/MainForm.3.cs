@@ -25,9 +25,9 @@ namespace App
             }
 
             this.isDirty = true;
-            this.RefreshButton.Enabled = false;
-            this.HeadingLabel.Text = StringDecoder.GetString1203();
-            this.HeadingLabel.ForeColor = Color.FromArgb(23, 105, 210);
+            this.CheckButton.Enabled = false;
+            this.StatusLabel.Text = StringDecoder.GetString1203();
+            this.StatusLabel.ForeColor = Color.FromArgb(23, 105, 210);
             try
             {
                 this.ShowProgress(0, StringDecoder.GetString1204());
@@ -36,7 +36,7 @@ namespace App
                 {
                     this.results.Clear();
                     this.RebuildFilters();
-                    this.HeadingLabel.Text = StringDecoder.GetString1205();
+                    this.StatusLabel.Text = StringDecoder.GetString1205();
                     this.ShowProgress(100, string.Empty);
                     return;
                 }
@@ -168,29 +168,29 @@ namespace App
                 }).ToList();
                 await this.LoadItemsAsync(this.results);
                 this.ShowProgress(80, StringDecoder.GetString1216());
-                // Install is enabled only when at least one entry passes IsSelectable.
-                this.InstallButton.Enabled = this.results.Any(IsSelectable);
+                // Online lookup is enabled only when at least one entry passes IsSelectable.
+                this.LookupOnlineButton.Enabled = this.results.Any(IsSelectable);
                 this.RebuildFilters();
-                this.HeadingLabel.Text = StringDecoder.GetString1217() + metadata.Count + StringDecoder.GetString1218() + cachedCount + StringDecoder.GetString602() + ((list.Count > 0) ? StringDecoder.GetString1219() + list.Count + StringDecoder.GetString602() : StringDecoder.GetString254()) + StringDecoder.GetString110();
-                this.HeadingLabel.ForeColor = Color.SeaGreen;
+                this.StatusLabel.Text = StringDecoder.GetString1217() + metadata.Count + StringDecoder.GetString1218() + cachedCount + StringDecoder.GetString602() + ((list.Count > 0) ? StringDecoder.GetString1219() + list.Count + StringDecoder.GetString602() : StringDecoder.GetString254()) + StringDecoder.GetString110();
+                this.StatusLabel.ForeColor = Color.SeaGreen;
                 this.RefreshStatus();
                 this.ShowProgress(100, string.Empty);
             }
             catch (WebException ex)
             {
-                this.HeadingLabel.Text = StringDecoder.GetString1220() + DescribeWebError(ex);
-                this.HeadingLabel.ForeColor = Color.Firebrick;
+                this.StatusLabel.Text = StringDecoder.GetString1220() + DescribeWebError(ex);
+                this.StatusLabel.ForeColor = Color.Firebrick;
                 this.ShowProgress(100, string.Empty);
             }
             catch (Exception ex2)
             {
-                this.HeadingLabel.Text = StringDecoder.GetString1221() + DescribeError(ex2);
-                this.HeadingLabel.ForeColor = Color.Firebrick;
+                this.StatusLabel.Text = StringDecoder.GetString1221() + DescribeError(ex2);
+                this.StatusLabel.ForeColor = Color.Firebrick;
                 this.ShowProgress(100, string.Empty);
             }
             finally
             {
-                this.RefreshButton.Enabled = true;
+                this.CheckButton.Enabled = true;
                 this.isDirty = false;
                 this.RefreshPackages();
             }
@@ -284,8 +284,8 @@ namespace App
                     this.ReloadEntries();
                     if (expiredCount > 0)
                     {
-                        this.HeadingLabel.Text = StringDecoder.GetString1222() + expiredCount + StringDecoder.GetString1223();
-                        this.HeadingLabel.ForeColor = Color.SeaGreen;
+                        this.StatusLabel.Text = StringDecoder.GetString1222() + expiredCount + StringDecoder.GetString1223();
+                        this.StatusLabel.ForeColor = Color.SeaGreen;
                     }
                 }
             }

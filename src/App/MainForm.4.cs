@@ -256,15 +256,15 @@ namespace App
             List<string> missing = this.results.Where(this.IsSelectable).Select(v => v.Metadata.Summary).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             if (missing.Count == 0)
             {
-                this.InstallButton.Enabled = false;
-                this.HeadingLabel.Text = "没有需要在线核查的标准";
+                this.LookupOnlineButton.Enabled = false;
+                this.StatusLabel.Text = "没有需要在线核查的标准";
                 return;
             }
 
             try
             {
-                this.InstallButton.Enabled = false;
-                this.HeadingLabel.Text = "正在在线核查未收录标准…";
+                this.LookupOnlineButton.Enabled = false;
+                this.StatusLabel.Text = "正在在线核查未收录标准…";
                 Dictionary<string, ImportRecord> records = await this.refresher.LookupStandardsAsync(missing);
                 foreach (ImportStatus item in this.results)
                 {
@@ -277,30 +277,30 @@ namespace App
 
                 await this.LoadItemsAsync(this.results);
                 this.RebuildFilters();
-                this.HeadingLabel.Text = "在线核查完成";
+                this.StatusLabel.Text = "在线核查完成";
             }
             catch (Exception ex)
             {
-                this.HeadingLabel.Text = "在线核查失败：" + DescribeError(ex);
+                this.StatusLabel.Text = "在线核查失败：" + DescribeError(ex);
             }
             finally
             {
-                this.InstallButton.Enabled = this.results.Any(this.IsSelectable);
+                this.LookupOnlineButton.Enabled = this.results.Any(this.IsSelectable);
             }
         }
 
         private void OnCancelRequestsClicked(object sender, EventArgs e)
         {
             this.refresher.CancelAll();
-            this.HeadingLabel.Text = "已取消联网请求";
-            this.HeadingLabel.ForeColor = Color.DarkOrange;
+            this.StatusLabel.Text = "已取消联网请求";
+            this.StatusLabel.ForeColor = Color.DarkOrange;
         }
 
         private async void OnCheckUpdateClickedAsync(object sender, EventArgs e)
         {
             try
             {
-                this.RemoveButton.Enabled = false;
+                this.CheckUpdateButton.Enabled = false;
                 ClientInfo info = await this.refresher.CheckClientVersionAsync();
                 if (CompareVersions(info.Version, AppVersion) > 0)
                 {
@@ -318,7 +318,7 @@ namespace App
             }
             finally
             {
-                this.RemoveButton.Enabled = true;
+                this.CheckUpdateButton.Enabled = true;
             }
         }
 
@@ -432,8 +432,8 @@ namespace App
         private void CopySuggestion(ImportStatus item)
         {
             Clipboard.SetText(item.ComposedTitle());
-            this.HeadingLabel.Text = "建议内容已复制，请在文档中人工替换";
-            this.HeadingLabel.ForeColor = Color.SeaGreen;
+            this.StatusLabel.Text = "建议内容已复制，请在文档中人工替换";
+            this.StatusLabel.ForeColor = Color.SeaGreen;
         }
 
         /// <summary>
@@ -459,14 +459,14 @@ namespace App
             ImportStatus item = this.selectedEntry;
             if (item == null)
             {
-                this.searchBox.Clear();
-                this.SelectAllButton.Enabled = this.DeselectAllButton.Enabled = false;
+                this.detailBox.Clear();
+                this.LocateButton.Enabled = this.CopySuggestionButton.Enabled = false;
                 return;
             }
 
-            this.searchBox.Text = string.Join(Environment.NewLine, new[] { "文档原文：" + item.Metadata.Title, "识别编号：" + item.Metadata.Summary, "状态：" + this.GetItemState(item), this.ItemText(item), "建议采用：" + item.ComposedTitle() });
-            this.SelectAllButton.Enabled = true;
-            this.DeselectAllButton.Enabled = !string.IsNullOrWhiteSpace(item.ComposedTitle());
+            this.detailBox.Text = string.Join(Environment.NewLine, new[] { "文档原文：" + item.Metadata.Title, "识别编号：" + item.Metadata.Summary, "状态：" + this.GetItemState(item), this.ItemText(item), "建议采用：" + item.ComposedTitle() });
+            this.LocateButton.Enabled = true;
+            this.CopySuggestionButton.Enabled = !string.IsNullOrWhiteSpace(item.ComposedTitle());
         }
 
         private void HandleReturnKey(object sender, KeyEventArgs e)

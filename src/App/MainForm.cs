@@ -18,10 +18,10 @@ namespace App
         readonly SessionClient catalogService;
         readonly ItemStore notifier = new ItemStore();
         readonly TabControl tabs = new TabControl();
-        readonly Panel footerLine = new Panel(); readonly List<SelectableButton> tabButtons = new List<SelectableButton>(); readonly Button RefreshButton = new Button();
-        readonly Label HeadingLabel = new Label(), StatusLabel = new Label(); readonly FlowLayoutPanel FilterPanel = new FlowLayoutPanel(), cardPanel = new FlowLayoutPanel(); readonly ClickableListBox itemList = new ClickableListBox(); readonly Timer refreshTimer = new Timer(); readonly Dictionary<string,int> heightCache = new Dictionary<string, int>(); int cachedWidth;
-        readonly TextBox searchBox = new TextBox();
-        readonly Button SelectAllButton = new Button(), DeselectAllButton = new Button(), UpdateButton = new Button(), RemoveButton = new Button(), InstallButton = new Button(); readonly TextBox descriptionBox = new TextBox(); readonly Label IntroLabel = new Label(); readonly ClickableListBox detailList = new ClickableListBox(); List<CacheItem> entries = new List<CacheItem>();
+        readonly Panel footerLine = new Panel(); readonly List<SelectableButton> tabButtons = new List<SelectableButton>(); readonly Button CheckButton = new Button();
+        readonly Label StatusLabel = new Label(), SummaryLabel = new Label(); readonly FlowLayoutPanel FilterPanel = new FlowLayoutPanel(), cardPanel = new FlowLayoutPanel(); readonly ClickableListBox itemList = new ClickableListBox(); readonly Timer refreshTimer = new Timer(); readonly Dictionary<string,int> heightCache = new Dictionary<string, int>(); int cachedWidth;
+        readonly TextBox detailBox = new TextBox();
+        readonly Button LocateButton = new Button(), CopySuggestionButton = new Button(), CancelRequestsButton = new Button(), CheckUpdateButton = new Button(), LookupOnlineButton = new Button(); readonly TextBox descriptionBox = new TextBox(); readonly Label IntroLabel = new Label(); readonly ClickableListBox detailList = new ClickableListBox(); List<CacheItem> entries = new List<CacheItem>();
         readonly TextBox nameBox = new TextBox(), notesBox = new TextBox(); readonly Label FooterLabel = new Label(); readonly Panel actionPanel = new Panel(), accessPanel = new Panel(), footerPanel = new Panel(); 
         readonly ProgressBar progressBar = new ProgressBar(); readonly Label progressLabel = new Label();
         Panel headerPanel; Label TitleLabel, SubtitleLabel, NoticeLabel, WarningLabel, ExtraLabel; Button ActionButton; string activeFilter = Localization.StringDecoder.GetString205(); RecordsPanel profileView; LookupPanel historyView; SearchPanel listView;
@@ -197,9 +197,9 @@ namespace App
         {
             ContextMenuOpeningHandler menuHandler = new ContextMenuOpeningHandler { Host = this };
             Panel toolbar = new Panel { Dock = DockStyle.Top, Height = 148, Padding = new Padding(0, 4, 0, 4) };
-            StyleButton(RefreshButton, Localization.StringDecoder.GetString575(), true); RefreshButton.Click += OnCheckClickedAsync; StyleButton(InstallButton, Localization.StringDecoder.GetString576(), false); InstallButton.Enabled = false; InstallButton.Click += OnLookupOnlineClickedAsync;
-            StyleButton(UpdateButton, Localization.StringDecoder.GetString48(), false); UpdateButton.Click += OnCancelRequestsClicked; StyleButton(RemoveButton, Localization.StringDecoder.GetString577(), false); RemoveButton.Click += OnCheckUpdateClickedAsync; HeadingLabel.Text = Localization.StringDecoder.GetString578(); HeadingLabel.AutoEllipsis = true; HeadingLabel.ForeColor = Color.DimGray;
-            StatusLabel.Text = Localization.StringDecoder.GetString579(); StatusLabel.AutoEllipsis = false; StatusLabel.ForeColor = Color.FromArgb(65, 90, 120);
+            StyleButton(CheckButton, Localization.StringDecoder.GetString575(), true); CheckButton.Click += OnCheckClickedAsync; StyleButton(LookupOnlineButton, Localization.StringDecoder.GetString576(), false); LookupOnlineButton.Enabled = false; LookupOnlineButton.Click += OnLookupOnlineClickedAsync;
+            StyleButton(CancelRequestsButton, Localization.StringDecoder.GetString48(), false); CancelRequestsButton.Click += OnCancelRequestsClicked; StyleButton(CheckUpdateButton, Localization.StringDecoder.GetString577(), false); CheckUpdateButton.Click += OnCheckUpdateClickedAsync; StatusLabel.Text = Localization.StringDecoder.GetString578(); StatusLabel.AutoEllipsis = true; StatusLabel.ForeColor = Color.DimGray;
+            SummaryLabel.Text = Localization.StringDecoder.GetString579(); SummaryLabel.AutoEllipsis = false; SummaryLabel.ForeColor = Color.FromArgb(65, 90, 120);
             FilterPanel.FlowDirection = FlowDirection.LeftToRight; FilterPanel.WrapContents = false;
             foreach (string filter in new[] { Localization.StringDecoder.GetString205(), Localization.StringDecoder.GetString312(), Localization.StringDecoder.GetString17(), Localization.StringDecoder.GetString6(), Localization.StringDecoder.GetString62(), Localization.StringDecoder.GetString580() })
             {
@@ -209,7 +209,7 @@ namespace App
                 handler.Button.Click += handler.OnButtonTagClicked;
                 FilterPanel.Controls.Add(handler.Button);
             }
-            toolbar.Controls.AddRange(new Control[] { RefreshButton, InstallButton, UpdateButton, RemoveButton, HeadingLabel, StatusLabel, FilterPanel });
+            toolbar.Controls.AddRange(new Control[] { CheckButton, LookupOnlineButton, CancelRequestsButton, CheckUpdateButton, StatusLabel, SummaryLabel, FilterPanel });
             cardPanel.Dock = DockStyle.Fill; cardPanel.FlowDirection = FlowDirection.TopDown; cardPanel.WrapContents = false; cardPanel.AutoScroll = true; cardPanel.Padding = new Padding(2, 4, 2, 8); cardPanel.BackColor = BackColor; cardPanel.Resize += OnCardPanelResize;
             itemList.Dock = DockStyle.Fill; itemList.DrawMode = DrawMode.OwnerDrawVariable; itemList.BorderStyle = BorderStyle.None; itemList.IntegralHeight = false; itemList.HorizontalScrollbar = false; itemList.BackColor = BackColor;
             itemList.MeasureItem += OnMeasureItem; itemList.DrawItem += OnDrawItem; itemList.AddItemClickedHandler(OpenItemAt); itemList.MouseDown += OnItemListMouseDown; itemList.SelectedIndexChanged += OnItemListSelectedIndexChanged; itemList.KeyDown += HandleReturnKey;itemList.Resize+=OnItemListResize;
