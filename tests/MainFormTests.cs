@@ -119,14 +119,14 @@ public class MainFormTests
         string folder = UseFreshDataFolder();
         using (MainForm form = new MainForm(null))
         {
-            ListBox list = Get<ListBox>(form, "detailList");
+            ListBox list = Get<ListBox>(form, "libraryList");
             Assert.Throws<InvalidDataException>(() => Call(form, "AddEntry", " ", "x"));
             Assert.Empty(Get<List<CacheItem>>(form, "entries"));
 
             Call(form, "AddEntry", "GB 50016-2014", "Fire code");
             Assert.StartsWith("GB 50016-2014", list.Items[0].ToString());
             string backup = Path.Combine(folder, "backup.json");
-            Get<ItemStore>(form, "notifier").Export(backup);
+            Get<ItemStore>(form, "library").Export(backup);
 
             Call(form, "RemoveEntry", Get<List<CacheItem>>(form, "entries")[0]);
             Assert.Empty(Get<List<CacheItem>>(form, "entries"));
@@ -149,7 +149,7 @@ public class MainFormTests
             Call(form, "AddEntry", "GB 1000-2020", "Sample rules");
             Assert.Equal("[{", File.ReadAllText(file + ".bak"));
 
-            ItemStore store = Get<ItemStore>(form, "notifier");
+            ItemStore store = Get<ItemStore>(form, "library");
             store.ImportRecords(new[] { new ImportRecord { RequestedCode = "GB 1000-2020", RawKey = string.Empty, IsValid = true, Status = StringDecoder.GetString316() } });
             Assert.Empty(store.GetAllItems());
         }

@@ -48,10 +48,10 @@ namespace App
             ResizeItemCards();
             TabPage p2 = ActionTab;
 
-            Size introSize = TextRenderer.MeasureText(IntroLabel.Text, IntroLabel.Font, new Size(contentWidth, 0), TextFormatFlags.WordBreak);
+            Size introSize = TextRenderer.MeasureText(LibrarySummaryLabel.Text, LibrarySummaryLabel.Font, new Size(contentWidth, 0), TextFormatFlags.WordBreak);
             int introHeight = introSize.Height + ScaleValue(4);
-            IntroLabel.SetBounds(0, ScaleValue(4), contentWidth, introHeight);
-            descriptionBox.SetBounds(0, IntroLabel.Bottom + ScaleValue(4), contentWidth, Math.Max(ScaleValue(28), descriptionBox.PreferredHeight));
+            LibrarySummaryLabel.SetBounds(0, ScaleValue(4), contentWidth, introHeight);
+            librarySearchBox.SetBounds(0, LibrarySummaryLabel.Bottom + ScaleValue(4), contentWidth, Math.Max(ScaleValue(28), librarySearchBox.PreferredHeight));
             Button bSelectAll = p2.Controls.OfType<Button>().FirstOrDefault(MatchesFirstButtonText);
             Button bClear = p2.Controls.OfType<Button>().FirstOrDefault(MatchesSecondButtonText);
             Button bSafeSelect = p2.Controls.OfType<Button>().FirstOrDefault(MatchesThirdButtonText);
@@ -64,7 +64,7 @@ namespace App
             if (bSelectAll != null && bClear != null && bSafeSelect != null && bExport != null && bApply != null)
             {
                 int rowHeight = MeasureButtonHeight(bSelectAll);
-                int rowY = descriptionBox.Bottom + ScaleValue(8);
+                int rowY = librarySearchBox.Bottom + ScaleValue(8);
                 int x = 0;
                 Button[] selectorButtons = { bSelectAll, bClear, bSafeSelect, bExport, bApply };
                 foreach (Button b in selectorButtons)
@@ -87,7 +87,7 @@ namespace App
                 // Keeps 82 px below the list for the lower buttons, with a 150 px floor. On a
                 // short window the list can push those buttons past the bottom edge.
                 int tabsHeight = Math.Max(ScaleValue(150), ClientSize.Height - tabsY - ScaleValue(82));
-                detailList.SetBounds(0, tabsY, contentWidth, tabsHeight);
+                libraryList.SetBounds(0, tabsY, contentWidth, tabsHeight);
 
                 int openLogWidth = openLog == null ? 0 : Math.Max(ScaleValue(88), TextRenderer.MeasureText(openLog.Text, openLog.Font).Width + ScaleValue(24));
                 int uninstallWidth = uninstallDetails == null ? 0 : Math.Max(ScaleValue(88), TextRenderer.MeasureText(uninstallDetails.Text, uninstallDetails.Font).Width + ScaleValue(24));
@@ -96,12 +96,12 @@ namespace App
                 if (uninstallDetails != null)
                     uninstallDetails.SetBounds(Math.Min(contentWidth, openLogWidth + ScaleValue(8)), tabsY + tabsHeight + ScaleValue(10), Math.Min(uninstallWidth, Math.Max(0, contentWidth - openLogWidth - ScaleValue(8))), rowHeight);
 
-                int detailsWidth = Math.Max(ScaleValue(160), detailList.ClientSize.Width - ScaleValue(12));
+                int libraryWidth = Math.Max(ScaleValue(160), libraryList.ClientSize.Width - ScaleValue(12));
                 // ReloadEntries is costly, so it runs only when the usable width changes, or in
-                // compact mode once the handle exists and no load is running.
-                if (lastDetailWidth != detailsWidth || (isCompact && detailList.IsHandleCreated && !isLoading))
+                // compact mode once the handle exists and the rows have not been measured on it yet.
+                if (lastLibraryWidth != libraryWidth || (isCompact && libraryList.IsHandleCreated && !libraryHeightsMeasured))
                 {
-                    lastDetailWidth = detailsWidth;
+                    lastLibraryWidth = libraryWidth;
                     ReloadEntries();
                 }
             }

@@ -56,7 +56,7 @@ namespace App
                 int cachedCount = 0;
                 foreach (string item2 in hashSet)
                 {
-                    CacheItem cached = this.notifier.FindItemByKey(item2);
+                    CacheItem cached = this.library.FindItemByKey(item2);
                     if (cached != null)
                     {
                         dictionary[item2] = ItemStore.ToImportRecord(cached, item2);
@@ -85,7 +85,7 @@ namespace App
                         }
                     }
 
-                    this.notifier.ImportRecords(dictionary2.Values);
+                    this.library.ImportRecords(dictionary2.Values);
                 }
                 else
                 {
@@ -192,7 +192,7 @@ namespace App
             {
                 this.CheckButton.Enabled = true;
                 this.isDirty = false;
-                this.RefreshPackages();
+                this.RefreshLibraryList();
             }
         }
 
@@ -237,9 +237,9 @@ namespace App
             }
         }
 
-        private async Task UpdateStoredItemsAsync()
+        private async Task SyncLibraryAsync()
         {
-            List<CacheItem> items = this.notifier.GetAllItems();
+            List<CacheItem> items = this.library.GetAllItems();
             if (items.Count == 0)
             {
                 MessageBox.Show(this, StringDecoder.GetString1196(), StringDecoder.GetString558(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
@@ -259,7 +259,7 @@ namespace App
             {
                 await this.refresher.SyncStandardsAsync(true, StringDecoder.GetString1195(), null, null);
                 Dictionary<string, ImportRecord> dictionary = await this.refresher.LookupStandardsAsync(items.Select(ReadQueryText));
-                int importedCount = this.notifier.ImportRecords(dictionary.Values);
+                int importedCount = this.library.ImportRecords(dictionary.Values);
                 this.ReloadEntries();
                 MessageBox.Show(this, StringDecoder.GetString1198() + importedCount + StringDecoder.GetString1199(), StringDecoder.GetString558(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             }
@@ -280,7 +280,7 @@ namespace App
                 if (info != null && DateFormatting.TryParseDate(info.ClientId, out date))
                 {
                     this.referenceDate = date.Date;
-                    int expiredCount = this.notifier.ExpireItems(date.Date);
+                    int expiredCount = this.library.ExpireItems(date.Date);
                     this.ReloadEntries();
                     if (expiredCount > 0)
                     {
@@ -301,7 +301,7 @@ namespace App
                 string stamp = DateTime.Now.ToString(StringDecoder.GetString325());
                 // The sync token holds the current local date in the stamp format, so the daily
                 // sync runs at most once per calendar day and never when the cache is empty.
-                if (this.notifier.GetAllItems().Count == 0 || string.Equals(this.notifier.ReadSyncToken(), stamp, StringComparison.Ordinal))
+                if (this.library.GetAllItems().Count == 0 || string.Equals(this.library.ReadSyncToken(), stamp, StringComparison.Ordinal))
                 {
                     return;
                 }
@@ -313,19 +313,19 @@ namespace App
                 }
 
                 await this.refresher.SyncStandardsAsync(record.IsEnabled, StringDecoder.GetString1195(), null, null);
-                List<string> names = this.notifier.GetAllItems().Select(GetItemTitle).ToList();
+                List<string> names = this.library.GetAllItems().Select(GetItemTitle).ToList();
                 Dictionary<string, ImportRecord> fetched = await this.refresher.LookupStandardsAsync(names);
-                this.notifier.ImportRecords(fetched.Values);
+                this.library.ImportRecords(fetched.Values);
                 // The token is written only after the import succeeds, so a failed lookup does not
                 // leave stale data marked as synced for today.
-                this.notifier.WriteSyncToken(stamp);
+                this.library.WriteSyncToken(stamp);
                 this.ReloadEntries();
             }
             catch
             {
                 // A failure still stamps today, so a broken or offline service is retried the next
                 // day rather than on every call.
-                this.notifier.WriteSyncToken(DateTime.Now.ToString(StringDecoder.GetString325()));
+                this.library.WriteSyncToken(DateTime.Now.ToString(StringDecoder.GetString325()));
             }
         }
     }

@@ -731,29 +731,29 @@ namespace App
         /// <summary>
         /// A refresh imports what the service returned into the library, so its list is redrawn.
         /// </summary>
-        private void RefreshPackages()
+        private void RefreshLibraryList()
         {
             this.ReloadEntries();
         }
 
-        private void BuildListTab(TabPage tab)
+        private void BuildLibraryTab(TabPage tab)
         {
-            this.IntroLabel.Text = LibraryHint;
-            this.descriptionBox.TextChanged += delegate { this.ReloadEntries(); };
-            this.detailList.HorizontalScrollbar = false;
-            this.detailList.IntegralHeight = false;
-            this.detailList.DrawMode = DrawMode.OwnerDrawVariable;
-            this.detailList.MeasureItem += this.OnMeasureEntry;
-            this.detailList.DrawItem += this.OnDrawEntry;
+            this.LibrarySummaryLabel.Text = LibraryHint;
+            this.librarySearchBox.TextChanged += delegate { this.ReloadEntries(); };
+            this.libraryList.HorizontalScrollbar = false;
+            this.libraryList.IntegralHeight = false;
+            this.libraryList.DrawMode = DrawMode.OwnerDrawVariable;
+            this.libraryList.MeasureItem += this.OnMeasureEntry;
+            this.libraryList.DrawItem += this.OnDrawEntry;
             tab.Controls.AddRange(new Control[]
             {
-                this.IntroLabel, this.descriptionBox,
-                CreateButton(ReloadEntriesText, delegate { this.notifier.Reload(); this.ReloadEntries(); }),
+                this.LibrarySummaryLabel, this.librarySearchBox,
+                CreateButton(ReloadEntriesText, delegate { this.library.Reload(); this.ReloadEntries(); }),
                 CreateButton(AddEntryText, this.OnAddEntryClicked),
                 CreateButton(DeleteEntryText, this.OnDeleteEntryClicked),
-                CreateButton(SyncEntriesText, async delegate { await this.UpdateStoredItemsAsync(); }),
+                CreateButton(SyncEntriesText, async delegate { await this.SyncLibraryAsync(); }),
                 CreateButton(CleanupEntriesText, this.OnCleanupClicked),
-                this.detailList,
+                this.libraryList,
                 CreateButton(ExportEntriesText, this.OnExportClicked),
                 CreateButton(ImportEntriesText, this.OnImportClicked)
             });
@@ -773,38 +773,38 @@ namespace App
         /// </summary>
         private void ReloadEntries()
         {
-            this.detailList.BeginUpdate();
-            this.detailList.Items.Clear();
-            this.entries = this.notifier.Search(this.descriptionBox.Text);
-            this.IntroLabel.Text = LibraryHint + " · 本地库共 " + this.notifier.GetAllItems().Count + " 条，当前显示 " + this.entries.Count + " 条";
+            this.libraryList.BeginUpdate();
+            this.libraryList.Items.Clear();
+            this.entries = this.library.Search(this.librarySearchBox.Text);
+            this.LibrarySummaryLabel.Text = LibraryHint + " · 本地库共 " + this.library.GetAllItems().Count + " 条，当前显示 " + this.entries.Count + " 条";
             foreach (CacheItem row in this.entries)
             {
                 string text = row.Code + "  ·  " + DateFormatting.DescribeStatus(row.Status, row.ImplementDate, this.referenceDate) + Environment.NewLine + (string.IsNullOrWhiteSpace(row.Name) ? "未填写名称" : row.Name);
-                this.detailList.Items.Add(string.IsNullOrWhiteSpace(row.LatestCode) ? text : text + "  →  " + row.LatestCode);
+                this.libraryList.Items.Add(string.IsNullOrWhiteSpace(row.LatestCode) ? text : text + "  →  " + row.LatestCode);
             }
 
-            if (this.detailList.Items.Count == 0)
+            if (this.libraryList.Items.Count == 0)
             {
-                this.detailList.Items.Add("本地库暂无匹配标准");
+                this.libraryList.Items.Add("本地库暂无匹配标准");
             }
 
-            this.detailList.EndUpdate();
-            if (this.detailList.IsHandleCreated)
+            this.libraryList.EndUpdate();
+            if (this.libraryList.IsHandleCreated)
             {
-                for (int index = 0; index < this.detailList.Items.Count; index++)
+                for (int index = 0; index < this.libraryList.Items.Count; index++)
                 {
-                    this.detailList.SetItemHeight(index, this.MeasureEntryHeight(Convert.ToString(this.detailList.Items[index])));
+                    this.libraryList.SetItemHeight(index, this.MeasureEntryHeight(Convert.ToString(this.libraryList.Items[index])));
                 }
 
-                this.isLoading = true;
+                this.libraryHeightsMeasured = true;
             }
 
-            this.detailList.Invalidate();
+            this.libraryList.Invalidate();
         }
 
         private void OnMeasureEntry(object sender, MeasureItemEventArgs e)
         {
-            e.ItemHeight = e.Index < 0 || e.Index >= this.detailList.Items.Count ? 48 : this.MeasureEntryHeight(Convert.ToString(this.detailList.Items[e.Index]));
+            e.ItemHeight = e.Index < 0 || e.Index >= this.libraryList.Items.Count ? 48 : this.MeasureEntryHeight(Convert.ToString(this.libraryList.Items[e.Index]));
         }
 
         /// <summary>
@@ -813,7 +813,7 @@ namespace App
         /// </summary>
         private int MeasureEntryHeight(string value)
         {
-            int width = Math.Max(160, this.detailList.ClientSize.Width - 12);
+            int width = Math.Max(160, this.libraryList.ClientSize.Width - 12);
             string[] lines = value.Split(new[] { Environment.NewLine }, 2, StringSplitOptions.None);
             TextFormatFlags flags = TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding;
             using (Font title = this.CreateScaledFont(9f, FontStyle.Bold))
@@ -826,13 +826,13 @@ namespace App
 
         private void OnDrawEntry(object sender, DrawItemEventArgs e)
         {
-            if (e.Index < 0 || e.Index >= this.detailList.Items.Count)
+            if (e.Index < 0 || e.Index >= this.libraryList.Items.Count)
             {
                 return;
             }
 
             e.DrawBackground();
-            string[] lines = Convert.ToString(this.detailList.Items[e.Index]).Split(new[] { Environment.NewLine }, 2, StringSplitOptions.None);
+            string[] lines = Convert.ToString(this.libraryList.Items[e.Index]).Split(new[] { Environment.NewLine }, 2, StringSplitOptions.None);
             TextFormatFlags flags = TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding;
             int width = Math.Max(40, e.Bounds.Width - 12);
             using (Font title = this.CreateScaledFont(9f, FontStyle.Bold))
@@ -863,13 +863,13 @@ namespace App
         /// </summary>
         private void AddEntry(string code, string name)
         {
-            this.notifier.Upsert(new CacheItem { Code = code, Name = name, Status = StringDecoder.GetString312(), FromServer = false });
+            this.library.Upsert(new CacheItem { Code = code, Name = name, Status = StringDecoder.GetString312(), FromServer = false });
             this.ReloadEntries();
         }
 
         private void OnDeleteEntryClicked(object sender, EventArgs e)
         {
-            int index = this.detailList.SelectedIndex;
+            int index = this.libraryList.SelectedIndex;
             if (index >= 0 && index < this.entries.Count && MessageBox.Show(this, "删除本地标准 “" + this.entries[index].Code + "”？", StringDecoder.GetString558(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
             {
                 this.RunLibraryAction(delegate { this.RemoveEntry(this.entries[index]); }, null, "删除失败");
@@ -878,13 +878,13 @@ namespace App
 
         private void RemoveEntry(CacheItem row)
         {
-            this.notifier.Remove(row.Code);
+            this.library.Remove(row.Code);
             this.ReloadEntries();
         }
 
         private void OnCleanupClicked(object sender, EventArgs e)
         {
-            int removed = this.notifier.CleanupServerRows();
+            int removed = this.library.CleanupServerRows();
             this.ReloadEntries();
             MessageBox.Show(this, "已清理 " + removed + " 条在线导入记录。", StringDecoder.GetString558(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         }
@@ -895,7 +895,7 @@ namespace App
             {
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                 {
-                    this.RunLibraryAction(delegate { this.notifier.Export(dialog.FileName); }, "本地库备份已导出。", "导出失败");
+                    this.RunLibraryAction(delegate { this.library.Export(dialog.FileName); }, "本地库备份已导出。", "导出失败");
                 }
             }
         }
@@ -916,7 +916,7 @@ namespace App
         /// </summary>
         private void ImportEntries(string path)
         {
-            this.notifier.Import(path);
+            this.library.Import(path);
             this.ReloadEntries();
         }
 

@@ -16,17 +16,17 @@ namespace App
         readonly LicenseStore access = new LicenseStore();
         readonly FenlenixApiClient refresher;
         readonly SessionClient catalogService;
-        readonly ItemStore notifier = new ItemStore();
+        readonly ItemStore library = new ItemStore();
         readonly TabControl tabs = new TabControl();
         readonly Panel footerLine = new Panel(); readonly List<SelectableButton> tabButtons = new List<SelectableButton>(); readonly Button CheckButton = new Button();
         readonly Label StatusLabel = new Label(), SummaryLabel = new Label(); readonly FlowLayoutPanel FilterPanel = new FlowLayoutPanel(), cardPanel = new FlowLayoutPanel(); readonly ClickableListBox itemList = new ClickableListBox(); readonly Timer refreshTimer = new Timer(); readonly Dictionary<string,int> heightCache = new Dictionary<string, int>(); int cachedWidth;
         readonly TextBox detailBox = new TextBox();
-        readonly Button LocateButton = new Button(), CopySuggestionButton = new Button(), CancelRequestsButton = new Button(), CheckUpdateButton = new Button(), LookupOnlineButton = new Button(); readonly TextBox descriptionBox = new TextBox(); readonly Label IntroLabel = new Label(); readonly ClickableListBox detailList = new ClickableListBox(); List<CacheItem> entries = new List<CacheItem>();
+        readonly Button LocateButton = new Button(), CopySuggestionButton = new Button(), CancelRequestsButton = new Button(), CheckUpdateButton = new Button(), LookupOnlineButton = new Button(); readonly TextBox librarySearchBox = new TextBox(); readonly Label LibrarySummaryLabel = new Label(); readonly ClickableListBox libraryList = new ClickableListBox(); List<CacheItem> entries = new List<CacheItem>();
         readonly TextBox nameBox = new TextBox(), notesBox = new TextBox(); readonly Label FooterLabel = new Label(); readonly Panel actionPanel = new Panel(), accessPanel = new Panel(), footerPanel = new Panel(); 
         readonly ProgressBar progressBar = new ProgressBar(); readonly Label progressLabel = new Label();
         Panel headerPanel; Label TitleLabel, SubtitleLabel, NoticeLabel, WarningLabel, ExtraLabel; Button ActionButton; string activeFilter = Localization.StringDecoder.GetString205(); RecordsPanel profileView; LookupPanel historyView; SearchPanel listView;
         TabPage BrowseTab, ActionTab, DetailsTab, profileTab, accountTab, historyTab, archiveTab;
-        List<ImportStatus> results = new List<ImportStatus>(); ImportStatus selectedEntry; DateTime? referenceDate; bool isCompact; float currentScale; int pendingRows, lastDetailWidth; bool isLoading, isBusy; int lastClickIndex = -1; DateTime lastClickTime = DateTime.MinValue; int lastOpenedIndex = -1; bool isDirty;
+        List<ImportStatus> results = new List<ImportStatus>(); ImportStatus selectedEntry; DateTime? referenceDate; bool isCompact; float currentScale; int pendingRows, lastLibraryWidth; bool libraryHeightsMeasured, isBusy; int lastClickIndex = -1; DateTime lastClickTime = DateTime.MinValue; int lastOpenedIndex = -1; bool isDirty;
         internal MainForm(object application)
         {
             host = new DocumentSearcher(application); refresher = new FenlenixApiClient(access); catalogService = new SessionClient(access, refresher);
@@ -188,7 +188,7 @@ namespace App
             BrowseTab.AutoScroll = ActionTab.AutoScroll = DetailsTab.AutoScroll = true;
             // The order of pages here matches the order of the buttons in BuildTabBar.
             tabs.TabPages.AddRange(new[] { BrowseTab, profileTab, historyTab, archiveTab, ActionTab, accountTab, DetailsTab });
-            BuildCheckTab(BrowseTab); BuildListTab(ActionTab); BuildSettingsTab(DetailsTab);
+            BuildCheckTab(BrowseTab); BuildLibraryTab(ActionTab); BuildSettingsTab(DetailsTab);
         }
         internal void ShowSettingsTab(){if(profileTab!=null){tabs.SelectedTab=profileTab;}}
         internal void ShowHistoryTab(){if(historyTab!=null&&EnsureTabAccess(historyTab)){tabs.SelectedTab=historyTab;}}
