@@ -88,7 +88,7 @@ public class MainFormTests
             TabControl tabs = Get<TabControl>(form, "tabs");
             ClickTab(form, "historyTab");
             Assert.Same(Get<TabPage>(form, "DetailsTab"), tabs.SelectedTab);
-            Assert.StartsWith(StringDecoder.eK(), Get<Label>(form, "FooterLabel").Text);
+            Assert.StartsWith(StringDecoder.eK(), Get<Label>(form, "LicenseStatusLabel").Text);
             ClickTab(form, "ActionTab");
             Assert.Same(Get<TabPage>(form, "ActionTab"), tabs.SelectedTab);
         }
@@ -101,7 +101,7 @@ public class MainFormTests
         WriteTrialStart(DateTime.UtcNow.AddHours(-1));
         using (MainForm form = new MainForm(null))
         {
-            Label status = Get<Label>(form, "FooterLabel");
+            Label status = Get<Label>(form, "LicenseStatusLabel");
             Call(form, "RefreshStatus");
             Assert.Equal(StringDecoder.ei() + StringDecoder.GetString234() + StringDecoder.eM() + 2 + StringDecoder.em(), status.Text);
 

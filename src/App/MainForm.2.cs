@@ -107,114 +107,114 @@ namespace App
             }
 
             TabPage p3 = DetailsTab;
-            if (WarningLabel != null)
+            if (AboutTextLabel != null)
             {
-                int noticeHeight = NoticeLabel == null ? 0 : NoticeLabel.PreferredHeight;
-                if (NoticeLabel != null)
+                int aboutTitleHeight = AboutTitleLabel == null ? 0 : AboutTitleLabel.PreferredHeight;
+                if (AboutTitleLabel != null)
                 {
-                    NoticeLabel.SetBounds(0, ScaleValue(12), contentWidth, noticeHeight);
+                    AboutTitleLabel.SetBounds(0, ScaleValue(12), contentWidth, aboutTitleHeight);
                 }
 
-                WarningLabel.MaximumSize = new Size(contentWidth, 0);
-                Size warningSize = TextRenderer.MeasureText(
-                    WarningLabel.Text,
-                    WarningLabel.Font,
+                AboutTextLabel.MaximumSize = new Size(contentWidth, 0);
+                Size aboutTextSize = TextRenderer.MeasureText(
+                    AboutTextLabel.Text,
+                    AboutTextLabel.Font,
                     new Size(contentWidth, 0),
                     TextFormatFlags.WordBreak);
-                int warningHeight = warningSize.Height + ScaleValue(6);
-                int warningTop = NoticeLabel == null ? ScaleValue(12) : NoticeLabel.Bottom + ScaleValue(8);
-                WarningLabel.SetBounds(0, warningTop, contentWidth, warningHeight);
+                int aboutTextHeight = aboutTextSize.Height + ScaleValue(6);
+                int aboutTextTop = AboutTitleLabel == null ? ScaleValue(12) : AboutTitleLabel.Bottom + ScaleValue(8);
+                AboutTextLabel.SetBounds(0, aboutTextTop, contentWidth, aboutTextHeight);
 
-                int rowTop = WarningLabel.Bottom + ScaleValue(8);
-                int rowHeight = ExtraLabel == null
+                int rowTop = AboutTextLabel.Bottom + ScaleValue(8);
+                int rowHeight = ContactLabel == null
                     ? 0
                     : TextRenderer.MeasureText(
-                        ExtraLabel.Text,
-                        ExtraLabel.Font,
+                        ContactLabel.Text,
+                        ContactLabel.Font,
                         new Size(contentWidth, 0),
                         TextFormatFlags.WordBreak).Height + ScaleValue(2);
-                if (ExtraLabel != null)
+                if (ContactLabel != null)
                 {
-                    // Positioned at 0,0 inside actionPanel, so it sits in panel coordinates;
-                    // actionPanel itself is placed at rowTop.
-                    ExtraLabel.SetBounds(0, 0, contentWidth, rowHeight);
+                    // Positioned at 0,0 inside contactPanel, so it sits in panel coordinates;
+                    // contactPanel itself is placed at rowTop.
+                    ContactLabel.SetBounds(0, 0, contentWidth, rowHeight);
                 }
-                if (ActionButton != null)
+                if (CopyContactButton != null)
                 {
-                    int abWidth = Math.Min(
+                    int copyWidth = Math.Min(
                         contentWidth,
                         Math.Max(
                             ScaleValue(130),
                             TextRenderer.MeasureText(
-                                ActionButton.Text,
-                                ActionButton.Font,
+                                CopyContactButton.Text,
+                                CopyContactButton.Font,
                                 Size.Empty,
                                 TextFormatFlags.NoPadding).Width + ScaleValue(24)));
-                    int abHeight = Math.Max(
+                    int copyHeight = Math.Max(
                         ScaleValue(36),
                         TextRenderer.MeasureText(
-                            ActionButton.Text,
-                            ActionButton.Font,
+                            CopyContactButton.Text,
+                            CopyContactButton.Font,
                             Size.Empty,
                             TextFormatFlags.NoPadding).Height + ScaleValue(12));
-                    ActionButton.SetBounds(0, rowHeight + ScaleValue(5), abWidth, abHeight);
+                    CopyContactButton.SetBounds(0, rowHeight + ScaleValue(5), copyWidth, copyHeight);
                 }
-                // The panel's height depends on ActionButton.Bottom, so the button must be laid
+                // The panel's height depends on CopyContactButton.Bottom, so the button must be laid
                 // out before this line.
-                actionPanel.SetBounds(0, rowTop, contentWidth, (ActionButton == null ? rowHeight : ActionButton.Bottom) + ScaleValue(2));
+                contactPanel.SetBounds(0, rowTop, contentWidth, (CopyContactButton == null ? rowHeight : CopyContactButton.Bottom) + ScaleValue(2));
 
-                int footerHeight = TextRenderer.MeasureText(
-                    FooterLabel.Text,
-                    FooterLabel.Font,
+                int statusHeight = TextRenderer.MeasureText(
+                    LicenseStatusLabel.Text,
+                    LicenseStatusLabel.Font,
                     new Size(contentWidth, 0),
                     TextFormatFlags.WordBreak).Height + ScaleValue(6);
-                FooterLabel.SetBounds(0, actionPanel.Bottom + ScaleValue(8), contentWidth, Math.Max(ScaleValue(30), footerHeight));
+                LicenseStatusLabel.SetBounds(0, contactPanel.Bottom + ScaleValue(8), contentWidth, Math.Max(ScaleValue(30), statusHeight));
             }
 
-            Button accessButton = p3.Controls.OfType<Panel>().SelectMany(GetPanelButtons).FirstOrDefault(MatchesEighthButtonText);
-            if (accessButton != null)
+            Button copyIdButton = p3.Controls.OfType<Panel>().SelectMany(GetPanelButtons).FirstOrDefault(MatchesEighthButtonText);
+            if (copyIdButton != null)
             {
-                Size accessSize = TextRenderer.MeasureText(accessButton.Text, accessButton.Font, Size.Empty, TextFormatFlags.NoPadding);
-                int accessWidth = Math.Min(contentWidth, Math.Max(ScaleValue(104), accessSize.Width + ScaleValue(24)));
-                int accessHeight = Math.Max(ScaleValue(36), accessSize.Height + ScaleValue(12));
-                // Right-aligned in the row; nameBox then shrinks to end 8 px left of this button.
-                accessButton.SetBounds(Math.Max(0, contentWidth - accessWidth), ScaleValue(22), accessWidth, accessHeight);
-                nameBox.Width = Math.Max(ScaleValue(100), accessButton.Left - nameBox.Left - ScaleValue(8));
+                Size copyIdSize = TextRenderer.MeasureText(copyIdButton.Text, copyIdButton.Font, Size.Empty, TextFormatFlags.NoPadding);
+                int copyIdWidth = Math.Min(contentWidth, Math.Max(ScaleValue(104), copyIdSize.Width + ScaleValue(24)));
+                int copyIdHeight = Math.Max(ScaleValue(36), copyIdSize.Height + ScaleValue(12));
+                // Right-aligned in the row; installIdBox then shrinks to end 8 px left of this button.
+                copyIdButton.SetBounds(Math.Max(0, contentWidth - copyIdWidth), ScaleValue(22), copyIdWidth, copyIdHeight);
+                installIdBox.Width = Math.Max(ScaleValue(100), copyIdButton.Left - installIdBox.Left - ScaleValue(8));
             }
             else
             {
-                nameBox.Width = Math.Max(ScaleValue(120), contentWidth - ScaleValue(116));
+                installIdBox.Width = Math.Max(ScaleValue(120), contentWidth - ScaleValue(116));
             }
 
-            int accessTop = (FooterLabel != null ? FooterLabel.Bottom : ScaleValue(148)) + ScaleValue(8);
+            int accessTop = (LicenseStatusLabel != null ? LicenseStatusLabel.Bottom : ScaleValue(148)) + ScaleValue(8);
             accessPanel.SetBounds(0, accessTop, contentWidth, ScaleValue(235));
             notesBox.Width = Math.Max(ScaleValue(180), contentWidth - ScaleValue(40));
-            FooterLabel.Width = contentWidth;
+            LicenseStatusLabel.Width = contentWidth;
 
-            Button optionButton = accessPanel.Controls.OfType<Button>().FirstOrDefault(MatchesNinthButtonText);
-            if (optionButton != null)
+            Button activateButton = accessPanel.Controls.OfType<Button>().FirstOrDefault(MatchesNinthButtonText);
+            if (activateButton != null)
             {
-                Size optionSize = TextRenderer.MeasureText(optionButton.Text, optionButton.Font, Size.Empty, TextFormatFlags.NoPadding);
-                int optionWidth = Math.Min(contentWidth, Math.Max(ScaleValue(130), optionSize.Width + ScaleValue(28)));
-                int optionHeight = Math.Max(ScaleValue(40), optionSize.Height + ScaleValue(14));
-                optionButton.SetBounds(ScaleValue(20), ScaleValue(188), optionWidth, optionHeight);
-                accessPanel.Height = optionButton.Bottom + ScaleValue(10);
+                Size activateSize = TextRenderer.MeasureText(activateButton.Text, activateButton.Font, Size.Empty, TextFormatFlags.NoPadding);
+                int activateWidth = Math.Min(contentWidth, Math.Max(ScaleValue(130), activateSize.Width + ScaleValue(28)));
+                int activateHeight = Math.Max(ScaleValue(40), activateSize.Height + ScaleValue(14));
+                activateButton.SetBounds(ScaleValue(20), ScaleValue(188), activateWidth, activateHeight);
+                accessPanel.Height = activateButton.Bottom + ScaleValue(10);
             }
 
-            Button hiddenButton = p3.Controls.OfType<Button>().FirstOrDefault(MatchesTenthButtonText);
-            if (hiddenButton != null)
+            Button websiteButton = p3.Controls.OfType<Button>().FirstOrDefault(MatchesTenthButtonText);
+            if (websiteButton != null)
             {
-                Size hiddenSize = TextRenderer.MeasureText(hiddenButton.Text, hiddenButton.Font, Size.Empty, TextFormatFlags.NoPadding);
-                int hiddenWidth = Math.Min(contentWidth, Math.Max(ScaleValue(160), hiddenSize.Width + ScaleValue(28)));
-                int hiddenHeight = Math.Max(ScaleValue(40), hiddenSize.Height + ScaleValue(14));
+                Size websiteSize = TextRenderer.MeasureText(websiteButton.Text, websiteButton.Font, Size.Empty, TextFormatFlags.NoPadding);
+                int websiteWidth = Math.Min(contentWidth, Math.Max(ScaleValue(160), websiteSize.Width + ScaleValue(28)));
+                int websiteHeight = Math.Max(ScaleValue(40), websiteSize.Height + ScaleValue(14));
                 // Goes below accessPanel only when that panel is visible; otherwise it goes under
-                // the footer.
-                int hiddenTop = accessPanel.Visible ? accessPanel.Bottom + ScaleValue(10) : FooterLabel.Bottom + ScaleValue(10);
-                hiddenButton.SetBounds(0, hiddenTop, hiddenWidth, hiddenHeight);
+                // the licence status.
+                int websiteTop = accessPanel.Visible ? accessPanel.Bottom + ScaleValue(10) : LicenseStatusLabel.Bottom + ScaleValue(10);
+                websiteButton.SetBounds(0, websiteTop, websiteWidth, websiteHeight);
             }
             // Sets the scroll extent to the lowest control on the Details tab, so the tab scrolls
             // when the window is shorter than its content.
-            p3.AutoScrollMinSize = new Size(contentWidth, hiddenButton == null ? accessPanel.Bottom + ScaleValue(10) : hiddenButton.Bottom + ScaleValue(12));
+            p3.AutoScrollMinSize = new Size(contentWidth, websiteButton == null ? accessPanel.Bottom + ScaleValue(10) : websiteButton.Bottom + ScaleValue(12));
             LayoutFrame();
         }
 

@@ -223,8 +223,8 @@ namespace App
 
         private void ShowStatus(string text, bool error)
         {
-            this.FooterLabel.Text = text;
-            this.FooterLabel.ForeColor = error ? Color.Firebrick : Color.FromArgb(6, 118, 71);
+            this.LicenseStatusLabel.Text = text;
+            this.LicenseStatusLabel.ForeColor = error ? Color.Firebrick : Color.FromArgb(6, 118, 71);
         }
 
         private static void StyleButton(Button button, string text, bool primary)
@@ -950,28 +950,28 @@ namespace App
             return row.Code;
         }
 
-        private void BuildSettingsTab(TabPage tab)
+        private void BuildLicenseTab(TabPage tab)
         {
-            this.NoticeLabel = new Label { Text = "关于" + StringDecoder.GetString558(), AutoSize = true, Font = new Font(this.Font.FontFamily, 15f, FontStyle.Bold), ForeColor = Color.FromArgb(24, 79, 145) };
-            this.WarningLabel = new Label
+            this.AboutTitleLabel = new Label { Text = "关于" + StringDecoder.GetString558(), AutoSize = true, Font = new Font(this.Font.FontFamily, 15f, FontStyle.Bold), ForeColor = Color.FromArgb(24, 79, 145) };
+            this.AboutTextLabel = new Label
             {
                 Text = "打开需要核查的 Word 报告，点击“开始核查当前文档”。" + "单击结果行可定位原文；有替代建议时使用“复制建议内容”后人工修改。"
                     + "\r\n\r\n授权价格：月卡 20 元（30 天），年卡 168 元（365 天），永久卡 388 元（永久有效）。"
                     + "公司集体采购可进行商谈。Office 与 WPS 使用同一机器码授权，激活码会自动识别授权类型。",
                 ForeColor = Color.DimGray
             };
-            this.ExtraLabel = new Label { Text = "请添加微信 " + ContactId + " 联系授权", ForeColor = Color.FromArgb(24, 79, 145), Font = new Font(this.Font.FontFamily, 10f, FontStyle.Bold) };
-            this.ActionButton = CreateButton("复制微信号", delegate
+            this.ContactLabel = new Label { Text = "请添加微信 " + ContactId + " 联系授权", ForeColor = Color.FromArgb(24, 79, 145), Font = new Font(this.Font.FontFamily, 10f, FontStyle.Bold) };
+            this.CopyContactButton = CreateButton("复制微信号", delegate
             {
                 Clipboard.SetText(ContactId);
                 MessageBox.Show(this, "微信号 " + ContactId + " 已复制。", StringDecoder.GetString558(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             });
-            this.ActionButton.FlatStyle = FlatStyle.Flat;
-            this.actionPanel.Controls.AddRange(new Control[] { this.ExtraLabel, this.ActionButton });
+            this.CopyContactButton.FlatStyle = FlatStyle.Flat;
+            this.contactPanel.Controls.AddRange(new Control[] { this.ContactLabel, this.CopyContactButton });
 
-            this.nameBox.SetBounds(20, 24, 300, 30);
-            this.nameBox.ReadOnly = true;
-            this.nameBox.Text = this.access.InstallId;
+            this.installIdBox.SetBounds(20, 24, 300, 30);
+            this.installIdBox.ReadOnly = true;
+            this.installIdBox.Text = this.access.InstallId;
             this.notesBox.SetBounds(20, 96, 650, 82);
             this.notesBox.Multiline = true;
             this.notesBox.ScrollBars = ScrollBars.Vertical;
@@ -980,8 +980,8 @@ namespace App
             StyleButton(activate, ActivateText, true);
             this.accessPanel.Controls.AddRange(new Control[]
             {
-                new Label { Text = "机器码", Left = 20, Top = 0, AutoSize = true }, this.nameBox,
-                CreateButton(CopyInstallIdText, delegate { Clipboard.SetText(this.nameBox.Text); this.ShowStatus("机器码已复制", false); }),
+                new Label { Text = "机器码", Left = 20, Top = 0, AutoSize = true }, this.installIdBox,
+                CreateButton(CopyInstallIdText, delegate { Clipboard.SetText(this.installIdBox.Text); this.ShowStatus("机器码已复制", false); }),
                 new Label { Text = "激活码", Left = 20, Top = 72, AutoSize = true }, this.notesBox, activate
             });
 
@@ -998,7 +998,7 @@ namespace App
                     MessageBox.Show("网址已复制，请在浏览器打开。", StringDecoder.GetString558());
                 }
             });
-            tab.Controls.AddRange(new Control[] { this.NoticeLabel, this.WarningLabel, this.actionPanel, this.FooterLabel, this.accessPanel, website });
+            tab.Controls.AddRange(new Control[] { this.AboutTitleLabel, this.AboutTextLabel, this.contactPanel, this.LicenseStatusLabel, this.accessPanel, website });
         }
 
         private static IEnumerable<Button> GetPanelButtons(Panel panel)

@@ -22,9 +22,9 @@ namespace App
         readonly Label StatusLabel = new Label(), SummaryLabel = new Label(); readonly FlowLayoutPanel FilterPanel = new FlowLayoutPanel(), cardPanel = new FlowLayoutPanel(); readonly ClickableListBox itemList = new ClickableListBox(); readonly Timer refreshTimer = new Timer(); readonly Dictionary<string,int> heightCache = new Dictionary<string, int>(); int cachedWidth;
         readonly TextBox detailBox = new TextBox();
         readonly Button LocateButton = new Button(), CopySuggestionButton = new Button(), CancelRequestsButton = new Button(), CheckUpdateButton = new Button(), LookupOnlineButton = new Button(); readonly TextBox librarySearchBox = new TextBox(); readonly Label LibrarySummaryLabel = new Label(); readonly ClickableListBox libraryList = new ClickableListBox(); List<CacheItem> entries = new List<CacheItem>();
-        readonly TextBox nameBox = new TextBox(), notesBox = new TextBox(); readonly Label FooterLabel = new Label(); readonly Panel actionPanel = new Panel(), accessPanel = new Panel(), footerPanel = new Panel(); 
+        readonly TextBox installIdBox = new TextBox(), notesBox = new TextBox(); readonly Label LicenseStatusLabel = new Label(); readonly Panel contactPanel = new Panel(), accessPanel = new Panel(), footerPanel = new Panel(); 
         readonly ProgressBar progressBar = new ProgressBar(); readonly Label progressLabel = new Label();
-        Panel headerPanel; Label TitleLabel, SubtitleLabel, NoticeLabel, WarningLabel, ExtraLabel; Button ActionButton; string activeFilter = Localization.StringDecoder.GetString205(); RecordsPanel profileView; LookupPanel historyView; SearchPanel listView;
+        Panel headerPanel; Label TitleLabel, SubtitleLabel, AboutTitleLabel, AboutTextLabel, ContactLabel; Button CopyContactButton; string activeFilter = Localization.StringDecoder.GetString205(); RecordsPanel profileView; LookupPanel historyView; SearchPanel listView;
         TabPage BrowseTab, ActionTab, DetailsTab, profileTab, accountTab, historyTab, archiveTab;
         List<ImportStatus> results = new List<ImportStatus>(); ImportStatus selectedEntry; DateTime? referenceDate; bool isCompact; float currentScale; int pendingRows, lastLibraryWidth; bool libraryHeightsMeasured, isBusy; int lastClickIndex = -1; DateTime lastClickTime = DateTime.MinValue; int lastOpenedIndex = -1; bool isDirty;
         internal MainForm(object application)
@@ -188,7 +188,7 @@ namespace App
             BrowseTab.AutoScroll = ActionTab.AutoScroll = DetailsTab.AutoScroll = true;
             // The order of pages here matches the order of the buttons in BuildTabBar.
             tabs.TabPages.AddRange(new[] { BrowseTab, profileTab, historyTab, archiveTab, ActionTab, accountTab, DetailsTab });
-            BuildCheckTab(BrowseTab); BuildLibraryTab(ActionTab); BuildSettingsTab(DetailsTab);
+            BuildCheckTab(BrowseTab); BuildLibraryTab(ActionTab); BuildLicenseTab(DetailsTab);
         }
         internal void ShowSettingsTab(){if(profileTab!=null){tabs.SelectedTab=profileTab;}}
         internal void ShowHistoryTab(){if(historyTab!=null&&EnsureTabAccess(historyTab)){tabs.SelectedTab=historyTab;}}
