@@ -69,7 +69,7 @@ public class MainFormTests
         {
             form.Show();
             TabControl tabs = Get<TabControl>(form, "tabs");
-            foreach (string page in new[] { "historyTab", "archiveTab", "profileTab", "ActionTab", "accountTab", "DetailsTab", "BrowseTab" })
+            foreach (string page in new[] { "substanceTab", "hazardTab", "lawTab", "LibraryTab", "lawListTab", "LicenseTab", "CheckTab" })
             {
                 ClickTab(form, page);
                 Assert.Same(Get<TabPage>(form, page), tabs.SelectedTab);
@@ -86,11 +86,11 @@ public class MainFormTests
         {
             form.Show();
             TabControl tabs = Get<TabControl>(form, "tabs");
-            ClickTab(form, "historyTab");
-            Assert.Same(Get<TabPage>(form, "DetailsTab"), tabs.SelectedTab);
+            ClickTab(form, "substanceTab");
+            Assert.Same(Get<TabPage>(form, "LicenseTab"), tabs.SelectedTab);
             Assert.StartsWith(StringDecoder.eK(), Get<Label>(form, "LicenseStatusLabel").Text);
-            ClickTab(form, "ActionTab");
-            Assert.Same(Get<TabPage>(form, "ActionTab"), tabs.SelectedTab);
+            ClickTab(form, "LibraryTab");
+            Assert.Same(Get<TabPage>(form, "LibraryTab"), tabs.SelectedTab);
         }
     });
 

@@ -36,7 +36,7 @@ namespace App
                 // the measurement above.
                 headerPanel.Height = SubtitleLabel.Bottom + ScaleValue(10);
             }
-            Panel filter = BrowseTab.Controls.OfType<Panel>().FirstOrDefault(IsTopDockPanel);
+            Panel filter = CheckTab.Controls.OfType<Panel>().FirstOrDefault(IsTopDockPanel);
             if (filter != null)
             {
                 LayoutActionPanel(filter, contentWidth);
@@ -46,7 +46,7 @@ namespace App
             if (detailBox != null) detailBox.Width = contentWidth;
             if (cardPanel != null) cardPanel.Width = contentWidth;
             ResizeItemCards();
-            TabPage p2 = ActionTab;
+            TabPage p2 = LibraryTab;
 
             Size introSize = TextRenderer.MeasureText(LibrarySummaryLabel.Text, LibrarySummaryLabel.Font, new Size(contentWidth, 0), TextFormatFlags.WordBreak);
             int introHeight = introSize.Height + ScaleValue(4);
@@ -106,7 +106,7 @@ namespace App
                 }
             }
 
-            TabPage p3 = DetailsTab;
+            TabPage p3 = LicenseTab;
             if (AboutTextLabel != null)
             {
                 int aboutTitleHeight = AboutTitleLabel == null ? 0 : AboutTitleLabel.PreferredHeight;
@@ -212,7 +212,7 @@ namespace App
                 int websiteTop = accessPanel.Visible ? accessPanel.Bottom + ScaleValue(10) : LicenseStatusLabel.Bottom + ScaleValue(10);
                 websiteButton.SetBounds(0, websiteTop, websiteWidth, websiteHeight);
             }
-            // Sets the scroll extent to the lowest control on the Details tab, so the tab scrolls
+            // Sets the scroll extent to the lowest control on the licence tab, so the tab scrolls
             // when the window is shorter than its content.
             p3.AutoScrollMinSize = new Size(contentWidth, websiteButton == null ? accessPanel.Bottom + ScaleValue(10) : websiteButton.Bottom + ScaleValue(12));
             LayoutFrame();
@@ -492,10 +492,10 @@ namespace App
             lastOpenedIndex = itemList.SelectedIndex;
             RefreshItemHeights();
             cardPanel.ResumeLayout(false);
-            // Uses the Browse tab's own width, less 24, with the same 260 floor as the main
+            // Uses the check tab's own width, less 24, with the same 260 floor as the main
             // layout, so filter buttons wrap to the tab and not to the form.
-            int homeWidth = Math.Max(260, BrowseTab.ClientSize.Width - 24);
-            Panel p = BrowseTab.Controls.OfType<Panel>().FirstOrDefault(IsHeaderPanel);
+            int homeWidth = Math.Max(260, CheckTab.ClientSize.Width - 24);
+            Panel p = CheckTab.Controls.OfType<Panel>().FirstOrDefault(IsHeaderPanel);
             if (p != null)
             {
                 LayoutActionPanel(p, homeWidth);

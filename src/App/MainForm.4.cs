@@ -162,12 +162,12 @@ namespace App
         }
 
         /// <summary>
-        /// The library, the profile list and the licence page stay open; every other page needs
+        /// The library, the law list and the licence page stay open; every other page needs
         /// the licence or a running trial. The first call starts the trial.
         /// </summary>
         private bool EnsureTabAccess(TabPage page)
         {
-            if (page == this.ActionTab || page == this.accountTab || page == this.DetailsTab)
+            if (page == this.LibraryTab || page == this.lawListTab || page == this.LicenseTab)
             {
                 return true;
             }
@@ -178,7 +178,7 @@ namespace App
                 return true;
             }
 
-            this.tabs.SelectedTab = this.DetailsTab;
+            this.tabs.SelectedTab = this.LicenseTab;
             this.ShowStatus(this.DescribeAccess(state), true);
             return false;
         }
@@ -241,7 +241,7 @@ namespace App
 
         private async void OnCheckClickedAsync(object sender, EventArgs e)
         {
-            if (this.EnsureTabAccess(this.BrowseTab))
+            if (this.EnsureTabAccess(this.CheckTab))
             {
                 await this.RefreshEntriesAsync();
             }

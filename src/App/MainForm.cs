@@ -24,8 +24,8 @@ namespace App
         readonly Button LocateButton = new Button(), CopySuggestionButton = new Button(), CancelRequestsButton = new Button(), CheckUpdateButton = new Button(), LookupOnlineButton = new Button(); readonly TextBox librarySearchBox = new TextBox(); readonly Label LibrarySummaryLabel = new Label(); readonly ClickableListBox libraryList = new ClickableListBox(); List<CacheItem> entries = new List<CacheItem>();
         readonly TextBox installIdBox = new TextBox(), notesBox = new TextBox(); readonly Label LicenseStatusLabel = new Label(); readonly Panel contactPanel = new Panel(), accessPanel = new Panel(), footerPanel = new Panel(); 
         readonly ProgressBar progressBar = new ProgressBar(); readonly Label progressLabel = new Label();
-        Panel headerPanel; Label TitleLabel, SubtitleLabel, AboutTitleLabel, AboutTextLabel, ContactLabel; Button CopyContactButton; string activeFilter = Localization.StringDecoder.GetString205(); RecordsPanel profileView; LookupPanel historyView; SearchPanel listView;
-        TabPage BrowseTab, ActionTab, DetailsTab, profileTab, accountTab, historyTab, archiveTab;
+        Panel headerPanel; Label TitleLabel, SubtitleLabel, AboutTitleLabel, AboutTextLabel, ContactLabel; Button CopyContactButton; string activeFilter = Localization.StringDecoder.GetString205(); RecordsPanel lawView; LookupPanel substanceView; SearchPanel hazardView;
+        TabPage CheckTab, LibraryTab, LicenseTab, lawTab, lawListTab, substanceTab, hazardTab;
         List<ImportStatus> results = new List<ImportStatus>(); ImportStatus selectedEntry; DateTime? referenceDate; bool isCompact; float currentScale; int pendingRows, lastLibraryWidth; bool libraryHeightsMeasured, isBusy; int lastClickIndex = -1; DateTime lastClickTime = DateTime.MinValue; int lastOpenedIndex = -1; bool isDirty;
         internal MainForm(object application)
         {
@@ -134,7 +134,7 @@ namespace App
         void BuildTabBar()
         {
             footerLine.Dock = DockStyle.None; footerLine.Height = 48; footerLine.BackColor = Color.White; footerLine.Paint += PaintFooterLine;
-            AddTabButton(Localization.StringDecoder.GetString568(),BrowseTab);AddTabButton(Localization.StringDecoder.GetString388(),profileTab);AddTabButton(Localization.StringDecoder.GetString569(),historyTab);AddTabButton(Localization.StringDecoder.GetString570(),archiveTab);AddTabButton(Localization.StringDecoder.GetString571(),ActionTab);AddTabButton(Localization.StringDecoder.GetString572(),accountTab);AddTabButton(Localization.StringDecoder.GetString573(),DetailsTab);
+            AddTabButton(Localization.StringDecoder.GetString568(),CheckTab);AddTabButton(Localization.StringDecoder.GetString388(),lawTab);AddTabButton(Localization.StringDecoder.GetString569(),substanceTab);AddTabButton(Localization.StringDecoder.GetString570(),hazardTab);AddTabButton(Localization.StringDecoder.GetString571(),LibraryTab);AddTabButton(Localization.StringDecoder.GetString572(),lawListTab);AddTabButton(Localization.StringDecoder.GetString573(),LicenseTab);
             Controls.Add(footerLine);footerLine.BringToFront();RefreshTabButtons();
         }
         void AddTabButton(string text,TabPage page){TabSelectHandler handler=new TabSelectHandler();handler.Owner=this;handler.Button=new SelectableButton{Text=text,Tag=page,Font=new Font(Localization.StringDecoder.GetString36(),18f,FontStyle.Regular,GraphicsUnit.Pixel)};handler.Button.Click+=handler.SelectOwnerTab;tabButtons.Add(handler.Button);footerLine.Controls.Add(handler.Button);}
@@ -170,29 +170,29 @@ namespace App
             // A fixed 0x1 item size hides the built-in tab strip. Pages are switched only through
             // the buttons on footerLine.
             tabs.Dock = DockStyle.None; tabs.Appearance = TabAppearance.FlatButtons; tabs.SizeMode = TabSizeMode.Fixed; tabs.ItemSize = new Size(0, 1);
-            BrowseTab = new TabPage(Localization.StringDecoder.GetString568()) { BackColor = BackColor, Padding = new Padding(12) };
-            ActionTab = new TabPage(Localization.StringDecoder.GetString571()) { BackColor = BackColor, Padding = new Padding(18) };
-            DetailsTab = new TabPage(Localization.StringDecoder.GetString573()) { BackColor = BackColor, Padding = new Padding(18) };
-            profileTab = new TabPage(Localization.StringDecoder.GetString388()) { BackColor = BackColor, Padding = new Padding(8) };
-            profileView = new RecordsPanel(host, new FenlenixApiClient(access));
-            profileView.Loaded += OnCheckAccess;
-            profileTab.Controls.Add(profileView);
-            accountTab = new TabPage(Localization.StringDecoder.GetString572()) { BackColor = BackColor, Padding = new Padding(8) };
-            accountTab.Controls.Add(profileView.BuildListPage());
-            historyTab = new TabPage(Localization.StringDecoder.GetString569()) { BackColor = BackColor, Padding = new Padding(8) };
-            historyView = new LookupPanel(new ApiClient(catalogService), catalogService);
-            historyTab.Controls.Add(historyView);
-            archiveTab = new TabPage(Localization.StringDecoder.GetString570()) { BackColor = BackColor, Padding = new Padding(8), AutoScroll = true };
-            listView = new SearchPanel(host, catalogService, new ApiClient(catalogService));
-            archiveTab.Controls.Add(listView);
-            BrowseTab.AutoScroll = ActionTab.AutoScroll = DetailsTab.AutoScroll = true;
+            CheckTab = new TabPage(Localization.StringDecoder.GetString568()) { BackColor = BackColor, Padding = new Padding(12) };
+            LibraryTab = new TabPage(Localization.StringDecoder.GetString571()) { BackColor = BackColor, Padding = new Padding(18) };
+            LicenseTab = new TabPage(Localization.StringDecoder.GetString573()) { BackColor = BackColor, Padding = new Padding(18) };
+            lawTab = new TabPage(Localization.StringDecoder.GetString388()) { BackColor = BackColor, Padding = new Padding(8) };
+            lawView = new RecordsPanel(host, new FenlenixApiClient(access));
+            lawView.Loaded += OnCheckAccess;
+            lawTab.Controls.Add(lawView);
+            lawListTab = new TabPage(Localization.StringDecoder.GetString572()) { BackColor = BackColor, Padding = new Padding(8) };
+            lawListTab.Controls.Add(lawView.BuildListPage());
+            substanceTab = new TabPage(Localization.StringDecoder.GetString569()) { BackColor = BackColor, Padding = new Padding(8) };
+            substanceView = new LookupPanel(new ApiClient(catalogService), catalogService);
+            substanceTab.Controls.Add(substanceView);
+            hazardTab = new TabPage(Localization.StringDecoder.GetString570()) { BackColor = BackColor, Padding = new Padding(8), AutoScroll = true };
+            hazardView = new SearchPanel(host, catalogService, new ApiClient(catalogService));
+            hazardTab.Controls.Add(hazardView);
+            CheckTab.AutoScroll = LibraryTab.AutoScroll = LicenseTab.AutoScroll = true;
             // The order of pages here matches the order of the buttons in BuildTabBar.
-            tabs.TabPages.AddRange(new[] { BrowseTab, profileTab, historyTab, archiveTab, ActionTab, accountTab, DetailsTab });
-            BuildCheckTab(BrowseTab); BuildLibraryTab(ActionTab); BuildLicenseTab(DetailsTab);
+            tabs.TabPages.AddRange(new[] { CheckTab, lawTab, substanceTab, hazardTab, LibraryTab, lawListTab, LicenseTab });
+            BuildCheckTab(CheckTab); BuildLibraryTab(LibraryTab); BuildLicenseTab(LicenseTab);
         }
-        internal void ShowSettingsTab(){if(profileTab!=null){tabs.SelectedTab=profileTab;}}
-        internal void ShowHistoryTab(){if(historyTab!=null&&EnsureTabAccess(historyTab)){tabs.SelectedTab=historyTab;}}
-        internal void ShowListTab(){if(archiveTab!=null&&EnsureTabAccess(archiveTab)){tabs.SelectedTab=archiveTab;}}
+        internal void ShowLawTab(){if(lawTab!=null){tabs.SelectedTab=lawTab;}}
+        internal void ShowSubstanceTab(){if(substanceTab!=null&&EnsureTabAccess(substanceTab)){tabs.SelectedTab=substanceTab;}}
+        internal void ShowHazardTab(){if(hazardTab!=null&&EnsureTabAccess(hazardTab)){tabs.SelectedTab=hazardTab;}}
         void BuildCheckTab(TabPage page)
         {
             ContextMenuOpeningHandler menuHandler = new ContextMenuOpeningHandler { Host = this };

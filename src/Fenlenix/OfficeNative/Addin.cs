@@ -125,7 +125,7 @@ namespace Fenlenix.OfficeNative
             // instead of going through OpenFenlenix again.
             if (mainForm != null && !mainForm.IsDisposed)
             {
-                mainForm.ShowSettingsTab();
+                mainForm.ShowLawTab();
                 if (!mainForm.Visible)
                 {
                     mainForm.Show();
@@ -153,7 +153,7 @@ namespace Fenlenix.OfficeNative
             }
             else if (mainForm != null && !mainForm.IsDisposed)
             {
-                mainForm.ShowSettingsTab();
+                mainForm.ShowLawTab();
             }
         }
 
@@ -177,7 +177,7 @@ namespace Fenlenix.OfficeNative
 
             if (mainForm != null && !mainForm.IsDisposed)
             {
-                mainForm.ShowHistoryTab();
+                mainForm.ShowSubstanceTab();
                 if (!mainForm.Visible)
                 {
                     mainForm.Show();
@@ -203,7 +203,7 @@ namespace Fenlenix.OfficeNative
             }
             else if (mainForm != null && !mainForm.IsDisposed)
             {
-                mainForm.ShowHistoryTab();
+                mainForm.ShowSubstanceTab();
             }
         }
 
@@ -227,7 +227,7 @@ namespace Fenlenix.OfficeNative
 
             if (mainForm != null && !mainForm.IsDisposed)
             {
-                mainForm.ShowListTab();
+                mainForm.ShowHazardTab();
                 if (!mainForm.Visible)
                 {
                     mainForm.Show();
@@ -253,7 +253,7 @@ namespace Fenlenix.OfficeNative
             }
             else if (mainForm != null && !mainForm.IsDisposed)
             {
-                mainForm.ShowListTab();
+                mainForm.ShowHazardTab();
             }
         }
 
@@ -426,7 +426,7 @@ namespace Fenlenix.OfficeNative
         {
             if (mainForm != null)
             {
-                mainForm.ShowSettingsTab();
+                mainForm.ShowLawTab();
             }
         }
 
@@ -434,7 +434,7 @@ namespace Fenlenix.OfficeNative
         {
             if (mainForm != null)
             {
-                mainForm.ShowHistoryTab();
+                mainForm.ShowSubstanceTab();
             }
         }
 
@@ -442,7 +442,7 @@ namespace Fenlenix.OfficeNative
         {
             if (mainForm != null)
             {
-                mainForm.ShowListTab();
+                mainForm.ShowHazardTab();
             }
         }
     }
