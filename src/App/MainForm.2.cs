@@ -36,38 +36,37 @@ namespace App
                 // the measurement above.
                 headerPanel.Height = SubtitleLabel.Bottom + ScaleValue(10);
             }
-            Panel filter = CheckTab.Controls.OfType<Panel>().FirstOrDefault(IsTopDockPanel);
-            if (filter != null)
+            Panel toolbar = CheckTab.Controls.OfType<Panel>().FirstOrDefault(IsTopDockPanel);
+            if (toolbar != null)
             {
-                LayoutActionPanel(filter, contentWidth);
+                LayoutActionPanel(toolbar, contentWidth);
             }
             if (StatusLabel != null) StatusLabel.Width = contentWidth;
             if (SummaryLabel != null) SummaryLabel.Width = contentWidth;
             if (detailBox != null) detailBox.Width = contentWidth;
             if (cardPanel != null) cardPanel.Width = contentWidth;
             ResizeItemCards();
-            TabPage p2 = LibraryTab;
 
-            Size introSize = TextRenderer.MeasureText(LibrarySummaryLabel.Text, LibrarySummaryLabel.Font, new Size(contentWidth, 0), TextFormatFlags.WordBreak);
-            int introHeight = introSize.Height + ScaleValue(4);
-            LibrarySummaryLabel.SetBounds(0, ScaleValue(4), contentWidth, introHeight);
+            Size summarySize = TextRenderer.MeasureText(LibrarySummaryLabel.Text, LibrarySummaryLabel.Font, new Size(contentWidth, 0), TextFormatFlags.WordBreak);
+            int summaryHeight = summarySize.Height + ScaleValue(4);
+            LibrarySummaryLabel.SetBounds(0, ScaleValue(4), contentWidth, summaryHeight);
             librarySearchBox.SetBounds(0, LibrarySummaryLabel.Bottom + ScaleValue(4), contentWidth, Math.Max(ScaleValue(28), librarySearchBox.PreferredHeight));
-            Button bSelectAll = p2.Controls.OfType<Button>().FirstOrDefault(MatchesFirstButtonText);
-            Button bClear = p2.Controls.OfType<Button>().FirstOrDefault(MatchesSecondButtonText);
-            Button bSafeSelect = p2.Controls.OfType<Button>().FirstOrDefault(MatchesThirdButtonText);
-            Button bExport = p2.Controls.OfType<Button>().FirstOrDefault(MatchesFourthButtonText);
-            Button bApply = p2.Controls.OfType<Button>().FirstOrDefault(MatchesFifthButtonText);
-            Button openLog = p2.Controls.OfType<Button>().FirstOrDefault(MatchesSixthButtonText);
-            Button uninstallDetails = p2.Controls.OfType<Button>().FirstOrDefault(MatchesSeventhButtonText);
-            // Runs only when all five selector buttons are found by their text. If any is missing,
+            Button reloadButton = LibraryTab.Controls.OfType<Button>().FirstOrDefault(IsReloadButton);
+            Button addButton = LibraryTab.Controls.OfType<Button>().FirstOrDefault(IsAddButton);
+            Button deleteButton = LibraryTab.Controls.OfType<Button>().FirstOrDefault(IsDeleteButton);
+            Button syncButton = LibraryTab.Controls.OfType<Button>().FirstOrDefault(IsSyncButton);
+            Button cleanupButton = LibraryTab.Controls.OfType<Button>().FirstOrDefault(IsCleanupButton);
+            Button exportButton = LibraryTab.Controls.OfType<Button>().FirstOrDefault(IsExportButton);
+            Button importButton = LibraryTab.Controls.OfType<Button>().FirstOrDefault(IsImportButton);
+            // Runs only when all five action buttons are found by their text. If any is missing,
             // the detail list and the lower buttons keep their old bounds.
-            if (bSelectAll != null && bClear != null && bSafeSelect != null && bExport != null && bApply != null)
+            if (reloadButton != null && addButton != null && deleteButton != null && syncButton != null && cleanupButton != null)
             {
-                int rowHeight = MeasureButtonHeight(bSelectAll);
+                int rowHeight = MeasureButtonHeight(reloadButton);
                 int rowY = librarySearchBox.Bottom + ScaleValue(8);
                 int x = 0;
-                Button[] selectorButtons = { bSelectAll, bClear, bSafeSelect, bExport, bApply };
-                foreach (Button b in selectorButtons)
+                Button[] actionButtons = { reloadButton, addButton, deleteButton, syncButton, cleanupButton };
+                foreach (Button b in actionButtons)
                 {
                     int w = Math.Min(contentWidth, Math.Max(ScaleValue(58), TextRenderer.MeasureText(b.Text, b.Font).Width + ScaleValue(24)));
                     // Wraps to a new row only when the button would overflow and is not already
@@ -83,18 +82,18 @@ namespace App
                     x += w + ScaleValue(6);
                 }
 
-                int tabsY = rowY + rowHeight + ScaleValue(8);
+                int listTop = rowY + rowHeight + ScaleValue(8);
                 // Keeps 82 px below the list for the lower buttons, with a 150 px floor. On a
                 // short window the list can push those buttons past the bottom edge.
-                int tabsHeight = Math.Max(ScaleValue(150), ClientSize.Height - tabsY - ScaleValue(82));
-                libraryList.SetBounds(0, tabsY, contentWidth, tabsHeight);
+                int listHeight = Math.Max(ScaleValue(150), ClientSize.Height - listTop - ScaleValue(82));
+                libraryList.SetBounds(0, listTop, contentWidth, listHeight);
 
-                int openLogWidth = openLog == null ? 0 : Math.Max(ScaleValue(88), TextRenderer.MeasureText(openLog.Text, openLog.Font).Width + ScaleValue(24));
-                int uninstallWidth = uninstallDetails == null ? 0 : Math.Max(ScaleValue(88), TextRenderer.MeasureText(uninstallDetails.Text, uninstallDetails.Font).Width + ScaleValue(24));
-                if (openLog != null)
-                    openLog.SetBounds(0, tabsY + tabsHeight + ScaleValue(10), Math.Min(openLogWidth, contentWidth), rowHeight);
-                if (uninstallDetails != null)
-                    uninstallDetails.SetBounds(Math.Min(contentWidth, openLogWidth + ScaleValue(8)), tabsY + tabsHeight + ScaleValue(10), Math.Min(uninstallWidth, Math.Max(0, contentWidth - openLogWidth - ScaleValue(8))), rowHeight);
+                int exportWidth = exportButton == null ? 0 : Math.Max(ScaleValue(88), TextRenderer.MeasureText(exportButton.Text, exportButton.Font).Width + ScaleValue(24));
+                int importWidth = importButton == null ? 0 : Math.Max(ScaleValue(88), TextRenderer.MeasureText(importButton.Text, importButton.Font).Width + ScaleValue(24));
+                if (exportButton != null)
+                    exportButton.SetBounds(0, listTop + listHeight + ScaleValue(10), Math.Min(exportWidth, contentWidth), rowHeight);
+                if (importButton != null)
+                    importButton.SetBounds(Math.Min(contentWidth, exportWidth + ScaleValue(8)), listTop + listHeight + ScaleValue(10), Math.Min(importWidth, Math.Max(0, contentWidth - exportWidth - ScaleValue(8))), rowHeight);
 
                 int libraryWidth = Math.Max(ScaleValue(160), libraryList.ClientSize.Width - ScaleValue(12));
                 // ReloadEntries is costly, so it runs only when the usable width changes, or in
@@ -106,7 +105,6 @@ namespace App
                 }
             }
 
-            TabPage p3 = LicenseTab;
             if (AboutTextLabel != null)
             {
                 int aboutTitleHeight = AboutTitleLabel == null ? 0 : AboutTitleLabel.PreferredHeight;
@@ -171,7 +169,7 @@ namespace App
                 LicenseStatusLabel.SetBounds(0, contactPanel.Bottom + ScaleValue(8), contentWidth, Math.Max(ScaleValue(30), statusHeight));
             }
 
-            Button copyIdButton = p3.Controls.OfType<Panel>().SelectMany(GetPanelButtons).FirstOrDefault(MatchesEighthButtonText);
+            Button copyIdButton = LicenseTab.Controls.OfType<Panel>().SelectMany(GetPanelButtons).FirstOrDefault(IsCopyInstallIdButton);
             if (copyIdButton != null)
             {
                 Size copyIdSize = TextRenderer.MeasureText(copyIdButton.Text, copyIdButton.Font, Size.Empty, TextFormatFlags.NoPadding);
@@ -191,7 +189,7 @@ namespace App
             notesBox.Width = Math.Max(ScaleValue(180), contentWidth - ScaleValue(40));
             LicenseStatusLabel.Width = contentWidth;
 
-            Button activateButton = accessPanel.Controls.OfType<Button>().FirstOrDefault(MatchesNinthButtonText);
+            Button activateButton = accessPanel.Controls.OfType<Button>().FirstOrDefault(IsActivateButton);
             if (activateButton != null)
             {
                 Size activateSize = TextRenderer.MeasureText(activateButton.Text, activateButton.Font, Size.Empty, TextFormatFlags.NoPadding);
@@ -201,7 +199,7 @@ namespace App
                 accessPanel.Height = activateButton.Bottom + ScaleValue(10);
             }
 
-            Button websiteButton = p3.Controls.OfType<Button>().FirstOrDefault(MatchesTenthButtonText);
+            Button websiteButton = LicenseTab.Controls.OfType<Button>().FirstOrDefault(IsWebsiteButton);
             if (websiteButton != null)
             {
                 Size websiteSize = TextRenderer.MeasureText(websiteButton.Text, websiteButton.Font, Size.Empty, TextFormatFlags.NoPadding);
@@ -214,7 +212,7 @@ namespace App
             }
             // Sets the scroll extent to the lowest control on the licence tab, so the tab scrolls
             // when the window is shorter than its content.
-            p3.AutoScrollMinSize = new Size(contentWidth, websiteButton == null ? accessPanel.Bottom + ScaleValue(10) : websiteButton.Bottom + ScaleValue(12));
+            LicenseTab.AutoScrollMinSize = new Size(contentWidth, websiteButton == null ? accessPanel.Bottom + ScaleValue(10) : websiteButton.Bottom + ScaleValue(12));
             LayoutFrame();
         }
 

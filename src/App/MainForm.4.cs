@@ -1006,52 +1006,52 @@ namespace App
             return panel.Controls.OfType<Button>();
         }
 
-        private static bool MatchesFirstButtonText(Button button)
+        private static bool IsReloadButton(Button button)
         {
             return button.Text == ReloadEntriesText;
         }
 
-        private static bool MatchesSecondButtonText(Button button)
+        private static bool IsAddButton(Button button)
         {
             return button.Text == AddEntryText;
         }
 
-        private static bool MatchesThirdButtonText(Button button)
+        private static bool IsDeleteButton(Button button)
         {
             return button.Text == DeleteEntryText;
         }
 
-        private static bool MatchesFourthButtonText(Button button)
+        private static bool IsSyncButton(Button button)
         {
             return button.Text == SyncEntriesText;
         }
 
-        private static bool MatchesFifthButtonText(Button button)
+        private static bool IsCleanupButton(Button button)
         {
             return button.Text == CleanupEntriesText;
         }
 
-        private static bool MatchesSixthButtonText(Button button)
+        private static bool IsExportButton(Button button)
         {
             return button.Text == ExportEntriesText;
         }
 
-        private static bool MatchesSeventhButtonText(Button button)
+        private static bool IsImportButton(Button button)
         {
             return button.Text == ImportEntriesText;
         }
 
-        private static bool MatchesEighthButtonText(Button button)
+        private static bool IsCopyInstallIdButton(Button button)
         {
             return button.Text == CopyInstallIdText;
         }
 
-        private static bool MatchesNinthButtonText(Button button)
+        private static bool IsActivateButton(Button button)
         {
             return button.Text == ActivateText;
         }
 
-        private static bool MatchesTenthButtonText(Button button)
+        private static bool IsWebsiteButton(Button button)
         {
             return button.Text == WebsiteText;
         }
