@@ -39,7 +39,7 @@ namespace App
             Panel toolbar = CheckTab.Controls.OfType<Panel>().FirstOrDefault(IsTopDockPanel);
             if (toolbar != null)
             {
-                LayoutActionPanel(toolbar, contentWidth);
+                LayoutToolbar(toolbar, contentWidth);
             }
             if (StatusLabel != null) StatusLabel.Width = contentWidth;
             if (SummaryLabel != null) SummaryLabel.Width = contentWidth;
@@ -224,7 +224,7 @@ namespace App
             return Math.Max(ScaleValue(32), TextRenderer.MeasureText(StringDecoder.GetString595(), font).Height + ScaleValue(12));
         }
 
-        private void LayoutActionPanel(Panel panel, int contentWidth)
+        private void LayoutToolbar(Panel panel, int contentWidth)
         {
             int x = 0;
             int y = ScaleValue(4);
@@ -390,12 +390,12 @@ namespace App
             return array2;
         }
 
-        private void RebuildFilters()
+        private void RenderResults()
         {
             // Bumping the generation makes any AddItemsBatch call queued with the old value stop
             // at its first check instead of adding stale cards. Disposing the old cards also
             // removes them.
-            pendingRows = pendingRows + 1;
+            renderGeneration = renderGeneration + 1;
             cardPanel.SuspendLayout();
             while (cardPanel.Controls.Count > 0)
             {
@@ -493,10 +493,10 @@ namespace App
             // Uses the check tab's own width, less 24, with the same 260 floor as the main
             // layout, so filter buttons wrap to the tab and not to the form.
             int homeWidth = Math.Max(260, CheckTab.ClientSize.Width - 24);
-            Panel p = CheckTab.Controls.OfType<Panel>().FirstOrDefault(IsHeaderPanel);
+            Panel p = CheckTab.Controls.OfType<Panel>().FirstOrDefault(IsToolbarPanel);
             if (p != null)
             {
-                LayoutActionPanel(p, homeWidth);
+                LayoutToolbar(p, homeWidth);
             }
             ResizeItemCards();
             if (IsHandleCreated)
@@ -507,12 +507,12 @@ namespace App
 
         /// <summary>
         /// Adds up to 40 cards from index start, then queues the next batch through BeginInvoke so
-        /// the UI thread can paint and handle input between batches. v is the pendingRows value the
-        /// run began with; a newer rebuild makes older runs quit.
+        /// the UI thread can paint and handle input between batches. generation is the renderGeneration
+        /// value the run began with; a newer rebuild makes older runs quit.
         /// </summary>
-        private void AddItemsBatch(List<ImportStatus> all, int start, int v)
+        private void AddItemsBatch(List<ImportStatus> all, int start, int generation)
         {
-            if (v != pendingRows || IsDisposed || Disposing)
+            if (generation != renderGeneration || IsDisposed || Disposing)
             {
                 return;
             }
@@ -536,7 +536,7 @@ namespace App
             {
                 BeginInvoke(new MethodInvoker(delegate
                 {
-                    AddItemsBatch(all, size, v);
+                    AddItemsBatch(all, size, generation);
                 }));
             }
             else

@@ -12,19 +12,19 @@ namespace App
 {
     internal sealed partial class MainForm : Form
     {
-        private async Task RefreshEntriesAsync()
+        private async Task CheckDocumentAsync()
         {
             // The record is read before the guard so SyncStandardsAsync uses the enabled state as
             // it was when the refresh began.
             TimedRecord record = this.access.LoadLicense();
-            // isDirty guards against re-entry while a refresh is awaiting; the finally block
+            // isChecking guards against re-entry while a refresh is awaiting; the finally block
             // always clears it, including on the empty-document return.
-            if (this.isDirty)
+            if (this.isChecking)
             {
                 return;
             }
 
-            this.isDirty = true;
+            this.isChecking = true;
             this.CheckButton.Enabled = false;
             this.StatusLabel.Text = StringDecoder.GetString1203();
             this.StatusLabel.ForeColor = Color.FromArgb(23, 105, 210);
@@ -35,7 +35,7 @@ namespace App
                 if (metadata.Count == 0)
                 {
                     this.results.Clear();
-                    this.RebuildFilters();
+                    this.RenderResults();
                     this.StatusLabel.Text = StringDecoder.GetString1205();
                     this.ShowProgress(100, string.Empty);
                     return;
@@ -50,7 +50,7 @@ namespace App
                     hashSet.Add(CitationText.Normalize(item.Summary));
                 }
 
-                await this.refresher.SyncStandardsAsync(record.IsEnabled, StringDecoder.GetString1195(), hashSet, metadata.Select(GetCaption));
+                await this.serviceClient.SyncStandardsAsync(record.IsEnabled, StringDecoder.GetString1195(), hashSet, metadata.Select(GetCaption));
                 Dictionary<string, ImportRecord> dictionary = new Dictionary<string, ImportRecord>(StringComparer.OrdinalIgnoreCase);
                 List<string> list = new List<string>();
                 int cachedCount = 0;
@@ -74,7 +74,7 @@ namespace App
                 if (list.Count > 0)
                 {
                     this.ShowProgress(45, StringDecoder.GetString1212() + list.Count + StringDecoder.GetString1213());
-                    Dictionary<string, ImportRecord> dictionary2 = await this.refresher.LookupStandardsAsync(list);
+                    Dictionary<string, ImportRecord> dictionary2 = await this.serviceClient.LookupStandardsAsync(list);
                     foreach (KeyValuePair<string, ImportRecord> item3 in dictionary2)
                     {
                         // Cache hits win over service results for the same key; service records
@@ -170,7 +170,7 @@ namespace App
                 this.ShowProgress(80, StringDecoder.GetString1216());
                 // Online lookup is enabled only when at least one entry passes IsSelectable.
                 this.LookupOnlineButton.Enabled = this.results.Any(IsSelectable);
-                this.RebuildFilters();
+                this.RenderResults();
                 this.StatusLabel.Text = StringDecoder.GetString1217() + metadata.Count + StringDecoder.GetString1218() + cachedCount + StringDecoder.GetString602() + ((list.Count > 0) ? StringDecoder.GetString1219() + list.Count + StringDecoder.GetString602() : StringDecoder.GetString254()) + StringDecoder.GetString110();
                 this.StatusLabel.ForeColor = Color.SeaGreen;
                 this.RefreshStatus();
@@ -191,7 +191,7 @@ namespace App
             finally
             {
                 this.CheckButton.Enabled = true;
-                this.isDirty = false;
+                this.isChecking = false;
                 this.RefreshLibraryList();
             }
         }
@@ -208,7 +208,7 @@ namespace App
             // treated as activated even if the server call fails.
             try
             {
-                await this.refresher.RegisterLicenseAsync();
+                await this.serviceClient.RegisterLicenseAsync();
             }
             catch
             {
@@ -223,7 +223,7 @@ namespace App
         {
             try
             {
-                await this.refresher.CheckClientVersionAsync();
+                await this.serviceClient.CheckClientVersionAsync();
             }
             catch
             {
@@ -257,8 +257,8 @@ namespace App
 
             try
             {
-                await this.refresher.SyncStandardsAsync(true, StringDecoder.GetString1195(), null, null);
-                Dictionary<string, ImportRecord> dictionary = await this.refresher.LookupStandardsAsync(items.Select(ReadQueryText));
+                await this.serviceClient.SyncStandardsAsync(true, StringDecoder.GetString1195(), null, null);
+                Dictionary<string, ImportRecord> dictionary = await this.serviceClient.LookupStandardsAsync(items.Select(ReadQueryText));
                 int importedCount = this.library.ImportRecords(dictionary.Values);
                 this.ReloadEntries();
                 MessageBox.Show(this, StringDecoder.GetString1198() + importedCount + StringDecoder.GetString1199(), StringDecoder.GetString558(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
@@ -273,7 +273,7 @@ namespace App
         {
             try
             {
-                ClientInfo info = await this.refresher.FetchClientInfoAsync();
+                ClientInfo info = await this.serviceClient.FetchClientInfoAsync();
                 DateTime date;
                 // The server date arrives in ClientId; only a parsable value moves referenceDate
                 // and expires cached items, and any failure leaves local state untouched.
@@ -312,9 +312,9 @@ namespace App
                     return;
                 }
 
-                await this.refresher.SyncStandardsAsync(record.IsEnabled, StringDecoder.GetString1195(), null, null);
+                await this.serviceClient.SyncStandardsAsync(record.IsEnabled, StringDecoder.GetString1195(), null, null);
                 List<string> names = this.library.GetAllItems().Select(GetItemTitle).ToList();
-                Dictionary<string, ImportRecord> fetched = await this.refresher.LookupStandardsAsync(names);
+                Dictionary<string, ImportRecord> fetched = await this.serviceClient.LookupStandardsAsync(names);
                 this.library.ImportRecords(fetched.Values);
                 // The token is written only after the import succeeds, so a failed lookup does not
                 // leave stale data marked as synced for today.

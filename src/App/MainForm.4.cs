@@ -85,8 +85,8 @@ namespace App
 
         private void OnFormClosed(object sender, FormClosedEventArgs e)
         {
-            this.refreshTimer.Stop();
-            this.refreshTimer.Dispose();
+            this.selectionTimer.Stop();
+            this.selectionTimer.Dispose();
         }
 
         private void OnFormActivated(object sender, EventArgs e)
@@ -131,11 +131,11 @@ namespace App
             }
         }
 
-        private void PaintFooterLine(object sender, PaintEventArgs e)
+        private void PaintTabBar(object sender, PaintEventArgs e)
         {
             using (Pen pen = new Pen(Color.FromArgb(222, 228, 236)))
             {
-                e.Graphics.DrawLine(pen, 0, this.footerLine.Height - 1, this.footerLine.Width, this.footerLine.Height - 1);
+                e.Graphics.DrawLine(pen, 0, this.tabBar.Height - 1, this.tabBar.Width, this.tabBar.Height - 1);
             }
         }
 
@@ -152,9 +152,9 @@ namespace App
 
             int width = this.ClientSize.Width;
             this.headerPanel.SetBounds(0, 0, width, this.headerPanel.Height);
-            this.footerLine.SetBounds(0, this.headerPanel.Bottom, width, this.CalculateTabBarHeight(width));
+            this.tabBar.SetBounds(0, this.headerPanel.Bottom, width, this.CalculateTabBarHeight(width));
             this.LayoutTabButtons();
-            this.tabs.SetBounds(0, this.footerLine.Bottom, width, Math.Max(0, this.ClientSize.Height - this.footerLine.Bottom));
+            this.tabs.SetBounds(0, this.tabBar.Bottom, width, Math.Max(0, this.ClientSize.Height - this.tabBar.Bottom));
             this.footerPanel.SetBounds(0, this.ClientSize.Height - this.footerPanel.Height, width, this.footerPanel.Height);
             Rectangle inner = this.footerPanel.DisplayRectangle;
             this.progressBar.SetBounds(inner.Right - this.progressBar.Width, inner.Top, this.progressBar.Width, inner.Height);
@@ -243,7 +243,7 @@ namespace App
         {
             if (this.EnsureTabAccess(this.CheckTab))
             {
-                await this.RefreshEntriesAsync();
+                await this.CheckDocumentAsync();
             }
         }
 
@@ -265,7 +265,7 @@ namespace App
             {
                 this.LookupOnlineButton.Enabled = false;
                 this.StatusLabel.Text = "正在在线核查未收录标准…";
-                Dictionary<string, ImportRecord> records = await this.refresher.LookupStandardsAsync(missing);
+                Dictionary<string, ImportRecord> records = await this.serviceClient.LookupStandardsAsync(missing);
                 foreach (ImportStatus item in this.results)
                 {
                     ImportRecord record;
@@ -276,7 +276,7 @@ namespace App
                 }
 
                 await this.LoadItemsAsync(this.results);
-                this.RebuildFilters();
+                this.RenderResults();
                 this.StatusLabel.Text = "在线核查完成";
             }
             catch (Exception ex)
@@ -291,7 +291,7 @@ namespace App
 
         private void OnCancelRequestsClicked(object sender, EventArgs e)
         {
-            this.refresher.CancelAll();
+            this.serviceClient.CancelAll();
             this.StatusLabel.Text = "已取消联网请求";
             this.StatusLabel.ForeColor = Color.DarkOrange;
         }
@@ -301,7 +301,7 @@ namespace App
             try
             {
                 this.CheckUpdateButton.Enabled = false;
-                ClientInfo info = await this.refresher.CheckClientVersionAsync();
+                ClientInfo info = await this.serviceClient.CheckClientVersionAsync();
                 if (CompareVersions(info.Version, AppVersion) > 0)
                 {
                     Clipboard.SetText(info.DownloadUrl);
@@ -497,13 +497,13 @@ namespace App
         }
 
         /// <summary>
-        /// Queued by RebuildFilters: heights again once a scrollbar may have narrowed the list,
+        /// Queued by RenderResults: heights again once a scrollbar may have narrowed the list,
         /// then the cards of the current filter in batches.
         /// </summary>
         private void ReloadResults()
         {
             this.RefreshItemHeights();
-            this.AddItemsBatch(this.results.Where(this.ShouldShowItem).ToList(), 0, this.pendingRows);
+            this.AddItemsBatch(this.results.Where(this.ShouldShowItem).ToList(), 0, this.renderGeneration);
         }
 
         private Panel BuildItemCard(ImportStatus item)
@@ -594,7 +594,7 @@ namespace App
         }
 
         /// <summary>
-        /// Each filter tag shows the entries of the bucket RebuildFilters counts for it.
+        /// Each filter tag shows the entries of the bucket RenderResults counts for it.
         /// </summary>
         private bool ShouldShowItem(ImportStatus item)
         {
@@ -648,7 +648,7 @@ namespace App
             return panel.Dock == DockStyle.Top;
         }
 
-        private static bool IsHeaderPanel(Panel panel)
+        private static bool IsToolbarPanel(Panel panel)
         {
             return IsTopDockPanel(panel);
         }
@@ -696,7 +696,7 @@ namespace App
                 for (int offset = 0; offset < candidates.Count; offset += 20)
                 {
                     List<ImportStatus> batch = candidates.Skip(offset).Take(20).ToList();
-                    List<ImportRecord> records = await this.refresher.LookupNamesAsync(batch.Select(v => v.Metadata));
+                    List<ImportRecord> records = await this.serviceClient.LookupNamesAsync(batch.Select(v => v.Metadata));
                     for (int index = 0; index < batch.Count && index < records.Count; index++)
                     {
                         if (records[index] != null && records[index].IsValid)
@@ -1106,7 +1106,7 @@ namespace App
             internal void OnButtonTagClicked(object sender, EventArgs e)
             {
                 this.Owner.Host.activeFilter = Convert.ToString(this.Button.Tag);
-                this.Owner.Host.RebuildFilters();
+                this.Owner.Host.RenderResults();
             }
         }
     }

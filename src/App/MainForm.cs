@@ -14,22 +14,22 @@ namespace App
         const float ButtonFontSize = 12f;
         readonly DocumentSearcher host;
         readonly LicenseStore access = new LicenseStore();
-        readonly FenlenixApiClient refresher;
+        readonly FenlenixApiClient serviceClient;
         readonly SessionClient catalogService;
         readonly ItemStore library = new ItemStore();
         readonly TabControl tabs = new TabControl();
-        readonly Panel footerLine = new Panel(); readonly List<SelectableButton> tabButtons = new List<SelectableButton>(); readonly Button CheckButton = new Button();
-        readonly Label StatusLabel = new Label(), SummaryLabel = new Label(); readonly FlowLayoutPanel FilterPanel = new FlowLayoutPanel(), cardPanel = new FlowLayoutPanel(); readonly ClickableListBox itemList = new ClickableListBox(); readonly Timer refreshTimer = new Timer(); readonly Dictionary<string,int> heightCache = new Dictionary<string, int>(); int cachedWidth;
+        readonly Panel tabBar = new Panel(); readonly List<SelectableButton> tabButtons = new List<SelectableButton>(); readonly Button CheckButton = new Button();
+        readonly Label StatusLabel = new Label(), SummaryLabel = new Label(); readonly FlowLayoutPanel FilterPanel = new FlowLayoutPanel(), cardPanel = new FlowLayoutPanel(); readonly ClickableListBox itemList = new ClickableListBox(); readonly Timer selectionTimer = new Timer(); readonly Dictionary<string,int> heightCache = new Dictionary<string, int>(); int cachedWidth;
         readonly TextBox detailBox = new TextBox();
         readonly Button LocateButton = new Button(), CopySuggestionButton = new Button(), CancelRequestsButton = new Button(), CheckUpdateButton = new Button(), LookupOnlineButton = new Button(); readonly TextBox librarySearchBox = new TextBox(); readonly Label LibrarySummaryLabel = new Label(); readonly ClickableListBox libraryList = new ClickableListBox(); List<CacheItem> entries = new List<CacheItem>();
         readonly TextBox installIdBox = new TextBox(), notesBox = new TextBox(); readonly Label LicenseStatusLabel = new Label(); readonly Panel contactPanel = new Panel(), accessPanel = new Panel(), footerPanel = new Panel(); 
         readonly ProgressBar progressBar = new ProgressBar(); readonly Label progressLabel = new Label();
         Panel headerPanel; Label TitleLabel, SubtitleLabel, AboutTitleLabel, AboutTextLabel, ContactLabel; Button CopyContactButton; string activeFilter = Localization.StringDecoder.GetString205(); RecordsPanel lawView; LookupPanel substanceView; SearchPanel hazardView;
         TabPage CheckTab, LibraryTab, LicenseTab, lawTab, lawListTab, substanceTab, hazardTab;
-        List<ImportStatus> results = new List<ImportStatus>(); ImportStatus selectedEntry; DateTime? referenceDate; bool isCompact; float currentScale; int pendingRows, lastLibraryWidth; bool libraryHeightsMeasured, isBusy; int lastClickIndex = -1; DateTime lastClickTime = DateTime.MinValue; int lastOpenedIndex = -1; bool isDirty;
+        List<ImportStatus> results = new List<ImportStatus>(); ImportStatus selectedEntry; DateTime? referenceDate; bool isCompact; float currentScale; int renderGeneration, lastLibraryWidth; bool libraryHeightsMeasured, isBusy; int lastClickIndex = -1; DateTime lastClickTime = DateTime.MinValue; int lastOpenedIndex = -1; bool isChecking;
         internal MainForm(object application)
         {
-            host = new DocumentSearcher(application); refresher = new FenlenixApiClient(access); catalogService = new SessionClient(access, refresher);
+            host = new DocumentSearcher(application); serviceClient = new FenlenixApiClient(access); catalogService = new SessionClient(access, serviceClient);
             Text = Localization.StringDecoder.GetString558(); StartPosition = FormStartPosition.CenterScreen; MinimumSize = new Size(900, 700); Size = new Size(1200, 850);
             // BuildTabPages has to run before BuildTabBar, because AddTabButton stores each page
             // in the button's Tag. Built earlier, those Tags would be null and RefreshTabButtons
@@ -43,7 +43,7 @@ namespace App
             // They run in the order they are attached.
             Resize += OnResizeLayout; Shown += OnShownLayout; RefreshStatus(); Resize += OnResizeRescale; tabs.SelectedIndexChanged += OnSelectedTabChanged;
             // The 80 ms timer starts here and keeps running for the life of the form.
-            refreshTimer.Interval = 80; refreshTimer.Tick += OnSelectionPollTick; refreshTimer.Start(); FormClosed += OnFormClosed;
+            selectionTimer.Interval = 80; selectionTimer.Tick += OnSelectionPollTick; selectionTimer.Start(); FormClosed += OnFormClosed;
             Activated += OnFormActivated; Shown += OnShownSyncAsync; Shown += OnShownCheckVersion;
         }
         internal void EnterCompactMode()
@@ -133,11 +133,11 @@ namespace App
 
         void BuildTabBar()
         {
-            footerLine.Dock = DockStyle.None; footerLine.Height = 48; footerLine.BackColor = Color.White; footerLine.Paint += PaintFooterLine;
+            tabBar.Dock = DockStyle.None; tabBar.Height = 48; tabBar.BackColor = Color.White; tabBar.Paint += PaintTabBar;
             AddTabButton(Localization.StringDecoder.GetString568(),CheckTab);AddTabButton(Localization.StringDecoder.GetString388(),lawTab);AddTabButton(Localization.StringDecoder.GetString569(),substanceTab);AddTabButton(Localization.StringDecoder.GetString570(),hazardTab);AddTabButton(Localization.StringDecoder.GetString571(),LibraryTab);AddTabButton(Localization.StringDecoder.GetString572(),lawListTab);AddTabButton(Localization.StringDecoder.GetString573(),LicenseTab);
-            Controls.Add(footerLine);footerLine.BringToFront();RefreshTabButtons();
+            Controls.Add(tabBar);tabBar.BringToFront();RefreshTabButtons();
         }
-        void AddTabButton(string text,TabPage page){TabSelectHandler handler=new TabSelectHandler();handler.Owner=this;handler.Button=new SelectableButton{Text=text,Tag=page,Font=new Font(Localization.StringDecoder.GetString36(),18f,FontStyle.Regular,GraphicsUnit.Pixel)};handler.Button.Click+=handler.SelectOwnerTab;tabButtons.Add(handler.Button);footerLine.Controls.Add(handler.Button);}
+        void AddTabButton(string text,TabPage page){TabSelectHandler handler=new TabSelectHandler();handler.Owner=this;handler.Button=new SelectableButton{Text=text,Tag=page,Font=new Font(Localization.StringDecoder.GetString36(),18f,FontStyle.Regular,GraphicsUnit.Pixel)};handler.Button.Click+=handler.SelectOwnerTab;tabButtons.Add(handler.Button);tabBar.Controls.Add(handler.Button);}
         void RefreshTabButtons(){foreach(SelectableButton button in tabButtons){button.SetSelected(ReferenceEquals(button.Tag,tabs.SelectedTab));}}
         void LayoutTabButtons()
         {
@@ -152,7 +152,7 @@ namespace App
             // still gets a row of its own. Each button is its measured width plus 12; with
             // captions of 100, 120 and 90 on a 250-wide bar, the first two take 112+132=244, and
             // the third starts row two at top 48.
-            int top = 0; for (int i = 0; i < widths.Length; i++) { int width = widths[i] + 12; if (left > 0 && left + width > footerLine.ClientSize.Width) { left = 0; top += 48; } tabButtons[i].SetBounds(left, top, width, 48); left += width; }
+            int top = 0; for (int i = 0; i < widths.Length; i++) { int width = widths[i] + 12; if (left > 0 && left + width > tabBar.ClientSize.Width) { left = 0; top += 48; } tabButtons[i].SetBounds(left, top, width, 48); left += width; }
         }
         /// <summary>
         /// Computes the bar height for a given width using the same wrap rule as LayoutTabButtons,
@@ -168,7 +168,7 @@ namespace App
         void BuildTabPages()
         {
             // A fixed 0x1 item size hides the built-in tab strip. Pages are switched only through
-            // the buttons on footerLine.
+            // the buttons on tabBar.
             tabs.Dock = DockStyle.None; tabs.Appearance = TabAppearance.FlatButtons; tabs.SizeMode = TabSizeMode.Fixed; tabs.ItemSize = new Size(0, 1);
             CheckTab = new TabPage(Localization.StringDecoder.GetString568()) { BackColor = BackColor, Padding = new Padding(12) };
             LibraryTab = new TabPage(Localization.StringDecoder.GetString571()) { BackColor = BackColor, Padding = new Padding(18) };
@@ -217,7 +217,7 @@ namespace App
             itemList.Visible = false;
             // The action panel is laid out for at least 260 pixels, because the page's client
             // width may still be small or zero at this point.
-            page.Controls.Add(cardPanel); page.Controls.Add(itemList); page.Controls.Add(toolbar); LayoutActionPanel(toolbar, Math.Max(260, page.ClientSize.Width - 24));RebuildFilters();
+            page.Controls.Add(cardPanel); page.Controls.Add(itemList); page.Controls.Add(toolbar); LayoutToolbar(toolbar, Math.Max(260, page.ClientSize.Width - 24));RenderResults();
         }
         /// <summary>
         /// The usable width leaves room for a vertical scrollbar whether or not one is showing, and
