@@ -278,11 +278,10 @@ namespace App
             int rowBottom = FilterPanel.Controls.Count > 0
                 ? FilterPanel.Controls.OfType<Control>().Max(GetControlBottom)
                 : 0;
-            int filterRowBottom = rowBottom;
 
             // At least 38 px even with no filter buttons, since rowBottom is 0 when the panel is
             // empty.
-            int filterHeight = Math.Max(ScaleValue(38), filterRowBottom + ScaleValue(8));
+            int filterHeight = Math.Max(ScaleValue(38), rowBottom + ScaleValue(8));
             FilterPanel.Height = filterHeight;
             panel.Height = FilterPanel.Bottom + ScaleValue(10);
         }
@@ -379,15 +378,14 @@ namespace App
         /// </summary>
         private static int[] ParseVersion(string version)
         {
-            string text = (version ?? string.Empty).Trim();
-            string[] array = text.Split('.');
-            int[] array2 = new int[Math.Max(3, array.Length)];
+            string[] parts = (version ?? string.Empty).Trim().Split('.');
+            int[] numbers = new int[Math.Max(3, parts.Length)];
             int value;
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 0; i < parts.Length; i++)
             {
-                array2[i] = (int.TryParse(array[i], out value) ? value : 0);
+                numbers[i] = (int.TryParse(parts[i], out value) ? value : 0);
             }
-            return array2;
+            return numbers;
         }
 
         private void RenderResults()
@@ -440,13 +438,13 @@ namespace App
                 if (b != null)
                 {
                     string tag = Convert.ToString(b.Tag);
-                    int num;
+                    int count;
                     // A tag matching no known filter gets the tracking-number count and the last
                     // label. The "all" filter counts entries that are not hidden, not
                     // results.Count.
                     if (tag != StringDecoder.GetString205())
                     {
-                        num = ((tag == StringDecoder.GetString312())
+                        count = ((tag == StringDecoder.GetString312())
                             ? okCount
                             : (tag == StringDecoder.GetString17()
                                 ? problemCount
@@ -454,9 +452,8 @@ namespace App
                     }
                     else
                     {
-                        num = results.Count(IsNotHidden);
+                        count = results.Count(IsNotHidden);
                     }
-                    int count = num;
                     string label = ((tag == StringDecoder.GetString205()) ? StringDecoder.GetString401() : ((tag == StringDecoder.GetString312()) ? StringDecoder.GetString315() : ((tag == StringDecoder.GetString17()) ? StringDecoder.GetString403() : ((tag == StringDecoder.GetString6()) ? StringDecoder.GetString397() : ((tag == StringDecoder.GetString580()) ? StringDecoder.GetString628() : StringDecoder.GetString627())))));
                     b.Text = label + StringDecoder.GetString234() + count;
                     // The button whose tag equals activeFilter is drawn highlighted. All others

@@ -44,48 +44,48 @@ namespace App
                 this.ShowProgress(15, StringDecoder.GetString1206() + metadata.Count + StringDecoder.GetString1207());
                 // The set is case-insensitive, so citations differing only in case or in raw
                 // spelling that normalizes to the same text are queried once.
-                HashSet<string> hashSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                HashSet<string> keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (BookMetadata item in metadata)
                 {
-                    hashSet.Add(CitationText.Normalize(item.Summary));
+                    keys.Add(CitationText.Normalize(item.Summary));
                 }
 
-                await this.serviceClient.SyncStandardsAsync(record.IsEnabled, StringDecoder.GetString1195(), hashSet, metadata.Select(GetCaption));
-                Dictionary<string, ImportRecord> dictionary = new Dictionary<string, ImportRecord>(StringComparer.OrdinalIgnoreCase);
-                List<string> list = new List<string>();
+                await this.serviceClient.SyncStandardsAsync(record.IsEnabled, StringDecoder.GetString1195(), keys, metadata.Select(GetCaption));
+                Dictionary<string, ImportRecord> records = new Dictionary<string, ImportRecord>(StringComparer.OrdinalIgnoreCase);
+                List<string> missing = new List<string>();
                 int cachedCount = 0;
-                foreach (string item2 in hashSet)
+                foreach (string key in keys)
                 {
-                    CacheItem cached = this.library.FindItemByKey(item2);
+                    CacheItem cached = this.library.FindItemByKey(key);
                     if (cached != null)
                     {
-                        dictionary[item2] = ItemStore.ToImportRecord(cached, item2);
+                        records[key] = ItemStore.ToImportRecord(cached, key);
                         cachedCount++;
                     }
                     else
                     {
-                        list.Add(item2);
+                        missing.Add(key);
                     }
                 }
 
                 // Progress text for the cache phase: with 12 keys and 9 cache hits it reports 9
                 // cached and 3 to look up; with no misses it omits the lookup part.
-                this.ShowProgress(30, (list.Count <= 0) ? (StringDecoder.GetString1208() + cachedCount + StringDecoder.GetString1209()) : (StringDecoder.GetString1208() + cachedCount + StringDecoder.GetString1210() + list.Count + StringDecoder.GetString1211()));
-                if (list.Count > 0)
+                this.ShowProgress(30, (missing.Count <= 0) ? (StringDecoder.GetString1208() + cachedCount + StringDecoder.GetString1209()) : (StringDecoder.GetString1208() + cachedCount + StringDecoder.GetString1210() + missing.Count + StringDecoder.GetString1211()));
+                if (missing.Count > 0)
                 {
-                    this.ShowProgress(45, StringDecoder.GetString1212() + list.Count + StringDecoder.GetString1213());
-                    Dictionary<string, ImportRecord> dictionary2 = await this.serviceClient.LookupStandardsAsync(list);
-                    foreach (KeyValuePair<string, ImportRecord> item3 in dictionary2)
+                    this.ShowProgress(45, StringDecoder.GetString1212() + missing.Count + StringDecoder.GetString1213());
+                    Dictionary<string, ImportRecord> fetched = await this.serviceClient.LookupStandardsAsync(missing);
+                    foreach (KeyValuePair<string, ImportRecord> pair in fetched)
                     {
                         // Cache hits win over service results for the same key; service records
                         // still get imported below, even for keys that were already cached.
-                        if (!dictionary.ContainsKey(item3.Key))
+                        if (!records.ContainsKey(pair.Key))
                         {
-                            dictionary[item3.Key] = item3.Value;
+                            records[pair.Key] = pair.Value;
                         }
                     }
 
-                    this.library.ImportRecords(dictionary2.Values);
+                    this.library.ImportRecords(fetched.Values);
                 }
                 else
                 {
@@ -93,66 +93,66 @@ namespace App
                 }
 
                 this.ShowProgress(60, StringDecoder.GetString1215());
-                Dictionary<string, HashSet<string>> dictionary4 = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
-                foreach (BookMetadata item4 in metadata)
+                Dictionary<string, HashSet<string>> variants = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
+                foreach (BookMetadata item in metadata)
                 {
-                    string text = CitationText.Normalize(item4.Summary);
-                    if (Regex.IsMatch(text, StringDecoder.GetString801(), RegexOptions.IgnoreCase))
+                    string normalized = CitationText.Normalize(item.Summary);
+                    if (Regex.IsMatch(normalized, StringDecoder.GetString801(), RegexOptions.IgnoreCase))
                     {
-                        string key = Regex.Replace(text, StringDecoder.GetString801(), string.Empty, RegexOptions.IgnoreCase);
-                        if (!dictionary4.ContainsKey(key))
+                        string key = Regex.Replace(normalized, StringDecoder.GetString801(), string.Empty, RegexOptions.IgnoreCase);
+                        if (!variants.ContainsKey(key))
                         {
-                            dictionary4[key] = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                            variants[key] = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                         }
 
-                        dictionary4[key].Add(text);
+                        variants[key].Add(normalized);
                     }
                 }
 
-                Dictionary<string, ImportRecord> dictionary3 = new Dictionary<string, ImportRecord>(StringComparer.OrdinalIgnoreCase);
-                foreach (KeyValuePair<string, HashSet<string>> item5 in dictionary4)
+                Dictionary<string, ImportRecord> aliases = new Dictionary<string, ImportRecord>(StringComparer.OrdinalIgnoreCase);
+                foreach (KeyValuePair<string, HashSet<string>> pair in variants)
                 {
                     // A base key gets an alias record only when exactly one cited variant maps to
                     // it and that variant resolved validly; with two or more variants the target
                     // would be ambiguous, so none of them borrows a record.
-                    if (item5.Value.Count == 1 && dictionary.TryGetValue(item5.Value.First(), out var value) && value != null && value.IsValid)
+                    if (pair.Value.Count == 1 && records.TryGetValue(pair.Value.First(), out var value) && value != null && value.IsValid)
                     {
-                        dictionary3[item5.Key] = value;
+                        aliases[pair.Key] = value;
                     }
                 }
 
                 // Citations whose lookup hit a same-name record under a different variant are
                 // flagged unknown, and the record goes in SecondaryRecord, not PrimaryRecord, so
                 // the view can show what replaced the cited edition.
-                this.results = metadata.Select(v =>
+                this.results = metadata.Select(citation =>
                 {
                     ImportRecord found;
-                    // The dictionary was keyed by normalized text, so the lookup normalizes the
+                    // The records were keyed by normalized text, so the lookup normalizes the
                     // Summary the same way.
-                    dictionary.TryGetValue(CitationText.Normalize(v.Summary), out found);
-                    if (found != null && found.IsValid && CitationText.IsSameNameDifferentVariant(v.Summary, found.RawKey))
+                    records.TryGetValue(CitationText.Normalize(citation.Summary), out found);
+                    if (found != null && found.IsValid && CitationText.IsSameNameDifferentVariant(citation.Summary, found.RawKey))
                     {
                         return new ImportStatus
                         {
-                            Metadata = v,
+                            Metadata = citation,
                             PrimaryRecord = null,
                             SecondaryRecord = found,
                             IsFallback = false,
                             IsUnknown = true,
-                            IsEmpty = CitationText.IsSupersededBy(v.Summary, found.RawKey),
-                            IsPlaceholder = !string.IsNullOrWhiteSpace(v.ArchiveNote)
+                            IsEmpty = CitationText.IsSupersededBy(citation.Summary, found.RawKey),
+                            IsPlaceholder = !string.IsNullOrWhiteSpace(citation.ArchiveNote)
                         };
                     }
 
-                    bool hasNote = !string.IsNullOrWhiteSpace(v.ArchiveNote);
+                    bool hasNote = !string.IsNullOrWhiteSpace(citation.ArchiveNote);
                     // The alias is tried only when the direct lookup failed or gave an invalid
                     // record, so a valid direct hit is never replaced by the base-key record.
                     if (found == null || !found.IsValid)
                     {
-                        string normalized = CitationText.Normalize(v.Summary);
+                        string normalized = CitationText.Normalize(citation.Summary);
                         string baseKey = Regex.Replace(normalized, StringDecoder.GetString801(), string.Empty, RegexOptions.IgnoreCase);
                         ImportRecord alias;
-                        if (dictionary3.TryGetValue(baseKey, out alias))
+                        if (aliases.TryGetValue(baseKey, out alias))
                         {
                             found = alias;
                         }
@@ -160,9 +160,9 @@ namespace App
 
                     return new ImportStatus
                     {
-                        Metadata = v,
+                        Metadata = citation,
                         PrimaryRecord = found,
-                        IsFallback = found != null && found.IsValid && !string.IsNullOrWhiteSpace(v.Publisher) && !string.IsNullOrWhiteSpace(found.RawState) && !string.Equals(CitationText.CleanQuotes(v.Publisher), CitationText.CleanQuotes(found.RawState), StringComparison.OrdinalIgnoreCase),
+                        IsFallback = found != null && found.IsValid && !string.IsNullOrWhiteSpace(citation.Publisher) && !string.IsNullOrWhiteSpace(found.RawState) && !string.Equals(CitationText.CleanQuotes(citation.Publisher), CitationText.CleanQuotes(found.RawState), StringComparison.OrdinalIgnoreCase),
                         IsPlaceholder = hasNote
                     };
                 }).ToList();
@@ -171,7 +171,7 @@ namespace App
                 // Online lookup is enabled only when at least one entry passes IsSelectable.
                 this.LookupOnlineButton.Enabled = this.results.Any(IsSelectable);
                 this.RenderResults();
-                this.StatusLabel.Text = StringDecoder.GetString1217() + metadata.Count + StringDecoder.GetString1218() + cachedCount + StringDecoder.GetString602() + ((list.Count > 0) ? StringDecoder.GetString1219() + list.Count + StringDecoder.GetString602() : StringDecoder.GetString254()) + StringDecoder.GetString110();
+                this.StatusLabel.Text = StringDecoder.GetString1217() + metadata.Count + StringDecoder.GetString1218() + cachedCount + StringDecoder.GetString602() + ((missing.Count > 0) ? StringDecoder.GetString1219() + missing.Count + StringDecoder.GetString602() : StringDecoder.GetString254()) + StringDecoder.GetString110();
                 this.StatusLabel.ForeColor = Color.SeaGreen;
                 this.RefreshStatus();
                 this.ShowProgress(100, string.Empty);
@@ -182,9 +182,9 @@ namespace App
                 this.StatusLabel.ForeColor = Color.Firebrick;
                 this.ShowProgress(100, string.Empty);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                this.StatusLabel.Text = StringDecoder.GetString1221() + DescribeError(ex2);
+                this.StatusLabel.Text = StringDecoder.GetString1221() + DescribeError(ex);
                 this.StatusLabel.ForeColor = Color.Firebrick;
                 this.ShowProgress(100, string.Empty);
             }
@@ -258,8 +258,8 @@ namespace App
             try
             {
                 await this.serviceClient.SyncStandardsAsync(true, StringDecoder.GetString1195(), null, null);
-                Dictionary<string, ImportRecord> dictionary = await this.serviceClient.LookupStandardsAsync(items.Select(ReadQueryText));
-                int importedCount = this.library.ImportRecords(dictionary.Values);
+                Dictionary<string, ImportRecord> fetched = await this.serviceClient.LookupStandardsAsync(items.Select(ReadQueryText));
+                int importedCount = this.library.ImportRecords(fetched.Values);
                 this.ReloadEntries();
                 MessageBox.Show(this, StringDecoder.GetString1198() + importedCount + StringDecoder.GetString1199(), StringDecoder.GetString558(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             }
