@@ -489,11 +489,11 @@ namespace App
             cardPanel.ResumeLayout(false);
             // Uses the check tab's own width, less 24, with the same 260 floor as the main
             // layout, so filter buttons wrap to the tab and not to the form.
-            int homeWidth = Math.Max(260, CheckTab.ClientSize.Width - 24);
-            Panel p = CheckTab.Controls.OfType<Panel>().FirstOrDefault(IsToolbarPanel);
-            if (p != null)
+            int checkTabWidth = Math.Max(260, CheckTab.ClientSize.Width - 24);
+            Panel toolbar = CheckTab.Controls.OfType<Panel>().FirstOrDefault(IsToolbarPanel);
+            if (toolbar != null)
             {
-                LayoutToolbar(p, homeWidth);
+                LayoutToolbar(toolbar, checkTabWidth);
             }
             ResizeItemCards();
             if (IsHandleCreated)

@@ -253,7 +253,7 @@ namespace App
         /// </summary>
         private async void OnLookupOnlineClickedAsync(object sender, EventArgs e)
         {
-            List<string> missing = this.results.Where(this.IsSelectable).Select(v => v.Metadata.Summary).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            List<string> missing = this.results.Where(this.IsSelectable).Select(item => item.Metadata.Summary).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             if (missing.Count == 0)
             {
                 this.LookupOnlineButton.Enabled = false;
@@ -529,7 +529,7 @@ namespace App
             FitCardToWidth(card, cardWidth);
             // Any part of the card but the copy button selects it and finds the citation.
             EventHandler click = delegate { this.HighlightCard(card); this.LocateEntry(item); };
-            foreach (Control part in body.Controls.Cast<Control>().Where(v => !(v is Button)).Concat(new Control[] { card, body }))
+            foreach (Control part in body.Controls.Cast<Control>().Where(control => !(control is Button)).Concat(new Control[] { card, body }))
             {
                 part.Click += click;
             }
@@ -690,13 +690,13 @@ namespace App
         /// </summary>
         private async Task LoadItemsAsync(List<ImportStatus> items)
         {
-            List<ImportStatus> candidates = items.Where(v => v.Metadata != null && this.IsSelectable(v) && !string.IsNullOrWhiteSpace(v.Metadata.Publisher)).ToList();
+            List<ImportStatus> candidates = items.Where(item => item.Metadata != null && this.IsSelectable(item) && !string.IsNullOrWhiteSpace(item.Metadata.Publisher)).ToList();
             try
             {
                 for (int offset = 0; offset < candidates.Count; offset += 20)
                 {
                     List<ImportStatus> batch = candidates.Skip(offset).Take(20).ToList();
-                    List<ImportRecord> records = await this.serviceClient.LookupNamesAsync(batch.Select(v => v.Metadata));
+                    List<ImportRecord> records = await this.serviceClient.LookupNamesAsync(batch.Select(item => item.Metadata));
                     for (int index = 0; index < batch.Count && index < records.Count; index++)
                     {
                         if (records[index] != null && records[index].IsValid)

@@ -373,14 +373,14 @@ namespace Fenlenix.OfficeNative
         {
             try
             {
-                string append = Path.Combine(
+                string folder = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     StringDecoder.ec());
-                Directory.CreateDirectory(append);
+                Directory.CreateDirectory(folder);
                 // Each entry takes one line made of timestamp, message and exception text, with
                 // the exception part left empty when ex is null.
                 string contents = DateTime.Now.ToString(StringDecoder.FW()) + StringDecoder.Fw() + text + StringDecoder.Fw() + (ex == null ? string.Empty : ex.ToString()) + Environment.NewLine;
-                File.AppendAllText(Path.Combine(append, StringDecoder.FX()), contents);
+                File.AppendAllText(Path.Combine(folder, StringDecoder.FX()), contents);
             }
             catch
             {
