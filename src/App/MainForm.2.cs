@@ -402,22 +402,22 @@ namespace App
             int okCount = 0;
             int problemCount = 0;
             int missingCount = 0;
-            int emptyCount = 0;
+            int supersededCount = 0;
             foreach (ImportStatus item in results)
             {
-                if (item.IsEmpty)
+                if (item.IsSuperseded)
                 {
-                    emptyCount++;
+                    supersededCount++;
                     continue;
                 }
                 // An entry counts as an error only when its primary record failed and also has a
                 // message. A failure with a blank message falls through to the missing check
                 // below.
                 bool hasError = item.PrimaryRecord != null && !item.PrimaryRecord.IsSuccess && !string.IsNullOrWhiteSpace(item.PrimaryRecord.Message);
-                // Each entry lands in exactly one bucket, checked in this order: empty, problem,
+                // Each entry lands in exactly one bucket, checked in this order: superseded, problem,
                 // missing, then ok or problem by state. The order matters because an entry can
                 // match more than one test.
-                if (item.IsUnknown || item.IsPlaceholder || item.IsFallback || hasError)
+                if (item.IsOtherVariant || item.HasArchiveNote || item.IsNameMismatch || hasError)
                 {
                     problemCount++;
                     continue;
@@ -439,8 +439,8 @@ namespace App
                 {
                     string tag = Convert.ToString(b.Tag);
                     int count;
-                    // A tag matching no known filter gets the tracking-number count and the last
-                    // label. The "all" filter counts entries that are not hidden, not
+                    // A tag matching no known filter gets the suggestion count and the last
+                    // label. The "all" filter counts entries that are not superseded, not
                     // results.Count.
                     if (tag != StringDecoder.GetString205())
                     {
@@ -448,11 +448,11 @@ namespace App
                             ? okCount
                             : (tag == StringDecoder.GetString17()
                                 ? problemCount
-                                : (tag == StringDecoder.GetString6() ? missingCount : (tag == StringDecoder.GetString580() ? emptyCount : results.Count(IsTrackingNumber)))));
+                                : (tag == StringDecoder.GetString6() ? missingCount : (tag == StringDecoder.GetString580() ? supersededCount : results.Count(HasSuggestion)))));
                     }
                     else
                     {
-                        count = results.Count(IsNotHidden);
+                        count = results.Count(IsNotSuperseded);
                     }
                     string label = ((tag == StringDecoder.GetString205()) ? StringDecoder.GetString401() : ((tag == StringDecoder.GetString312()) ? StringDecoder.GetString315() : ((tag == StringDecoder.GetString17()) ? StringDecoder.GetString403() : ((tag == StringDecoder.GetString6()) ? StringDecoder.GetString397() : ((tag == StringDecoder.GetString580()) ? StringDecoder.GetString628() : StringDecoder.GetString627())))));
                     b.Text = label + StringDecoder.GetString234() + count;
@@ -466,8 +466,8 @@ namespace App
             // The counts above cover every entry, while the list shows only those passing the
             // current filter and search.
             List<ImportStatus> filtered = results.Where(ShouldShowItem).ToList();
-            int trackingCount = results.Count(IsTrackingNumber);
-            SummaryLabel.Text = string.Format(StringDecoder.GetString629(), results.Count(IsVisibleEntry), okCount, problemCount, missingCount, trackingCount);
+            int suggestionCount = results.Count(HasSuggestion);
+            SummaryLabel.Text = string.Format(StringDecoder.GetString629(), results.Count(HasMetadata), okCount, problemCount, missingCount, suggestionCount);
             // Rebuilding clears the selection and search text, and disables both selection buttons
             // until something is selected again.
             selectedEntry = null;

@@ -137,10 +137,10 @@ namespace App
                             Metadata = citation,
                             PrimaryRecord = null,
                             SecondaryRecord = found,
-                            IsFallback = false,
-                            IsUnknown = true,
-                            IsEmpty = CitationText.IsSupersededBy(citation.Summary, found.RawKey),
-                            IsPlaceholder = !string.IsNullOrWhiteSpace(citation.ArchiveNote)
+                            IsNameMismatch = false,
+                            IsOtherVariant = true,
+                            IsSuperseded = CitationText.IsSupersededBy(citation.Summary, found.RawKey),
+                            HasArchiveNote = !string.IsNullOrWhiteSpace(citation.ArchiveNote)
                         };
                     }
 
@@ -162,14 +162,14 @@ namespace App
                     {
                         Metadata = citation,
                         PrimaryRecord = found,
-                        IsFallback = found != null && found.IsValid && !string.IsNullOrWhiteSpace(citation.Publisher) && !string.IsNullOrWhiteSpace(found.RawState) && !string.Equals(CitationText.CleanQuotes(citation.Publisher), CitationText.CleanQuotes(found.RawState), StringComparison.OrdinalIgnoreCase),
-                        IsPlaceholder = hasNote
+                        IsNameMismatch = found != null && found.IsValid && !string.IsNullOrWhiteSpace(citation.Publisher) && !string.IsNullOrWhiteSpace(found.RawState) && !string.Equals(CitationText.CleanQuotes(citation.Publisher), CitationText.CleanQuotes(found.RawState), StringComparison.OrdinalIgnoreCase),
+                        HasArchiveNote = hasNote
                     };
                 }).ToList();
                 await this.LoadItemsAsync(this.results);
                 this.ShowProgress(80, StringDecoder.GetString1216());
-                // Online lookup is enabled only when at least one entry passes IsSelectable.
-                this.LookupOnlineButton.Enabled = this.results.Any(IsSelectable);
+                // Online lookup is enabled only when at least one entry passes IsUnresolved.
+                this.LookupOnlineButton.Enabled = this.results.Any(IsUnresolved);
                 this.RenderResults();
                 this.StatusLabel.Text = StringDecoder.GetString1217() + metadata.Count + StringDecoder.GetString1218() + cachedCount + StringDecoder.GetString602() + ((missing.Count > 0) ? StringDecoder.GetString1219() + missing.Count + StringDecoder.GetString602() : StringDecoder.GetString254()) + StringDecoder.GetString110();
                 this.StatusLabel.ForeColor = Color.SeaGreen;

@@ -253,7 +253,7 @@ namespace App
         /// </summary>
         private async void OnLookupOnlineClickedAsync(object sender, EventArgs e)
         {
-            List<string> missing = this.results.Where(this.IsSelectable).Select(item => item.Metadata.Summary).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            List<string> missing = this.results.Where(this.IsUnresolved).Select(item => item.Metadata.Summary).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             if (missing.Count == 0)
             {
                 this.LookupOnlineButton.Enabled = false;
@@ -285,7 +285,7 @@ namespace App
             }
             finally
             {
-                this.LookupOnlineButton.Enabled = this.results.Any(this.IsSelectable);
+                this.LookupOnlineButton.Enabled = this.results.Any(this.IsUnresolved);
             }
         }
 
@@ -340,7 +340,7 @@ namespace App
 
         private Color GetStateColor(ImportStatus item, string state)
         {
-            return this.IsSelectable(item) ? Color.FromArgb(154, 103, 0) : state == StringDecoder.GetString315() ? Color.FromArgb(6, 118, 71) : Color.FromArgb(180, 35, 24);
+            return this.IsUnresolved(item) ? Color.FromArgb(154, 103, 0) : state == StringDecoder.GetString315() ? Color.FromArgb(6, 118, 71) : Color.FromArgb(180, 35, 24);
         }
 
         /// <summary>
@@ -390,9 +390,9 @@ namespace App
                 int bodyTop = top + titleHeight + this.ScaleValue(6);
                 int bodyHeight = TextRenderer.MeasureText(body, regular, new Size(width, 0), flags).Height;
                 TextRenderer.DrawText(e.Graphics, body, regular, new Rectangle(left, bodyTop, width, bodyHeight), Color.FromArgb(52, 64, 84), flags);
-                if (!string.IsNullOrWhiteSpace(item.ComposedTitle()))
+                if (!string.IsNullOrWhiteSpace(item.SuggestedReplacement()))
                 {
-                    TextRenderer.DrawText(e.Graphics, StringDecoder.GetString582() + item.ComposedTitle(), regular, new Rectangle(left, bodyTop + bodyHeight + 4, width, Math.Max(1, e.Bounds.Bottom - bodyTop - bodyHeight - 4)), Color.FromArgb(138, 75, 0), flags);
+                    TextRenderer.DrawText(e.Graphics, StringDecoder.GetString582() + item.SuggestedReplacement(), regular, new Rectangle(left, bodyTop + bodyHeight + 4, width, Math.Max(1, e.Bounds.Bottom - bodyTop - bodyHeight - 4)), Color.FromArgb(138, 75, 0), flags);
                 }
             }
         }
@@ -431,7 +431,7 @@ namespace App
 
         private void CopySuggestion(ImportStatus item)
         {
-            Clipboard.SetText(item.ComposedTitle());
+            Clipboard.SetText(item.SuggestedReplacement());
             this.StatusLabel.Text = "建议内容已复制，请在文档中人工替换";
             this.StatusLabel.ForeColor = Color.SeaGreen;
         }
@@ -464,9 +464,9 @@ namespace App
                 return;
             }
 
-            this.detailBox.Text = string.Join(Environment.NewLine, new[] { "文档原文：" + item.Metadata.Title, "识别编号：" + item.Metadata.Summary, "状态：" + this.GetItemState(item), this.ItemText(item), "建议采用：" + item.ComposedTitle() });
+            this.detailBox.Text = string.Join(Environment.NewLine, new[] { "文档原文：" + item.Metadata.Title, "识别编号：" + item.Metadata.Summary, "状态：" + this.GetItemState(item), this.ItemText(item), "建议采用：" + item.SuggestedReplacement() });
             this.LocateButton.Enabled = true;
-            this.CopySuggestionButton.Enabled = !string.IsNullOrWhiteSpace(item.ComposedTitle());
+            this.CopySuggestionButton.Enabled = !string.IsNullOrWhiteSpace(item.SuggestedReplacement());
         }
 
         private void HandleReturnKey(object sender, KeyEventArgs e)
@@ -510,16 +510,16 @@ namespace App
         {
             string state = this.GetItemState(item);
             int cardWidth = Math.Max(180, this.cardPanel.ClientSize.Width - this.cardPanel.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth - 4);
-            Panel card = new Panel { Width = cardWidth, Height = 80, Margin = new Padding(0, 0, 0, 8), Padding = new Padding(10), BackColor = this.IsSelectable(item) ? Color.FromArgb(255, 251, 235) : GetCardColor(state), BorderStyle = BorderStyle.FixedSingle, Tag = item, Cursor = Cursors.Hand };
+            Panel card = new Panel { Width = cardWidth, Height = 80, Margin = new Padding(0, 0, 0, 8), Padding = new Padding(10), BackColor = this.IsUnresolved(item) ? Color.FromArgb(255, 251, 235) : GetCardColor(state), BorderStyle = BorderStyle.FixedSingle, Tag = item, Cursor = Cursors.Hand };
             TableLayoutPanel body = new TableLayoutPanel { Dock = DockStyle.Top, ColumnCount = 1, Margin = new Padding(0), Padding = new Padding(0) };
             body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
             Label title = new Label { Text = item.Metadata.Title + "  ·  " + state, AutoSize = true, Font = this.CreateScaledFont(9f, FontStyle.Bold), ForeColor = this.GetStateColor(item, state), Margin = new Padding(0, 0, 0, 5) };
             title.Disposed += delegate { title.Font.Dispose(); };
             body.Controls.Add(title);
             body.Controls.Add(new Label { Text = this.ItemText(item), AutoSize = true, ForeColor = Color.FromArgb(52, 64, 84), Margin = new Padding(0, 0, 0, 2) });
-            if (!string.IsNullOrWhiteSpace(item.ComposedTitle()))
+            if (!string.IsNullOrWhiteSpace(item.SuggestedReplacement()))
             {
-                body.Controls.Add(new Label { Text = StringDecoder.GetString582() + item.ComposedTitle(), AutoSize = true, ForeColor = Color.FromArgb(138, 75, 0), Margin = new Padding(0, 4, 0, 4) });
+                body.Controls.Add(new Label { Text = StringDecoder.GetString582() + item.SuggestedReplacement(), AutoSize = true, ForeColor = Color.FromArgb(138, 75, 0), Margin = new Padding(0, 4, 0, 4) });
                 Button copy = new Button { Text = CopySuggestionText, AutoSize = true, FlatStyle = FlatStyle.Flat };
                 copy.Click += delegate { this.CopySuggestion(item); };
                 body.Controls.Add(copy);
@@ -560,12 +560,12 @@ namespace App
         /// </summary>
         private string GetItemState(ImportStatus item)
         {
-            if (item.IsEmpty)
+            if (item.IsSuperseded)
             {
                 return StringDecoder.GetString628();
             }
 
-            if (item.IsUnknown || item.IsPlaceholder)
+            if (item.IsOtherVariant || item.HasArchiveNote)
             {
                 return StringDecoder.GetString403();
             }
@@ -575,7 +575,7 @@ namespace App
                 return "标准号疑似错误";
             }
 
-            if (item.IsFallback)
+            if (item.IsNameMismatch)
             {
                 return "名称不符";
             }
@@ -600,17 +600,17 @@ namespace App
         {
             if (this.activeFilter == StringDecoder.GetString205())
             {
-                return this.IsNotHidden(item);
+                return this.IsNotSuperseded(item);
             }
 
             if (this.activeFilter == StringDecoder.GetString62())
             {
-                return this.IsTrackingNumber(item);
+                return this.HasSuggestion(item);
             }
 
             bool hasError = item.PrimaryRecord != null && !item.PrimaryRecord.IsSuccess && !string.IsNullOrWhiteSpace(item.PrimaryRecord.Message);
-            string bucket = item.IsEmpty ? StringDecoder.GetString580()
-                : item.IsUnknown || item.IsPlaceholder || item.IsFallback || hasError ? StringDecoder.GetString17()
+            string bucket = item.IsSuperseded ? StringDecoder.GetString580()
+                : item.IsOtherVariant || item.HasArchiveNote || item.IsNameMismatch || hasError ? StringDecoder.GetString17()
                 : (item.PrimaryRecord == null || !item.PrimaryRecord.IsSuccess) && item.SecondaryRecord == null ? StringDecoder.GetString6()
                 : this.GetItemState(item) == StringDecoder.GetString315() ? StringDecoder.GetString312() : StringDecoder.GetString17();
             return bucket == this.activeFilter;
@@ -619,26 +619,26 @@ namespace App
         /// <summary>
         /// Entries that come with a suggested replacement.
         /// </summary>
-        private bool IsTrackingNumber(ImportStatus item)
+        private bool HasSuggestion(ImportStatus item)
         {
-            return !string.IsNullOrWhiteSpace(item.ComposedTitle());
+            return !string.IsNullOrWhiteSpace(item.SuggestedReplacement());
         }
 
         /// <summary>
         /// Citations superseded by a later one have their own filter and stay out of "all", so
         /// "all" is the sum of the current, problem and missing counts.
         /// </summary>
-        private bool IsNotHidden(ImportStatus item)
+        private bool IsNotSuperseded(ImportStatus item)
         {
-            return !item.IsEmpty;
+            return !item.IsSuperseded;
         }
 
-        private bool IsVisibleEntry(ImportStatus item)
+        private bool HasMetadata(ImportStatus item)
         {
             return item.Metadata != null;
         }
 
-        private bool IsSelectable(ImportStatus item)
+        private bool IsUnresolved(ImportStatus item)
         {
             return (item.PrimaryRecord == null || !item.PrimaryRecord.IsValid) && item.SecondaryRecord == null;
         }
@@ -690,7 +690,7 @@ namespace App
         /// </summary>
         private async Task LoadItemsAsync(List<ImportStatus> items)
         {
-            List<ImportStatus> candidates = items.Where(item => item.Metadata != null && this.IsSelectable(item) && !string.IsNullOrWhiteSpace(item.Metadata.Publisher)).ToList();
+            List<ImportStatus> candidates = items.Where(item => item.Metadata != null && this.IsUnresolved(item) && !string.IsNullOrWhiteSpace(item.Metadata.Publisher)).ToList();
             try
             {
                 for (int offset = 0; offset < candidates.Count; offset += 20)
@@ -1091,7 +1091,7 @@ namespace App
                 }
 
                 this.Menu.Items.Add("定位原文", null, delegate { this.Host.LocateEntry(item); });
-                if (!string.IsNullOrWhiteSpace(item.ComposedTitle()))
+                if (!string.IsNullOrWhiteSpace(item.SuggestedReplacement()))
                 {
                     this.Menu.Items.Add(CopySuggestionText, null, delegate { this.Host.CopySuggestion(item); });
                 }
@@ -1116,17 +1116,17 @@ namespace App
         public BookMetadata Metadata = null;
         public ImportRecord PrimaryRecord = null;
         public ImportRecord SecondaryRecord = null;
-        public bool IsFallback = false;
-        public bool IsUnknown = false;
-        public bool IsEmpty = false;
-        public bool IsPlaceholder = false;
+        public bool IsNameMismatch = false;
+        public bool IsOtherVariant = false;
+        public bool IsSuperseded = false;
+        public bool HasArchiveNote = false;
 
         /// <summary>
         /// The suggested replacement: the newer code of the record found by name, or else of the
         /// cited one. Without a newer code, a record found by name or under another name suggests
         /// its own code and name.
         /// </summary>
-        public string ComposedTitle()
+        public string SuggestedReplacement()
         {
             ImportRecord target = this.SecondaryRecord != null && this.SecondaryRecord.IsValid ? this.SecondaryRecord : this.PrimaryRecord;
             if (target == null)
@@ -1134,7 +1134,7 @@ namespace App
                 return string.Empty;
             }
 
-            bool own = string.IsNullOrWhiteSpace(target.LatestCode) && (target == this.SecondaryRecord || this.IsFallback);
+            bool own = string.IsNullOrWhiteSpace(target.LatestCode) && (target == this.SecondaryRecord || this.IsNameMismatch);
             string code = own ? target.RawKey : target.LatestCode;
             string name = own ? target.RawState : target.LatestName;
             if (string.IsNullOrWhiteSpace(code))

@@ -234,9 +234,9 @@ namespace App
         {
             // A null item gets a fixed scaled height and is never cached. A change of width drops
             // every cached height, because wrapping depends on width. The cache key joins title,
-            // state, subtitle and composed title, so items with the same four texts share one
+            // state, subtitle and suggestion, so items with the same four texts share one
             // entry.
-            if(item==null){return ScaleValue(64);}if(cachedWidth!=width){cachedWidth=width;heightCache.Clear();}string key=item.Metadata.Title+Localization.StringDecoder.GetString581()+GetItemState(item)+Localization.StringDecoder.GetString581()+BuildItemSubtitle(item)+Localization.StringDecoder.GetString581()+item.ComposedTitle();
+            if(item==null){return ScaleValue(64);}if(cachedWidth!=width){cachedWidth=width;heightCache.Clear();}string key=item.Metadata.Title+Localization.StringDecoder.GetString581()+GetItemState(item)+Localization.StringDecoder.GetString581()+BuildItemSubtitle(item)+Localization.StringDecoder.GetString581()+item.SuggestedReplacement();
             int height;if(heightCache.TryGetValue(key,out height)){return height;}
             TextFormatFlags flags=TextFormatFlags.NoPrefix|TextFormatFlags.WordBreak|TextFormatFlags.NoPadding;
             // The state badge is the bold width of the state text plus 18, capped at 200. The
@@ -244,20 +244,20 @@ namespace App
             // width=400 with a 60-pixel state, the badge is 78 and the title wraps at 312.
             using(Font bold=CreateScaledFont(9f,FontStyle.Bold))using(Font regular=CreateScaledFont(9f,FontStyle.Regular)){int badge=Math.Min(200,TextRenderer.MeasureText(GetItemState(item),bold,Size.Empty,TextFormatFlags.NoPadding).Width+18);
                 int titleWidth=Math.Max(80,width-badge-10);int titleHeight=TextRenderer.MeasureText(item.Metadata.Title,bold,new Size(titleWidth,0),flags).Height;string body=ItemText(item);int bodyHeight=TextRenderer.MeasureText(body,regular,new Size(width,0),flags).Height;
-                // The composed-title line adds its own height plus 4 only when that title is not
+                // The suggestion line adds its own height plus 4 only when the suggestion is not
                 // blank. The total is title plus body plus that line plus 30 scaled pixels, raised
                 // to at least 76 scaled pixels.
-                int suggestionHeight=string.IsNullOrWhiteSpace(item.ComposedTitle())?0:TextRenderer.MeasureText(Localization.StringDecoder.GetString582()+item.ComposedTitle(),regular,new Size(width,0),flags).Height+4;int total=Math.Max(ScaleValue(76),titleHeight+bodyHeight+suggestionHeight+ScaleValue(30));heightCache[key]=total;return total;
+                int suggestionHeight=string.IsNullOrWhiteSpace(item.SuggestedReplacement())?0:TextRenderer.MeasureText(Localization.StringDecoder.GetString582()+item.SuggestedReplacement(),regular,new Size(width,0),flags).Height+4;int total=Math.Max(ScaleValue(76),titleHeight+bodyHeight+suggestionHeight+ScaleValue(30));heightCache[key]=total;return total;
             }
         }
 
         string BuildItemSubtitle(ImportStatus item)
         {
-            // The checks run in a fixed order and the first match wins. Empty or unknown items
-            // with a secondary record come before placeholders, then the secondary record's flag,
-            // then the primary record. A primary record with a blank RawState falls back to a default
-            // text.
-            if(item.IsEmpty&&item.SecondaryRecord!=null){return Localization.StringDecoder.GetString583()+item.SecondaryRecord.RawKey+Localization.StringDecoder.GetString110();}if(item.IsUnknown&&item.SecondaryRecord!=null){return Localization.StringDecoder.GetString584()+item.Metadata.Summary+Localization.StringDecoder.GetString585()+item.SecondaryRecord.RawKey+Localization.StringDecoder.GetString110();} if(item.IsPlaceholder&&item.Metadata!=null){return Localization.StringDecoder.GetString586()+item.Metadata.Summary+Localization.StringDecoder.GetString110();}if(item.SecondaryRecord!=null&&item.SecondaryRecord.IsValid){return Localization.StringDecoder.GetString587()+item.SecondaryRecord.RawKey;}if(item.PrimaryRecord!=null&&item.PrimaryRecord.IsValid){return string.IsNullOrWhiteSpace(item.PrimaryRecord.RawState)?Localization.StringDecoder.GetString588():item.PrimaryRecord.RawState;}if(item.PrimaryRecord!=null&&!string.IsNullOrWhiteSpace(item.PrimaryRecord.LatestCode)){return Localization.StringDecoder.GetString589()+item.PrimaryRecord.LatestCode+(string.IsNullOrWhiteSpace(item.PrimaryRecord.LatestName)?string.Empty:Localization.StringDecoder.GetString109()+item.PrimaryRecord.LatestName+Localization.StringDecoder.GetString110());}return Localization.StringDecoder.GetString590();
+            // The checks run in a fixed order and the first match wins. Superseded or other-variant
+            // items with a secondary record come before an archive note, then the secondary record's
+            // flag, then the primary record. A primary record with a blank RawState falls back to a
+            // default text.
+            if(item.IsSuperseded&&item.SecondaryRecord!=null){return Localization.StringDecoder.GetString583()+item.SecondaryRecord.RawKey+Localization.StringDecoder.GetString110();}if(item.IsOtherVariant&&item.SecondaryRecord!=null){return Localization.StringDecoder.GetString584()+item.Metadata.Summary+Localization.StringDecoder.GetString585()+item.SecondaryRecord.RawKey+Localization.StringDecoder.GetString110();} if(item.HasArchiveNote&&item.Metadata!=null){return Localization.StringDecoder.GetString586()+item.Metadata.Summary+Localization.StringDecoder.GetString110();}if(item.SecondaryRecord!=null&&item.SecondaryRecord.IsValid){return Localization.StringDecoder.GetString587()+item.SecondaryRecord.RawKey;}if(item.PrimaryRecord!=null&&item.PrimaryRecord.IsValid){return string.IsNullOrWhiteSpace(item.PrimaryRecord.RawState)?Localization.StringDecoder.GetString588():item.PrimaryRecord.RawState;}if(item.PrimaryRecord!=null&&!string.IsNullOrWhiteSpace(item.PrimaryRecord.LatestCode)){return Localization.StringDecoder.GetString589()+item.PrimaryRecord.LatestCode+(string.IsNullOrWhiteSpace(item.PrimaryRecord.LatestName)?string.Empty:Localization.StringDecoder.GetString109()+item.PrimaryRecord.LatestName+Localization.StringDecoder.GetString110());}return Localization.StringDecoder.GetString590();
         }
     }
 }
