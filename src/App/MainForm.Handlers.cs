@@ -418,7 +418,7 @@ namespace App
 
             try
             {
-                if (!this.host.HighlightMatch(item.Metadata))
+                if (!this.document.HighlightMatch(item.Metadata))
                 {
                     MessageBox.Show(this, "未找到该条标准，文档可能已发生变化，请重新核查。", StringDecoder.GetString558(), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 }
@@ -585,7 +585,7 @@ namespace App
                 return StringDecoder.GetString397();
             }
 
-            return DateFormatting.DescribeStatus(item.PrimaryRecord.Status, item.PrimaryRecord.ImplementDate, this.referenceDate);
+            return DateFormatting.DescribeStatus(item.PrimaryRecord.Status, item.PrimaryRecord.ImplementDate, this.serverDate);
         }
 
         private string ItemText(ImportStatus item)
@@ -779,7 +779,7 @@ namespace App
             this.LibrarySummaryLabel.Text = LibraryHint + " · 本地库共 " + this.library.GetAllItems().Count + " 条，当前显示 " + this.entries.Count + " 条";
             foreach (CacheItem row in this.entries)
             {
-                string text = row.Code + "  ·  " + DateFormatting.DescribeStatus(row.Status, row.ImplementDate, this.referenceDate) + Environment.NewLine + (string.IsNullOrWhiteSpace(row.Name) ? "未填写名称" : row.Name);
+                string text = row.Code + "  ·  " + DateFormatting.DescribeStatus(row.Status, row.ImplementDate, this.serverDate) + Environment.NewLine + (string.IsNullOrWhiteSpace(row.Name) ? "未填写名称" : row.Name);
                 this.libraryList.Items.Add(string.IsNullOrWhiteSpace(row.LatestCode) ? text : text + "  →  " + row.LatestCode);
             }
 
@@ -945,7 +945,7 @@ namespace App
             return row.Code;
         }
 
-        private static string GetItemTitle(CacheItem row)
+        private static string GetEntryCode(CacheItem row)
         {
             return row.Code;
         }

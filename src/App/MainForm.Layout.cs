@@ -253,12 +253,12 @@ namespace App
             }
 
             int textY = y + rowHeight + ScaleValue(8);
-            Size titleSize = TextRenderer.MeasureText(StatusLabel.Text, StatusLabel.Font, new Size(contentWidth, 0), TextFormatFlags.WordBreak);
-            int titleHeight = Math.Max(ScaleValue(32), titleSize.Height + ScaleValue(6));
-            StatusLabel.SetBounds(0, textY, contentWidth, titleHeight);
-            Size hintSize = TextRenderer.MeasureText(SummaryLabel.Text, SummaryLabel.Font, new Size(contentWidth, 0), TextFormatFlags.WordBreak);
-            int hintHeight = Math.Max(ScaleValue(26), hintSize.Height + ScaleValue(4));
-            SummaryLabel.SetBounds(0, StatusLabel.Bottom + ScaleValue(2), contentWidth, hintHeight);
+            Size statusSize = TextRenderer.MeasureText(StatusLabel.Text, StatusLabel.Font, new Size(contentWidth, 0), TextFormatFlags.WordBreak);
+            int statusHeight = Math.Max(ScaleValue(32), statusSize.Height + ScaleValue(6));
+            StatusLabel.SetBounds(0, textY, contentWidth, statusHeight);
+            Size summarySize = TextRenderer.MeasureText(SummaryLabel.Text, SummaryLabel.Font, new Size(contentWidth, 0), TextFormatFlags.WordBreak);
+            int summaryHeight = Math.Max(ScaleValue(26), summarySize.Height + ScaleValue(4));
+            SummaryLabel.SetBounds(0, StatusLabel.Bottom + ScaleValue(2), contentWidth, summaryHeight);
 
             int filterY = SummaryLabel.Bottom + ScaleValue(4);
             // The panel is first given a 200 px height so the FlowLayoutPanel has room to wrap.
@@ -346,15 +346,15 @@ namespace App
             }
             // Both arrays hold at least three entries (see ParseVersion), so indexes 0 to 2 above
             // are always in range; only the fourth and later parts need a length check.
-            bool aReleased = va.Length > 3 && va[3] > 0;
-            bool bReleased = vb.Length > 3 && vb[3] > 0;
-            if (aReleased != bReleased)
+            bool aPrerelease = va.Length > 3 && va[3] > 0;
+            bool bPrerelease = vb.Length > 3 && vb[3] > 0;
+            if (aPrerelease != bPrerelease)
             {
-                return aReleased ? -1 : 1;
+                return aPrerelease ? -1 : 1;
             }
             // Neither side has a positive fourth part, so any parts after it are ignored:
             // "1.2.3.0.9" equals "1.2.3".
-            if (!aReleased)
+            if (!aPrerelease)
             {
                 return 0;
             }

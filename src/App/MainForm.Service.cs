@@ -31,7 +31,7 @@ namespace App
             try
             {
                 this.ShowProgress(0, StringDecoder.GetString1204());
-                List<BookMetadata> metadata = this.host.FindAllMatches();
+                List<BookMetadata> metadata = this.document.FindAllMatches();
                 if (metadata.Count == 0)
                 {
                     this.results.Clear();
@@ -275,11 +275,11 @@ namespace App
             {
                 ClientInfo info = await this.serviceClient.FetchClientInfoAsync();
                 DateTime date;
-                // The server date arrives in ClientId; only a parsable value moves referenceDate
+                // The server date arrives in ClientId; only a parsable value moves serverDate
                 // and expires cached items, and any failure leaves local state untouched.
                 if (info != null && DateFormatting.TryParseDate(info.ClientId, out date))
                 {
-                    this.referenceDate = date.Date;
+                    this.serverDate = date.Date;
                     int expiredCount = this.library.ExpireItems(date.Date);
                     this.ReloadEntries();
                     if (expiredCount > 0)
@@ -313,7 +313,7 @@ namespace App
                 }
 
                 await this.serviceClient.SyncStandardsAsync(record.IsEnabled, StringDecoder.GetString1195(), null, null);
-                List<string> names = this.library.GetAllItems().Select(GetItemTitle).ToList();
+                List<string> names = this.library.GetAllItems().Select(GetEntryCode).ToList();
                 Dictionary<string, ImportRecord> fetched = await this.serviceClient.LookupStandardsAsync(names);
                 this.library.ImportRecords(fetched.Values);
                 // The token is written only after the import succeeds, so a failed lookup does not

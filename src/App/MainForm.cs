@@ -12,10 +12,10 @@ namespace App
         const float MinimumScale = 1f;
         const float MinimumFontSize = 12f;
         const float ButtonFontSize = 12f;
-        readonly DocumentSearcher host;
+        readonly DocumentSearcher document;
         readonly LicenseStore access = new LicenseStore();
         readonly FenlenixApiClient serviceClient;
-        readonly SessionClient catalogService;
+        readonly SessionClient sessionClient;
         readonly ItemStore library = new ItemStore();
         readonly TabControl tabs = new TabControl();
         readonly Panel tabBar = new Panel(); readonly List<SelectableButton> tabButtons = new List<SelectableButton>(); readonly Button CheckButton = new Button();
@@ -26,10 +26,10 @@ namespace App
         readonly ProgressBar progressBar = new ProgressBar(); readonly Label progressLabel = new Label();
         Panel headerPanel; Label TitleLabel, SubtitleLabel, AboutTitleLabel, AboutTextLabel, ContactLabel; Button CopyContactButton; string activeFilter = Localization.StringDecoder.GetString205(); RecordsPanel lawView; LookupPanel substanceView; SearchPanel hazardView;
         TabPage CheckTab, LibraryTab, LicenseTab, lawTab, lawListTab, substanceTab, hazardTab;
-        List<ImportStatus> results = new List<ImportStatus>(); ImportStatus selectedEntry; DateTime? referenceDate; bool isCompact; float currentScale; int renderGeneration, lastLibraryWidth; bool libraryHeightsMeasured, isBusy; int lastClickIndex = -1; DateTime lastClickTime = DateTime.MinValue; int lastOpenedIndex = -1; bool isChecking;
+        List<ImportStatus> results = new List<ImportStatus>(); ImportStatus selectedEntry; DateTime? serverDate; bool isCompact; float currentScale; int renderGeneration, lastLibraryWidth; bool libraryHeightsMeasured, isBusy; int lastClickIndex = -1; DateTime lastClickTime = DateTime.MinValue; int lastOpenedIndex = -1; bool isChecking;
         internal MainForm(object application)
         {
-            host = new DocumentSearcher(application); serviceClient = new FenlenixApiClient(access); catalogService = new SessionClient(access, serviceClient);
+            document = new DocumentSearcher(application); serviceClient = new FenlenixApiClient(access); sessionClient = new SessionClient(access, serviceClient);
             Text = Localization.StringDecoder.GetString558(); StartPosition = FormStartPosition.CenterScreen; MinimumSize = new Size(900, 700); Size = new Size(1200, 850);
             // BuildTabPages has to run before BuildTabBar, because AddTabButton stores each page
             // in the button's Tag. Built earlier, those Tags would be null and RefreshTabButtons
@@ -62,7 +62,7 @@ namespace App
             AutoScaleMode = AutoScaleMode.None;
             // Fonts go to pixels first so that ApplyDpiScale then does one rescale from a known
             // 96-DPI baseline.
-            ScaleFontsRecursive(this);
+            ConvertFontsToPixels(this);
             ApplyDpiScale();
             // Compact mode changes width and fonts, so cached card heights no longer fit.
             heightCache.Clear();
@@ -70,7 +70,7 @@ namespace App
             ApplyResponsiveLayout();
         }
 
-        static void ScaleFontsRecursive(Control control)
+        static void ConvertFontsToPixels(Control control)
         {
             if (control is Button)
             {
@@ -87,7 +87,7 @@ namespace App
                 float size = Math.Max(MinimumFontSize, font.SizeInPoints * 96f / 72f * MinimumScale);
                 control.Font = new Font(font.FontFamily, size, font.Style, GraphicsUnit.Pixel);
             }
-            foreach (Control child in control.Controls) { ScaleFontsRecursive(child); }
+            foreach (Control child in control.Controls) { ConvertFontsToPixels(child); }
         }
         void ApplyDpiScale()
         {
@@ -174,16 +174,16 @@ namespace App
             LibraryTab = new TabPage(Localization.StringDecoder.GetString571()) { BackColor = BackColor, Padding = new Padding(18) };
             LicenseTab = new TabPage(Localization.StringDecoder.GetString573()) { BackColor = BackColor, Padding = new Padding(18) };
             lawTab = new TabPage(Localization.StringDecoder.GetString388()) { BackColor = BackColor, Padding = new Padding(8) };
-            lawView = new RecordsPanel(host, new FenlenixApiClient(access));
+            lawView = new RecordsPanel(document, new FenlenixApiClient(access));
             lawView.Loaded += OnCheckAccess;
             lawTab.Controls.Add(lawView);
             lawListTab = new TabPage(Localization.StringDecoder.GetString572()) { BackColor = BackColor, Padding = new Padding(8) };
             lawListTab.Controls.Add(lawView.BuildListPage());
             substanceTab = new TabPage(Localization.StringDecoder.GetString569()) { BackColor = BackColor, Padding = new Padding(8) };
-            substanceView = new LookupPanel(new ApiClient(catalogService), catalogService);
+            substanceView = new LookupPanel(new ApiClient(sessionClient), sessionClient);
             substanceTab.Controls.Add(substanceView);
             hazardTab = new TabPage(Localization.StringDecoder.GetString570()) { BackColor = BackColor, Padding = new Padding(8), AutoScroll = true };
-            hazardView = new SearchPanel(host, catalogService, new ApiClient(catalogService));
+            hazardView = new SearchPanel(document, sessionClient, new ApiClient(sessionClient));
             hazardTab.Controls.Add(hazardView);
             CheckTab.AutoScroll = LibraryTab.AutoScroll = LicenseTab.AutoScroll = true;
             // The order of pages here matches the order of the buttons in BuildTabBar.
