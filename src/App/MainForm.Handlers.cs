@@ -729,7 +729,7 @@ namespace App
         }
 
         /// <summary>
-        /// A refresh imports what the service returned into the library, so its list is redrawn.
+        /// A check imports what the service returned into the library, so its list is redrawn.
         /// </summary>
         private void RefreshLibraryList()
         {

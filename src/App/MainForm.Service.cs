@@ -15,9 +15,9 @@ namespace App
         private async Task CheckDocumentAsync()
         {
             // The record is read before the guard so SyncStandardsAsync uses the enabled state as
-            // it was when the refresh began.
+            // it was when the check began.
             TimedRecord record = this.access.LoadLicense();
-            // isChecking guards against re-entry while a refresh is awaiting; the finally block
+            // isChecking guards against re-entry while a check is awaiting; the finally block
             // always clears it, including on the empty-document return.
             if (this.isChecking)
             {

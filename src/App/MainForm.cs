@@ -9,7 +9,7 @@ namespace App
     internal sealed partial class MainForm : Form
     {
         const string AppVersion = "6.1.0"; const int DefaultRowHeight = 40;
-        const float MinimumScale = 1f;
+        const float FontScale = 1f;
         const float MinimumFontSize = 12f;
         const float ButtonFontSize = 12f;
         readonly DocumentSearcher document;
@@ -84,7 +84,7 @@ namespace App
                 // Points become pixels at 96 DPI: 9pt gives 12px, and 12pt gives 16px. Nothing
                 // falls below MinimumFontSize pixels. Fonts already in pixels are skipped, so a
                 // second call does not shrink them again.
-                float size = Math.Max(MinimumFontSize, font.SizeInPoints * 96f / 72f * MinimumScale);
+                float size = Math.Max(MinimumFontSize, font.SizeInPoints * 96f / 72f * FontScale);
                 control.Font = new Font(font.FontFamily, size, font.Style, GraphicsUnit.Pixel);
             }
             foreach (Control child in control.Controls) { ConvertFontsToPixels(child); }
@@ -125,7 +125,7 @@ namespace App
         /// converted to pixels with a 12-pixel floor, and bold gets an extra 0.8. So 9pt regular
         /// becomes max(12, 12)=12, and 9pt bold becomes 12.8.
         /// </summary>
-        Font CreateScaledFont(float size, FontStyle style) { if (!isCompact) { return new Font(Font.FontFamily, size, style, GraphicsUnit.Point); } float pixels = Math.Max(MinimumFontSize, size * 96f / 72f * MinimumScale + (style == FontStyle.Bold ? .8f : 0f)); return DpiHelper.CreateScaledFont(Font.FontFamily, pixels, style); }
+        Font CreateScaledFont(float size, FontStyle style) { if (!isCompact) { return new Font(Font.FontFamily, size, style, GraphicsUnit.Point); } float pixels = Math.Max(MinimumFontSize, size * 96f / 72f * FontScale + (style == FontStyle.Bold ? .8f : 0f)); return DpiHelper.CreateScaledFont(Font.FontFamily, pixels, style); }
         void BuildHeader()
         {
             headerPanel = new Panel {Dock=DockStyle.None, Height=92, BackColor=Color.FromArgb(27, 105, 194)}; headerPanel.Paint += PaintHeader; TitleLabel = new Label {Text=Localization.StringDecoder.GetString558(), AutoSize = true, Left = 20, Top = 15, Font = new Font(Font.FontFamily, isCompact ? 14f : 20f, FontStyle.Bold), ForeColor = Color.White, BackColor = Color.Transparent}; headerPanel.Controls.Add(TitleLabel); SubtitleLabel = new Label {Text=Localization.StringDecoder.GetString567(), AutoSize = false, Left = 21, Top = 55, Height = 25, ForeColor = Color.FromArgb(226, 239,255), BackColor = Color.Transparent, AutoEllipsis = true, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right}; headerPanel.Controls.Add(SubtitleLabel); Controls.Add(headerPanel);
@@ -215,7 +215,7 @@ namespace App
             itemList.MeasureItem += OnMeasureItem; itemList.DrawItem += OnDrawItem; itemList.AddItemClickedHandler(OpenItemAt); itemList.MouseDown += OnItemListMouseDown; itemList.SelectedIndexChanged += OnItemListSelectedIndexChanged; itemList.KeyDown += HandleReturnKey;itemList.Resize+=OnItemListResize;
             menuHandler.Menu=new ContextMenuStrip();menuHandler.Menu.Opening+=menuHandler.OnContextMenuOpening;itemList.ContextMenuStrip=menuHandler.Menu;
             itemList.Visible = false;
-            // The action panel is laid out for at least 260 pixels, because the page's client
+            // The toolbar is laid out for at least 260 pixels, because the page's client
             // width may still be small or zero at this point.
             page.Controls.Add(cardPanel); page.Controls.Add(itemList); page.Controls.Add(toolbar); LayoutToolbar(toolbar, Math.Max(260, page.ClientSize.Width - 24));RenderResults();
         }
