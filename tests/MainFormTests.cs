@@ -69,7 +69,7 @@ public class MainFormTests
         {
             form.Show();
             TabControl tabs = Get<TabControl>(form, "tabs");
-            foreach (string page in new[] { "historyTab", "archiveTab", "profileTab", "ActionTab", "accountTab", "DetailsTab", "BrowseTab" })
+            foreach (string page in new[] { "substanceTab", "hazardTab", "lawTab", "LibraryTab", "lawListTab", "LicenseTab", "CheckTab" })
             {
                 ClickTab(form, page);
                 Assert.Same(Get<TabPage>(form, page), tabs.SelectedTab);
@@ -86,11 +86,11 @@ public class MainFormTests
         {
             form.Show();
             TabControl tabs = Get<TabControl>(form, "tabs");
-            ClickTab(form, "historyTab");
-            Assert.Same(Get<TabPage>(form, "DetailsTab"), tabs.SelectedTab);
-            Assert.StartsWith(StringDecoder.eK(), Get<Label>(form, "FooterLabel").Text);
-            ClickTab(form, "ActionTab");
-            Assert.Same(Get<TabPage>(form, "ActionTab"), tabs.SelectedTab);
+            ClickTab(form, "substanceTab");
+            Assert.Same(Get<TabPage>(form, "LicenseTab"), tabs.SelectedTab);
+            Assert.StartsWith(StringDecoder.eK(), Get<Label>(form, "LicenseStatusLabel").Text);
+            ClickTab(form, "LibraryTab");
+            Assert.Same(Get<TabPage>(form, "LibraryTab"), tabs.SelectedTab);
         }
     });
 
@@ -101,7 +101,7 @@ public class MainFormTests
         WriteTrialStart(DateTime.UtcNow.AddHours(-1));
         using (MainForm form = new MainForm(null))
         {
-            Label status = Get<Label>(form, "FooterLabel");
+            Label status = Get<Label>(form, "LicenseStatusLabel");
             Call(form, "RefreshStatus");
             Assert.Equal(StringDecoder.ei() + StringDecoder.GetString234() + StringDecoder.eM() + 2 + StringDecoder.em(), status.Text);
 
@@ -119,14 +119,14 @@ public class MainFormTests
         string folder = UseFreshDataFolder();
         using (MainForm form = new MainForm(null))
         {
-            ListBox list = Get<ListBox>(form, "detailList");
+            ListBox list = Get<ListBox>(form, "libraryList");
             Assert.Throws<InvalidDataException>(() => Call(form, "AddEntry", " ", "x"));
             Assert.Empty(Get<List<CacheItem>>(form, "entries"));
 
             Call(form, "AddEntry", "GB 50016-2014", "Fire code");
             Assert.StartsWith("GB 50016-2014", list.Items[0].ToString());
             string backup = Path.Combine(folder, "backup.json");
-            Get<ItemStore>(form, "notifier").Export(backup);
+            Get<ItemStore>(form, "library").Export(backup);
 
             Call(form, "RemoveEntry", Get<List<CacheItem>>(form, "entries")[0]);
             Assert.Empty(Get<List<CacheItem>>(form, "entries"));
@@ -149,7 +149,7 @@ public class MainFormTests
             Call(form, "AddEntry", "GB 1000-2020", "Sample rules");
             Assert.Equal("[{", File.ReadAllText(file + ".bak"));
 
-            ItemStore store = Get<ItemStore>(form, "notifier");
+            ItemStore store = Get<ItemStore>(form, "library");
             store.ImportRecords(new[] { new ImportRecord { RequestedCode = "GB 1000-2020", RawKey = string.Empty, IsValid = true, Status = StringDecoder.GetString316() } });
             Assert.Empty(store.GetAllItems());
         }
@@ -168,10 +168,10 @@ public class MainFormTests
         {
             // Raised as the button's click raises it: on a shown form Mono would also lay out the
             // result card, which takes it some 20 seconds for the 22,833-character citation.
-            Button check = Get<Button>(form, "RefreshButton");
-            Call(form, "OnRequestAccessAsync", check, EventArgs.Empty);
+            Button check = Get<Button>(form, "CheckButton");
+            Call(form, "OnCheckClickedAsync", check, EventArgs.Empty);
             Ui.Pump(() => check.Enabled);
-            Assert.Equal(StringDecoder.GetString1217() + 1 + StringDecoder.GetString1218() + 0 + StringDecoder.GetString602() + StringDecoder.GetString1219() + 1 + StringDecoder.GetString602() + StringDecoder.GetString110(), Get<Label>(form, "HeadingLabel").Text);
+            Assert.Equal(StringDecoder.GetString1217() + 1 + StringDecoder.GetString1218() + 0 + StringDecoder.GetString602() + StringDecoder.GetString1219() + 1 + StringDecoder.GetString602() + StringDecoder.GetString110(), Get<Label>(form, "StatusLabel").Text);
             ImportStatus found = (ImportStatus)Get<ListBox>(form, "itemList").Items.Cast<object>().Single();
             Assert.Equal(citation, found.Metadata.Summary, ignoreCase: true);
         }

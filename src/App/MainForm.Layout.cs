@@ -9,7 +9,7 @@ namespace App
 {
     internal sealed partial class MainForm : Form
     {
-        private void LayoutControls2()
+        private void ApplyResponsiveLayout()
         {
             // Leaves a 28 px margin and keeps a 260 px floor. This value is not passed through
             // ScaleValue, unlike most sizes below.
@@ -36,38 +36,37 @@ namespace App
                 // the measurement above.
                 headerPanel.Height = SubtitleLabel.Bottom + ScaleValue(10);
             }
-            Panel filter = BrowseTab.Controls.OfType<Panel>().FirstOrDefault(IsTopDockPanel);
-            if (filter != null)
+            Panel toolbar = CheckTab.Controls.OfType<Panel>().FirstOrDefault(IsTopDockPanel);
+            if (toolbar != null)
             {
-                LayoutActionPanel(filter, contentWidth);
+                LayoutToolbar(toolbar, contentWidth);
             }
-            if (HeadingLabel != null) HeadingLabel.Width = contentWidth;
             if (StatusLabel != null) StatusLabel.Width = contentWidth;
-            if (searchBox != null) searchBox.Width = contentWidth;
+            if (SummaryLabel != null) SummaryLabel.Width = contentWidth;
+            if (detailBox != null) detailBox.Width = contentWidth;
             if (cardPanel != null) cardPanel.Width = contentWidth;
             ResizeItemCards();
-            TabPage p2 = ActionTab;
 
-            Size introSize = TextRenderer.MeasureText(IntroLabel.Text, IntroLabel.Font, new Size(contentWidth, 0), TextFormatFlags.WordBreak);
-            int introHeight = introSize.Height + ScaleValue(4);
-            IntroLabel.SetBounds(0, ScaleValue(4), contentWidth, introHeight);
-            descriptionBox.SetBounds(0, IntroLabel.Bottom + ScaleValue(4), contentWidth, Math.Max(ScaleValue(28), descriptionBox.PreferredHeight));
-            Button bSelectAll = p2.Controls.OfType<Button>().FirstOrDefault(MatchesFirstButtonText);
-            Button bClear = p2.Controls.OfType<Button>().FirstOrDefault(MatchesSecondButtonText);
-            Button bSafeSelect = p2.Controls.OfType<Button>().FirstOrDefault(MatchesThirdButtonText);
-            Button bExport = p2.Controls.OfType<Button>().FirstOrDefault(MatchesFourthButtonText);
-            Button bApply = p2.Controls.OfType<Button>().FirstOrDefault(MatchesFifthButtonText);
-            Button openLog = p2.Controls.OfType<Button>().FirstOrDefault(MatchesSixthButtonText);
-            Button uninstallDetails = p2.Controls.OfType<Button>().FirstOrDefault(MatchesSeventhButtonText);
-            // Runs only when all five selector buttons are found by their text. If any is missing,
+            Size summarySize = TextRenderer.MeasureText(LibrarySummaryLabel.Text, LibrarySummaryLabel.Font, new Size(contentWidth, 0), TextFormatFlags.WordBreak);
+            int summaryHeight = summarySize.Height + ScaleValue(4);
+            LibrarySummaryLabel.SetBounds(0, ScaleValue(4), contentWidth, summaryHeight);
+            librarySearchBox.SetBounds(0, LibrarySummaryLabel.Bottom + ScaleValue(4), contentWidth, Math.Max(ScaleValue(28), librarySearchBox.PreferredHeight));
+            Button reloadButton = LibraryTab.Controls.OfType<Button>().FirstOrDefault(IsReloadButton);
+            Button addButton = LibraryTab.Controls.OfType<Button>().FirstOrDefault(IsAddButton);
+            Button deleteButton = LibraryTab.Controls.OfType<Button>().FirstOrDefault(IsDeleteButton);
+            Button syncButton = LibraryTab.Controls.OfType<Button>().FirstOrDefault(IsSyncButton);
+            Button cleanupButton = LibraryTab.Controls.OfType<Button>().FirstOrDefault(IsCleanupButton);
+            Button exportButton = LibraryTab.Controls.OfType<Button>().FirstOrDefault(IsExportButton);
+            Button importButton = LibraryTab.Controls.OfType<Button>().FirstOrDefault(IsImportButton);
+            // Runs only when all five action buttons are found by their text. If any is missing,
             // the detail list and the lower buttons keep their old bounds.
-            if (bSelectAll != null && bClear != null && bSafeSelect != null && bExport != null && bApply != null)
+            if (reloadButton != null && addButton != null && deleteButton != null && syncButton != null && cleanupButton != null)
             {
-                int rowHeight = MeasureButtonHeight(bSelectAll);
-                int rowY = descriptionBox.Bottom + ScaleValue(8);
+                int rowHeight = MeasureButtonHeight(reloadButton);
+                int rowY = librarySearchBox.Bottom + ScaleValue(8);
                 int x = 0;
-                Button[] selectorButtons = { bSelectAll, bClear, bSafeSelect, bExport, bApply };
-                foreach (Button b in selectorButtons)
+                Button[] actionButtons = { reloadButton, addButton, deleteButton, syncButton, cleanupButton };
+                foreach (Button b in actionButtons)
                 {
                     int w = Math.Min(contentWidth, Math.Max(ScaleValue(58), TextRenderer.MeasureText(b.Text, b.Font).Width + ScaleValue(24)));
                     // Wraps to a new row only when the button would overflow and is not already
@@ -83,139 +82,138 @@ namespace App
                     x += w + ScaleValue(6);
                 }
 
-                int tabsY = rowY + rowHeight + ScaleValue(8);
+                int listTop = rowY + rowHeight + ScaleValue(8);
                 // Keeps 82 px below the list for the lower buttons, with a 150 px floor. On a
                 // short window the list can push those buttons past the bottom edge.
-                int tabsHeight = Math.Max(ScaleValue(150), ClientSize.Height - tabsY - ScaleValue(82));
-                detailList.SetBounds(0, tabsY, contentWidth, tabsHeight);
+                int listHeight = Math.Max(ScaleValue(150), ClientSize.Height - listTop - ScaleValue(82));
+                libraryList.SetBounds(0, listTop, contentWidth, listHeight);
 
-                int openLogWidth = openLog == null ? 0 : Math.Max(ScaleValue(88), TextRenderer.MeasureText(openLog.Text, openLog.Font).Width + ScaleValue(24));
-                int uninstallWidth = uninstallDetails == null ? 0 : Math.Max(ScaleValue(88), TextRenderer.MeasureText(uninstallDetails.Text, uninstallDetails.Font).Width + ScaleValue(24));
-                if (openLog != null)
-                    openLog.SetBounds(0, tabsY + tabsHeight + ScaleValue(10), Math.Min(openLogWidth, contentWidth), rowHeight);
-                if (uninstallDetails != null)
-                    uninstallDetails.SetBounds(Math.Min(contentWidth, openLogWidth + ScaleValue(8)), tabsY + tabsHeight + ScaleValue(10), Math.Min(uninstallWidth, Math.Max(0, contentWidth - openLogWidth - ScaleValue(8))), rowHeight);
+                int exportWidth = exportButton == null ? 0 : Math.Max(ScaleValue(88), TextRenderer.MeasureText(exportButton.Text, exportButton.Font).Width + ScaleValue(24));
+                int importWidth = importButton == null ? 0 : Math.Max(ScaleValue(88), TextRenderer.MeasureText(importButton.Text, importButton.Font).Width + ScaleValue(24));
+                if (exportButton != null)
+                    exportButton.SetBounds(0, listTop + listHeight + ScaleValue(10), Math.Min(exportWidth, contentWidth), rowHeight);
+                if (importButton != null)
+                    importButton.SetBounds(Math.Min(contentWidth, exportWidth + ScaleValue(8)), listTop + listHeight + ScaleValue(10), Math.Min(importWidth, Math.Max(0, contentWidth - exportWidth - ScaleValue(8))), rowHeight);
 
-                int detailsWidth = Math.Max(ScaleValue(160), detailList.ClientSize.Width - ScaleValue(12));
+                int libraryWidth = Math.Max(ScaleValue(160), libraryList.ClientSize.Width - ScaleValue(12));
                 // ReloadEntries is costly, so it runs only when the usable width changes, or in
-                // compact mode once the handle exists and no load is running.
-                if (lastDetailWidth != detailsWidth || (isCompact && detailList.IsHandleCreated && !isLoading))
+                // compact mode once the handle exists and the rows have not been measured on it yet.
+                if (lastLibraryWidth != libraryWidth || (isCompact && libraryList.IsHandleCreated && !libraryHeightsMeasured))
                 {
-                    lastDetailWidth = detailsWidth;
+                    lastLibraryWidth = libraryWidth;
                     ReloadEntries();
                 }
             }
 
-            TabPage p3 = DetailsTab;
-            if (WarningLabel != null)
+            if (AboutTextLabel != null)
             {
-                int noticeHeight = NoticeLabel == null ? 0 : NoticeLabel.PreferredHeight;
-                if (NoticeLabel != null)
+                int aboutTitleHeight = AboutTitleLabel == null ? 0 : AboutTitleLabel.PreferredHeight;
+                if (AboutTitleLabel != null)
                 {
-                    NoticeLabel.SetBounds(0, ScaleValue(12), contentWidth, noticeHeight);
+                    AboutTitleLabel.SetBounds(0, ScaleValue(12), contentWidth, aboutTitleHeight);
                 }
 
-                WarningLabel.MaximumSize = new Size(contentWidth, 0);
-                Size warningSize = TextRenderer.MeasureText(
-                    WarningLabel.Text,
-                    WarningLabel.Font,
+                AboutTextLabel.MaximumSize = new Size(contentWidth, 0);
+                Size aboutTextSize = TextRenderer.MeasureText(
+                    AboutTextLabel.Text,
+                    AboutTextLabel.Font,
                     new Size(contentWidth, 0),
                     TextFormatFlags.WordBreak);
-                int warningHeight = warningSize.Height + ScaleValue(6);
-                int warningTop = NoticeLabel == null ? ScaleValue(12) : NoticeLabel.Bottom + ScaleValue(8);
-                WarningLabel.SetBounds(0, warningTop, contentWidth, warningHeight);
+                int aboutTextHeight = aboutTextSize.Height + ScaleValue(6);
+                int aboutTextTop = AboutTitleLabel == null ? ScaleValue(12) : AboutTitleLabel.Bottom + ScaleValue(8);
+                AboutTextLabel.SetBounds(0, aboutTextTop, contentWidth, aboutTextHeight);
 
-                int rowTop = WarningLabel.Bottom + ScaleValue(8);
-                int rowHeight = ExtraLabel == null
+                int rowTop = AboutTextLabel.Bottom + ScaleValue(8);
+                int rowHeight = ContactLabel == null
                     ? 0
                     : TextRenderer.MeasureText(
-                        ExtraLabel.Text,
-                        ExtraLabel.Font,
+                        ContactLabel.Text,
+                        ContactLabel.Font,
                         new Size(contentWidth, 0),
                         TextFormatFlags.WordBreak).Height + ScaleValue(2);
-                if (ExtraLabel != null)
+                if (ContactLabel != null)
                 {
-                    // Positioned at 0,0 inside actionPanel, so it sits in panel coordinates;
-                    // actionPanel itself is placed at rowTop.
-                    ExtraLabel.SetBounds(0, 0, contentWidth, rowHeight);
+                    // Positioned at 0,0 inside contactPanel, so it sits in panel coordinates;
+                    // contactPanel itself is placed at rowTop.
+                    ContactLabel.SetBounds(0, 0, contentWidth, rowHeight);
                 }
-                if (ActionButton != null)
+                if (CopyContactButton != null)
                 {
-                    int abWidth = Math.Min(
+                    int copyWidth = Math.Min(
                         contentWidth,
                         Math.Max(
                             ScaleValue(130),
                             TextRenderer.MeasureText(
-                                ActionButton.Text,
-                                ActionButton.Font,
+                                CopyContactButton.Text,
+                                CopyContactButton.Font,
                                 Size.Empty,
                                 TextFormatFlags.NoPadding).Width + ScaleValue(24)));
-                    int abHeight = Math.Max(
+                    int copyHeight = Math.Max(
                         ScaleValue(36),
                         TextRenderer.MeasureText(
-                            ActionButton.Text,
-                            ActionButton.Font,
+                            CopyContactButton.Text,
+                            CopyContactButton.Font,
                             Size.Empty,
                             TextFormatFlags.NoPadding).Height + ScaleValue(12));
-                    ActionButton.SetBounds(0, rowHeight + ScaleValue(5), abWidth, abHeight);
+                    CopyContactButton.SetBounds(0, rowHeight + ScaleValue(5), copyWidth, copyHeight);
                 }
-                // The panel's height depends on ActionButton.Bottom, so the button must be laid
+                // The panel's height depends on CopyContactButton.Bottom, so the button must be laid
                 // out before this line.
-                actionPanel.SetBounds(0, rowTop, contentWidth, (ActionButton == null ? rowHeight : ActionButton.Bottom) + ScaleValue(2));
+                contactPanel.SetBounds(0, rowTop, contentWidth, (CopyContactButton == null ? rowHeight : CopyContactButton.Bottom) + ScaleValue(2));
 
-                int footerHeight = TextRenderer.MeasureText(
-                    FooterLabel.Text,
-                    FooterLabel.Font,
+                int statusHeight = TextRenderer.MeasureText(
+                    LicenseStatusLabel.Text,
+                    LicenseStatusLabel.Font,
                     new Size(contentWidth, 0),
                     TextFormatFlags.WordBreak).Height + ScaleValue(6);
-                FooterLabel.SetBounds(0, actionPanel.Bottom + ScaleValue(8), contentWidth, Math.Max(ScaleValue(30), footerHeight));
+                LicenseStatusLabel.SetBounds(0, contactPanel.Bottom + ScaleValue(8), contentWidth, Math.Max(ScaleValue(30), statusHeight));
             }
 
-            Button accessButton = p3.Controls.OfType<Panel>().SelectMany(GetPanelButtons).FirstOrDefault(MatchesEighthButtonText);
-            if (accessButton != null)
+            Button copyIdButton = LicenseTab.Controls.OfType<Panel>().SelectMany(GetPanelButtons).FirstOrDefault(IsCopyInstallIdButton);
+            if (copyIdButton != null)
             {
-                Size accessSize = TextRenderer.MeasureText(accessButton.Text, accessButton.Font, Size.Empty, TextFormatFlags.NoPadding);
-                int accessWidth = Math.Min(contentWidth, Math.Max(ScaleValue(104), accessSize.Width + ScaleValue(24)));
-                int accessHeight = Math.Max(ScaleValue(36), accessSize.Height + ScaleValue(12));
-                // Right-aligned in the row; nameBox then shrinks to end 8 px left of this button.
-                accessButton.SetBounds(Math.Max(0, contentWidth - accessWidth), ScaleValue(22), accessWidth, accessHeight);
-                nameBox.Width = Math.Max(ScaleValue(100), accessButton.Left - nameBox.Left - ScaleValue(8));
+                Size copyIdSize = TextRenderer.MeasureText(copyIdButton.Text, copyIdButton.Font, Size.Empty, TextFormatFlags.NoPadding);
+                int copyIdWidth = Math.Min(contentWidth, Math.Max(ScaleValue(104), copyIdSize.Width + ScaleValue(24)));
+                int copyIdHeight = Math.Max(ScaleValue(36), copyIdSize.Height + ScaleValue(12));
+                // Right-aligned in the row; installIdBox then shrinks to end 8 px left of this button.
+                copyIdButton.SetBounds(Math.Max(0, contentWidth - copyIdWidth), ScaleValue(22), copyIdWidth, copyIdHeight);
+                installIdBox.Width = Math.Max(ScaleValue(100), copyIdButton.Left - installIdBox.Left - ScaleValue(8));
             }
             else
             {
-                nameBox.Width = Math.Max(ScaleValue(120), contentWidth - ScaleValue(116));
+                installIdBox.Width = Math.Max(ScaleValue(120), contentWidth - ScaleValue(116));
             }
 
-            int accessTop = (FooterLabel != null ? FooterLabel.Bottom : ScaleValue(148)) + ScaleValue(8);
+            int accessTop = (LicenseStatusLabel != null ? LicenseStatusLabel.Bottom : ScaleValue(148)) + ScaleValue(8);
             accessPanel.SetBounds(0, accessTop, contentWidth, ScaleValue(235));
             notesBox.Width = Math.Max(ScaleValue(180), contentWidth - ScaleValue(40));
-            FooterLabel.Width = contentWidth;
+            LicenseStatusLabel.Width = contentWidth;
 
-            Button optionButton = accessPanel.Controls.OfType<Button>().FirstOrDefault(MatchesNinthButtonText);
-            if (optionButton != null)
+            Button activateButton = accessPanel.Controls.OfType<Button>().FirstOrDefault(IsActivateButton);
+            if (activateButton != null)
             {
-                Size optionSize = TextRenderer.MeasureText(optionButton.Text, optionButton.Font, Size.Empty, TextFormatFlags.NoPadding);
-                int optionWidth = Math.Min(contentWidth, Math.Max(ScaleValue(130), optionSize.Width + ScaleValue(28)));
-                int optionHeight = Math.Max(ScaleValue(40), optionSize.Height + ScaleValue(14));
-                optionButton.SetBounds(ScaleValue(20), ScaleValue(188), optionWidth, optionHeight);
-                accessPanel.Height = optionButton.Bottom + ScaleValue(10);
+                Size activateSize = TextRenderer.MeasureText(activateButton.Text, activateButton.Font, Size.Empty, TextFormatFlags.NoPadding);
+                int activateWidth = Math.Min(contentWidth, Math.Max(ScaleValue(130), activateSize.Width + ScaleValue(28)));
+                int activateHeight = Math.Max(ScaleValue(40), activateSize.Height + ScaleValue(14));
+                activateButton.SetBounds(ScaleValue(20), ScaleValue(188), activateWidth, activateHeight);
+                accessPanel.Height = activateButton.Bottom + ScaleValue(10);
             }
 
-            Button hiddenButton = p3.Controls.OfType<Button>().FirstOrDefault(MatchesTenthButtonText);
-            if (hiddenButton != null)
+            Button websiteButton = LicenseTab.Controls.OfType<Button>().FirstOrDefault(IsWebsiteButton);
+            if (websiteButton != null)
             {
-                Size hiddenSize = TextRenderer.MeasureText(hiddenButton.Text, hiddenButton.Font, Size.Empty, TextFormatFlags.NoPadding);
-                int hiddenWidth = Math.Min(contentWidth, Math.Max(ScaleValue(160), hiddenSize.Width + ScaleValue(28)));
-                int hiddenHeight = Math.Max(ScaleValue(40), hiddenSize.Height + ScaleValue(14));
+                Size websiteSize = TextRenderer.MeasureText(websiteButton.Text, websiteButton.Font, Size.Empty, TextFormatFlags.NoPadding);
+                int websiteWidth = Math.Min(contentWidth, Math.Max(ScaleValue(160), websiteSize.Width + ScaleValue(28)));
+                int websiteHeight = Math.Max(ScaleValue(40), websiteSize.Height + ScaleValue(14));
                 // Goes below accessPanel only when that panel is visible; otherwise it goes under
-                // the footer.
-                int hiddenTop = accessPanel.Visible ? accessPanel.Bottom + ScaleValue(10) : FooterLabel.Bottom + ScaleValue(10);
-                hiddenButton.SetBounds(0, hiddenTop, hiddenWidth, hiddenHeight);
+                // the licence status.
+                int websiteTop = accessPanel.Visible ? accessPanel.Bottom + ScaleValue(10) : LicenseStatusLabel.Bottom + ScaleValue(10);
+                websiteButton.SetBounds(0, websiteTop, websiteWidth, websiteHeight);
             }
-            // Sets the scroll extent to the lowest control on the Details tab, so the tab scrolls
+            // Sets the scroll extent to the lowest control on the licence tab, so the tab scrolls
             // when the window is shorter than its content.
-            p3.AutoScrollMinSize = new Size(contentWidth, hiddenButton == null ? accessPanel.Bottom + ScaleValue(10) : hiddenButton.Bottom + ScaleValue(12));
-            LayoutControls();
+            LicenseTab.AutoScrollMinSize = new Size(contentWidth, websiteButton == null ? accessPanel.Bottom + ScaleValue(10) : websiteButton.Bottom + ScaleValue(12));
+            LayoutFrame();
         }
 
         private int MeasureButtonHeight(Button button)
@@ -226,18 +224,18 @@ namespace App
             return Math.Max(ScaleValue(32), TextRenderer.MeasureText(StringDecoder.GetString595(), font).Height + ScaleValue(12));
         }
 
-        private void LayoutActionPanel(Panel panel, int contentWidth)
+        private void LayoutToolbar(Panel panel, int contentWidth)
         {
             int x = 0;
             int y = ScaleValue(4);
             int rowHeight = ScaleValue(36);
-            Button[] buttons = { RefreshButton, InstallButton, UpdateButton, RemoveButton };
+            Button[] buttons = { CheckButton, LookupOnlineButton, CancelRequestsButton, CheckUpdateButton };
             foreach (Button b in buttons)
             {
                 Size textSize = TextRenderer.MeasureText(b.Text, b.Font, Size.Empty, TextFormatFlags.NoPadding);
-                // The refresh button gets a wider minimum, 104 against 74, and no button is wider
+                // The check button gets a wider minimum, 104 against 74, and no button is wider
                 // than contentWidth.
-                int w = Math.Min(contentWidth, Math.Max(b == RefreshButton ? ScaleValue(104) : ScaleValue(74), textSize.Width + ScaleValue(24)));
+                int w = Math.Min(contentWidth, Math.Max(b == CheckButton ? ScaleValue(104) : ScaleValue(74), textSize.Width + ScaleValue(24)));
                 int h = Math.Max(ScaleValue(36), textSize.Height + ScaleValue(14));
                 if (x > 0 && x + w > contentWidth)
                 {
@@ -255,14 +253,14 @@ namespace App
             }
 
             int textY = y + rowHeight + ScaleValue(8);
-            Size titleSize = TextRenderer.MeasureText(HeadingLabel.Text, HeadingLabel.Font, new Size(contentWidth, 0), TextFormatFlags.WordBreak);
-            int titleHeight = Math.Max(ScaleValue(32), titleSize.Height + ScaleValue(6));
-            HeadingLabel.SetBounds(0, textY, contentWidth, titleHeight);
-            Size hintSize = TextRenderer.MeasureText(StatusLabel.Text, StatusLabel.Font, new Size(contentWidth, 0), TextFormatFlags.WordBreak);
-            int hintHeight = Math.Max(ScaleValue(26), hintSize.Height + ScaleValue(4));
-            StatusLabel.SetBounds(0, HeadingLabel.Bottom + ScaleValue(2), contentWidth, hintHeight);
+            Size statusSize = TextRenderer.MeasureText(StatusLabel.Text, StatusLabel.Font, new Size(contentWidth, 0), TextFormatFlags.WordBreak);
+            int statusHeight = Math.Max(ScaleValue(32), statusSize.Height + ScaleValue(6));
+            StatusLabel.SetBounds(0, textY, contentWidth, statusHeight);
+            Size summarySize = TextRenderer.MeasureText(SummaryLabel.Text, SummaryLabel.Font, new Size(contentWidth, 0), TextFormatFlags.WordBreak);
+            int summaryHeight = Math.Max(ScaleValue(26), summarySize.Height + ScaleValue(4));
+            SummaryLabel.SetBounds(0, StatusLabel.Bottom + ScaleValue(2), contentWidth, summaryHeight);
 
-            int filterY = StatusLabel.Bottom + ScaleValue(4);
+            int filterY = SummaryLabel.Bottom + ScaleValue(4);
             // The panel is first given a 200 px height so the FlowLayoutPanel has room to wrap.
             // Its real height is set below, from the lowest button after PerformLayout.
             FilterPanel.WrapContents = true;
@@ -280,11 +278,10 @@ namespace App
             int rowBottom = FilterPanel.Controls.Count > 0
                 ? FilterPanel.Controls.OfType<Control>().Max(GetControlBottom)
                 : 0;
-            int filterRowBottom = rowBottom;
 
             // At least 38 px even with no filter buttons, since rowBottom is 0 when the panel is
             // empty.
-            int filterHeight = Math.Max(ScaleValue(38), filterRowBottom + ScaleValue(8));
+            int filterHeight = Math.Max(ScaleValue(38), rowBottom + ScaleValue(8));
             FilterPanel.Height = filterHeight;
             panel.Height = FilterPanel.Bottom + ScaleValue(10);
         }
@@ -304,7 +301,7 @@ namespace App
                 return;
             }
 
-            LayoutControls();
+            LayoutFrame();
             // A negative percent means progress is unknown and shows a moving marquee. Values from
             // 0 to 99 show a bar, with the value clamped to 0..100.
             if (percent < 0)
@@ -349,15 +346,15 @@ namespace App
             }
             // Both arrays hold at least three entries (see ParseVersion), so indexes 0 to 2 above
             // are always in range; only the fourth and later parts need a length check.
-            bool aReleased = va.Length > 3 && va[3] > 0;
-            bool bReleased = vb.Length > 3 && vb[3] > 0;
-            if (aReleased != bReleased)
+            bool aPrerelease = va.Length > 3 && va[3] > 0;
+            bool bPrerelease = vb.Length > 3 && vb[3] > 0;
+            if (aPrerelease != bPrerelease)
             {
-                return aReleased ? -1 : 1;
+                return aPrerelease ? -1 : 1;
             }
             // Neither side has a positive fourth part, so any parts after it are ignored:
             // "1.2.3.0.9" equals "1.2.3".
-            if (!aReleased)
+            if (!aPrerelease)
             {
                 return 0;
             }
@@ -381,23 +378,22 @@ namespace App
         /// </summary>
         private static int[] ParseVersion(string version)
         {
-            string text = (version ?? string.Empty).Trim();
-            string[] array = text.Split('.');
-            int[] array2 = new int[Math.Max(3, array.Length)];
+            string[] parts = (version ?? string.Empty).Trim().Split('.');
+            int[] numbers = new int[Math.Max(3, parts.Length)];
             int value;
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 0; i < parts.Length; i++)
             {
-                array2[i] = (int.TryParse(array[i], out value) ? value : 0);
+                numbers[i] = (int.TryParse(parts[i], out value) ? value : 0);
             }
-            return array2;
+            return numbers;
         }
 
-        private void RebuildFilters()
+        private void RenderResults()
         {
             // Bumping the generation makes any AddItemsBatch call queued with the old value stop
             // at its first check instead of adding stale cards. Disposing the old cards also
             // removes them.
-            pendingRows = pendingRows + 1;
+            renderGeneration = renderGeneration + 1;
             cardPanel.SuspendLayout();
             while (cardPanel.Controls.Count > 0)
             {
@@ -406,22 +402,22 @@ namespace App
             int okCount = 0;
             int problemCount = 0;
             int missingCount = 0;
-            int emptyCount = 0;
-            foreach (ImportStatus item in entries2)
+            int supersededCount = 0;
+            foreach (ImportStatus item in results)
             {
-                if (item.IsEmpty)
+                if (item.IsSuperseded)
                 {
-                    emptyCount++;
+                    supersededCount++;
                     continue;
                 }
                 // An entry counts as an error only when its primary record failed and also has a
                 // message. A failure with a blank message falls through to the missing check
                 // below.
                 bool hasError = item.PrimaryRecord != null && !item.PrimaryRecord.IsSuccess && !string.IsNullOrWhiteSpace(item.PrimaryRecord.Message);
-                // Each entry lands in exactly one bucket, checked in this order: empty, problem,
+                // Each entry lands in exactly one bucket, checked in this order: superseded, problem,
                 // missing, then ok or problem by state. The order matters because an entry can
                 // match more than one test.
-                if (item.IsUnknown || item.IsPlaceholder || item.IsFallback || hasError)
+                if (item.IsOtherVariant || item.HasArchiveNote || item.IsNameMismatch || hasError)
                 {
                     problemCount++;
                     continue;
@@ -442,23 +438,22 @@ namespace App
                 if (b != null)
                 {
                     string tag = Convert.ToString(b.Tag);
-                    int num;
-                    // A tag matching no known filter gets the tracking-number count and the last
-                    // label. The "all" filter counts entries that are not hidden, not
-                    // entries2.Count.
+                    int count;
+                    // A tag matching no known filter gets the suggestion count and the last
+                    // label. The "all" filter counts entries that are not superseded, not
+                    // results.Count.
                     if (tag != StringDecoder.GetString205())
                     {
-                        num = ((tag == StringDecoder.GetString312())
+                        count = ((tag == StringDecoder.GetString312())
                             ? okCount
                             : (tag == StringDecoder.GetString17()
                                 ? problemCount
-                                : (tag == StringDecoder.GetString6() ? missingCount : (tag == StringDecoder.GetString580() ? emptyCount : entries2.Count(IsTrackingNumber)))));
+                                : (tag == StringDecoder.GetString6() ? missingCount : (tag == StringDecoder.GetString580() ? supersededCount : results.Count(HasSuggestion)))));
                     }
                     else
                     {
-                        num = entries2.Count(IsNotHidden);
+                        count = results.Count(IsNotSuperseded);
                     }
-                    int count = num;
                     string label = ((tag == StringDecoder.GetString205()) ? StringDecoder.GetString401() : ((tag == StringDecoder.GetString312()) ? StringDecoder.GetString315() : ((tag == StringDecoder.GetString17()) ? StringDecoder.GetString403() : ((tag == StringDecoder.GetString6()) ? StringDecoder.GetString397() : ((tag == StringDecoder.GetString580()) ? StringDecoder.GetString628() : StringDecoder.GetString627())))));
                     b.Text = label + StringDecoder.GetString234() + count;
                     // The button whose tag equals activeFilter is drawn highlighted. All others
@@ -470,14 +465,14 @@ namespace App
             }
             // The counts above cover every entry, while the list shows only those passing the
             // current filter and search.
-            List<ImportStatus> filtered = entries2.Where(ShouldShowItem).ToList();
-            int trackingCount = entries2.Count(IsTrackingNumber);
-            StatusLabel.Text = string.Format(StringDecoder.GetString629(), entries2.Count(IsVisibleEntry), okCount, problemCount, missingCount, trackingCount);
+            List<ImportStatus> filtered = results.Where(ShouldShowItem).ToList();
+            int suggestionCount = results.Count(HasSuggestion);
+            SummaryLabel.Text = string.Format(StringDecoder.GetString629(), results.Count(HasMetadata), okCount, problemCount, missingCount, suggestionCount);
             // Rebuilding clears the selection and search text, and disables both selection buttons
             // until something is selected again.
             selectedEntry = null;
-            searchBox.Clear();
-            SelectAllButton.Enabled = (DeselectAllButton.Enabled = false);
+            detailBox.Clear();
+            LocateButton.Enabled = (CopySuggestionButton.Enabled = false);
             itemList.Visible = true;
             cardPanel.Visible = false;
             itemList.BeginUpdate();
@@ -492,13 +487,13 @@ namespace App
             lastOpenedIndex = itemList.SelectedIndex;
             RefreshItemHeights();
             cardPanel.ResumeLayout(false);
-            // Uses the Browse tab's own width, less 24, with the same 260 floor as the main
+            // Uses the check tab's own width, less 24, with the same 260 floor as the main
             // layout, so filter buttons wrap to the tab and not to the form.
-            int homeWidth = Math.Max(260, BrowseTab.ClientSize.Width - 24);
-            Panel p = BrowseTab.Controls.OfType<Panel>().FirstOrDefault(IsHeaderPanel);
-            if (p != null)
+            int checkTabWidth = Math.Max(260, CheckTab.ClientSize.Width - 24);
+            Panel toolbar = CheckTab.Controls.OfType<Panel>().FirstOrDefault(IsToolbarPanel);
+            if (toolbar != null)
             {
-                LayoutActionPanel(p, homeWidth);
+                LayoutToolbar(toolbar, checkTabWidth);
             }
             ResizeItemCards();
             if (IsHandleCreated)
@@ -509,12 +504,12 @@ namespace App
 
         /// <summary>
         /// Adds up to 40 cards from index start, then queues the next batch through BeginInvoke so
-        /// the UI thread can paint and handle input between batches. v is the pendingRows value the
-        /// run began with; a newer rebuild makes older runs quit.
+        /// the UI thread can paint and handle input between batches. generation is the renderGeneration
+        /// value the run began with; a newer rebuild makes older runs quit.
         /// </summary>
-        private void AddItemsBatch(List<ImportStatus> all, int start, int v)
+        private void AddItemsBatch(List<ImportStatus> all, int start, int generation)
         {
-            if (v != pendingRows || IsDisposed || Disposing)
+            if (generation != renderGeneration || IsDisposed || Disposing)
             {
                 return;
             }
@@ -538,7 +533,7 @@ namespace App
             {
                 BeginInvoke(new MethodInvoker(delegate
                 {
-                    AddItemsBatch(all, size, v);
+                    AddItemsBatch(all, size, generation);
                 }));
             }
             else

@@ -15,7 +15,7 @@ namespace App
 {
     internal sealed partial class MainForm : Form
     {
-        // Captions of the buttons that LayoutControls2 finds again by their text.
+        // Captions of the buttons that ApplyResponsiveLayout finds again by their text.
         private const string ReloadEntriesText = "刷新";
         private const string AddEntryText = "添加";
         private const string DeleteEntryText = "删除";
@@ -32,21 +32,21 @@ namespace App
         private const string LibraryHint = "搜索标准号或名称";
         private const string BackupFilter = "JSON 备份 (*.json)|*.json";
 
-        private void OnRetryClicked(object sender, EventArgs e)
+        private void OnResizeLayout(object sender, EventArgs e)
         {
-            this.LayoutControls2();
+            this.ApplyResponsiveLayout();
         }
 
-        private void OnReloadClicked(object sender, EventArgs e)
+        private void OnShownLayout(object sender, EventArgs e)
         {
-            this.LayoutControls2();
+            this.ApplyResponsiveLayout();
         }
 
         /// <summary>
         /// Runs after the layout handler, so a window moved to a screen with another DPI is
         /// rescaled; ApplyDpiScale ignores changes under 2%.
         /// </summary>
-        private void OnRefreshClicked(object sender, EventArgs e)
+        private void OnResizeRescale(object sender, EventArgs e)
         {
             this.ApplyDpiScale();
         }
@@ -60,10 +60,10 @@ namespace App
                 return;
             }
 
-            this.LayoutControls2();
+            this.ApplyResponsiveLayout();
             if (this.IsHandleCreated)
             {
-                this.BeginInvoke(new MethodInvoker(this.LayoutControls2));
+                this.BeginInvoke(new MethodInvoker(this.ApplyResponsiveLayout));
             }
 
             this.RefreshTabButtons();
@@ -74,7 +74,7 @@ namespace App
         /// records it in lastOpenedIndex, so the poll skips it, and nothing is opened while a mouse
         /// button is still down.
         /// </summary>
-        private void OnListSelectionChanged(object sender, EventArgs e)
+        private void OnSelectionPollTick(object sender, EventArgs e)
         {
             int index = this.itemList.SelectedIndex;
             if (index >= 0 && index != this.lastOpenedIndex && Control.MouseButtons == MouseButtons.None)
@@ -85,11 +85,11 @@ namespace App
 
         private void OnFormClosed(object sender, FormClosedEventArgs e)
         {
-            this.refreshTimer.Stop();
-            this.refreshTimer.Dispose();
+            this.selectionTimer.Stop();
+            this.selectionTimer.Dispose();
         }
 
-        private void OnAccessRecheck(object sender, EventArgs e)
+        private void OnFormActivated(object sender, EventArgs e)
         {
             this.OnCheckAccess(sender, e);
         }
@@ -106,13 +106,13 @@ namespace App
             }
         }
 
-        private async void OnFirstLoadAsync(object sender, EventArgs e)
+        private async void OnShownSyncAsync(object sender, EventArgs e)
         {
             await this.CheckServerDateAsync();
             await this.SyncDailyAsync();
         }
 
-        private void OnDownloadAsync(object sender, EventArgs e)
+        private void OnShownCheckVersion(object sender, EventArgs e)
         {
             this.CheckVersionAndRefreshStatus();
         }
@@ -131,11 +131,11 @@ namespace App
             }
         }
 
-        private void PaintFooterLine(object sender, PaintEventArgs e)
+        private void PaintTabBar(object sender, PaintEventArgs e)
         {
             using (Pen pen = new Pen(Color.FromArgb(222, 228, 236)))
             {
-                e.Graphics.DrawLine(pen, 0, this.footerLine.Height - 1, this.footerLine.Width, this.footerLine.Height - 1);
+                e.Graphics.DrawLine(pen, 0, this.tabBar.Height - 1, this.tabBar.Width, this.tabBar.Height - 1);
             }
         }
 
@@ -143,7 +143,7 @@ namespace App
         /// Header on top, the tab-button bar under it, the pages below; the progress footer lies
         /// over the bottom of the pages while it is shown.
         /// </summary>
-        private void LayoutControls()
+        private void LayoutFrame()
         {
             if (this.headerPanel == null)
             {
@@ -152,9 +152,9 @@ namespace App
 
             int width = this.ClientSize.Width;
             this.headerPanel.SetBounds(0, 0, width, this.headerPanel.Height);
-            this.footerLine.SetBounds(0, this.headerPanel.Bottom, width, this.CalculateTabRows(width));
+            this.tabBar.SetBounds(0, this.headerPanel.Bottom, width, this.CalculateTabBarHeight(width));
             this.LayoutTabButtons();
-            this.tabs.SetBounds(0, this.footerLine.Bottom, width, Math.Max(0, this.ClientSize.Height - this.footerLine.Bottom));
+            this.tabs.SetBounds(0, this.tabBar.Bottom, width, Math.Max(0, this.ClientSize.Height - this.tabBar.Bottom));
             this.footerPanel.SetBounds(0, this.ClientSize.Height - this.footerPanel.Height, width, this.footerPanel.Height);
             Rectangle inner = this.footerPanel.DisplayRectangle;
             this.progressBar.SetBounds(inner.Right - this.progressBar.Width, inner.Top, this.progressBar.Width, inner.Height);
@@ -162,12 +162,12 @@ namespace App
         }
 
         /// <summary>
-        /// The library, the profile list and the licence page stay open; every other page needs
+        /// The library, the law list and the licence page stay open; every other page needs
         /// the licence or a running trial. The first call starts the trial.
         /// </summary>
         private bool EnsureTabAccess(TabPage page)
         {
-            if (page == this.ActionTab || page == this.accountTab || page == this.DetailsTab)
+            if (page == this.LibraryTab || page == this.lawListTab || page == this.LicenseTab)
             {
                 return true;
             }
@@ -178,7 +178,7 @@ namespace App
                 return true;
             }
 
-            this.tabs.SelectedTab = this.DetailsTab;
+            this.tabs.SelectedTab = this.LicenseTab;
             this.ShowStatus(this.DescribeAccess(state), true);
             return false;
         }
@@ -223,8 +223,8 @@ namespace App
 
         private void ShowStatus(string text, bool error)
         {
-            this.FooterLabel.Text = text;
-            this.FooterLabel.ForeColor = error ? Color.Firebrick : Color.FromArgb(6, 118, 71);
+            this.LicenseStatusLabel.Text = text;
+            this.LicenseStatusLabel.ForeColor = error ? Color.Firebrick : Color.FromArgb(6, 118, 71);
         }
 
         private static void StyleButton(Button button, string text, bool primary)
@@ -239,11 +239,11 @@ namespace App
             }
         }
 
-        private async void OnRequestAccessAsync(object sender, EventArgs e)
+        private async void OnCheckClickedAsync(object sender, EventArgs e)
         {
-            if (this.EnsureTabAccess(this.BrowseTab))
+            if (this.EnsureTabAccess(this.CheckTab))
             {
-                await this.RefreshEntriesAsync();
+                await this.CheckDocumentAsync();
             }
         }
 
@@ -251,22 +251,22 @@ namespace App
         /// Asks the service again for the codes still unresolved, once each; entries that get a
         /// record keep their other flags.
         /// </summary>
-        private async void OnSubmitAsync(object sender, EventArgs e)
+        private async void OnLookupOnlineClickedAsync(object sender, EventArgs e)
         {
-            List<string> missing = this.entries2.Where(this.IsSelectable).Select(v => v.Metadata.Summary).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            List<string> missing = this.results.Where(this.IsUnresolved).Select(item => item.Metadata.Summary).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             if (missing.Count == 0)
             {
-                this.InstallButton.Enabled = false;
-                this.HeadingLabel.Text = "没有需要在线核查的标准";
+                this.LookupOnlineButton.Enabled = false;
+                this.StatusLabel.Text = "没有需要在线核查的标准";
                 return;
             }
 
             try
             {
-                this.InstallButton.Enabled = false;
-                this.HeadingLabel.Text = "正在在线核查未收录标准…";
-                Dictionary<string, ImportRecord> records = await this.refresher.LookupStandardsAsync(missing);
-                foreach (ImportStatus item in this.entries2)
+                this.LookupOnlineButton.Enabled = false;
+                this.StatusLabel.Text = "正在在线核查未收录标准…";
+                Dictionary<string, ImportRecord> records = await this.serviceClient.LookupStandardsAsync(missing);
+                foreach (ImportStatus item in this.results)
                 {
                     ImportRecord record;
                     if (records.TryGetValue(item.Metadata.Summary, out record))
@@ -275,33 +275,33 @@ namespace App
                     }
                 }
 
-                await this.LoadItemsAsync(this.entries2);
-                this.RebuildFilters();
-                this.HeadingLabel.Text = "在线核查完成";
+                await this.LoadItemsAsync(this.results);
+                this.RenderResults();
+                this.StatusLabel.Text = "在线核查完成";
             }
             catch (Exception ex)
             {
-                this.HeadingLabel.Text = "在线核查失败：" + DescribeError(ex);
+                this.StatusLabel.Text = "在线核查失败：" + DescribeError(ex);
             }
             finally
             {
-                this.InstallButton.Enabled = this.entries2.Any(this.IsSelectable);
+                this.LookupOnlineButton.Enabled = this.results.Any(this.IsUnresolved);
             }
         }
 
-        private void OnShowNotice(object sender, EventArgs e)
+        private void OnCancelRequestsClicked(object sender, EventArgs e)
         {
-            this.refresher.CancelAll();
-            this.HeadingLabel.Text = "已取消联网请求";
-            this.HeadingLabel.ForeColor = Color.DarkOrange;
+            this.serviceClient.CancelAll();
+            this.StatusLabel.Text = "已取消联网请求";
+            this.StatusLabel.ForeColor = Color.DarkOrange;
         }
 
-        private async void OnRetryAsync(object sender, EventArgs e)
+        private async void OnCheckUpdateClickedAsync(object sender, EventArgs e)
         {
             try
             {
-                this.RemoveButton.Enabled = false;
-                ClientInfo info = await this.refresher.CheckClientVersionAsync();
+                this.CheckUpdateButton.Enabled = false;
+                ClientInfo info = await this.serviceClient.CheckClientVersionAsync();
                 if (CompareVersions(info.Version, AppVersion) > 0)
                 {
                     Clipboard.SetText(info.DownloadUrl);
@@ -318,11 +318,11 @@ namespace App
             }
             finally
             {
-                this.RemoveButton.Enabled = true;
+                this.CheckUpdateButton.Enabled = true;
             }
         }
 
-        private void OnRunRefresh(object sender, EventArgs e)
+        private void OnCardPanelResize(object sender, EventArgs e)
         {
             this.ResizeItemCards();
         }
@@ -340,7 +340,7 @@ namespace App
 
         private Color GetStateColor(ImportStatus item, string state)
         {
-            return this.IsSelectable(item) ? Color.FromArgb(154, 103, 0) : state == StringDecoder.GetString315() ? Color.FromArgb(6, 118, 71) : Color.FromArgb(180, 35, 24);
+            return this.IsUnresolved(item) ? Color.FromArgb(154, 103, 0) : state == StringDecoder.GetString315() ? Color.FromArgb(6, 118, 71) : Color.FromArgb(180, 35, 24);
         }
 
         /// <summary>
@@ -390,9 +390,9 @@ namespace App
                 int bodyTop = top + titleHeight + this.ScaleValue(6);
                 int bodyHeight = TextRenderer.MeasureText(body, regular, new Size(width, 0), flags).Height;
                 TextRenderer.DrawText(e.Graphics, body, regular, new Rectangle(left, bodyTop, width, bodyHeight), Color.FromArgb(52, 64, 84), flags);
-                if (!string.IsNullOrWhiteSpace(item.ComposedTitle()))
+                if (!string.IsNullOrWhiteSpace(item.SuggestedReplacement()))
                 {
-                    TextRenderer.DrawText(e.Graphics, StringDecoder.GetString582() + item.ComposedTitle(), regular, new Rectangle(left, bodyTop + bodyHeight + 4, width, Math.Max(1, e.Bounds.Bottom - bodyTop - bodyHeight - 4)), Color.FromArgb(138, 75, 0), flags);
+                    TextRenderer.DrawText(e.Graphics, StringDecoder.GetString582() + item.SuggestedReplacement(), regular, new Rectangle(left, bodyTop + bodyHeight + 4, width, Math.Max(1, e.Bounds.Bottom - bodyTop - bodyHeight - 4)), Color.FromArgb(138, 75, 0), flags);
                 }
             }
         }
@@ -418,7 +418,7 @@ namespace App
 
             try
             {
-                if (!this.host.HighlightMatch(item.Metadata))
+                if (!this.document.HighlightMatch(item.Metadata))
                 {
                     MessageBox.Show(this, "未找到该条标准，文档可能已发生变化，请重新核查。", StringDecoder.GetString558(), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 }
@@ -431,15 +431,15 @@ namespace App
 
         private void CopySuggestion(ImportStatus item)
         {
-            Clipboard.SetText(item.ComposedTitle());
-            this.HeadingLabel.Text = "建议内容已复制，请在文档中人工替换";
-            this.HeadingLabel.ForeColor = Color.SeaGreen;
+            Clipboard.SetText(item.SuggestedReplacement());
+            this.StatusLabel.Text = "建议内容已复制，请在文档中人工替换";
+            this.StatusLabel.ForeColor = Color.SeaGreen;
         }
 
         /// <summary>
         /// A right click selects the row under the pointer, so the context menu acts on it.
         /// </summary>
-        private void OnItemListClick(object sender, MouseEventArgs e)
+        private void OnItemListMouseDown(object sender, MouseEventArgs e)
         {
             int index = this.itemList.IndexFromPoint(e.Location);
             if (e.Button == MouseButtons.Right && index >= 0)
@@ -448,7 +448,7 @@ namespace App
             }
         }
 
-        private void OnOpenSelected(object sender, EventArgs e)
+        private void OnItemListSelectedIndexChanged(object sender, EventArgs e)
         {
             this.selectedEntry = this.itemList.SelectedItem as ImportStatus;
             this.ShowEntryDetail();
@@ -459,14 +459,14 @@ namespace App
             ImportStatus item = this.selectedEntry;
             if (item == null)
             {
-                this.searchBox.Clear();
-                this.SelectAllButton.Enabled = this.DeselectAllButton.Enabled = false;
+                this.detailBox.Clear();
+                this.LocateButton.Enabled = this.CopySuggestionButton.Enabled = false;
                 return;
             }
 
-            this.searchBox.Text = string.Join(Environment.NewLine, new[] { "文档原文：" + item.Metadata.Title, "识别编号：" + item.Metadata.Summary, "状态：" + this.GetItemState(item), this.ItemText(item), "建议采用：" + item.ComposedTitle() });
-            this.SelectAllButton.Enabled = true;
-            this.DeselectAllButton.Enabled = !string.IsNullOrWhiteSpace(item.ComposedTitle());
+            this.detailBox.Text = string.Join(Environment.NewLine, new[] { "文档原文：" + item.Metadata.Title, "识别编号：" + item.Metadata.Summary, "状态：" + this.GetItemState(item), this.ItemText(item), "建议采用：" + item.SuggestedReplacement() });
+            this.LocateButton.Enabled = true;
+            this.CopySuggestionButton.Enabled = !string.IsNullOrWhiteSpace(item.SuggestedReplacement());
         }
 
         private void HandleReturnKey(object sender, KeyEventArgs e)
@@ -478,7 +478,7 @@ namespace App
             }
         }
 
-        private void OnHomeClicked(object sender, EventArgs e)
+        private void OnItemListResize(object sender, EventArgs e)
         {
             this.RefreshItemHeights();
         }
@@ -497,29 +497,29 @@ namespace App
         }
 
         /// <summary>
-        /// Queued by RebuildFilters: heights again once a scrollbar may have narrowed the list,
+        /// Queued by RenderResults: heights again once a scrollbar may have narrowed the list,
         /// then the cards of the current filter in batches.
         /// </summary>
         private void ReloadResults()
         {
             this.RefreshItemHeights();
-            this.AddItemsBatch(this.entries2.Where(this.ShouldShowItem).ToList(), 0, this.pendingRows);
+            this.AddItemsBatch(this.results.Where(this.ShouldShowItem).ToList(), 0, this.renderGeneration);
         }
 
         private Panel BuildItemCard(ImportStatus item)
         {
             string state = this.GetItemState(item);
             int cardWidth = Math.Max(180, this.cardPanel.ClientSize.Width - this.cardPanel.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth - 4);
-            Panel card = new Panel { Width = cardWidth, Height = 80, Margin = new Padding(0, 0, 0, 8), Padding = new Padding(10), BackColor = this.IsSelectable(item) ? Color.FromArgb(255, 251, 235) : GetCardColor(state), BorderStyle = BorderStyle.FixedSingle, Tag = item, Cursor = Cursors.Hand };
+            Panel card = new Panel { Width = cardWidth, Height = 80, Margin = new Padding(0, 0, 0, 8), Padding = new Padding(10), BackColor = this.IsUnresolved(item) ? Color.FromArgb(255, 251, 235) : GetCardColor(state), BorderStyle = BorderStyle.FixedSingle, Tag = item, Cursor = Cursors.Hand };
             TableLayoutPanel body = new TableLayoutPanel { Dock = DockStyle.Top, ColumnCount = 1, Margin = new Padding(0), Padding = new Padding(0) };
             body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
             Label title = new Label { Text = item.Metadata.Title + "  ·  " + state, AutoSize = true, Font = this.CreateScaledFont(9f, FontStyle.Bold), ForeColor = this.GetStateColor(item, state), Margin = new Padding(0, 0, 0, 5) };
             title.Disposed += delegate { title.Font.Dispose(); };
             body.Controls.Add(title);
             body.Controls.Add(new Label { Text = this.ItemText(item), AutoSize = true, ForeColor = Color.FromArgb(52, 64, 84), Margin = new Padding(0, 0, 0, 2) });
-            if (!string.IsNullOrWhiteSpace(item.ComposedTitle()))
+            if (!string.IsNullOrWhiteSpace(item.SuggestedReplacement()))
             {
-                body.Controls.Add(new Label { Text = StringDecoder.GetString582() + item.ComposedTitle(), AutoSize = true, ForeColor = Color.FromArgb(138, 75, 0), Margin = new Padding(0, 4, 0, 4) });
+                body.Controls.Add(new Label { Text = StringDecoder.GetString582() + item.SuggestedReplacement(), AutoSize = true, ForeColor = Color.FromArgb(138, 75, 0), Margin = new Padding(0, 4, 0, 4) });
                 Button copy = new Button { Text = CopySuggestionText, AutoSize = true, FlatStyle = FlatStyle.Flat };
                 copy.Click += delegate { this.CopySuggestion(item); };
                 body.Controls.Add(copy);
@@ -529,7 +529,7 @@ namespace App
             FitCardToWidth(card, cardWidth);
             // Any part of the card but the copy button selects it and finds the citation.
             EventHandler click = delegate { this.HighlightCard(card); this.LocateEntry(item); };
-            foreach (Control part in body.Controls.Cast<Control>().Where(v => !(v is Button)).Concat(new Control[] { card, body }))
+            foreach (Control part in body.Controls.Cast<Control>().Where(control => !(control is Button)).Concat(new Control[] { card, body }))
             {
                 part.Click += click;
             }
@@ -560,12 +560,12 @@ namespace App
         /// </summary>
         private string GetItemState(ImportStatus item)
         {
-            if (item.IsEmpty)
+            if (item.IsSuperseded)
             {
                 return StringDecoder.GetString628();
             }
 
-            if (item.IsUnknown || item.IsPlaceholder)
+            if (item.IsOtherVariant || item.HasArchiveNote)
             {
                 return StringDecoder.GetString403();
             }
@@ -575,7 +575,7 @@ namespace App
                 return "标准号疑似错误";
             }
 
-            if (item.IsFallback)
+            if (item.IsNameMismatch)
             {
                 return "名称不符";
             }
@@ -585,7 +585,7 @@ namespace App
                 return StringDecoder.GetString397();
             }
 
-            return DateFormatting.DescribeStatus(item.PrimaryRecord.Status, item.PrimaryRecord.ImplementDate, this.referenceDate);
+            return DateFormatting.DescribeStatus(item.PrimaryRecord.Status, item.PrimaryRecord.ImplementDate, this.serverDate);
         }
 
         private string ItemText(ImportStatus item)
@@ -594,23 +594,23 @@ namespace App
         }
 
         /// <summary>
-        /// Each filter tag shows the entries of the bucket RebuildFilters counts for it.
+        /// Each filter tag shows the entries of the bucket RenderResults counts for it.
         /// </summary>
         private bool ShouldShowItem(ImportStatus item)
         {
             if (this.activeFilter == StringDecoder.GetString205())
             {
-                return this.IsNotHidden(item);
+                return this.IsNotSuperseded(item);
             }
 
             if (this.activeFilter == StringDecoder.GetString62())
             {
-                return this.IsTrackingNumber(item);
+                return this.HasSuggestion(item);
             }
 
             bool hasError = item.PrimaryRecord != null && !item.PrimaryRecord.IsSuccess && !string.IsNullOrWhiteSpace(item.PrimaryRecord.Message);
-            string bucket = item.IsEmpty ? StringDecoder.GetString580()
-                : item.IsUnknown || item.IsPlaceholder || item.IsFallback || hasError ? StringDecoder.GetString17()
+            string bucket = item.IsSuperseded ? StringDecoder.GetString580()
+                : item.IsOtherVariant || item.HasArchiveNote || item.IsNameMismatch || hasError ? StringDecoder.GetString17()
                 : (item.PrimaryRecord == null || !item.PrimaryRecord.IsSuccess) && item.SecondaryRecord == null ? StringDecoder.GetString6()
                 : this.GetItemState(item) == StringDecoder.GetString315() ? StringDecoder.GetString312() : StringDecoder.GetString17();
             return bucket == this.activeFilter;
@@ -619,26 +619,26 @@ namespace App
         /// <summary>
         /// Entries that come with a suggested replacement.
         /// </summary>
-        private bool IsTrackingNumber(ImportStatus item)
+        private bool HasSuggestion(ImportStatus item)
         {
-            return !string.IsNullOrWhiteSpace(item.ComposedTitle());
+            return !string.IsNullOrWhiteSpace(item.SuggestedReplacement());
         }
 
         /// <summary>
         /// Citations superseded by a later one have their own filter and stay out of "all", so
         /// "all" is the sum of the current, problem and missing counts.
         /// </summary>
-        private bool IsNotHidden(ImportStatus item)
+        private bool IsNotSuperseded(ImportStatus item)
         {
-            return !item.IsEmpty;
+            return !item.IsSuperseded;
         }
 
-        private bool IsVisibleEntry(ImportStatus item)
+        private bool HasMetadata(ImportStatus item)
         {
             return item.Metadata != null;
         }
 
-        private bool IsSelectable(ImportStatus item)
+        private bool IsUnresolved(ImportStatus item)
         {
             return (item.PrimaryRecord == null || !item.PrimaryRecord.IsValid) && item.SecondaryRecord == null;
         }
@@ -648,7 +648,7 @@ namespace App
             return panel.Dock == DockStyle.Top;
         }
 
-        private static bool IsHeaderPanel(Panel panel)
+        private static bool IsToolbarPanel(Panel panel)
         {
             return IsTopDockPanel(panel);
         }
@@ -690,13 +690,13 @@ namespace App
         /// </summary>
         private async Task LoadItemsAsync(List<ImportStatus> items)
         {
-            List<ImportStatus> candidates = items.Where(v => v.Metadata != null && this.IsSelectable(v) && !string.IsNullOrWhiteSpace(v.Metadata.Publisher)).ToList();
+            List<ImportStatus> candidates = items.Where(item => item.Metadata != null && this.IsUnresolved(item) && !string.IsNullOrWhiteSpace(item.Metadata.Publisher)).ToList();
             try
             {
                 for (int offset = 0; offset < candidates.Count; offset += 20)
                 {
                     List<ImportStatus> batch = candidates.Skip(offset).Take(20).ToList();
-                    List<ImportRecord> records = await this.refresher.LookupNamesAsync(batch.Select(v => v.Metadata));
+                    List<ImportRecord> records = await this.serviceClient.LookupNamesAsync(batch.Select(item => item.Metadata));
                     for (int index = 0; index < batch.Count && index < records.Count; index++)
                     {
                         if (records[index] != null && records[index].IsValid)
@@ -729,31 +729,31 @@ namespace App
         }
 
         /// <summary>
-        /// A refresh imports what the service returned into the library, so its list is redrawn.
+        /// A check imports what the service returned into the library, so its list is redrawn.
         /// </summary>
-        private void RefreshPackages()
+        private void RefreshLibraryList()
         {
             this.ReloadEntries();
         }
 
-        private void BuildListTab(TabPage tab)
+        private void BuildLibraryTab(TabPage tab)
         {
-            this.IntroLabel.Text = LibraryHint;
-            this.descriptionBox.TextChanged += delegate { this.ReloadEntries(); };
-            this.detailList.HorizontalScrollbar = false;
-            this.detailList.IntegralHeight = false;
-            this.detailList.DrawMode = DrawMode.OwnerDrawVariable;
-            this.detailList.MeasureItem += this.OnMeasureEntry;
-            this.detailList.DrawItem += this.OnDrawEntry;
+            this.LibrarySummaryLabel.Text = LibraryHint;
+            this.librarySearchBox.TextChanged += delegate { this.ReloadEntries(); };
+            this.libraryList.HorizontalScrollbar = false;
+            this.libraryList.IntegralHeight = false;
+            this.libraryList.DrawMode = DrawMode.OwnerDrawVariable;
+            this.libraryList.MeasureItem += this.OnMeasureEntry;
+            this.libraryList.DrawItem += this.OnDrawEntry;
             tab.Controls.AddRange(new Control[]
             {
-                this.IntroLabel, this.descriptionBox,
-                CreateButton(ReloadEntriesText, delegate { this.notifier.Reload(); this.ReloadEntries(); }),
+                this.LibrarySummaryLabel, this.librarySearchBox,
+                CreateButton(ReloadEntriesText, delegate { this.library.Reload(); this.ReloadEntries(); }),
                 CreateButton(AddEntryText, this.OnAddEntryClicked),
                 CreateButton(DeleteEntryText, this.OnDeleteEntryClicked),
-                CreateButton(SyncEntriesText, async delegate { await this.UpdateStoredItemsAsync(); }),
+                CreateButton(SyncEntriesText, async delegate { await this.SyncLibraryAsync(); }),
                 CreateButton(CleanupEntriesText, this.OnCleanupClicked),
-                this.detailList,
+                this.libraryList,
                 CreateButton(ExportEntriesText, this.OnExportClicked),
                 CreateButton(ImportEntriesText, this.OnImportClicked)
             });
@@ -773,38 +773,38 @@ namespace App
         /// </summary>
         private void ReloadEntries()
         {
-            this.detailList.BeginUpdate();
-            this.detailList.Items.Clear();
-            this.entries = this.notifier.Search(this.descriptionBox.Text);
-            this.IntroLabel.Text = LibraryHint + " · 本地库共 " + this.notifier.GetAllItems().Count + " 条，当前显示 " + this.entries.Count + " 条";
+            this.libraryList.BeginUpdate();
+            this.libraryList.Items.Clear();
+            this.entries = this.library.Search(this.librarySearchBox.Text);
+            this.LibrarySummaryLabel.Text = LibraryHint + " · 本地库共 " + this.library.GetAllItems().Count + " 条，当前显示 " + this.entries.Count + " 条";
             foreach (CacheItem row in this.entries)
             {
-                string text = row.Code + "  ·  " + DateFormatting.DescribeStatus(row.Status, row.ImplementDate, this.referenceDate) + Environment.NewLine + (string.IsNullOrWhiteSpace(row.Name) ? "未填写名称" : row.Name);
-                this.detailList.Items.Add(string.IsNullOrWhiteSpace(row.LatestCode) ? text : text + "  →  " + row.LatestCode);
+                string text = row.Code + "  ·  " + DateFormatting.DescribeStatus(row.Status, row.ImplementDate, this.serverDate) + Environment.NewLine + (string.IsNullOrWhiteSpace(row.Name) ? "未填写名称" : row.Name);
+                this.libraryList.Items.Add(string.IsNullOrWhiteSpace(row.LatestCode) ? text : text + "  →  " + row.LatestCode);
             }
 
-            if (this.detailList.Items.Count == 0)
+            if (this.libraryList.Items.Count == 0)
             {
-                this.detailList.Items.Add("本地库暂无匹配标准");
+                this.libraryList.Items.Add("本地库暂无匹配标准");
             }
 
-            this.detailList.EndUpdate();
-            if (this.detailList.IsHandleCreated)
+            this.libraryList.EndUpdate();
+            if (this.libraryList.IsHandleCreated)
             {
-                for (int index = 0; index < this.detailList.Items.Count; index++)
+                for (int index = 0; index < this.libraryList.Items.Count; index++)
                 {
-                    this.detailList.SetItemHeight(index, this.MeasureEntryHeight(Convert.ToString(this.detailList.Items[index])));
+                    this.libraryList.SetItemHeight(index, this.MeasureEntryHeight(Convert.ToString(this.libraryList.Items[index])));
                 }
 
-                this.isLoading = true;
+                this.libraryHeightsMeasured = true;
             }
 
-            this.detailList.Invalidate();
+            this.libraryList.Invalidate();
         }
 
         private void OnMeasureEntry(object sender, MeasureItemEventArgs e)
         {
-            e.ItemHeight = e.Index < 0 || e.Index >= this.detailList.Items.Count ? 48 : this.MeasureEntryHeight(Convert.ToString(this.detailList.Items[e.Index]));
+            e.ItemHeight = e.Index < 0 || e.Index >= this.libraryList.Items.Count ? 48 : this.MeasureEntryHeight(Convert.ToString(this.libraryList.Items[e.Index]));
         }
 
         /// <summary>
@@ -813,7 +813,7 @@ namespace App
         /// </summary>
         private int MeasureEntryHeight(string value)
         {
-            int width = Math.Max(160, this.detailList.ClientSize.Width - 12);
+            int width = Math.Max(160, this.libraryList.ClientSize.Width - 12);
             string[] lines = value.Split(new[] { Environment.NewLine }, 2, StringSplitOptions.None);
             TextFormatFlags flags = TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding;
             using (Font title = this.CreateScaledFont(9f, FontStyle.Bold))
@@ -826,13 +826,13 @@ namespace App
 
         private void OnDrawEntry(object sender, DrawItemEventArgs e)
         {
-            if (e.Index < 0 || e.Index >= this.detailList.Items.Count)
+            if (e.Index < 0 || e.Index >= this.libraryList.Items.Count)
             {
                 return;
             }
 
             e.DrawBackground();
-            string[] lines = Convert.ToString(this.detailList.Items[e.Index]).Split(new[] { Environment.NewLine }, 2, StringSplitOptions.None);
+            string[] lines = Convert.ToString(this.libraryList.Items[e.Index]).Split(new[] { Environment.NewLine }, 2, StringSplitOptions.None);
             TextFormatFlags flags = TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding;
             int width = Math.Max(40, e.Bounds.Width - 12);
             using (Font title = this.CreateScaledFont(9f, FontStyle.Bold))
@@ -863,13 +863,13 @@ namespace App
         /// </summary>
         private void AddEntry(string code, string name)
         {
-            this.notifier.Upsert(new CacheItem { Code = code, Name = name, Status = StringDecoder.GetString312(), FromServer = false });
+            this.library.Upsert(new CacheItem { Code = code, Name = name, Status = StringDecoder.GetString312(), FromServer = false });
             this.ReloadEntries();
         }
 
         private void OnDeleteEntryClicked(object sender, EventArgs e)
         {
-            int index = this.detailList.SelectedIndex;
+            int index = this.libraryList.SelectedIndex;
             if (index >= 0 && index < this.entries.Count && MessageBox.Show(this, "删除本地标准 “" + this.entries[index].Code + "”？", StringDecoder.GetString558(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
             {
                 this.RunLibraryAction(delegate { this.RemoveEntry(this.entries[index]); }, null, "删除失败");
@@ -878,13 +878,13 @@ namespace App
 
         private void RemoveEntry(CacheItem row)
         {
-            this.notifier.Remove(row.Code);
+            this.library.Remove(row.Code);
             this.ReloadEntries();
         }
 
         private void OnCleanupClicked(object sender, EventArgs e)
         {
-            int removed = this.notifier.CleanupServerRows();
+            int removed = this.library.CleanupServerRows();
             this.ReloadEntries();
             MessageBox.Show(this, "已清理 " + removed + " 条在线导入记录。", StringDecoder.GetString558(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         }
@@ -895,7 +895,7 @@ namespace App
             {
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                 {
-                    this.RunLibraryAction(delegate { this.notifier.Export(dialog.FileName); }, "本地库备份已导出。", "导出失败");
+                    this.RunLibraryAction(delegate { this.library.Export(dialog.FileName); }, "本地库备份已导出。", "导出失败");
                 }
             }
         }
@@ -916,7 +916,7 @@ namespace App
         /// </summary>
         private void ImportEntries(string path)
         {
-            this.notifier.Import(path);
+            this.library.Import(path);
             this.ReloadEntries();
         }
 
@@ -945,33 +945,33 @@ namespace App
             return row.Code;
         }
 
-        private static string GetItemTitle(CacheItem row)
+        private static string GetEntryCode(CacheItem row)
         {
             return row.Code;
         }
 
-        private void BuildSettingsTab(TabPage tab)
+        private void BuildLicenseTab(TabPage tab)
         {
-            this.NoticeLabel = new Label { Text = "关于" + StringDecoder.GetString558(), AutoSize = true, Font = new Font(this.Font.FontFamily, 15f, FontStyle.Bold), ForeColor = Color.FromArgb(24, 79, 145) };
-            this.WarningLabel = new Label
+            this.AboutTitleLabel = new Label { Text = "关于" + StringDecoder.GetString558(), AutoSize = true, Font = new Font(this.Font.FontFamily, 15f, FontStyle.Bold), ForeColor = Color.FromArgb(24, 79, 145) };
+            this.AboutTextLabel = new Label
             {
                 Text = "打开需要核查的 Word 报告，点击“开始核查当前文档”。" + "单击结果行可定位原文；有替代建议时使用“复制建议内容”后人工修改。"
                     + "\r\n\r\n授权价格：月卡 20 元（30 天），年卡 168 元（365 天），永久卡 388 元（永久有效）。"
                     + "公司集体采购可进行商谈。Office 与 WPS 使用同一机器码授权，激活码会自动识别授权类型。",
                 ForeColor = Color.DimGray
             };
-            this.ExtraLabel = new Label { Text = "请添加微信 " + ContactId + " 联系授权", ForeColor = Color.FromArgb(24, 79, 145), Font = new Font(this.Font.FontFamily, 10f, FontStyle.Bold) };
-            this.ActionButton = CreateButton("复制微信号", delegate
+            this.ContactLabel = new Label { Text = "请添加微信 " + ContactId + " 联系授权", ForeColor = Color.FromArgb(24, 79, 145), Font = new Font(this.Font.FontFamily, 10f, FontStyle.Bold) };
+            this.CopyContactButton = CreateButton("复制微信号", delegate
             {
                 Clipboard.SetText(ContactId);
                 MessageBox.Show(this, "微信号 " + ContactId + " 已复制。", StringDecoder.GetString558(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             });
-            this.ActionButton.FlatStyle = FlatStyle.Flat;
-            this.actionPanel.Controls.AddRange(new Control[] { this.ExtraLabel, this.ActionButton });
+            this.CopyContactButton.FlatStyle = FlatStyle.Flat;
+            this.contactPanel.Controls.AddRange(new Control[] { this.ContactLabel, this.CopyContactButton });
 
-            this.nameBox.SetBounds(20, 24, 300, 30);
-            this.nameBox.ReadOnly = true;
-            this.nameBox.Text = this.access.InstallId;
+            this.installIdBox.SetBounds(20, 24, 300, 30);
+            this.installIdBox.ReadOnly = true;
+            this.installIdBox.Text = this.access.InstallId;
             this.notesBox.SetBounds(20, 96, 650, 82);
             this.notesBox.Multiline = true;
             this.notesBox.ScrollBars = ScrollBars.Vertical;
@@ -980,8 +980,8 @@ namespace App
             StyleButton(activate, ActivateText, true);
             this.accessPanel.Controls.AddRange(new Control[]
             {
-                new Label { Text = "机器码", Left = 20, Top = 0, AutoSize = true }, this.nameBox,
-                CreateButton(CopyInstallIdText, delegate { Clipboard.SetText(this.nameBox.Text); this.ShowStatus("机器码已复制", false); }),
+                new Label { Text = "机器码", Left = 20, Top = 0, AutoSize = true }, this.installIdBox,
+                CreateButton(CopyInstallIdText, delegate { Clipboard.SetText(this.installIdBox.Text); this.ShowStatus("机器码已复制", false); }),
                 new Label { Text = "激活码", Left = 20, Top = 72, AutoSize = true }, this.notesBox, activate
             });
 
@@ -998,7 +998,7 @@ namespace App
                     MessageBox.Show("网址已复制，请在浏览器打开。", StringDecoder.GetString558());
                 }
             });
-            tab.Controls.AddRange(new Control[] { this.NoticeLabel, this.WarningLabel, this.actionPanel, this.FooterLabel, this.accessPanel, website });
+            tab.Controls.AddRange(new Control[] { this.AboutTitleLabel, this.AboutTextLabel, this.contactPanel, this.LicenseStatusLabel, this.accessPanel, website });
         }
 
         private static IEnumerable<Button> GetPanelButtons(Panel panel)
@@ -1006,52 +1006,52 @@ namespace App
             return panel.Controls.OfType<Button>();
         }
 
-        private static bool MatchesFirstButtonText(Button button)
+        private static bool IsReloadButton(Button button)
         {
             return button.Text == ReloadEntriesText;
         }
 
-        private static bool MatchesSecondButtonText(Button button)
+        private static bool IsAddButton(Button button)
         {
             return button.Text == AddEntryText;
         }
 
-        private static bool MatchesThirdButtonText(Button button)
+        private static bool IsDeleteButton(Button button)
         {
             return button.Text == DeleteEntryText;
         }
 
-        private static bool MatchesFourthButtonText(Button button)
+        private static bool IsSyncButton(Button button)
         {
             return button.Text == SyncEntriesText;
         }
 
-        private static bool MatchesFifthButtonText(Button button)
+        private static bool IsCleanupButton(Button button)
         {
             return button.Text == CleanupEntriesText;
         }
 
-        private static bool MatchesSixthButtonText(Button button)
+        private static bool IsExportButton(Button button)
         {
             return button.Text == ExportEntriesText;
         }
 
-        private static bool MatchesSeventhButtonText(Button button)
+        private static bool IsImportButton(Button button)
         {
             return button.Text == ImportEntriesText;
         }
 
-        private static bool MatchesEighthButtonText(Button button)
+        private static bool IsCopyInstallIdButton(Button button)
         {
             return button.Text == CopyInstallIdText;
         }
 
-        private static bool MatchesNinthButtonText(Button button)
+        private static bool IsActivateButton(Button button)
         {
             return button.Text == ActivateText;
         }
 
-        private static bool MatchesTenthButtonText(Button button)
+        private static bool IsWebsiteButton(Button button)
         {
             return button.Text == WebsiteText;
         }
@@ -1091,7 +1091,7 @@ namespace App
                 }
 
                 this.Menu.Items.Add("定位原文", null, delegate { this.Host.LocateEntry(item); });
-                if (!string.IsNullOrWhiteSpace(item.ComposedTitle()))
+                if (!string.IsNullOrWhiteSpace(item.SuggestedReplacement()))
                 {
                     this.Menu.Items.Add(CopySuggestionText, null, delegate { this.Host.CopySuggestion(item); });
                 }
@@ -1106,7 +1106,7 @@ namespace App
             internal void OnButtonTagClicked(object sender, EventArgs e)
             {
                 this.Owner.Host.activeFilter = Convert.ToString(this.Button.Tag);
-                this.Owner.Host.RebuildFilters();
+                this.Owner.Host.RenderResults();
             }
         }
     }
@@ -1116,17 +1116,17 @@ namespace App
         public BookMetadata Metadata = null;
         public ImportRecord PrimaryRecord = null;
         public ImportRecord SecondaryRecord = null;
-        public bool IsFallback = false;
-        public bool IsUnknown = false;
-        public bool IsEmpty = false;
-        public bool IsPlaceholder = false;
+        public bool IsNameMismatch = false;
+        public bool IsOtherVariant = false;
+        public bool IsSuperseded = false;
+        public bool HasArchiveNote = false;
 
         /// <summary>
         /// The suggested replacement: the newer code of the record found by name, or else of the
         /// cited one. Without a newer code, a record found by name or under another name suggests
         /// its own code and name.
         /// </summary>
-        public string ComposedTitle()
+        public string SuggestedReplacement()
         {
             ImportRecord target = this.SecondaryRecord != null && this.SecondaryRecord.IsValid ? this.SecondaryRecord : this.PrimaryRecord;
             if (target == null)
@@ -1134,7 +1134,7 @@ namespace App
                 return string.Empty;
             }
 
-            bool own = string.IsNullOrWhiteSpace(target.LatestCode) && (target == this.SecondaryRecord || this.IsFallback);
+            bool own = string.IsNullOrWhiteSpace(target.LatestCode) && (target == this.SecondaryRecord || this.IsNameMismatch);
             string code = own ? target.RawKey : target.LatestCode;
             string name = own ? target.RawState : target.LatestName;
             if (string.IsNullOrWhiteSpace(code))

@@ -12,31 +12,31 @@ namespace App
 {
     internal sealed partial class MainForm : Form
     {
-        private async Task RefreshEntriesAsync()
+        private async Task CheckDocumentAsync()
         {
             // The record is read before the guard so SyncStandardsAsync uses the enabled state as
-            // it was when the refresh began.
+            // it was when the check began.
             TimedRecord record = this.access.LoadLicense();
-            // isDirty guards against re-entry while a refresh is awaiting; the finally block
+            // isChecking guards against re-entry while a check is awaiting; the finally block
             // always clears it, including on the empty-document return.
-            if (this.isDirty)
+            if (this.isChecking)
             {
                 return;
             }
 
-            this.isDirty = true;
-            this.RefreshButton.Enabled = false;
-            this.HeadingLabel.Text = StringDecoder.GetString1203();
-            this.HeadingLabel.ForeColor = Color.FromArgb(23, 105, 210);
+            this.isChecking = true;
+            this.CheckButton.Enabled = false;
+            this.StatusLabel.Text = StringDecoder.GetString1203();
+            this.StatusLabel.ForeColor = Color.FromArgb(23, 105, 210);
             try
             {
                 this.ShowProgress(0, StringDecoder.GetString1204());
-                List<BookMetadata> metadata = this.host.FindAllMatches();
+                List<BookMetadata> metadata = this.document.FindAllMatches();
                 if (metadata.Count == 0)
                 {
-                    this.entries2.Clear();
-                    this.RebuildFilters();
-                    this.HeadingLabel.Text = StringDecoder.GetString1205();
+                    this.results.Clear();
+                    this.RenderResults();
+                    this.StatusLabel.Text = StringDecoder.GetString1205();
                     this.ShowProgress(100, string.Empty);
                     return;
                 }
@@ -44,48 +44,48 @@ namespace App
                 this.ShowProgress(15, StringDecoder.GetString1206() + metadata.Count + StringDecoder.GetString1207());
                 // The set is case-insensitive, so citations differing only in case or in raw
                 // spelling that normalizes to the same text are queried once.
-                HashSet<string> hashSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                HashSet<string> keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (BookMetadata item in metadata)
                 {
-                    hashSet.Add(CitationText.Normalize(item.Summary));
+                    keys.Add(CitationText.Normalize(item.Summary));
                 }
 
-                await this.refresher.SyncStandardsAsync(record.IsEnabled, StringDecoder.GetString1195(), hashSet, metadata.Select(GetCaption));
-                Dictionary<string, ImportRecord> dictionary = new Dictionary<string, ImportRecord>(StringComparer.OrdinalIgnoreCase);
-                List<string> list = new List<string>();
+                await this.serviceClient.SyncStandardsAsync(record.IsEnabled, StringDecoder.GetString1195(), keys, metadata.Select(GetCaption));
+                Dictionary<string, ImportRecord> records = new Dictionary<string, ImportRecord>(StringComparer.OrdinalIgnoreCase);
+                List<string> missing = new List<string>();
                 int cachedCount = 0;
-                foreach (string item2 in hashSet)
+                foreach (string key in keys)
                 {
-                    CacheItem cached = this.notifier.FindItemByKey(item2);
+                    CacheItem cached = this.library.FindItemByKey(key);
                     if (cached != null)
                     {
-                        dictionary[item2] = ItemStore.ToImportRecord(cached, item2);
+                        records[key] = ItemStore.ToImportRecord(cached, key);
                         cachedCount++;
                     }
                     else
                     {
-                        list.Add(item2);
+                        missing.Add(key);
                     }
                 }
 
                 // Progress text for the cache phase: with 12 keys and 9 cache hits it reports 9
                 // cached and 3 to look up; with no misses it omits the lookup part.
-                this.ShowProgress(30, (list.Count <= 0) ? (StringDecoder.GetString1208() + cachedCount + StringDecoder.GetString1209()) : (StringDecoder.GetString1208() + cachedCount + StringDecoder.GetString1210() + list.Count + StringDecoder.GetString1211()));
-                if (list.Count > 0)
+                this.ShowProgress(30, (missing.Count <= 0) ? (StringDecoder.GetString1208() + cachedCount + StringDecoder.GetString1209()) : (StringDecoder.GetString1208() + cachedCount + StringDecoder.GetString1210() + missing.Count + StringDecoder.GetString1211()));
+                if (missing.Count > 0)
                 {
-                    this.ShowProgress(45, StringDecoder.GetString1212() + list.Count + StringDecoder.GetString1213());
-                    Dictionary<string, ImportRecord> dictionary2 = await this.refresher.LookupStandardsAsync(list);
-                    foreach (KeyValuePair<string, ImportRecord> item3 in dictionary2)
+                    this.ShowProgress(45, StringDecoder.GetString1212() + missing.Count + StringDecoder.GetString1213());
+                    Dictionary<string, ImportRecord> fetched = await this.serviceClient.LookupStandardsAsync(missing);
+                    foreach (KeyValuePair<string, ImportRecord> pair in fetched)
                     {
                         // Cache hits win over service results for the same key; service records
                         // still get imported below, even for keys that were already cached.
-                        if (!dictionary.ContainsKey(item3.Key))
+                        if (!records.ContainsKey(pair.Key))
                         {
-                            dictionary[item3.Key] = item3.Value;
+                            records[pair.Key] = pair.Value;
                         }
                     }
 
-                    this.notifier.ImportRecords(dictionary2.Values);
+                    this.library.ImportRecords(fetched.Values);
                 }
                 else
                 {
@@ -93,66 +93,66 @@ namespace App
                 }
 
                 this.ShowProgress(60, StringDecoder.GetString1215());
-                Dictionary<string, HashSet<string>> dictionary4 = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
-                foreach (BookMetadata item4 in metadata)
+                Dictionary<string, HashSet<string>> variants = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
+                foreach (BookMetadata item in metadata)
                 {
-                    string text = CitationText.Normalize(item4.Summary);
-                    if (Regex.IsMatch(text, StringDecoder.GetString801(), RegexOptions.IgnoreCase))
+                    string normalized = CitationText.Normalize(item.Summary);
+                    if (Regex.IsMatch(normalized, StringDecoder.GetString801(), RegexOptions.IgnoreCase))
                     {
-                        string key = Regex.Replace(text, StringDecoder.GetString801(), string.Empty, RegexOptions.IgnoreCase);
-                        if (!dictionary4.ContainsKey(key))
+                        string key = Regex.Replace(normalized, StringDecoder.GetString801(), string.Empty, RegexOptions.IgnoreCase);
+                        if (!variants.ContainsKey(key))
                         {
-                            dictionary4[key] = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                            variants[key] = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                         }
 
-                        dictionary4[key].Add(text);
+                        variants[key].Add(normalized);
                     }
                 }
 
-                Dictionary<string, ImportRecord> dictionary3 = new Dictionary<string, ImportRecord>(StringComparer.OrdinalIgnoreCase);
-                foreach (KeyValuePair<string, HashSet<string>> item5 in dictionary4)
+                Dictionary<string, ImportRecord> aliases = new Dictionary<string, ImportRecord>(StringComparer.OrdinalIgnoreCase);
+                foreach (KeyValuePair<string, HashSet<string>> pair in variants)
                 {
                     // A base key gets an alias record only when exactly one cited variant maps to
                     // it and that variant resolved validly; with two or more variants the target
                     // would be ambiguous, so none of them borrows a record.
-                    if (item5.Value.Count == 1 && dictionary.TryGetValue(item5.Value.First(), out var value) && value != null && value.IsValid)
+                    if (pair.Value.Count == 1 && records.TryGetValue(pair.Value.First(), out var value) && value != null && value.IsValid)
                     {
-                        dictionary3[item5.Key] = value;
+                        aliases[pair.Key] = value;
                     }
                 }
 
                 // Citations whose lookup hit a same-name record under a different variant are
                 // flagged unknown, and the record goes in SecondaryRecord, not PrimaryRecord, so
                 // the view can show what replaced the cited edition.
-                this.entries2 = metadata.Select(v =>
+                this.results = metadata.Select(citation =>
                 {
                     ImportRecord found;
-                    // The dictionary was keyed by normalized text, so the lookup normalizes the
+                    // The records were keyed by normalized text, so the lookup normalizes the
                     // Summary the same way.
-                    dictionary.TryGetValue(CitationText.Normalize(v.Summary), out found);
-                    if (found != null && found.IsValid && CitationText.IsSameNameDifferentVariant(v.Summary, found.RawKey))
+                    records.TryGetValue(CitationText.Normalize(citation.Summary), out found);
+                    if (found != null && found.IsValid && CitationText.IsSameNameDifferentVariant(citation.Summary, found.RawKey))
                     {
                         return new ImportStatus
                         {
-                            Metadata = v,
+                            Metadata = citation,
                             PrimaryRecord = null,
                             SecondaryRecord = found,
-                            IsFallback = false,
-                            IsUnknown = true,
-                            IsEmpty = CitationText.IsSupersededBy(v.Summary, found.RawKey),
-                            IsPlaceholder = !string.IsNullOrWhiteSpace(v.ArchiveNote)
+                            IsNameMismatch = false,
+                            IsOtherVariant = true,
+                            IsSuperseded = CitationText.IsSupersededBy(citation.Summary, found.RawKey),
+                            HasArchiveNote = !string.IsNullOrWhiteSpace(citation.ArchiveNote)
                         };
                     }
 
-                    bool hasNote = !string.IsNullOrWhiteSpace(v.ArchiveNote);
+                    bool hasNote = !string.IsNullOrWhiteSpace(citation.ArchiveNote);
                     // The alias is tried only when the direct lookup failed or gave an invalid
                     // record, so a valid direct hit is never replaced by the base-key record.
                     if (found == null || !found.IsValid)
                     {
-                        string normalized = CitationText.Normalize(v.Summary);
+                        string normalized = CitationText.Normalize(citation.Summary);
                         string baseKey = Regex.Replace(normalized, StringDecoder.GetString801(), string.Empty, RegexOptions.IgnoreCase);
                         ImportRecord alias;
-                        if (dictionary3.TryGetValue(baseKey, out alias))
+                        if (aliases.TryGetValue(baseKey, out alias))
                         {
                             found = alias;
                         }
@@ -160,39 +160,39 @@ namespace App
 
                     return new ImportStatus
                     {
-                        Metadata = v,
+                        Metadata = citation,
                         PrimaryRecord = found,
-                        IsFallback = found != null && found.IsValid && !string.IsNullOrWhiteSpace(v.Publisher) && !string.IsNullOrWhiteSpace(found.RawState) && !string.Equals(CitationText.CleanQuotes(v.Publisher), CitationText.CleanQuotes(found.RawState), StringComparison.OrdinalIgnoreCase),
-                        IsPlaceholder = hasNote
+                        IsNameMismatch = found != null && found.IsValid && !string.IsNullOrWhiteSpace(citation.Publisher) && !string.IsNullOrWhiteSpace(found.RawState) && !string.Equals(CitationText.CleanQuotes(citation.Publisher), CitationText.CleanQuotes(found.RawState), StringComparison.OrdinalIgnoreCase),
+                        HasArchiveNote = hasNote
                     };
                 }).ToList();
-                await this.LoadItemsAsync(this.entries2);
+                await this.LoadItemsAsync(this.results);
                 this.ShowProgress(80, StringDecoder.GetString1216());
-                // Install is enabled only when at least one entry passes IsSelectable.
-                this.InstallButton.Enabled = this.entries2.Any(IsSelectable);
-                this.RebuildFilters();
-                this.HeadingLabel.Text = StringDecoder.GetString1217() + metadata.Count + StringDecoder.GetString1218() + cachedCount + StringDecoder.GetString602() + ((list.Count > 0) ? StringDecoder.GetString1219() + list.Count + StringDecoder.GetString602() : StringDecoder.GetString254()) + StringDecoder.GetString110();
-                this.HeadingLabel.ForeColor = Color.SeaGreen;
+                // Online lookup is enabled only when at least one entry passes IsUnresolved.
+                this.LookupOnlineButton.Enabled = this.results.Any(IsUnresolved);
+                this.RenderResults();
+                this.StatusLabel.Text = StringDecoder.GetString1217() + metadata.Count + StringDecoder.GetString1218() + cachedCount + StringDecoder.GetString602() + ((missing.Count > 0) ? StringDecoder.GetString1219() + missing.Count + StringDecoder.GetString602() : StringDecoder.GetString254()) + StringDecoder.GetString110();
+                this.StatusLabel.ForeColor = Color.SeaGreen;
                 this.RefreshStatus();
                 this.ShowProgress(100, string.Empty);
             }
             catch (WebException ex)
             {
-                this.HeadingLabel.Text = StringDecoder.GetString1220() + DescribeWebError(ex);
-                this.HeadingLabel.ForeColor = Color.Firebrick;
+                this.StatusLabel.Text = StringDecoder.GetString1220() + DescribeWebError(ex);
+                this.StatusLabel.ForeColor = Color.Firebrick;
                 this.ShowProgress(100, string.Empty);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                this.HeadingLabel.Text = StringDecoder.GetString1221() + DescribeError(ex2);
-                this.HeadingLabel.ForeColor = Color.Firebrick;
+                this.StatusLabel.Text = StringDecoder.GetString1221() + DescribeError(ex);
+                this.StatusLabel.ForeColor = Color.Firebrick;
                 this.ShowProgress(100, string.Empty);
             }
             finally
             {
-                this.RefreshButton.Enabled = true;
-                this.isDirty = false;
-                this.RefreshPackages();
+                this.CheckButton.Enabled = true;
+                this.isChecking = false;
+                this.RefreshLibraryList();
             }
         }
 
@@ -208,7 +208,7 @@ namespace App
             // treated as activated even if the server call fails.
             try
             {
-                await this.refresher.RegisterLicenseAsync();
+                await this.serviceClient.RegisterLicenseAsync();
             }
             catch
             {
@@ -223,7 +223,7 @@ namespace App
         {
             try
             {
-                await this.refresher.CheckClientVersionAsync();
+                await this.serviceClient.CheckClientVersionAsync();
             }
             catch
             {
@@ -237,9 +237,9 @@ namespace App
             }
         }
 
-        private async Task UpdateStoredItemsAsync()
+        private async Task SyncLibraryAsync()
         {
-            List<CacheItem> items = this.notifier.GetAllItems();
+            List<CacheItem> items = this.library.GetAllItems();
             if (items.Count == 0)
             {
                 MessageBox.Show(this, StringDecoder.GetString1196(), StringDecoder.GetString558(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
@@ -257,9 +257,9 @@ namespace App
 
             try
             {
-                await this.refresher.SyncStandardsAsync(true, StringDecoder.GetString1195(), null, null);
-                Dictionary<string, ImportRecord> dictionary = await this.refresher.LookupStandardsAsync(items.Select(ReadQueryText));
-                int importedCount = this.notifier.ImportRecords(dictionary.Values);
+                await this.serviceClient.SyncStandardsAsync(true, StringDecoder.GetString1195(), null, null);
+                Dictionary<string, ImportRecord> fetched = await this.serviceClient.LookupStandardsAsync(items.Select(ReadQueryText));
+                int importedCount = this.library.ImportRecords(fetched.Values);
                 this.ReloadEntries();
                 MessageBox.Show(this, StringDecoder.GetString1198() + importedCount + StringDecoder.GetString1199(), StringDecoder.GetString558(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             }
@@ -273,19 +273,19 @@ namespace App
         {
             try
             {
-                ClientInfo info = await this.refresher.FetchClientInfoAsync();
+                ClientInfo info = await this.serviceClient.FetchClientInfoAsync();
                 DateTime date;
-                // The server date arrives in ClientId; only a parsable value moves referenceDate
+                // The server date arrives in ClientId; only a parsable value moves serverDate
                 // and expires cached items, and any failure leaves local state untouched.
                 if (info != null && DateFormatting.TryParseDate(info.ClientId, out date))
                 {
-                    this.referenceDate = date.Date;
-                    int expiredCount = this.notifier.ExpireItems(date.Date);
+                    this.serverDate = date.Date;
+                    int expiredCount = this.library.ExpireItems(date.Date);
                     this.ReloadEntries();
                     if (expiredCount > 0)
                     {
-                        this.HeadingLabel.Text = StringDecoder.GetString1222() + expiredCount + StringDecoder.GetString1223();
-                        this.HeadingLabel.ForeColor = Color.SeaGreen;
+                        this.StatusLabel.Text = StringDecoder.GetString1222() + expiredCount + StringDecoder.GetString1223();
+                        this.StatusLabel.ForeColor = Color.SeaGreen;
                     }
                 }
             }
@@ -301,7 +301,7 @@ namespace App
                 string stamp = DateTime.Now.ToString(StringDecoder.GetString325());
                 // The sync token holds the current local date in the stamp format, so the daily
                 // sync runs at most once per calendar day and never when the cache is empty.
-                if (this.notifier.GetAllItems().Count == 0 || string.Equals(this.notifier.ReadSyncToken(), stamp, StringComparison.Ordinal))
+                if (this.library.GetAllItems().Count == 0 || string.Equals(this.library.ReadSyncToken(), stamp, StringComparison.Ordinal))
                 {
                     return;
                 }
@@ -312,20 +312,20 @@ namespace App
                     return;
                 }
 
-                await this.refresher.SyncStandardsAsync(record.IsEnabled, StringDecoder.GetString1195(), null, null);
-                List<string> names = this.notifier.GetAllItems().Select(GetItemTitle).ToList();
-                Dictionary<string, ImportRecord> fetched = await this.refresher.LookupStandardsAsync(names);
-                this.notifier.ImportRecords(fetched.Values);
+                await this.serviceClient.SyncStandardsAsync(record.IsEnabled, StringDecoder.GetString1195(), null, null);
+                List<string> names = this.library.GetAllItems().Select(GetEntryCode).ToList();
+                Dictionary<string, ImportRecord> fetched = await this.serviceClient.LookupStandardsAsync(names);
+                this.library.ImportRecords(fetched.Values);
                 // The token is written only after the import succeeds, so a failed lookup does not
                 // leave stale data marked as synced for today.
-                this.notifier.WriteSyncToken(stamp);
+                this.library.WriteSyncToken(stamp);
                 this.ReloadEntries();
             }
             catch
             {
                 // A failure still stamps today, so a broken or offline service is retried the next
                 // day rather than on every call.
-                this.notifier.WriteSyncToken(DateTime.Now.ToString(StringDecoder.GetString325()));
+                this.library.WriteSyncToken(DateTime.Now.ToString(StringDecoder.GetString325()));
             }
         }
     }
