@@ -99,7 +99,7 @@ public class ServiceTests : IClassFixture<ServiceFixture>
     [Fact]
     public async Task RowUploadGivesTheCountTaken()
     {
-        Dictionary<string, object> result = await client.LookupStandardsAsync(new List<IList<string>> { Enumerable.Repeat("x", 12).ToList(), new List<string> { "short" } });
+        Dictionary<string, object> result = await client.UploadRowsAsync(new List<IList<string>> { Enumerable.Repeat("x", 12).ToList(), new List<string> { "short" } });
         Assert.Equal(1, result[StringDecoder.GetString1191()]);
     }
 
@@ -126,7 +126,7 @@ public class ServiceTests : IClassFixture<ServiceFixture>
     [Fact]
     public async Task ClientInfoCarriesTheServerDate()
     {
-        Assert.Equal(DateTime.UtcNow.AddHours(8).ToString("yyyy-MM-dd"), (await client.FetchClientInfoAsync()).ClientId);
+        Assert.Equal(DateTime.UtcNow.AddHours(8).ToString("yyyy-MM-dd"), (await client.FetchClientInfoAsync()).ServerDate);
     }
 
     [Fact]
@@ -188,8 +188,8 @@ public class ServiceTests : IClassFixture<ServiceFixture>
     {
         Dictionary<string, object> resolved = await new ApiClient(new SessionClient(service.Store, client)).FetchAsync("entries/1");
         Assert.Equal("entries/1", resolved[StringDecoder.LE()]);
-        Assert.Contains("Method 2: Infrared", ConfigBuilder.RenderDefaults(resolved));
-        Assert.Contains("<td>Infrared</td>", ConfigBuilder.RenderWithFallback(resolved));
+        Assert.Contains("Method 2: Infrared", ConfigBuilder.RenderText(resolved));
+        Assert.Contains("<td>Infrared</td>", ConfigBuilder.RenderHtml(resolved));
     }
 
     [Fact]

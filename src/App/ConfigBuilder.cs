@@ -14,12 +14,12 @@ namespace App
     /// </summary>
     internal static class ConfigBuilder
     {
-        internal static string RenderWithFallback(Dictionary<string, object> resolved)
+        internal static string RenderHtml(Dictionary<string, object> resolved)
         {
             return RenderSectioned(resolved, true);
         }
 
-        internal static string RenderDefaults(Dictionary<string, object> resolved)
+        internal static string RenderText(Dictionary<string, object> resolved)
         {
             return RenderFlat(resolved, true);
         }

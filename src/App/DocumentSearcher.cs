@@ -490,7 +490,7 @@ namespace App
         /// Inserts the text between two decoded strings as one undo step. It returns false on empty
         /// input or any COM failure. The record is still closed when the insert fails.
         /// </summary>
-        internal bool SetFindText(string text)
+        internal bool InsertText(string text)
         {
             if (string.IsNullOrEmpty(text))
                 return false;

@@ -27,7 +27,7 @@ namespace App
 
     internal sealed class ClientInfo
     {
-        public string ClientId = null;
+        public string ServerDate = null;
         public string Version = null;
         public string DownloadUrl = null;
         public string Notes = null;
@@ -77,7 +77,7 @@ namespace App
         /// <summary>
         /// Uploads the custom rows; the service answers with the count it took.
         /// </summary>
-        internal Task<Dictionary<string, object>> LookupStandardsAsync(IList<IList<string>> rows)
+        internal Task<Dictionary<string, object>> UploadRowsAsync(IList<IList<string>> rows)
         {
             return SendAsync("api/rows/upload", new Dictionary<string, object> { { "rows", rows } });
         }
@@ -184,7 +184,7 @@ namespace App
 
         internal async Task<ClientInfo> FetchClientInfoAsync()
         {
-            return new ClientInfo { ClientId = GetString(await SendAsync("api/time", null), "beijing_date", string.Empty) };
+            return new ClientInfo { ServerDate = GetString(await SendAsync("api/time", null), "beijing_date", string.Empty) };
         }
 
         /// <summary>
@@ -343,11 +343,11 @@ namespace App
     /// </summary>
     internal sealed class SessionClient
     {
-        internal readonly FenlenixApiClient Refresher;
+        internal readonly FenlenixApiClient ServiceClient;
 
-        internal SessionClient(LicenseStore access, FenlenixApiClient refresher)
+        internal SessionClient(LicenseStore access, FenlenixApiClient serviceClient)
         {
-            Refresher = refresher;
+            ServiceClient = serviceClient;
         }
 
         /// <summary>
@@ -355,7 +355,7 @@ namespace App
         /// </summary>
         internal async Task<bool> RefreshSessionAsync(string kind, string query)
         {
-            Dictionary<string, object> data = await Refresher.SendAsync("api/session/refresh", new Dictionary<string, object> { { "kind", kind }, { "query", query } });
+            Dictionary<string, object> data = await ServiceClient.SendAsync("api/session/refresh", new Dictionary<string, object> { { "kind", kind }, { "query", query } });
             object ready;
             return data.TryGetValue("ok", out ready) && ready is bool && (bool)ready;
         }
@@ -375,17 +375,17 @@ namespace App
 
         internal Task<Dictionary<string, object>> SearchAsync(string query, int page)
         {
-            return session.Refresher.SendAsync("api/search?q=" + Uri.EscapeDataString(query) + "&page=" + page, null);
+            return session.ServiceClient.SendAsync("api/search?q=" + Uri.EscapeDataString(query) + "&page=" + page, null);
         }
 
         internal Task<Dictionary<string, object>> LookupAsync(string url)
         {
-            return session.Refresher.SendAsync("api/lookup?url=" + Uri.EscapeDataString(url), null);
+            return session.ServiceClient.SendAsync("api/lookup?url=" + Uri.EscapeDataString(url), null);
         }
 
         internal Task<Dictionary<string, object>> FetchAsync(string url)
         {
-            return session.Refresher.SendAsync("api/fetch?url=" + Uri.EscapeDataString(url), null);
+            return session.ServiceClient.SendAsync("api/fetch?url=" + Uri.EscapeDataString(url), null);
         }
     }
 }

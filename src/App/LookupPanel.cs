@@ -384,8 +384,8 @@ internal sealed class LookupPanel : UserControl {
       if (resolvedDetail == null || GetStringValue(resolvedDetail, StringDecoder.LE()) != url) {
         resolvedDetail = await apiClient.FetchAsync(url);
       }
-      String html = ConfigBuilder.RenderWithFallback(resolvedDetail);
-      String text = ConfigBuilder.RenderDefaults(resolvedDetail);
+      String html = ConfigBuilder.RenderHtml(resolvedDetail);
+      String text = ConfigBuilder.RenderText(resolvedDetail);
       // An empty plain-text rendering is treated as nothing to copy, and the clipboard is left
       // untouched.
       if (text.Length == 0) {

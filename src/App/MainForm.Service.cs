@@ -275,9 +275,9 @@ namespace App
             {
                 ClientInfo info = await this.serviceClient.FetchClientInfoAsync();
                 DateTime date;
-                // The server date arrives in ClientId; only a parsable value moves serverDate
+                // Only a parsable server date moves serverDate
                 // and expires cached items, and any failure leaves local state untouched.
-                if (info != null && DateFormatting.TryParseDate(info.ClientId, out date))
+                if (info != null && DateFormatting.TryParseDate(info.ServerDate, out date))
                 {
                     this.serverDate = date.Date;
                     int expiredCount = this.library.ExpireItems(date.Date);

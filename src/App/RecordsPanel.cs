@@ -936,7 +936,7 @@ namespace App
                     rowsToUpload.Add(new List<string>(row));
                 }
 
-                Dictionary<string, object> uploadResult = await apiClient.LookupStandardsAsync(rowsToUpload);
+                Dictionary<string, object> uploadResult = await apiClient.UploadRowsAsync(rowsToUpload);
                 object countValue;
                 // When the response has no count, the local row count is reported instead.
                 int uploadedCount = uploadResult.TryGetValue(StringDecoder.GetString1191(), out countValue) ? Convert.ToInt32(countValue) : customRows.Count;

@@ -1145,7 +1145,7 @@ internal sealed class SearchPanel : UserControl
     }
     // The host's return value says whether the package was written. False is reported as a
     // failure.
-    if (!_host.SetFindText(StringDecoder.GetString261() + _previewSource))
+    if (!_host.InsertText(StringDecoder.GetString261() + _previewSource))
     {
       SetStatus(StringDecoder.GetString262(), Color.Firebrick);
       return;
