@@ -416,53 +416,53 @@ namespace App
                 // otherwise lookup falls through to the other matchers for the same term.
                 if (catalog.HasAbbreviation(item))
                 {
-                    string text2 = catalog.GetPrefix(item);
-                    if (catalog.HasCode(text2))
+                    string prefixCode = catalog.GetPrefix(item);
+                    if (catalog.HasCode(prefixCode))
                     {
-                        PageRecord record2 = CreateRecord(catalog, text, text2, true);
-                        record2.Source = StringDecoder.GetString27();
-                        record2.Header = catalog.GetSuffix(item) ?? string.Empty;
-                        return record2;
+                        PageRecord abbreviationRecord = CreateRecord(catalog, text, prefixCode, true);
+                        abbreviationRecord.Source = StringDecoder.GetString27();
+                        abbreviationRecord.Header = catalog.GetSuffix(item) ?? string.Empty;
+                        return abbreviationRecord;
                     }
                 }
 
-                string text3 = catalog.FindAlternateCode(item);
-                if (text3 != null)
+                string alternateCode = catalog.FindAlternateCode(item);
+                if (alternateCode != null)
                 {
-                    return CreateRecordWithGroup(catalog, text, text3);
+                    return CreateRecordWithGroup(catalog, text, alternateCode);
                 }
 
                 // A name match is re-checked for an alternate code so mixture-style records win
                 // over the plain code.
-                string text4 = catalog.FindCodeByName(item);
-                if (text4 != null)
+                string nameCode = catalog.FindCodeByName(item);
+                if (nameCode != null)
                 {
-                    string text5 = catalog.FindAlternateCode(HazardCatalog.NormalizeText(text4));
-                    if (text5 != null)
+                    string nameAlternateCode = catalog.FindAlternateCode(HazardCatalog.NormalizeText(nameCode));
+                    if (nameAlternateCode != null)
                     {
-                        return CreateRecordWithGroup(catalog, text, text5);
+                        return CreateRecordWithGroup(catalog, text, nameAlternateCode);
                     }
 
                     // The last flag is true only when the input text differs from the matched
                     // code.
-                    return CreateRecord(catalog, text, text4, text != text4);
+                    return CreateRecord(catalog, text, nameCode, text != nameCode);
                 }
 
-                string text6 = catalog.FindTitleByName(item);
-                if (catalog.HasCode(text6))
+                string titleCode = catalog.FindTitleByName(item);
+                if (catalog.HasCode(titleCode))
                 {
-                    string text7 = catalog.FindAlternateCode(HazardCatalog.NormalizeText(text6));
-                    if (text7 != null)
+                    string titleAlternateCode = catalog.FindAlternateCode(HazardCatalog.NormalizeText(titleCode));
+                    if (titleAlternateCode != null)
                     {
-                        return CreateRecordWithGroup(catalog, text, text7);
+                        return CreateRecordWithGroup(catalog, text, titleAlternateCode);
                     }
 
-                    return CreateRecord(catalog, text, text6, true);
+                    return CreateRecord(catalog, text, titleCode, true);
                 }
 
                 if (catalog.IsKeyword(item))
                 {
-                    PageRecord keywordRecord = new PageRecord
+                    return new PageRecord
                     {
                         Id = text,
                         Code = item,
@@ -471,21 +471,20 @@ namespace App
                         Position = 0,
                         Source = StringDecoder.GetString64()
                     };
-                    return keywordRecord;
                 }
             }
 
             // Extension is tried with the canonical form only and only after every exact matcher
             // failed for both forms.
-            string text8 = FindExtendedCode(catalog, normalizedAlias);
-            if (text8 != null)
+            string extendedCode = FindExtendedCode(catalog, normalizedAlias);
+            if (extendedCode != null)
             {
                 // The part after the input is stripped by this pattern before being shown in the
                 // header.
-                string suffix = Regex.Replace(text8.Substring(normalizedAlias.Length), StringDecoder.GetString81(), string.Empty);
-                PageRecord extendedRecord = CreateRecord(catalog, text, text8, true);
+                string suffix = Regex.Replace(extendedCode.Substring(normalizedAlias.Length), StringDecoder.GetString81(), string.Empty);
+                PageRecord extendedRecord = CreateRecord(catalog, text, extendedCode, true);
                 extendedRecord.Source = StringDecoder.GetString27();
-                extendedRecord.Header = StringDecoder.GetString82() + text8 + StringDecoder.GetString83() + suffix + StringDecoder.GetString84();
+                extendedRecord.Header = StringDecoder.GetString82() + extendedCode + StringDecoder.GetString83() + suffix + StringDecoder.GetString84();
                 return extendedRecord;
             }
 
