@@ -128,42 +128,42 @@ namespace App
                 // Prefix names are normalised before lookup, so sectionAliases keys must be in
                 // normalised form.
                 string key = HazardCatalog.NormalizeText(match.Groups[1].Value);
-                string text2;
-                if (sectionAliases.TryGetValue(key, out text2))
+                string section;
+                if (sectionAliases.TryGetValue(key, out section))
                 {
                     return new KeyValuePair<bool, string[]>(true, new string[2]
                     {
-                        text2,
+                        section,
                         match.Groups[2].Value
                     });
                 }
             }
 
-            Match match2 = Regex.Match(text, StringDecoder.GetString74());
-            if (match2.Success)
+            Match alternateMatch = Regex.Match(text, StringDecoder.GetString74());
+            if (alternateMatch.Success)
             {
-                string key2 = HazardCatalog.NormalizeText(match2.Groups[1].Value);
-                string text3;
-                if (sectionAliases.TryGetValue(key2, out text3))
+                string key = HazardCatalog.NormalizeText(alternateMatch.Groups[1].Value);
+                string section;
+                if (sectionAliases.TryGetValue(key, out section))
                 {
                     return new KeyValuePair<bool, string[]>(true, new string[2]
                     {
-                        text3,
-                        match2.Groups[2].Value
+                        section,
+                        alternateMatch.Groups[2].Value
                     });
                 }
             }
 
-            Match match3 = Regex.Match(text, StringDecoder.GetString75());
-            if (match3.Success)
+            Match barePrefixMatch = Regex.Match(text, StringDecoder.GetString75());
+            if (barePrefixMatch.Success)
             {
-                string key3 = HazardCatalog.NormalizeText(match3.Groups[1].Value);
-                string text4;
-                if (sectionAliases.TryGetValue(key3, out text4))
+                string key = HazardCatalog.NormalizeText(barePrefixMatch.Groups[1].Value);
+                string section;
+                if (sectionAliases.TryGetValue(key, out section))
                 {
                     return new KeyValuePair<bool, string[]>(true, new string[2]
                     {
-                        text4,
+                        section,
                         string.Empty
                     });
                 }
