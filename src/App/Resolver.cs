@@ -192,31 +192,31 @@ namespace App
             Dictionary<string, int> dictionary = new Dictionary<string, int>(StringComparer.Ordinal);
             // Terms before any prefix fall under the default section, the same key GetSectionLabel
             // falls back to.
-            string text = StringDecoder.GetString71();
+            string section = StringDecoder.GetString71();
             string[] array = Regex.Split(symbols ?? string.Empty, StringDecoder.GetString77());
-            foreach (string text2 in array)
+            foreach (string rawLine in array)
             {
-                string text3 = text2.Trim();
+                string line = rawLine.Trim();
                 // Lines matching this pattern are skipped entirely and do not change the current
                 // section.
-                if (text3.Length != 0 && !Regex.IsMatch(text3, StringDecoder.GetString78()))
+                if (line.Length != 0 && !Regex.IsMatch(line, StringDecoder.GetString78()))
                 {
-                    KeyValuePair<bool, string[]> keyValuePair = ParsePrefix(text3);
-                    if (keyValuePair.Key)
+                    KeyValuePair<bool, string[]> prefix = ParsePrefix(line);
+                    if (prefix.Key)
                     {
-                        text = keyValuePair.Value[0];
-                        List<string> array2 = SplitTerms(keyValuePair.Value[1]);
-                        foreach (string text4 in array2)
+                        section = prefix.Value[0];
+                        List<string> terms = SplitTerms(prefix.Value[1]);
+                        foreach (string term in terms)
                         {
-                            AddEntry(list, dictionary, text, text4);
+                            AddEntry(list, dictionary, section, term);
                         }
                     }
                     else
                     {
-                        List<string> array3 = SplitTerms(text3);
-                        foreach (string text5 in array3)
+                        List<string> terms = SplitTerms(line);
+                        foreach (string term in terms)
                         {
-                            AddEntry(list, dictionary, text, text5);
+                            AddEntry(list, dictionary, section, term);
                         }
                     }
                 }
