@@ -826,34 +826,34 @@ namespace App
             // Legend order: direct findings first, then grouped findings with the cause/response
             // label, then other grouped findings; within each bucket the insertion order of
             // AddFinding is kept.
-            List<ArticleInfo> list = new List<ArticleInfo>();
+            List<ArticleInfo> directFindings = new List<ArticleInfo>();
 
-            List<ArticleInfo> list2 = new List<ArticleInfo>();
+            List<ArticleInfo> causeFindings = new List<ArticleInfo>();
 
-            List<ArticleInfo> list3 = new List<ArticleInfo>();
+            List<ArticleInfo> otherGroupedFindings = new List<ArticleInfo>();
             foreach (ArticleInfo item in items)
             {
                 if (string.IsNullOrEmpty(item.Author))
                 {
-                    list.Add(item);
+                    directFindings.Add(item);
                 }
                 else if (item.Category == StringDecoder.GetString85())
                 {
-                    list2.Add(item);
+                    causeFindings.Add(item);
                 }
                 else
                 {
-                    list3.Add(item);
+                    otherGroupedFindings.Add(item);
                 }
             }
-            List<ArticleInfo> list4 = new List<ArticleInfo>();
-            list4.AddRange(list2);
-            list4.AddRange(list3);
-            List<ArticleInfo> list5 = new List<ArticleInfo>();
-            list5.AddRange(list);
-            list5.AddRange(list4);
+            List<ArticleInfo> groupedFindings = new List<ArticleInfo>();
+            groupedFindings.AddRange(causeFindings);
+            groupedFindings.AddRange(otherGroupedFindings);
+            List<ArticleInfo> orderedFindings = new List<ArticleInfo>();
+            orderedFindings.AddRange(directFindings);
+            orderedFindings.AddRange(groupedFindings);
             StringBuilder stringBuilder = new StringBuilder();
-            foreach (ArticleInfo item2 in list5)
+            foreach (ArticleInfo item2 in orderedFindings)
             {
                 if (stringBuilder.Length != 0)
                 {
@@ -863,56 +863,52 @@ namespace App
             }
             // Findings with a status note are counted and listed again after the main text with
             // their original input.
-            List<ArticleInfo> list6 = new List<ArticleInfo>();
-            foreach (ArticleInfo item3 in list5)
+            List<ArticleInfo> notedFindings = new List<ArticleInfo>();
+            foreach (ArticleInfo item3 in orderedFindings)
             {
                 if (!string.IsNullOrEmpty(item3.Outro))
                 {
-                    list6.Add(item3);
+                    notedFindings.Add(item3);
                 }
             }
-            StringBuilder stringBuilder2 = new StringBuilder();
-            stringBuilder2.Append(prefix);
-            stringBuilder2.Append(StringDecoder.GetString95()).Append(GetCategoryLabel(categoryKey)).Append(StringDecoder.GetString96()).Append(list5.Count)
+            StringBuilder legend = new StringBuilder();
+            legend.Append(prefix);
+            legend.Append(StringDecoder.GetString95()).Append(GetCategoryLabel(categoryKey)).Append(StringDecoder.GetString96()).Append(orderedFindings.Count)
                 .Append(StringDecoder.GetString97());
-            if (list6.Count != 0)
+            if (notedFindings.Count != 0)
             {
-                stringBuilder2.Append(StringDecoder.GetString98()).Append(list6.Count).Append(StringDecoder.GetString99());
+                legend.Append(StringDecoder.GetString98()).Append(notedFindings.Count).Append(StringDecoder.GetString99());
             }
 
-            stringBuilder2.Append(StringDecoder.GetString100()).Append(stringBuilder.ToString()).Append(StringDecoder.GetString101());
+            legend.Append(StringDecoder.GetString100()).Append(stringBuilder.ToString()).Append(StringDecoder.GetString101());
 
-            foreach (ArticleInfo item4 in list6)
+            foreach (ArticleInfo item4 in notedFindings)
             {
-                stringBuilder2.Append(StringDecoder.GetString102()).Append(item4.Suffix).Append(StringDecoder.GetString103()).Append(item4.Outro);
+                legend.Append(StringDecoder.GetString102()).Append(item4.Suffix).Append(StringDecoder.GetString103()).Append(item4.Outro);
             }
 
             // Distinct group headings from grouped findings only, in first-seen order, for the
             // closing list.
-            List<string> list7 = new List<string>();
-            foreach (ArticleInfo item5 in list4)
+            List<string> groupHeadings = new List<string>();
+            foreach (ArticleInfo item5 in groupedFindings)
             {
                 if (!string.IsNullOrEmpty(item5.Author))
                 {
                     string author = item5.Author;
-                    char[] array = new char[1]
+                    foreach (string heading in author.Split('、'))
                     {
-                        '、'
-                    };
-                    foreach (string text2 in author.Split(array))
-                    {
-                        if (text2.Length != 0 && !list7.Contains(text2))
+                        if (heading.Length != 0 && !groupHeadings.Contains(heading))
                         {
-                            list7.Add(text2);
+                            groupHeadings.Add(heading);
                         }
                     }
                 }
             }
-            if (list7.Count != 0)
+            if (groupHeadings.Count != 0)
             {
-                stringBuilder2.Append(StringDecoder.GetString104()).Append(string.Join(StringDecoder.GetString19(), list7.ToArray())).Append(StringDecoder.GetString105());
+                legend.Append(StringDecoder.GetString104()).Append(string.Join(StringDecoder.GetString19(), groupHeadings.ToArray())).Append(StringDecoder.GetString105());
             }
-            return stringBuilder2.ToString();
+            return legend.ToString();
         }
 
         /// <summary>
