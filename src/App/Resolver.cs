@@ -732,15 +732,15 @@ namespace App
 
         private static void AddFinding(Dictionary<string, List<ArticleInfo>> findingMap, string categoryKey, ArticleInfo item)
         {
-            List<ArticleInfo> value;
-            if (!findingMap.TryGetValue(categoryKey, out value))
+            List<ArticleInfo> findings;
+            if (!findingMap.TryGetValue(categoryKey, out findings))
             {
                 return;
             }
             // The identifier joins code, local note, link kind, status note and a
             // grouped/ungrouped marker, so the same code reached directly and through a group
             // stays as two findings, while repeats through several groups merge into one.
-            string value2 = string.Join(StringDecoder.GetString89(), new string[]
+            string identifier = string.Join(StringDecoder.GetString89(), new string[]
             {
                 item.Alias,
                 item.Subheadline ?? string.Empty,
@@ -748,12 +748,12 @@ namespace App
                 item.Outro ?? string.Empty,
                 string.IsNullOrEmpty(item.Author) ? StringDecoder.GetString91() : StringDecoder.GetString90()
             });
-            item.Identifier = value2;
+            item.Identifier = identifier;
             // Linear scan over the category list; a duplicate identifier never adds a second
             // finding, it only merges the group heading into the existing Author list.
-            foreach (ArticleInfo item2 in value)
+            foreach (ArticleInfo existing in findings)
             {
-                if (item2.Identifier == value2)
+                if (existing.Identifier == identifier)
                 {
                     // Group headings accumulate in Author as a list split on '、'; the split here
                     // must match the separator used by the Join below, or a heading will be added
@@ -761,25 +761,20 @@ namespace App
                     if (!string.IsNullOrEmpty(item.Author))
                     {
                         List<string> merged = new List<string>();
-                        if (!string.IsNullOrEmpty(item2.Author))
+                        if (!string.IsNullOrEmpty(existing.Author))
                         {
-                            string source2 = item2.Author;
-                            char[] array = new char[1]
-                            {
-                                '、'
-                            };
-                            merged.AddRange(source2.Split(array));
+                            merged.AddRange(existing.Author.Split('、'));
                         }
                         if (!merged.Contains(item.Author))
                         {
                             merged.Add(item.Author);
                         }
-                        item2.Author = string.Join(StringDecoder.GetString19(), merged.ToArray());
+                        existing.Author = string.Join(StringDecoder.GetString19(), merged.ToArray());
                     }
                     return;
                 }
             }
-            value.Add(item);
+            findings.Add(item);
         }
 
         private static List<ArticleGroup> BuildGroups(HazardCatalog catalog, Dictionary<string, List<ArticleInfo>> findingMap)
