@@ -610,8 +610,8 @@ namespace App
         /// </summary>
         internal static Catalog BuildReportWithOverrides(HazardCatalog catalog, string userInput, ICollection<string> existingCodes, IDictionary<string, SiteConfig> overrides)
         {
-            HashSet<string> hashSet = new HashSet<string>(StringComparer.Ordinal);
-            HashSet<string> hashSet2 = new HashSet<string>(StringComparer.Ordinal);
+            HashSet<string> existingKeys = new HashSet<string>(StringComparer.Ordinal);
+            HashSet<string> existingTerms = new HashSet<string>(StringComparer.Ordinal);
             if (existingCodes != null)
             {
                 foreach (string existingCode in existingCodes)
@@ -620,15 +620,15 @@ namespace App
                     {
                         continue;
                     }
-                    hashSet.Add(existingCode);
-                    hashSet2.Add(HazardCatalog.NormalizeText(existingCode));
+                    existingKeys.Add(existingCode);
+                    existingTerms.Add(HazardCatalog.NormalizeText(existingCode));
                 }
             }
             Catalog report = new Catalog();
             List<PageRecord> entries = ParseEntries(userInput);
             foreach (PageRecord item in entries)
             {
-                if (!hashSet.Contains(item.Body) && !hashSet2.Contains(HazardCatalog.NormalizeText(item.Id)))
+                if (!existingKeys.Contains(item.Body) && !existingTerms.Contains(HazardCatalog.NormalizeText(item.Id)))
                 {
                     SiteConfig value = null;
                     if (overrides != null)
