@@ -1041,38 +1041,38 @@ namespace App
             }
             string normalizedCode = HazardCatalog.NormalizeText(value);
             string normalizedAlias = HazardCatalog.CanonicalName(value);
-            List<string> list2 = new List<string>();
+            List<string> searchTerms = new List<string>();
             if (normalizedCode.Length != 0 && normalizedCode != normalizedAlias)
             {
-                list2.Add(normalizedCode);
-                list2.Add(normalizedAlias);
+                searchTerms.Add(normalizedCode);
+                searchTerms.Add(normalizedAlias);
             }
             else
             {
-                list2.Add((normalizedCode.Length != 0) ? normalizedCode : normalizedAlias);
+                searchTerms.Add((normalizedCode.Length != 0) ? normalizedCode : normalizedAlias);
             }
 
             Dictionary<string, ReportConfig> dictionary = new Dictionary<string, ReportConfig>(StringComparer.Ordinal);
-            foreach (string item in list2)
+            foreach (string item in searchTerms)
             {
                 if (string.IsNullOrEmpty(item))
                 {
                     continue;
                 }
 
-                foreach (KeyValuePair<string, string> item2 in catalog.NameIndex())
+                foreach (KeyValuePair<string, string> nameEntry in catalog.NameIndex())
                 {
-                    if (item2.Key.IndexOf(item, StringComparison.Ordinal) >= 0)
+                    if (nameEntry.Key.IndexOf(item, StringComparison.Ordinal) >= 0)
                     {
-                        AddSuggestion(catalog, dictionary, item2.Key, item2.Value, normalizedCode, false);
+                        AddSuggestion(catalog, dictionary, nameEntry.Key, nameEntry.Value, normalizedCode, false);
                     }
                 }
 
-                foreach (KeyValuePair<string, string> item3 in catalog.TitleIndex())
+                foreach (KeyValuePair<string, string> titleEntry in catalog.TitleIndex())
                 {
-                    if (item3.Key.IndexOf(item, StringComparison.Ordinal) >= 0)
+                    if (titleEntry.Key.IndexOf(item, StringComparison.Ordinal) >= 0)
                     {
-                        AddSuggestion(catalog, dictionary, item3.Key, item3.Value, normalizedCode, true);
+                        AddSuggestion(catalog, dictionary, titleEntry.Key, titleEntry.Value, normalizedCode, true);
                     }
                 }
             }
