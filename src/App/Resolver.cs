@@ -1210,17 +1210,16 @@ namespace App
 
         internal static List<KeyValuePair<string, int>> CountSections(Catalog report)
         {
-            List<KeyValuePair<string, int>> list = new List<KeyValuePair<string, int>>();
-            string[] array = categoryNames;
-            foreach (string text in array)
+            List<KeyValuePair<string, int>> counts = new List<KeyValuePair<string, int>>();
+            foreach (string category in categoryNames)
             {
-                List<ArticleInfo> value2;
+                List<ArticleInfo> findings;
                 // Categories absent from the index count as zero rather than failing.
-                int value = (report.Index.TryGetValue(text, out value2) ? value2.Count : 0);
-                string label = string.Concat(GetCategoryLabel(text), StringDecoder.GetString137(), value.ToString(), StringDecoder.GetString138());
-                list.Add(new KeyValuePair<string, int>(label, value));
+                int count = (report.Index.TryGetValue(category, out findings) ? findings.Count : 0);
+                string label = string.Concat(GetCategoryLabel(category), StringDecoder.GetString137(), count.ToString(), StringDecoder.GetString138());
+                counts.Add(new KeyValuePair<string, int>(label, count));
             }
-            return list;
+            return counts;
         }
 
         /// <summary>
