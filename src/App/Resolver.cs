@@ -96,8 +96,7 @@ namespace App
                 return list;
             }
 
-            string[] array = Regex.Split(value, StringDecoder.GetString72());
-            foreach (string text in array)
+            foreach (string text in Regex.Split(value, StringDecoder.GetString72()))
             {
                 string text2 = text.Trim();
                 if (text2.Length != 0)
