@@ -96,8 +96,7 @@ namespace App
                 return list;
             }
 
-            string[] array = Regex.Split(value, StringDecoder.GetString72());
-            foreach (string text in array)
+            foreach (string text in Regex.Split(value, StringDecoder.GetString72()))
             {
                 string text2 = text.Trim();
                 if (text2.Length != 0)
@@ -128,42 +127,42 @@ namespace App
                 // Prefix names are normalised before lookup, so sectionAliases keys must be in
                 // normalised form.
                 string key = HazardCatalog.NormalizeText(match.Groups[1].Value);
-                string text2;
-                if (sectionAliases.TryGetValue(key, out text2))
+                string section;
+                if (sectionAliases.TryGetValue(key, out section))
                 {
                     return new KeyValuePair<bool, string[]>(true, new string[2]
                     {
-                        text2,
+                        section,
                         match.Groups[2].Value
                     });
                 }
             }
 
-            Match match2 = Regex.Match(text, StringDecoder.GetString74());
-            if (match2.Success)
+            Match alternateMatch = Regex.Match(text, StringDecoder.GetString74());
+            if (alternateMatch.Success)
             {
-                string key2 = HazardCatalog.NormalizeText(match2.Groups[1].Value);
-                string text3;
-                if (sectionAliases.TryGetValue(key2, out text3))
+                string key = HazardCatalog.NormalizeText(alternateMatch.Groups[1].Value);
+                string section;
+                if (sectionAliases.TryGetValue(key, out section))
                 {
                     return new KeyValuePair<bool, string[]>(true, new string[2]
                     {
-                        text3,
-                        match2.Groups[2].Value
+                        section,
+                        alternateMatch.Groups[2].Value
                     });
                 }
             }
 
-            Match match3 = Regex.Match(text, StringDecoder.GetString75());
-            if (match3.Success)
+            Match barePrefixMatch = Regex.Match(text, StringDecoder.GetString75());
+            if (barePrefixMatch.Success)
             {
-                string key3 = HazardCatalog.NormalizeText(match3.Groups[1].Value);
-                string text4;
-                if (sectionAliases.TryGetValue(key3, out text4))
+                string key = HazardCatalog.NormalizeText(barePrefixMatch.Groups[1].Value);
+                string section;
+                if (sectionAliases.TryGetValue(key, out section))
                 {
                     return new KeyValuePair<bool, string[]>(true, new string[2]
                     {
-                        text4,
+                        section,
                         string.Empty
                     });
                 }
@@ -192,31 +191,31 @@ namespace App
             Dictionary<string, int> dictionary = new Dictionary<string, int>(StringComparer.Ordinal);
             // Terms before any prefix fall under the default section, the same key GetSectionLabel
             // falls back to.
-            string text = StringDecoder.GetString71();
+            string section = StringDecoder.GetString71();
             string[] array = Regex.Split(symbols ?? string.Empty, StringDecoder.GetString77());
-            foreach (string text2 in array)
+            foreach (string rawLine in array)
             {
-                string text3 = text2.Trim();
+                string line = rawLine.Trim();
                 // Lines matching this pattern are skipped entirely and do not change the current
                 // section.
-                if (text3.Length != 0 && !Regex.IsMatch(text3, StringDecoder.GetString78()))
+                if (line.Length != 0 && !Regex.IsMatch(line, StringDecoder.GetString78()))
                 {
-                    KeyValuePair<bool, string[]> keyValuePair = ParsePrefix(text3);
-                    if (keyValuePair.Key)
+                    KeyValuePair<bool, string[]> prefix = ParsePrefix(line);
+                    if (prefix.Key)
                     {
-                        text = keyValuePair.Value[0];
-                        List<string> array2 = SplitTerms(keyValuePair.Value[1]);
-                        foreach (string text4 in array2)
+                        section = prefix.Value[0];
+                        List<string> terms = SplitTerms(prefix.Value[1]);
+                        foreach (string term in terms)
                         {
-                            AddEntry(list, dictionary, text, text4);
+                            AddEntry(list, dictionary, section, term);
                         }
                     }
                     else
                     {
-                        List<string> array3 = SplitTerms(text3);
-                        foreach (string text5 in array3)
+                        List<string> terms = SplitTerms(line);
+                        foreach (string term in terms)
                         {
-                            AddEntry(list, dictionary, text, text5);
+                            AddEntry(list, dictionary, section, term);
                         }
                     }
                 }
@@ -416,53 +415,53 @@ namespace App
                 // otherwise lookup falls through to the other matchers for the same term.
                 if (catalog.HasAbbreviation(item))
                 {
-                    string text2 = catalog.GetPrefix(item);
-                    if (catalog.HasCode(text2))
+                    string prefixCode = catalog.GetPrefix(item);
+                    if (catalog.HasCode(prefixCode))
                     {
-                        PageRecord record2 = CreateRecord(catalog, text, text2, true);
-                        record2.Source = StringDecoder.GetString27();
-                        record2.Header = catalog.GetSuffix(item) ?? string.Empty;
-                        return record2;
+                        PageRecord abbreviationRecord = CreateRecord(catalog, text, prefixCode, true);
+                        abbreviationRecord.Source = StringDecoder.GetString27();
+                        abbreviationRecord.Header = catalog.GetSuffix(item) ?? string.Empty;
+                        return abbreviationRecord;
                     }
                 }
 
-                string text3 = catalog.FindAlternateCode(item);
-                if (text3 != null)
+                string alternateCode = catalog.FindAlternateCode(item);
+                if (alternateCode != null)
                 {
-                    return CreateRecordWithGroup(catalog, text, text3);
+                    return CreateRecordWithGroup(catalog, text, alternateCode);
                 }
 
                 // A name match is re-checked for an alternate code so mixture-style records win
                 // over the plain code.
-                string text4 = catalog.FindCodeByName(item);
-                if (text4 != null)
+                string nameCode = catalog.FindCodeByName(item);
+                if (nameCode != null)
                 {
-                    string text5 = catalog.FindAlternateCode(HazardCatalog.NormalizeText(text4));
-                    if (text5 != null)
+                    string nameAlternateCode = catalog.FindAlternateCode(HazardCatalog.NormalizeText(nameCode));
+                    if (nameAlternateCode != null)
                     {
-                        return CreateRecordWithGroup(catalog, text, text5);
+                        return CreateRecordWithGroup(catalog, text, nameAlternateCode);
                     }
 
                     // The last flag is true only when the input text differs from the matched
                     // code.
-                    return CreateRecord(catalog, text, text4, text != text4);
+                    return CreateRecord(catalog, text, nameCode, text != nameCode);
                 }
 
-                string text6 = catalog.FindTitleByName(item);
-                if (catalog.HasCode(text6))
+                string titleCode = catalog.FindTitleByName(item);
+                if (catalog.HasCode(titleCode))
                 {
-                    string text7 = catalog.FindAlternateCode(HazardCatalog.NormalizeText(text6));
-                    if (text7 != null)
+                    string titleAlternateCode = catalog.FindAlternateCode(HazardCatalog.NormalizeText(titleCode));
+                    if (titleAlternateCode != null)
                     {
-                        return CreateRecordWithGroup(catalog, text, text7);
+                        return CreateRecordWithGroup(catalog, text, titleAlternateCode);
                     }
 
-                    return CreateRecord(catalog, text, text6, true);
+                    return CreateRecord(catalog, text, titleCode, true);
                 }
 
                 if (catalog.IsKeyword(item))
                 {
-                    PageRecord keywordRecord = new PageRecord
+                    return new PageRecord
                     {
                         Id = text,
                         Code = item,
@@ -471,21 +470,20 @@ namespace App
                         Position = 0,
                         Source = StringDecoder.GetString64()
                     };
-                    return keywordRecord;
                 }
             }
 
             // Extension is tried with the canonical form only and only after every exact matcher
             // failed for both forms.
-            string text8 = FindExtendedCode(catalog, normalizedAlias);
-            if (text8 != null)
+            string extendedCode = FindExtendedCode(catalog, normalizedAlias);
+            if (extendedCode != null)
             {
                 // The part after the input is stripped by this pattern before being shown in the
                 // header.
-                string suffix = Regex.Replace(text8.Substring(normalizedAlias.Length), StringDecoder.GetString81(), string.Empty);
-                PageRecord extendedRecord = CreateRecord(catalog, text, text8, true);
+                string suffix = Regex.Replace(extendedCode.Substring(normalizedAlias.Length), StringDecoder.GetString81(), string.Empty);
+                PageRecord extendedRecord = CreateRecord(catalog, text, extendedCode, true);
                 extendedRecord.Source = StringDecoder.GetString27();
-                extendedRecord.Header = StringDecoder.GetString82() + text8 + StringDecoder.GetString83() + suffix + StringDecoder.GetString84();
+                extendedRecord.Header = StringDecoder.GetString82() + extendedCode + StringDecoder.GetString83() + suffix + StringDecoder.GetString84();
                 return extendedRecord;
             }
 
@@ -611,8 +609,8 @@ namespace App
         /// </summary>
         internal static Catalog BuildReportWithOverrides(HazardCatalog catalog, string userInput, ICollection<string> existingCodes, IDictionary<string, SiteConfig> overrides)
         {
-            HashSet<string> hashSet = new HashSet<string>(StringComparer.Ordinal);
-            HashSet<string> hashSet2 = new HashSet<string>(StringComparer.Ordinal);
+            HashSet<string> existingKeys = new HashSet<string>(StringComparer.Ordinal);
+            HashSet<string> existingTerms = new HashSet<string>(StringComparer.Ordinal);
             if (existingCodes != null)
             {
                 foreach (string existingCode in existingCodes)
@@ -621,15 +619,15 @@ namespace App
                     {
                         continue;
                     }
-                    hashSet.Add(existingCode);
-                    hashSet2.Add(HazardCatalog.NormalizeText(existingCode));
+                    existingKeys.Add(existingCode);
+                    existingTerms.Add(HazardCatalog.NormalizeText(existingCode));
                 }
             }
             Catalog report = new Catalog();
             List<PageRecord> entries = ParseEntries(userInput);
             foreach (PageRecord item in entries)
             {
-                if (!hashSet.Contains(item.Body) && !hashSet2.Contains(HazardCatalog.NormalizeText(item.Id)))
+                if (!existingKeys.Contains(item.Body) && !existingTerms.Contains(HazardCatalog.NormalizeText(item.Id)))
                 {
                     SiteConfig value = null;
                     if (overrides != null)
@@ -733,15 +731,15 @@ namespace App
 
         private static void AddFinding(Dictionary<string, List<ArticleInfo>> findingMap, string categoryKey, ArticleInfo item)
         {
-            List<ArticleInfo> value;
-            if (!findingMap.TryGetValue(categoryKey, out value))
+            List<ArticleInfo> findings;
+            if (!findingMap.TryGetValue(categoryKey, out findings))
             {
                 return;
             }
             // The identifier joins code, local note, link kind, status note and a
             // grouped/ungrouped marker, so the same code reached directly and through a group
             // stays as two findings, while repeats through several groups merge into one.
-            string value2 = string.Join(StringDecoder.GetString89(), new string[]
+            string identifier = string.Join(StringDecoder.GetString89(), new string[]
             {
                 item.Alias,
                 item.Subheadline ?? string.Empty,
@@ -749,12 +747,12 @@ namespace App
                 item.Outro ?? string.Empty,
                 string.IsNullOrEmpty(item.Author) ? StringDecoder.GetString91() : StringDecoder.GetString90()
             });
-            item.Identifier = value2;
+            item.Identifier = identifier;
             // Linear scan over the category list; a duplicate identifier never adds a second
             // finding, it only merges the group heading into the existing Author list.
-            foreach (ArticleInfo item2 in value)
+            foreach (ArticleInfo existing in findings)
             {
-                if (item2.Identifier == value2)
+                if (existing.Identifier == identifier)
                 {
                     // Group headings accumulate in Author as a list split on '、'; the split here
                     // must match the separator used by the Join below, or a heading will be added
@@ -762,25 +760,20 @@ namespace App
                     if (!string.IsNullOrEmpty(item.Author))
                     {
                         List<string> merged = new List<string>();
-                        if (!string.IsNullOrEmpty(item2.Author))
+                        if (!string.IsNullOrEmpty(existing.Author))
                         {
-                            string source2 = item2.Author;
-                            char[] array = new char[1]
-                            {
-                                '、'
-                            };
-                            merged.AddRange(source2.Split(array));
+                            merged.AddRange(existing.Author.Split('、'));
                         }
                         if (!merged.Contains(item.Author))
                         {
                             merged.Add(item.Author);
                         }
-                        item2.Author = string.Join(StringDecoder.GetString19(), merged.ToArray());
+                        existing.Author = string.Join(StringDecoder.GetString19(), merged.ToArray());
                     }
                     return;
                 }
             }
-            value.Add(item);
+            findings.Add(item);
         }
 
         private static List<ArticleGroup> BuildGroups(HazardCatalog catalog, Dictionary<string, List<ArticleInfo>> findingMap)
@@ -827,34 +820,34 @@ namespace App
             // Legend order: direct findings first, then grouped findings with the cause/response
             // label, then other grouped findings; within each bucket the insertion order of
             // AddFinding is kept.
-            List<ArticleInfo> list = new List<ArticleInfo>();
+            List<ArticleInfo> directFindings = new List<ArticleInfo>();
 
-            List<ArticleInfo> list2 = new List<ArticleInfo>();
+            List<ArticleInfo> causeFindings = new List<ArticleInfo>();
 
-            List<ArticleInfo> list3 = new List<ArticleInfo>();
+            List<ArticleInfo> otherGroupedFindings = new List<ArticleInfo>();
             foreach (ArticleInfo item in items)
             {
                 if (string.IsNullOrEmpty(item.Author))
                 {
-                    list.Add(item);
+                    directFindings.Add(item);
                 }
                 else if (item.Category == StringDecoder.GetString85())
                 {
-                    list2.Add(item);
+                    causeFindings.Add(item);
                 }
                 else
                 {
-                    list3.Add(item);
+                    otherGroupedFindings.Add(item);
                 }
             }
-            List<ArticleInfo> list4 = new List<ArticleInfo>();
-            list4.AddRange(list2);
-            list4.AddRange(list3);
-            List<ArticleInfo> list5 = new List<ArticleInfo>();
-            list5.AddRange(list);
-            list5.AddRange(list4);
+            List<ArticleInfo> groupedFindings = new List<ArticleInfo>();
+            groupedFindings.AddRange(causeFindings);
+            groupedFindings.AddRange(otherGroupedFindings);
+            List<ArticleInfo> orderedFindings = new List<ArticleInfo>();
+            orderedFindings.AddRange(directFindings);
+            orderedFindings.AddRange(groupedFindings);
             StringBuilder stringBuilder = new StringBuilder();
-            foreach (ArticleInfo item2 in list5)
+            foreach (ArticleInfo item2 in orderedFindings)
             {
                 if (stringBuilder.Length != 0)
                 {
@@ -864,56 +857,52 @@ namespace App
             }
             // Findings with a status note are counted and listed again after the main text with
             // their original input.
-            List<ArticleInfo> list6 = new List<ArticleInfo>();
-            foreach (ArticleInfo item3 in list5)
+            List<ArticleInfo> notedFindings = new List<ArticleInfo>();
+            foreach (ArticleInfo item3 in orderedFindings)
             {
                 if (!string.IsNullOrEmpty(item3.Outro))
                 {
-                    list6.Add(item3);
+                    notedFindings.Add(item3);
                 }
             }
-            StringBuilder stringBuilder2 = new StringBuilder();
-            stringBuilder2.Append(prefix);
-            stringBuilder2.Append(StringDecoder.GetString95()).Append(GetCategoryLabel(categoryKey)).Append(StringDecoder.GetString96()).Append(list5.Count)
+            StringBuilder legend = new StringBuilder();
+            legend.Append(prefix);
+            legend.Append(StringDecoder.GetString95()).Append(GetCategoryLabel(categoryKey)).Append(StringDecoder.GetString96()).Append(orderedFindings.Count)
                 .Append(StringDecoder.GetString97());
-            if (list6.Count != 0)
+            if (notedFindings.Count != 0)
             {
-                stringBuilder2.Append(StringDecoder.GetString98()).Append(list6.Count).Append(StringDecoder.GetString99());
+                legend.Append(StringDecoder.GetString98()).Append(notedFindings.Count).Append(StringDecoder.GetString99());
             }
 
-            stringBuilder2.Append(StringDecoder.GetString100()).Append(stringBuilder.ToString()).Append(StringDecoder.GetString101());
+            legend.Append(StringDecoder.GetString100()).Append(stringBuilder.ToString()).Append(StringDecoder.GetString101());
 
-            foreach (ArticleInfo item4 in list6)
+            foreach (ArticleInfo item4 in notedFindings)
             {
-                stringBuilder2.Append(StringDecoder.GetString102()).Append(item4.Suffix).Append(StringDecoder.GetString103()).Append(item4.Outro);
+                legend.Append(StringDecoder.GetString102()).Append(item4.Suffix).Append(StringDecoder.GetString103()).Append(item4.Outro);
             }
 
             // Distinct group headings from grouped findings only, in first-seen order, for the
             // closing list.
-            List<string> list7 = new List<string>();
-            foreach (ArticleInfo item5 in list4)
+            List<string> groupHeadings = new List<string>();
+            foreach (ArticleInfo item5 in groupedFindings)
             {
                 if (!string.IsNullOrEmpty(item5.Author))
                 {
                     string author = item5.Author;
-                    char[] array = new char[1]
+                    foreach (string heading in author.Split('、'))
                     {
-                        '、'
-                    };
-                    foreach (string text2 in author.Split(array))
-                    {
-                        if (text2.Length != 0 && !list7.Contains(text2))
+                        if (heading.Length != 0 && !groupHeadings.Contains(heading))
                         {
-                            list7.Add(text2);
+                            groupHeadings.Add(heading);
                         }
                     }
                 }
             }
-            if (list7.Count != 0)
+            if (groupHeadings.Count != 0)
             {
-                stringBuilder2.Append(StringDecoder.GetString104()).Append(string.Join(StringDecoder.GetString19(), list7.ToArray())).Append(StringDecoder.GetString105());
+                legend.Append(StringDecoder.GetString104()).Append(string.Join(StringDecoder.GetString19(), groupHeadings.ToArray())).Append(StringDecoder.GetString105());
             }
-            return stringBuilder2.ToString();
+            return legend.ToString();
         }
 
         /// <summary>
@@ -1051,38 +1040,38 @@ namespace App
             }
             string normalizedCode = HazardCatalog.NormalizeText(value);
             string normalizedAlias = HazardCatalog.CanonicalName(value);
-            List<string> list2 = new List<string>();
+            List<string> searchTerms = new List<string>();
             if (normalizedCode.Length != 0 && normalizedCode != normalizedAlias)
             {
-                list2.Add(normalizedCode);
-                list2.Add(normalizedAlias);
+                searchTerms.Add(normalizedCode);
+                searchTerms.Add(normalizedAlias);
             }
             else
             {
-                list2.Add((normalizedCode.Length != 0) ? normalizedCode : normalizedAlias);
+                searchTerms.Add((normalizedCode.Length != 0) ? normalizedCode : normalizedAlias);
             }
 
             Dictionary<string, ReportConfig> dictionary = new Dictionary<string, ReportConfig>(StringComparer.Ordinal);
-            foreach (string item in list2)
+            foreach (string item in searchTerms)
             {
                 if (string.IsNullOrEmpty(item))
                 {
                     continue;
                 }
 
-                foreach (KeyValuePair<string, string> item2 in catalog.NameIndex())
+                foreach (KeyValuePair<string, string> nameEntry in catalog.NameIndex())
                 {
-                    if (item2.Key.IndexOf(item, StringComparison.Ordinal) >= 0)
+                    if (nameEntry.Key.IndexOf(item, StringComparison.Ordinal) >= 0)
                     {
-                        AddSuggestion(catalog, dictionary, item2.Key, item2.Value, normalizedCode, false);
+                        AddSuggestion(catalog, dictionary, nameEntry.Key, nameEntry.Value, normalizedCode, false);
                     }
                 }
 
-                foreach (KeyValuePair<string, string> item3 in catalog.TitleIndex())
+                foreach (KeyValuePair<string, string> titleEntry in catalog.TitleIndex())
                 {
-                    if (item3.Key.IndexOf(item, StringComparison.Ordinal) >= 0)
+                    if (titleEntry.Key.IndexOf(item, StringComparison.Ordinal) >= 0)
                     {
-                        AddSuggestion(catalog, dictionary, item3.Key, item3.Value, normalizedCode, true);
+                        AddSuggestion(catalog, dictionary, titleEntry.Key, titleEntry.Value, normalizedCode, true);
                     }
                 }
             }
@@ -1220,17 +1209,16 @@ namespace App
 
         internal static List<KeyValuePair<string, int>> CountSections(Catalog report)
         {
-            List<KeyValuePair<string, int>> list = new List<KeyValuePair<string, int>>();
-            string[] array = categoryNames;
-            foreach (string text in array)
+            List<KeyValuePair<string, int>> counts = new List<KeyValuePair<string, int>>();
+            foreach (string category in categoryNames)
             {
-                List<ArticleInfo> value2;
+                List<ArticleInfo> findings;
                 // Categories absent from the index count as zero rather than failing.
-                int value = (report.Index.TryGetValue(text, out value2) ? value2.Count : 0);
-                string label = string.Concat(GetCategoryLabel(text), StringDecoder.GetString137(), value.ToString(), StringDecoder.GetString138());
-                list.Add(new KeyValuePair<string, int>(label, value));
+                int count = (report.Index.TryGetValue(category, out findings) ? findings.Count : 0);
+                string label = string.Concat(GetCategoryLabel(category), StringDecoder.GetString137(), count.ToString(), StringDecoder.GetString138());
+                counts.Add(new KeyValuePair<string, int>(label, count));
             }
-            return list;
+            return counts;
         }
 
         /// <summary>
