@@ -255,30 +255,30 @@ namespace App
                 return null;
             }
 
-            string text = null;
-            foreach (string text2 in catalog.OrderedCodes())
+            string extendedCode = null;
+            foreach (string code in catalog.OrderedCodes())
             {
                 // Only longer codes that start with the input are considered; an exact equal is
                 // skipped because exact matches are handled earlier in ResolveQuery.
-                if (text2 != normalizedCode && text2.StartsWith(normalizedCode, StringComparison.Ordinal))
+                if (code != normalizedCode && code.StartsWith(normalizedCode, StringComparison.Ordinal))
                 {
-                    string text3 = text2.Substring(normalizedCode.Length);
-                    if (Regex.IsMatch(text3, StringDecoder.GetString79()) && Regex.IsMatch(text3, StringDecoder.GetString80()))
+                    string extension = code.Substring(normalizedCode.Length);
+                    if (Regex.IsMatch(extension, StringDecoder.GetString79()) && Regex.IsMatch(extension, StringDecoder.GetString80()))
                     {
                         // A second candidate makes the extension ambiguous, so null is returned
                         // rather than picking one; for example, input with two catalogue codes
                         // that extend it resolves to nothing here.
-                        if (text != null)
+                        if (extendedCode != null)
                         {
                             return null;
                         }
 
-                        text = text2;
+                        extendedCode = code;
                     }
                 }
             }
 
-            return text;
+            return extendedCode;
         }
 
         /// <summary>
@@ -287,19 +287,19 @@ namespace App
         /// </summary>
         private static PageRecord ResolveFromMeta(HazardCatalog catalog, string originalCode, SiteConfig meta)
         {
-            string text = (meta.Root ?? string.Empty).Trim();
-            if (text.Length == 0)
+            string root = (meta.Root ?? string.Empty).Trim();
+            if (root.Length == 0)
             {
                 return null;
             }
 
-            string text2 = HazardCatalog.NormalizeText(text);
+            string normalizedRoot = HazardCatalog.NormalizeText(root);
             // Root is looked up as a name first, then as a title; when neither matches, Root
             // itself becomes the code and no catalogue lines are attached.
-            string matchedCode = catalog.FindCodeByName(text2);
+            string matchedCode = catalog.FindCodeByName(normalizedRoot);
             if (string.IsNullOrEmpty(matchedCode))
             {
-                matchedCode = catalog.FindTitleByName(text2);
+                matchedCode = catalog.FindTitleByName(normalizedRoot);
             }
 
             if (matchedCode == null)
@@ -309,12 +309,12 @@ namespace App
 
             // An empty DefaultPath is treated as the unresolved default, which also drives the
             // notice text in BuildNotices.
-            string text3 = (string.IsNullOrEmpty(meta.DefaultPath) ? StringDecoder.GetString6() : meta.DefaultPath);
-            string text4 = (meta.Mode ?? string.Empty).Trim();
+            string defaultPath = (string.IsNullOrEmpty(meta.DefaultPath) ? StringDecoder.GetString6() : meta.DefaultPath);
+            string mode = (meta.Mode ?? string.Empty).Trim();
             PageRecord record = new PageRecord
             {
                 Id = originalCode,
-                Code = ((matchedCode.Length != 0) ? matchedCode : text),
+                Code = ((matchedCode.Length != 0) ? matchedCode : root),
                 Kind = originalCode,
                 Label = ((!string.IsNullOrEmpty(meta.Theme)) ? meta.Theme : ((matchedCode.Length != 0) ? catalog.GetName(matchedCode) : string.Empty)),
                 Position = 0,
@@ -324,7 +324,7 @@ namespace App
                 Footer = ((meta.DefaultLocale == StringDecoder.GetString11()) ? StringDecoder.GetString11() : StringDecoder.GetString62()),
                 Caption = (string.IsNullOrEmpty(meta.Description) ? originalCode : meta.Description),
                 Note = meta.Title ?? string.Empty,
-                Summary = text3
+                Summary = defaultPath
             };
             if (record.Label == null)
             {
@@ -341,17 +341,17 @@ namespace App
             // a non-empty Mode marks the record conditional unless DefaultPath is the excluded
             // value; else an unmatched Root is flagged with an empty header; otherwise it stays a
             // direct hit.
-            if (text3 == StringDecoder.GetString59())
+            if (defaultPath == StringDecoder.GetString59())
             {
                 record.Source = StringDecoder.GetString7();
-                record.Header = text4;
+                record.Header = mode;
                 return record;
             }
 
-            if (text4.Length != 0 && text3 != StringDecoder.GetString58())
+            if (mode.Length != 0 && defaultPath != StringDecoder.GetString58())
             {
                 record.Source = StringDecoder.GetString27();
-                record.Header = text4;
+                record.Header = mode;
                 return record;
             }
 
@@ -701,25 +701,25 @@ namespace App
                 // Hidden group entries are skipped here; BuildNotices lists them instead.
                 if (record.Group != null)
                 {
-                    foreach (PageRecord item2 in record.Group.Entries)
+                    foreach (PageRecord linkedRecord in record.Group.Entries)
                     {
-                        if (item2.IsHidden)
+                        if (linkedRecord.IsHidden)
                         {
                             continue;
                         }
-                        foreach (HazardEntry item3 in item2.Lines)
+                        foreach (HazardEntry linkedLine in linkedRecord.Lines)
                         {
-                            AddFinding(dictionary, item3.Code, new ArticleInfo
+                            AddFinding(dictionary, linkedLine.Code, new ArticleInfo
                             {
-                                Alias = item2.Code,
-                                Prefix = item2.Id,
-                                Suffix = item2.Id,
-                                Headline = item2.Label,
-                                Subheadline = item3.LocalNote,
+                                Alias = linkedRecord.Code,
+                                Prefix = linkedRecord.Id,
+                                Suffix = linkedRecord.Id,
+                                Headline = linkedRecord.Label,
+                                Subheadline = linkedLine.LocalNote,
                                 Author = record.Group.Heading,
-                                Category = item2.Detail,
-                                Intro = item2.Tag,
-                                Outro = ((item2.Source == StringDecoder.GetString27()) ? item2.Header : string.Empty),
+                                Category = linkedRecord.Detail,
+                                Intro = linkedRecord.Tag,
+                                Outro = ((linkedRecord.Source == StringDecoder.GetString27()) ? linkedRecord.Header : string.Empty),
                                 Image = record.Name
                             });
                         }
@@ -944,28 +944,28 @@ namespace App
         /// </summary>
         private static List<NameRecord> BuildNotices(PageRecord record)
         {
-            List<NameRecord> list = new List<NameRecord>();
+            List<NameRecord> notices = new List<NameRecord>();
             if (record.IsEnabled)
             {
-                string text = ((record.Footer == StringDecoder.GetString11()) ? StringDecoder.GetString42() : StringDecoder.GetString41());
+                string footerText = ((record.Footer == StringDecoder.GetString11()) ? StringDecoder.GetString42() : StringDecoder.GetString41());
                 // Caption is assumed non-null here; it is shown only when it differs from the
                 // original input.
-                string value = StringDecoder.GetString111() + record.Id + StringDecoder.GetString112() + record.Code + StringDecoder.GetString113() + text + ((record.Caption.Length != 0 && record.Caption != record.Id) ? (StringDecoder.GetString114() + record.Caption + StringDecoder.GetString115()) : string.Empty) + StringDecoder.GetString116();
+                string message = StringDecoder.GetString111() + record.Id + StringDecoder.GetString112() + record.Code + StringDecoder.GetString113() + footerText + ((record.Caption.Length != 0 && record.Caption != record.Id) ? (StringDecoder.GetString114() + record.Caption + StringDecoder.GetString115()) : string.Empty) + StringDecoder.GetString116();
                 if (record.Source == StringDecoder.GetString7())
                 {
-                    value += ((record.Summary == StringDecoder.GetString59()) ? StringDecoder.GetString118() : StringDecoder.GetString117());
+                    message += ((record.Summary == StringDecoder.GetString59()) ? StringDecoder.GetString118() : StringDecoder.GetString117());
                 }
-                list.Add(new NameRecord
+                notices.Add(new NameRecord
                 {
                     Title = ((record.Source == StringDecoder.GetString7()) ? StringDecoder.GetString17() : StringDecoder.GetString119()),
                     Suffix = record.Body,
                     Alias = record.Id,
-                    Prefix = value
+                    Prefix = message
                 });
             }
             if (record.Source == StringDecoder.GetString6())
             {
-                list.Add(new NameRecord
+                notices.Add(new NameRecord
                 {
                     Title = StringDecoder.GetString17(),
                     Suffix = record.Body,
@@ -975,7 +975,7 @@ namespace App
             }
             if (record.Source == StringDecoder.GetString27())
             {
-                list.Add(new NameRecord
+                notices.Add(new NameRecord
                 {
                     Title = StringDecoder.GetString119(),
                     Suffix = record.Body,
@@ -987,42 +987,41 @@ namespace App
             // back to a generic category text when the group has none.
             if (record.Source == StringDecoder.GetString7() && !record.IsEnabled)
             {
-                List<string> list2 = new List<string>();
+                List<string> hiddenCodes = new List<string>();
                 if (record.Group != null)
                 {
                     foreach (PageRecord item in record.Group.Entries)
                     {
                         if (item.IsHidden)
                         {
-                            list2.Add(item.Code);
+                            hiddenCodes.Add(item.Code);
                         }
                     }
                 }
-                string text2 = ((list2.Count != 0) ? (StringDecoder.GetString123() + string.Join(StringDecoder.GetString19(), list2.ToArray()) + StringDecoder.GetString124()) : string.Empty);
-                string value2 = ((record.Group != null && !string.IsNullOrEmpty(record.Group.Footer)) ? record.Group.Footer : StringDecoder.GetString125());
-                string[] array = new string[5]
+                string hiddenCodesText = ((hiddenCodes.Count != 0) ? (StringDecoder.GetString123() + string.Join(StringDecoder.GetString19(), hiddenCodes.ToArray()) + StringDecoder.GetString124()) : string.Empty);
+                string categoryText = ((record.Group != null && !string.IsNullOrEmpty(record.Group.Footer)) ? record.Group.Footer : StringDecoder.GetString125());
+                string[] messageParts = new string[5]
                 {
                     StringDecoder.GetString111(),
                     record.Id,
                     StringDecoder.GetString126(),
-                    value2,
-                    text2
+                    categoryText,
+                    hiddenCodesText
                 };
-                list.Add(new NameRecord
+                notices.Add(new NameRecord
                 {
                     Title = StringDecoder.GetString119(),
                     Suffix = record.Body,
                     Alias = record.Id,
-                    Prefix = string.Concat(array)
+                    Prefix = string.Concat(messageParts)
                 });
             }
-            return list;
+            return notices;
         }
 
         internal static string GetNote(HazardCatalog catalog, string code)
         {
-            string result = catalog.GetSuffix(HazardCatalog.NormalizeText(code));
-            return result ?? string.Empty;
+            return catalog.GetSuffix(HazardCatalog.NormalizeText(code)) ?? string.Empty;
         }
 
         /// <summary>
