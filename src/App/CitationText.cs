@@ -194,7 +194,7 @@ namespace App
             {
                 return string.Empty;
             }
-            return NormalizeFamily(parsed.Author);
+            return NormalizeFamily(parsed.Family);
         }
 
         /// <summary>
@@ -237,13 +237,13 @@ namespace App
             {
                 return false;
             }
-            string firstFamily = NormalizeFamily(first.Author);
-            string secondFamily = NormalizeFamily(second.Author);
+            string firstFamily = NormalizeFamily(first.Family);
+            string secondFamily = NormalizeFamily(second.Family);
             if (!string.Equals(firstFamily, secondFamily, StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
-            return !string.Equals(first.Author, second.Author, StringComparison.OrdinalIgnoreCase);
+            return !string.Equals(first.Family, second.Family, StringComparison.OrdinalIgnoreCase);
         }
 
         private static string NormalizeFamily(string code)
@@ -269,7 +269,7 @@ namespace App
             {
                 return false;
             }
-            return !HasFamilySuffix(earlierRef.Author) && HasFamilySuffix(laterRef.Author);
+            return !HasFamilySuffix(earlierRef.Family) && HasFamilySuffix(laterRef.Family);
         }
 
         private static bool HasFamilySuffix(string family)
@@ -355,7 +355,7 @@ namespace App
 
         /// <summary>
         /// Always returns a non-null object. IsValid stays false when the normalized text does not
-        /// match ParsePattern, and the other fields then keep their defaults. Page defaults to 0,
+        /// match ParsePattern, and the other fields then keep their defaults. Amendment defaults to 0,
         /// which callers use to mean no amendment.
         /// </summary>
         private static ParsedCitation Parse(string text)
@@ -367,7 +367,7 @@ namespace App
                 return result;
             }
             result.IsValid = true;
-            result.Author = match.Groups[StringDecoder.GetString792()].Value;
+            result.Family = match.Groups[StringDecoder.GetString792()].Value;
             result.Title = match.Groups[StringDecoder.GetString793()].Value;
             if (match.Groups[StringDecoder.GetString794()].Success)
             {
@@ -388,7 +388,7 @@ namespace App
             }
             if (match.Groups[StringDecoder.GetString795()].Success)
             {
-                result.Page = int.Parse(match.Groups[StringDecoder.GetString795()].Value);
+                result.Amendment = int.Parse(match.Groups[StringDecoder.GetString795()].Value);
             }
             return result;
         }
@@ -415,8 +415,8 @@ namespace App
             {
                 return false;
             }
-            string currentSeries = currentRef.Author + currentRef.Title;
-            string existingSeries = existingRef.Author + existingRef.Title;
+            string currentSeries = currentRef.Family + currentRef.Title;
+            string existingSeries = existingRef.Family + existingRef.Title;
             if (!string.Equals(currentSeries, existingSeries, StringComparison.OrdinalIgnoreCase))
             {
                 return false;
@@ -432,8 +432,8 @@ namespace App
             {
                 return false;
             }
-            string currentSeries = currentRef.Author + currentRef.Title;
-            string existingSeries = existingRef.Author + existingRef.Title;
+            string currentSeries = currentRef.Family + currentRef.Title;
+            string existingSeries = existingRef.Family + existingRef.Title;
             if (!string.Equals(currentSeries, existingSeries, StringComparison.OrdinalIgnoreCase))
             {
                 return false;
@@ -449,8 +449,8 @@ namespace App
             {
                 return true;
             }
-            int currentAmendment = currentRef.Page;
-            int existingAmendment = existingRef.Page;
+            int currentAmendment = currentRef.Amendment;
+            int existingAmendment = existingRef.Amendment;
             return existingYear == currentYear && existingAmendment > Math.Max(currentYear, currentAmendment);
         }
 
@@ -506,16 +506,16 @@ namespace App
                     // Rebuilds the key in a fixed order: family, title, separator, year and
                     // optional amendment. This makes spelling variants of the same reference
                     // produce the same Summary.
-                    clean = parsed.Author + parsed.Title + StringDecoder.GetString323() + parsed.Year;
-                    if (parsed.Page > 0)
+                    clean = parsed.Family + parsed.Title + StringDecoder.GetString323() + parsed.Year;
+                    if (parsed.Amendment > 0)
                     {
-                        clean = clean + StringDecoder.GetString796() + parsed.Page + StringDecoder.GetString797();
+                        clean = clean + StringDecoder.GetString796() + parsed.Amendment + StringDecoder.GetString797();
                     }
                 }
                 // Looks at most 48 characters past the match for an amendment written apart from
                 // it. Any text absorbed this way lengthens matchValue, which later drives the
                 // column and length fields.
-                if (Parse(clean).Page == 0 && match.Index + match.Length < body.Length)
+                if (Parse(clean).Amendment == 0 && match.Index + match.Length < body.Length)
                 {
                     string trailing = body.Substring(match.Index + match.Length,
                         Math.Min(48, body.Length - match.Index - match.Length));
@@ -554,10 +554,10 @@ namespace App
                         if (separateAmendment.Success)
                         {
                             matchValue += separateAmendment.Value;
-                            parsedBeforeYear.Page = int.Parse(separateAmendment.Groups[StringDecoder.GetString795()].Value);
+                            parsedBeforeYear.Amendment = int.Parse(separateAmendment.Groups[StringDecoder.GetString795()].Value);
                         }
-                        clean = parsedBeforeYear.Author + parsedBeforeYear.Title + StringDecoder.GetString323() + separateYear
-                            + (parsedBeforeYear.Page > 0 ? StringDecoder.GetString796() + parsedBeforeYear.Page + StringDecoder.GetString797() : string.Empty);
+                        clean = parsedBeforeYear.Family + parsedBeforeYear.Title + StringDecoder.GetString323() + separateYear
+                            + (parsedBeforeYear.Amendment > 0 ? StringDecoder.GetString796() + parsedBeforeYear.Amendment + StringDecoder.GetString797() : string.Empty);
                     }
                 }
                 if (!IsEmbedded(body, match.Index, matchValue, clean))
@@ -581,7 +581,7 @@ namespace App
                     }
                     // A year found in the preceding heading is added as the amendment only when
                     // the reference has none of its own.
-                    if (headingYear > 0 && Parse(clean).Page == 0)
+                    if (headingYear > 0 && Parse(clean).Amendment == 0)
                     {
                         clean = Normalize(clean + StringDecoder.GetString796() + headingYear + StringDecoder.GetString797());
                     }
@@ -1068,17 +1068,17 @@ namespace App
         }
 
         /// <summary>
-        /// Page holds the amendment number, with 0 meaning none. Year is meaningful only when
+        /// Amendment is 0 when there is none. Year is meaningful only when
         /// HasYear is true.
         /// </summary>
         private sealed class ParsedCitation
         {
             public bool IsValid;
-            public string Author;
+            public string Family;
             public string Title;
             public int Year;
             public bool HasYear;
-            public int Page;
+            public int Amendment;
         }
     }
 }
