@@ -150,7 +150,7 @@ public class MainFormTests
             Assert.Equal("[{", File.ReadAllText(file + ".bak"));
 
             ItemStore store = Get<ItemStore>(form, "library");
-            store.ImportRecords(new[] { new ImportRecord { RequestedCode = "GB 1000-2020", RawKey = string.Empty, IsValid = true, Status = StringDecoder.GetString316() } });
+            store.ImportRecords(new[] { new ImportRecord { RequestedCode = "GB 1000-2020", Code = string.Empty, IsValid = true, Status = StringDecoder.GetString316() } });
             Assert.Empty(store.GetAllItems());
         }
     });

@@ -16,8 +16,8 @@ namespace App
         public bool IsValid = false;
         public bool IsSuccess = false;
         public string Message = null;
-        public string RawKey = null;
-        public string RawState = null;
+        public string Code = null;
+        public string Name = null;
         public string Status = null;
         public string ApprovalDept = null;
         public string ImplementDate = null;
@@ -111,17 +111,17 @@ namespace App
                 string code = CitationText.Normalize(queries[i].Summary);
                 List<ImportRecord> records = ((entry as IEnumerable) ?? new object[0]).Cast<object>()
                     .Select(value => ParseRecord(queries[i].Summary, value as Dictionary<string, object>))
-                    .Where(record => record.IsValid && !string.IsNullOrWhiteSpace(record.RawKey)
-                        && !string.Equals(CitationText.Normalize(record.RawKey), code, StringComparison.OrdinalIgnoreCase))
+                    .Where(record => record.IsValid && !string.IsNullOrWhiteSpace(record.Code)
+                        && !string.Equals(CitationText.Normalize(record.Code), code, StringComparison.OrdinalIgnoreCase))
                     .ToList();
                 string expectedName = CitationText.CleanQuotes(queries[i].Publisher);
-                List<ImportRecord> nameMatches = records.Where(record => string.Equals(CitationText.CleanQuotes(record.RawState), expectedName, StringComparison.OrdinalIgnoreCase)).ToList();
+                List<ImportRecord> nameMatches = records.Where(record => string.Equals(CitationText.CleanQuotes(record.Name), expectedName, StringComparison.OrdinalIgnoreCase)).ToList();
                 // An exact name wins; only when none exists does containment either way count.
                 if (nameMatches.Count == 0)
                 {
                     nameMatches = records.Where(record =>
                     {
-                        string actual = CitationText.CleanQuotes(record.RawState);
+                        string actual = CitationText.CleanQuotes(record.Name);
                         return actual.Contains(expectedName) || expectedName.Contains(actual);
                     }).ToList();
                 }
@@ -295,7 +295,7 @@ namespace App
         {
             if (row == null)
             {
-                return new ImportRecord { RequestedCode = requestedCode, RawKey = requestedCode };
+                return new ImportRecord { RequestedCode = requestedCode, Code = requestedCode };
             }
             bool found = GetString(row, "found", string.Empty).Equals(bool.TrueString, StringComparison.OrdinalIgnoreCase);
             return new ImportRecord
@@ -304,8 +304,8 @@ namespace App
                 IsValid = found,
                 IsSuccess = found,
                 Message = GetString(row, "error", null),
-                RawKey = GetString(row, "code", requestedCode),
-                RawState = GetString(row, "name", string.Empty),
+                Code = GetString(row, "code", requestedCode),
+                Name = GetString(row, "name", string.Empty),
                 Status = GetString(row, "status", string.Empty),
                 ApprovalDept = GetString(row, "approval_dept", GetString(row, "dept", string.Empty)),
                 ImplementDate = GetString(row, "implement_date", GetString(row, "idate", string.Empty)),

@@ -83,8 +83,8 @@ namespace App
                 RequestedCode = requestedCode,
                 IsValid = true,
                 IsSuccess = true,
-                RawKey = item.Code,
-                RawState = item.Name,
+                Code = item.Code,
+                Name = item.Name,
                 Status = item.Status,
                 ApprovalDept = item.Department,
                 ImplementDate = item.ImplementDate,
@@ -132,7 +132,7 @@ namespace App
                 {
                     // An abolished record is removed and, when it names a successor, that
                     // successor is added as current and counted.
-                    Remove(string.IsNullOrWhiteSpace(record.RawKey) ? record.RequestedCode : record.RawKey);
+                    Remove(string.IsNullOrWhiteSpace(record.Code) ? record.RequestedCode : record.Code);
                     if (!string.IsNullOrWhiteSpace(record.LatestCode))
                     {
                         Upsert(new CacheItem { Code = record.LatestCode, Name = record.LatestName, Status = StringDecoder.GetString312(), FromServer = true });
@@ -142,8 +142,8 @@ namespace App
                 }
                 Upsert(new CacheItem
                 {
-                    Code = string.IsNullOrWhiteSpace(record.RawKey) ? record.RequestedCode : record.RawKey,
-                    Name = record.RawState,
+                    Code = string.IsNullOrWhiteSpace(record.Code) ? record.RequestedCode : record.Code,
+                    Name = record.Name,
                     Status = record.Status,
                     Department = record.ApprovalDept,
                     ImplementDate = record.ImplementDate,

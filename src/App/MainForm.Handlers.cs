@@ -1135,8 +1135,8 @@ namespace App
             }
 
             bool own = string.IsNullOrWhiteSpace(target.LatestCode) && (target == this.SecondaryRecord || this.IsNameMismatch);
-            string code = own ? target.RawKey : target.LatestCode;
-            string name = own ? target.RawState : target.LatestName;
+            string code = own ? target.Code : target.LatestCode;
+            string name = own ? target.Name : target.LatestName;
             if (string.IsNullOrWhiteSpace(code))
             {
                 return string.Empty;

@@ -130,7 +130,7 @@ namespace App
                     // The records were keyed by normalized text, so the lookup normalizes the
                     // Summary the same way.
                     records.TryGetValue(CitationText.Normalize(citation.Summary), out found);
-                    if (found != null && found.IsValid && CitationText.IsSameNameDifferentVariant(citation.Summary, found.RawKey))
+                    if (found != null && found.IsValid && CitationText.IsSameNameDifferentVariant(citation.Summary, found.Code))
                     {
                         return new ImportStatus
                         {
@@ -139,7 +139,7 @@ namespace App
                             SecondaryRecord = found,
                             IsNameMismatch = false,
                             IsOtherVariant = true,
-                            IsSuperseded = CitationText.IsSupersededBy(citation.Summary, found.RawKey),
+                            IsSuperseded = CitationText.IsSupersededBy(citation.Summary, found.Code),
                             HasArchiveNote = !string.IsNullOrWhiteSpace(citation.ArchiveNote)
                         };
                     }
@@ -162,7 +162,7 @@ namespace App
                     {
                         Metadata = citation,
                         PrimaryRecord = found,
-                        IsNameMismatch = found != null && found.IsValid && !string.IsNullOrWhiteSpace(citation.Publisher) && !string.IsNullOrWhiteSpace(found.RawState) && !string.Equals(CitationText.CleanQuotes(citation.Publisher), CitationText.CleanQuotes(found.RawState), StringComparison.OrdinalIgnoreCase),
+                        IsNameMismatch = found != null && found.IsValid && !string.IsNullOrWhiteSpace(citation.Publisher) && !string.IsNullOrWhiteSpace(found.Name) && !string.Equals(CitationText.CleanQuotes(citation.Publisher), CitationText.CleanQuotes(found.Name), StringComparison.OrdinalIgnoreCase),
                         HasArchiveNote = hasNote
                     };
                 }).ToList();
