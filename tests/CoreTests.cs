@@ -32,12 +32,12 @@ public class CoreTests
         // Among rows of the same name the one with the current status wins.
         QueryOptions hit = index.Resolve("Alpha", null);
         Assert.Equal(SD.GetString312(), hit.Kind);
-        Assert.Same(current, hit.Aliases);
+        Assert.Same(current, hit.Row);
 
         // A row shorter than 12 columns is not indexed, so its name is not found.
         QueryOptions miss = index.Resolve("Beta", null);
         Assert.Equal(SD.GetString331(), miss.Kind);
-        Assert.Null(miss.Aliases);
+        Assert.Null(miss.Row);
     }
 
     [Fact]

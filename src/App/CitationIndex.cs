@@ -102,9 +102,9 @@ namespace App
         }
         internal QueryOptions BuildResult(string name, string detail, List<string[]> candidates)
         {
-            // With no candidates, the result has no Aliases record. Display code then falls back
+            // With no candidates, the result has no Row. Display code then falls back
             // to Id and Label.
-            if (candidates == null || candidates.Count == 0) return new QueryOptions { Id=name,Label=detail,Kind=Localization.StringDecoder.GetString331(),Detail=Localization.StringDecoder.GetString332(),Source=FormatPlain(name,detail) };
+            if (candidates == null || candidates.Count == 0) return new QueryOptions { Id=name,Label=detail,Kind=Localization.StringDecoder.GetString331(),Detail=Localization.StringDecoder.GetString332(),PlainText=FormatPlain(name,detail) };
             List<string[]> current = new List<string[]>();
             // Records whose status equals the first status value are preferred. Among those, the
             // first in list order wins; otherwise the first candidate is used.
@@ -116,15 +116,15 @@ namespace App
             string description = this.DescribeRecord(chosen);
             // This status check runs before any year comparison, so a record with either of these
             // statuses is never reported as current or outdated.
-            if (chosen[9] == Localization.StringDecoder.GetString6() || chosen[9] == Localization.StringDecoder.GetString119()) return new QueryOptions { Id=name,Label=detail,Kind=Localization.StringDecoder.GetString119(),Detail=Localization.StringDecoder.GetString333(),Aliases=chosen };
-            if (current.Count == 0 && chosen[9] == Localization.StringDecoder.GetString334()) return new QueryOptions { Id=name,Label=detail,Kind=Localization.StringDecoder.GetString334(),Detail=Localization.StringDecoder.GetString335(),Aliases=chosen,Source=FormatPlain(name,detail) };
+            if (chosen[9] == Localization.StringDecoder.GetString6() || chosen[9] == Localization.StringDecoder.GetString119()) return new QueryOptions { Id=name,Label=detail,Kind=Localization.StringDecoder.GetString119(),Detail=Localization.StringDecoder.GetString333(),Row=chosen };
+            if (current.Count == 0 && chosen[9] == Localization.StringDecoder.GetString334()) return new QueryOptions { Id=name,Label=detail,Kind=Localization.StringDecoder.GetString334(),Detail=Localization.StringDecoder.GetString335(),Row=chosen,PlainText=FormatPlain(name,detail) };
             // Without a parenthetical detail there is no year to compare. The result then depends
             // only on the statuses of the candidates.
             if (string.IsNullOrEmpty(detail))
             {
-                if (current.Count > 0) return new QueryOptions { Id=name,Label=detail,Kind=Localization.StringDecoder.GetString312(),Detail=Localization.StringDecoder.GetString336()+description,Aliases=chosen,Source=FormatPlain(name,detail) };
-                foreach (string[] candidate in candidates) if (candidate[9] == Localization.StringDecoder.GetString334()) return new QueryOptions { Id=name,Label=detail,Kind=Localization.StringDecoder.GetString334(),Detail=Localization.StringDecoder.GetString335(),Aliases=chosen,Source=FormatPlain(name,detail) };
-                return new QueryOptions { Id=name,Label=detail,Kind=Localization.StringDecoder.GetString337(),Detail=Localization.StringDecoder.GetString338()+description,Aliases=chosen,Source=FormatPlain(name,detail) };
+                if (current.Count > 0) return new QueryOptions { Id=name,Label=detail,Kind=Localization.StringDecoder.GetString312(),Detail=Localization.StringDecoder.GetString336()+description,Row=chosen,PlainText=FormatPlain(name,detail) };
+                foreach (string[] candidate in candidates) if (candidate[9] == Localization.StringDecoder.GetString334()) return new QueryOptions { Id=name,Label=detail,Kind=Localization.StringDecoder.GetString334(),Detail=Localization.StringDecoder.GetString335(),Row=chosen,PlainText=FormatPlain(name,detail) };
+                return new QueryOptions { Id=name,Label=detail,Kind=Localization.StringDecoder.GetString337(),Detail=Localization.StringDecoder.GetString338()+description,Row=chosen,PlainText=FormatPlain(name,detail) };
             }
             int citedYear = 0; bool hasYear = false;
             // The highest year found in the detail wins. For example, a detail containing 2008 and
@@ -139,16 +139,16 @@ namespace App
             if (hasYear)
             {
                 // A cited year equal to the revision year counts as current.
-                if (citedYear >= revisionYear) { return new QueryOptions { Id=name,Label=detail,Kind=Localization.StringDecoder.GetString312(),Detail=Localization.StringDecoder.GetString339()+description,Aliases=chosen,Source=FormatPlain(name,detail) }; }
+                if (citedYear >= revisionYear) { return new QueryOptions { Id=name,Label=detail,Kind=Localization.StringDecoder.GetString312(),Detail=Localization.StringDecoder.GetString339()+description,Row=chosen,PlainText=FormatPlain(name,detail) }; }
                 // When an older year comes with unrecognized amendments, the status is reported as
                 // unknown rather than outdated, since an unlisted amendment may be newer.
-                if (unknownCount > 0) return new QueryOptions { Id=name,Label=detail,Kind=Localization.StringDecoder.GetString119(),Detail=Localization.StringDecoder.GetString340()+citedYear+Localization.StringDecoder.GetString341()+revisionYear+Localization.StringDecoder.GetString342()+unknownCount+Localization.StringDecoder.GetString343()+description,Aliases=chosen,Source=FormatPlain(name,detail) };
-                return new QueryOptions { Id=name,Label=detail,Kind=Localization.StringDecoder.GetString337(),Detail=Localization.StringDecoder.GetString344()+citedYear+Localization.StringDecoder.GetString345()+description,Aliases=chosen,Source=FormatPlain(name,detail) };
+                if (unknownCount > 0) return new QueryOptions { Id=name,Label=detail,Kind=Localization.StringDecoder.GetString119(),Detail=Localization.StringDecoder.GetString340()+citedYear+Localization.StringDecoder.GetString341()+revisionYear+Localization.StringDecoder.GetString342()+unknownCount+Localization.StringDecoder.GetString343()+description,Row=chosen,PlainText=FormatPlain(name,detail) };
+                return new QueryOptions { Id=name,Label=detail,Kind=Localization.StringDecoder.GetString337(),Detail=Localization.StringDecoder.GetString344()+citedYear+Localization.StringDecoder.GetString345()+description,Row=chosen,PlainText=FormatPlain(name,detail) };
             }
             else
             {
-                if (unknownCount > 0) return new QueryOptions { Id=name,Label=detail,Kind=Localization.StringDecoder.GetString119(),Detail=Localization.StringDecoder.GetString346()+description,Aliases=chosen,Source=FormatPlain(name,detail) };
-                return new QueryOptions { Id=name,Label=detail,Kind=Localization.StringDecoder.GetString312(),Detail=Localization.StringDecoder.GetString336()+description,Aliases=chosen,Source=FormatPlain(name,detail) };
+                if (unknownCount > 0) return new QueryOptions { Id=name,Label=detail,Kind=Localization.StringDecoder.GetString119(),Detail=Localization.StringDecoder.GetString346()+description,Row=chosen,PlainText=FormatPlain(name,detail) };
+                return new QueryOptions { Id=name,Label=detail,Kind=Localization.StringDecoder.GetString312(),Detail=Localization.StringDecoder.GetString336()+description,Row=chosen,PlainText=FormatPlain(name,detail) };
             }
         }
         private static string FormatPlain(string name, string detail)
@@ -223,9 +223,9 @@ namespace App
                 if (IsCitationName(name) && !IsReferenceOnly(detail))
                 {
                     QueryOptions result = this.Resolve(name, detail);
-                    // MinValue holds the match length and MaxValue the occurrence index, so a
+                    // Occurrence counts earlier identical matches, so with MatchLength a
                     // caller can locate the exact instance in the text.
-                    result.Link = match.Value; result.Position = match.Index; result.MinValue = match.Length; result.MaxValue = occurrence;
+                    result.MatchText = match.Value; result.Position = match.Index; result.MatchLength = match.Length; result.Occurrence = occurrence;
                     results.Add(result);
                 }
             }
@@ -265,7 +265,7 @@ namespace App
         }
         internal static string BuildDisplayText(QueryOptions option)
         {
-            string[] record = option.Aliases;
+            string[] record = option.Row;
             List<string> parts = new List<string>();
             // Falls back to Id when there is no record or the record has an empty title.
             string title = (record != null && record.Length > 0 && !string.IsNullOrEmpty(record[0])) ? record[0] : option.Id; title = (title ?? Localization.StringDecoder.GetString254()).Trim();

@@ -9,11 +9,11 @@ namespace App
         public string Label;
         public string Kind;
         public string Detail;
-        public string[] Aliases;
-        public string Source;
-        public string Link;
+        public string[] Row;
+        public string PlainText;
+        public string MatchText;
         public int Position = -1;
-        public int MinValue;
-        public int MaxValue;
+        public int MatchLength;
+        public int Occurrence;
     }
 }

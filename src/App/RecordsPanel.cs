@@ -423,8 +423,8 @@ namespace App
                     QueryOptions resolved = citationIndex.ResolveFrom(record.Id, record.Label, rows);
                     record.Kind = resolved.Kind;
                     record.Detail = resolved.Detail;
-                    record.Aliases = resolved.Aliases;
-                    record.Source = resolved.Source;
+                    record.Row = resolved.Row;
+                    record.PlainText = resolved.PlainText;
                     records.Add(record);
                 }
 
@@ -1360,44 +1360,44 @@ namespace App
 
         private static BookMetadata ToBookMetadata(QueryOptions record)
         {
-            string link = record.Link;
-            // A record without a link or with a negative position cannot be located in the
+            string matchText = record.MatchText;
+            // A record without matched text or with a negative position cannot be located in the
             // document. The exception is caught by HighlightSelected and shown as status text.
-            if (string.IsNullOrEmpty(link) || record.Position < 0)
+            if (string.IsNullOrEmpty(matchText) || record.Position < 0)
             {
                 throw new InvalidOperationException(StringDecoder.GetString447());
             }
 
             BookMetadata metadata = new BookMetadata();
-            metadata.Title = link;
-            metadata.Edition = link;
-            metadata.Author = link;
+            metadata.Title = matchText;
+            metadata.Edition = matchText;
+            metadata.Author = matchText;
             metadata.Publisher = record.Id;
             metadata.Summary = record.Id;
-            metadata.Locale = link;
+            metadata.Locale = matchText;
             metadata.PublisherCount = record.Position;
-            metadata.PageCount = record.MinValue;
+            metadata.PageCount = record.MatchLength;
             metadata.EditionNumber = record.Position;
-            metadata.Year = record.MinValue;
-            metadata.ChapterCount = record.MaxValue;
-            metadata.Month = record.MaxValue;
-            metadata.AuthorCount = record.MaxValue;
-            metadata.LocaleCode = record.MaxValue;
+            metadata.Year = record.MatchLength;
+            metadata.ChapterCount = record.Occurrence;
+            metadata.Month = record.Occurrence;
+            metadata.AuthorCount = record.Occurrence;
+            metadata.LocaleCode = record.Occurrence;
             metadata.Day = -1;
             metadata.Minute = -1;
             metadata.Hour = -1;
             metadata.Second = -1;
-            // Carriage return, line feed and the bell character in the link set IsArchived.
-            metadata.IsArchived = link.IndexOfAny(new[] { '\r', '\n', '\u0007' }) >= 0;
+            // Carriage return, line feed and the bell character in the matched text set IsArchived.
+            metadata.IsArchived = matchText.IndexOfAny(new[] { '\r', '\n', '\u0007' }) >= 0;
             return metadata;
         }
 
         private string BuildDetails(QueryOptions record)
         {
             StringBuilder text = new StringBuilder();
-            // Aliases may be null when nothing resolved. A blank 12-slot array lets the field
+            // Row may be null when nothing resolved. A blank 12-slot array lets the field
             // checks below run unchanged.
-            string[] fields = record.Aliases ?? new string[12];
+            string[] fields = record.Row ?? new string[12];
             text.AppendLine(StringDecoder.GetString448() + record.Id + StringDecoder.GetString330());
             text.AppendLine(StringDecoder.GetString449() + GetKindText(record.Kind));
             if (!string.IsNullOrEmpty(record.Detail))
