@@ -193,22 +193,22 @@ namespace App
 
     internal sealed class BookMetadata
     {
-        public string Title = null;
+        public string MatchText = null;
         public string Summary = null;
         public string Author = null;
         public int AuthorCount = 0;
         public string Locale = null;
         public int LocaleCode = 0;
         public string Publisher = null;
-        public int PublisherCount = 0;
-        public int PageCount = 0;
-        public int ChapterCount = 0;
+        public int MatchIndex = 0;
+        public int MatchLength = 0;
+        public int MatchOccurrence = 0;
         public string Edition = null;
         public int EditionNumber = 0;
         public int Year = 0;
         public int Month = 0;
-        public int Day = 0;
-        public int Hour = 0;
+        public int MatchLine = 0;
+        public int MatchColumn = 0;
         public int Minute = 0;
         public int Second = 0;
         public bool IsArchived = false;

@@ -558,12 +558,12 @@ namespace App
             if (_lengthCheckpoints == null)
                 BuildLengthCheckpoints(document);
 
-            if (para.PublisherCount >= 0 && para.PageCount > 0)
+            if (para.MatchIndex >= 0 && para.MatchLength > 0)
             {
                 try
                 {
-                    int preferred = MapToNative(para.PublisherCount);
-                    int preferredEnd = MapToNative(para.PublisherCount + para.PageCount);
+                    int preferred = MapToNative(para.MatchIndex);
+                    int preferredEnd = MapToNative(para.MatchIndex + para.MatchLength);
                     // Forces at least one position so that the range is never empty.
                     if (preferredEnd <= preferred)
                         preferredEnd = preferred + 1;
@@ -592,7 +592,7 @@ namespace App
             if (para.IsArchived)
                 return null;
 
-            string primaryNeedle = string.IsNullOrWhiteSpace(para.Edition) ? para.Title : para.Edition;
+            string primaryNeedle = string.IsNullOrWhiteSpace(para.Edition) ? para.MatchText : para.Edition;
 
             object fallbackRange = TryFindFallbackRange(document, content, para);
             if (fallbackRange != null)
@@ -611,12 +611,12 @@ namespace App
 
             string inferredPrimary = !string.IsNullOrWhiteSpace(para.Author) ? para.Author : para.Locale;
             if (string.IsNullOrWhiteSpace(inferredPrimary))
-                inferredPrimary = para.Title;
+                inferredPrimary = para.MatchText;
 
             int orderedPreferred = !string.IsNullOrWhiteSpace(para.Author) ? para.AuthorCount : para.LocaleCode;
-            // The primary needle is searched for on its own only when it differs from Title. When
-            // it equals Title, the ordered search below covers it.
-            if (IsUsableNeedle(primaryNeedle) && !string.Equals(primaryNeedle, para.Title, StringComparison.Ordinal))
+            // The primary needle is searched for on its own only when it differs from MatchText. When
+            // it equals MatchText, the ordered search below covers it.
+            if (IsUsableNeedle(primaryNeedle) && !string.Equals(primaryNeedle, para.MatchText, StringComparison.Ordinal))
             {
                 object primaryRange = FindOccurrence(document, content, primaryNeedle, Math.Max(0, para.Month));
                 if (primaryRange != null)
@@ -656,17 +656,17 @@ namespace App
 
         /// <summary>
         /// Builds a range from the paragraph that contains the anchor, using offsets relative to
-        /// that paragraph's start. A negative Day disables this strategy. Any COM failure returns
+        /// that paragraph's start. A negative MatchLine disables this strategy. Any COM failure returns
         /// null so the next strategy runs.
         /// </summary>
         private object TryFindExactRange(object document, object content, BookMetadata para)
         {
-            if (para == null || para.Day < 0)
+            if (para == null || para.MatchLine < 0)
                 return null;
 
             try
             {
-                int anchor = MapToNative(para.PublisherCount);
+                int anchor = MapToNative(para.MatchIndex);
                 object probe = ComInvoke(document, StringDecoder.kD(), Math.Max(0, anchor), Math.Max(0, anchor) + 1);
                 object paragraphs = ComAccess(probe, StringDecoder.ko());
                 object paragraph = ComInvoke(paragraphs, StringDecoder.ka(), 1);
@@ -678,14 +678,14 @@ namespace App
                 int paraEnd = Convert.ToInt32(ComAccess(paragraphRange, StringDecoder.kb()));
                 int paraLength = Math.Max(0, paraEnd - paraStart);
 
-                int startOffset = SpanWithLayout(paraStart, Math.Max(0, para.Hour));
-                int endOffset = SpanWithLayout(paraStart, para.Hour + Math.Max(1, para.PageCount));
+                int startOffset = SpanWithLayout(paraStart, Math.Max(0, para.MatchColumn));
+                int endOffset = SpanWithLayout(paraStart, para.MatchColumn + Math.Max(1, para.MatchLength));
 
-                // The Edition sub-span replaces the default span only when Minute equals Day,
+                // The Edition sub-span replaces the default span only when Minute equals MatchLine,
                 // Second is non-negative and the span fits in the paragraph.
                 bool useEdition = !para.IsArchived
                     && !string.IsNullOrWhiteSpace(para.Edition)
-                    && para.Minute == para.Day
+                    && para.Minute == para.MatchLine
                     && para.Second >= 0
                     && IsUsableNeedle(para.Edition);
                 if (useEdition)
@@ -753,19 +753,19 @@ namespace App
         {
             try
             {
-                if (para == null || para.PublisherCount < 0 || para.PageCount <= 0)
+                if (para == null || para.MatchIndex < 0 || para.MatchLength <= 0)
                     return null;
 
                 string needle = !string.IsNullOrWhiteSpace(para.Author) ? para.Author : para.Locale;
                 if (string.IsNullOrWhiteSpace(needle))
-                    needle = para.Title;
+                    needle = para.MatchText;
                 if (!IsUsableNeedle(needle))
                     return null;
 
-                int anchor = MapToNative(para.PublisherCount);
+                int anchor = MapToNative(para.MatchIndex);
                 int contentEnd = Convert.ToInt32(ComAccess(content, StringDecoder.kb()));
                 int windowStart = Math.Max(0, anchor - 6000);
-                int windowEnd = Math.Min(contentEnd, anchor + Math.Max(1, para.PageCount) + 6000);
+                int windowEnd = Math.Min(contentEnd, anchor + Math.Max(1, para.MatchLength) + 6000);
                 if (windowEnd <= windowStart)
                     return null;
 
@@ -794,7 +794,7 @@ namespace App
                 string visible = StripInvisible(rangeText);
                 string expected = !string.IsNullOrWhiteSpace(para.Author) ? para.Author
                     : !string.IsNullOrWhiteSpace(para.Locale) ? para.Locale
-                    : para.Title;
+                    : para.MatchText;
                 string expectedVisible = StripInvisible(expected);
                 if (string.IsNullOrEmpty(expectedVisible))
                     return false;
@@ -1096,21 +1096,21 @@ namespace App
 
         /// <summary>
         /// Applies only when the range starts exactly at the mapped anchor. It then backs up by
-        /// PublisherCount - EditionNumber and keeps the new range only if its text equals the
+        /// MatchIndex - EditionNumber and keeps the new range only if its text equals the
         /// needle. In every other case the input range is returned unchanged.
         /// </summary>
         private object RefineToNeedle(object document, int contentStart, int contentEnd, object range, BookMetadata para, string needle)
         {
-            if (range == null || string.IsNullOrWhiteSpace(needle) || string.Equals(needle, para.Title, StringComparison.Ordinal))
+            if (range == null || string.IsNullOrWhiteSpace(needle) || string.Equals(needle, para.MatchText, StringComparison.Ordinal))
                 return range;
 
             try
             {
                 int rangeStart = Convert.ToInt32(ComAccess(range, StringDecoder.kB()));
-                if (rangeStart != MapToNative(para.PublisherCount))
+                if (rangeStart != MapToNative(para.MatchIndex))
                     return range;
 
-                int leadIn = Math.Max(0, para.PublisherCount - para.EditionNumber);
+                int leadIn = Math.Max(0, para.MatchIndex - para.EditionNumber);
                 int start = Math.Max(contentStart, rangeStart - leadIn);
                 int end = Math.Min(contentEnd, start + needle.Length);
                 object candidate = ComInvoke(document, StringDecoder.kD(), start, end);

@@ -384,8 +384,8 @@ namespace App
                 }
 
                 int titleWidth = Math.Max(80, width - badge - 10);
-                int titleHeight = TextRenderer.MeasureText(item.Metadata.Title, bold, new Size(titleWidth, 0), flags).Height;
-                TextRenderer.DrawText(e.Graphics, item.Metadata.Title, bold, new Rectangle(left + badge + 10, top, titleWidth, titleHeight), Color.FromArgb(29, 52, 82), flags);
+                int titleHeight = TextRenderer.MeasureText(item.Metadata.MatchText, bold, new Size(titleWidth, 0), flags).Height;
+                TextRenderer.DrawText(e.Graphics, item.Metadata.MatchText, bold, new Rectangle(left + badge + 10, top, titleWidth, titleHeight), Color.FromArgb(29, 52, 82), flags);
                 string body = this.ItemText(item);
                 int bodyTop = top + titleHeight + this.ScaleValue(6);
                 int bodyHeight = TextRenderer.MeasureText(body, regular, new Size(width, 0), flags).Height;
@@ -464,7 +464,7 @@ namespace App
                 return;
             }
 
-            this.detailBox.Text = string.Join(Environment.NewLine, new[] { "文档原文：" + item.Metadata.Title, "识别编号：" + item.Metadata.Summary, "状态：" + this.GetItemState(item), this.ItemText(item), "建议采用：" + item.SuggestedReplacement() });
+            this.detailBox.Text = string.Join(Environment.NewLine, new[] { "文档原文：" + item.Metadata.MatchText, "识别编号：" + item.Metadata.Summary, "状态：" + this.GetItemState(item), this.ItemText(item), "建议采用：" + item.SuggestedReplacement() });
             this.LocateButton.Enabled = true;
             this.CopySuggestionButton.Enabled = !string.IsNullOrWhiteSpace(item.SuggestedReplacement());
         }
@@ -513,7 +513,7 @@ namespace App
             Panel card = new Panel { Width = cardWidth, Height = 80, Margin = new Padding(0, 0, 0, 8), Padding = new Padding(10), BackColor = this.IsUnresolved(item) ? Color.FromArgb(255, 251, 235) : GetCardColor(state), BorderStyle = BorderStyle.FixedSingle, Tag = item, Cursor = Cursors.Hand };
             TableLayoutPanel body = new TableLayoutPanel { Dock = DockStyle.Top, ColumnCount = 1, Margin = new Padding(0), Padding = new Padding(0) };
             body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-            Label title = new Label { Text = item.Metadata.Title + "  ·  " + state, AutoSize = true, Font = this.CreateScaledFont(9f, FontStyle.Bold), ForeColor = this.GetStateColor(item, state), Margin = new Padding(0, 0, 0, 5) };
+            Label title = new Label { Text = item.Metadata.MatchText + "  ·  " + state, AutoSize = true, Font = this.CreateScaledFont(9f, FontStyle.Bold), ForeColor = this.GetStateColor(item, state), Margin = new Padding(0, 0, 0, 5) };
             title.Disposed += delegate { title.Font.Dispose(); };
             body.Controls.Add(title);
             body.Controls.Add(new Label { Text = this.ItemText(item), AutoSize = true, ForeColor = Color.FromArgb(52, 64, 84), Margin = new Padding(0, 0, 0, 2) });
@@ -681,7 +681,7 @@ namespace App
 
         private static string GetCaption(BookMetadata metadata)
         {
-            return metadata.Title;
+            return metadata.MatchText;
         }
 
         /// <summary>

@@ -236,14 +236,14 @@ namespace App
             // every cached height, because wrapping depends on width. The cache key joins title,
             // state, subtitle and suggestion, so items with the same four texts share one
             // entry.
-            if(item==null){return ScaleValue(64);}if(cachedWidth!=width){cachedWidth=width;heightCache.Clear();}string key=item.Metadata.Title+Localization.StringDecoder.GetString581()+GetItemState(item)+Localization.StringDecoder.GetString581()+BuildItemSubtitle(item)+Localization.StringDecoder.GetString581()+item.SuggestedReplacement();
+            if(item==null){return ScaleValue(64);}if(cachedWidth!=width){cachedWidth=width;heightCache.Clear();}string key=item.Metadata.MatchText+Localization.StringDecoder.GetString581()+GetItemState(item)+Localization.StringDecoder.GetString581()+BuildItemSubtitle(item)+Localization.StringDecoder.GetString581()+item.SuggestedReplacement();
             int height;if(heightCache.TryGetValue(key,out height)){return height;}
             TextFormatFlags flags=TextFormatFlags.NoPrefix|TextFormatFlags.WordBreak|TextFormatFlags.NoPadding;
             // The state badge is the bold width of the state text plus 18, capped at 200. The
             // title then wraps in what is left, minus 10 more, but never narrower than 80. At
             // width=400 with a 60-pixel state, the badge is 78 and the title wraps at 312.
             using(Font bold=CreateScaledFont(9f,FontStyle.Bold))using(Font regular=CreateScaledFont(9f,FontStyle.Regular)){int badge=Math.Min(200,TextRenderer.MeasureText(GetItemState(item),bold,Size.Empty,TextFormatFlags.NoPadding).Width+18);
-                int titleWidth=Math.Max(80,width-badge-10);int titleHeight=TextRenderer.MeasureText(item.Metadata.Title,bold,new Size(titleWidth,0),flags).Height;string body=ItemText(item);int bodyHeight=TextRenderer.MeasureText(body,regular,new Size(width,0),flags).Height;
+                int titleWidth=Math.Max(80,width-badge-10);int titleHeight=TextRenderer.MeasureText(item.Metadata.MatchText,bold,new Size(titleWidth,0),flags).Height;string body=ItemText(item);int bodyHeight=TextRenderer.MeasureText(body,regular,new Size(width,0),flags).Height;
                 // The suggestion line adds its own height plus 4 only when the suggestion is not
                 // blank. The total is title plus body plus that line plus 30 scaled pixels, raised
                 // to at least 76 scaled pixels.

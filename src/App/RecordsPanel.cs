@@ -1369,23 +1369,23 @@ namespace App
             }
 
             BookMetadata metadata = new BookMetadata();
-            metadata.Title = matchText;
+            metadata.MatchText = matchText;
             metadata.Edition = matchText;
             metadata.Author = matchText;
             metadata.Publisher = record.Id;
             metadata.Summary = record.Id;
             metadata.Locale = matchText;
-            metadata.PublisherCount = record.Position;
-            metadata.PageCount = record.MatchLength;
+            metadata.MatchIndex = record.Position;
+            metadata.MatchLength = record.MatchLength;
             metadata.EditionNumber = record.Position;
             metadata.Year = record.MatchLength;
-            metadata.ChapterCount = record.Occurrence;
+            metadata.MatchOccurrence = record.Occurrence;
             metadata.Month = record.Occurrence;
             metadata.AuthorCount = record.Occurrence;
             metadata.LocaleCode = record.Occurrence;
-            metadata.Day = -1;
+            metadata.MatchLine = -1;
             metadata.Minute = -1;
-            metadata.Hour = -1;
+            metadata.MatchColumn = -1;
             metadata.Second = -1;
             // Carriage return, line feed and the bell character in the matched text set IsArchived.
             metadata.IsArchived = matchText.IndexOfAny(new[] { '\r', '\n', '\u0007' }) >= 0;
