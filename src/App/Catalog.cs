@@ -195,22 +195,22 @@ namespace App
     {
         public string MatchText = null;
         public string Summary = null;
-        public string Author = null;
-        public int AuthorCount = 0;
-        public string Locale = null;
-        public int LocaleCode = 0;
+        public string DisplayText = null;
+        public int DisplayTextOccurrence = 0;
+        public string BaseCode = null;
+        public int BaseCodeOccurrence = 0;
         public string Publisher = null;
         public int MatchIndex = 0;
         public int MatchLength = 0;
         public int MatchOccurrence = 0;
-        public string Edition = null;
-        public int EditionNumber = 0;
-        public int Year = 0;
-        public int Month = 0;
+        public string ReplacementText = null;
+        public int ReplacementIndex = 0;
+        public int ReplacementLength = 0;
+        public int ReplacementOccurrence = 0;
         public int MatchLine = 0;
         public int MatchColumn = 0;
-        public int Minute = 0;
-        public int Second = 0;
+        public int ReplacementLine = 0;
+        public int ReplacementColumn = 0;
         public bool IsArchived = false;
         public string ArchiveNote = null;
     }

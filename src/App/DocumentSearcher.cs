@@ -409,8 +409,8 @@ namespace App
                     DateTime.Now.ToString(StringDecoder.Gi()),
                     step ?? string.Empty,
                     para == null ? string.Empty : para.Summary,
-                    para == null ? string.Empty : para.Author,
-                    para == null ? -1 : para.AuthorCount,
+                    para == null ? string.Empty : para.DisplayText,
+                    para == null ? -1 : para.DisplayTextOccurrence,
                     Environment.NewLine);
                 File.AppendAllText(Path.Combine(folder, StringDecoder.GJ()), line);
             }
@@ -428,8 +428,8 @@ namespace App
                     outcome,
                     foundText ?? StringDecoder.kI(),
                     para == null ? string.Empty : para.Summary,
-                    para == null ? string.Empty : para.Author,
-                    para == null ? -1 : para.AuthorCount,
+                    para == null ? string.Empty : para.DisplayText,
+                    para == null ? -1 : para.DisplayTextOccurrence,
                     start,
                     end,
                     inTable,
@@ -592,7 +592,7 @@ namespace App
             if (para.IsArchived)
                 return null;
 
-            string primaryNeedle = string.IsNullOrWhiteSpace(para.Edition) ? para.MatchText : para.Edition;
+            string primaryNeedle = string.IsNullOrWhiteSpace(para.ReplacementText) ? para.MatchText : para.ReplacementText;
 
             object fallbackRange = TryFindFallbackRange(document, content, para);
             if (fallbackRange != null)
@@ -609,16 +609,16 @@ namespace App
                 return fallbackRange;
             }
 
-            string inferredPrimary = !string.IsNullOrWhiteSpace(para.Author) ? para.Author : para.Locale;
+            string inferredPrimary = !string.IsNullOrWhiteSpace(para.DisplayText) ? para.DisplayText : para.BaseCode;
             if (string.IsNullOrWhiteSpace(inferredPrimary))
                 inferredPrimary = para.MatchText;
 
-            int orderedPreferred = !string.IsNullOrWhiteSpace(para.Author) ? para.AuthorCount : para.LocaleCode;
+            int orderedPreferred = !string.IsNullOrWhiteSpace(para.DisplayText) ? para.DisplayTextOccurrence : para.BaseCodeOccurrence;
             // The primary needle is searched for on its own only when it differs from MatchText. When
             // it equals MatchText, the ordered search below covers it.
             if (IsUsableNeedle(primaryNeedle) && !string.Equals(primaryNeedle, para.MatchText, StringComparison.Ordinal))
             {
-                object primaryRange = FindOccurrence(document, content, primaryNeedle, Math.Max(0, para.Month));
+                object primaryRange = FindOccurrence(document, content, primaryNeedle, Math.Max(0, para.ReplacementOccurrence));
                 if (primaryRange != null)
                 {
                     foundText = StringDecoder.kN();
@@ -639,11 +639,11 @@ namespace App
                 return orderedMatch;
             }
 
-            // This last attempt is skipped when the locale was already the needle used in the
+            // This last attempt is skipped when the base code was already the needle used in the
             // ordered search.
-            if (!string.IsNullOrWhiteSpace(para.Locale) && !string.Equals(inferredPrimary, para.Locale, StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrWhiteSpace(para.BaseCode) && !string.Equals(inferredPrimary, para.BaseCode, StringComparison.OrdinalIgnoreCase))
             {
-                orderedMatch = FindOccurrence(document, content, para.Locale, Math.Max(0, para.LocaleCode));
+                orderedMatch = FindOccurrence(document, content, para.BaseCode, Math.Max(0, para.BaseCodeOccurrence));
                 if (orderedMatch != null)
                 {
                     foundText = StringDecoder.kO();
@@ -681,17 +681,17 @@ namespace App
                 int startOffset = SpanWithLayout(paraStart, Math.Max(0, para.MatchColumn));
                 int endOffset = SpanWithLayout(paraStart, para.MatchColumn + Math.Max(1, para.MatchLength));
 
-                // The Edition sub-span replaces the default span only when Minute equals MatchLine,
-                // Second is non-negative and the span fits in the paragraph.
+                // ReplacementText's span is used only when ReplacementLine equals MatchLine,
+                // ReplacementColumn is non-negative and the span fits in the paragraph.
                 bool useEdition = !para.IsArchived
-                    && !string.IsNullOrWhiteSpace(para.Edition)
-                    && para.Minute == para.MatchLine
-                    && para.Second >= 0
-                    && IsUsableNeedle(para.Edition);
+                    && !string.IsNullOrWhiteSpace(para.ReplacementText)
+                    && para.ReplacementLine == para.MatchLine
+                    && para.ReplacementColumn >= 0
+                    && IsUsableNeedle(para.ReplacementText);
                 if (useEdition)
                 {
-                    int editionStart = SpanWithLayout(paraStart, para.Second);
-                    int editionEnd = SpanWithLayout(paraStart, para.Second + Math.Max(1, para.Edition.Length));
+                    int editionStart = SpanWithLayout(paraStart, para.ReplacementColumn);
+                    int editionEnd = SpanWithLayout(paraStart, para.ReplacementColumn + Math.Max(1, para.ReplacementText.Length));
                     if (editionStart >= 0 && editionEnd <= paraLength)
                     {
                         startOffset = editionStart;
@@ -747,7 +747,7 @@ namespace App
 
         /// <summary>
         /// Searches a window of 6000 positions on each side of the mapped anchor and picks the hit
-        /// nearest the anchor. Edition is tried only when the main needle has no hit.
+        /// nearest the anchor. ReplacementText is tried only when the main needle has no hit.
         /// </summary>
         private object TryFindFallbackRange(object document, object content, BookMetadata para)
         {
@@ -756,7 +756,7 @@ namespace App
                 if (para == null || para.MatchIndex < 0 || para.MatchLength <= 0)
                     return null;
 
-                string needle = !string.IsNullOrWhiteSpace(para.Author) ? para.Author : para.Locale;
+                string needle = !string.IsNullOrWhiteSpace(para.DisplayText) ? para.DisplayText : para.BaseCode;
                 if (string.IsNullOrWhiteSpace(needle))
                     needle = para.MatchText;
                 if (!IsUsableNeedle(needle))
@@ -771,8 +771,8 @@ namespace App
 
                 object searchWindow = ComInvoke(document, StringDecoder.kD(), windowStart, windowEnd);
                 object match = FindBestMatchingRange(searchWindow, needle, anchor);
-                if (match == null && !string.IsNullOrWhiteSpace(para.Edition) && IsUsableNeedle(para.Edition))
-                    match = FindBestMatchingRange(searchWindow, para.Edition, anchor);
+                if (match == null && !string.IsNullOrWhiteSpace(para.ReplacementText) && IsUsableNeedle(para.ReplacementText))
+                    match = FindBestMatchingRange(searchWindow, para.ReplacementText, anchor);
                 return match;
             }
             catch
@@ -792,8 +792,8 @@ namespace App
             {
                 string rangeText = Convert.ToString(ComAccess(range, StringDecoder.KY())) ?? string.Empty;
                 string visible = StripInvisible(rangeText);
-                string expected = !string.IsNullOrWhiteSpace(para.Author) ? para.Author
-                    : !string.IsNullOrWhiteSpace(para.Locale) ? para.Locale
+                string expected = !string.IsNullOrWhiteSpace(para.DisplayText) ? para.DisplayText
+                    : !string.IsNullOrWhiteSpace(para.BaseCode) ? para.BaseCode
                     : para.MatchText;
                 string expectedVisible = StripInvisible(expected);
                 if (string.IsNullOrEmpty(expectedVisible))
@@ -1096,7 +1096,7 @@ namespace App
 
         /// <summary>
         /// Applies only when the range starts exactly at the mapped anchor. It then backs up by
-        /// MatchIndex - EditionNumber and keeps the new range only if its text equals the
+        /// MatchIndex - ReplacementIndex and keeps the new range only if its text equals the
         /// needle. In every other case the input range is returned unchanged.
         /// </summary>
         private object RefineToNeedle(object document, int contentStart, int contentEnd, object range, BookMetadata para, string needle)
@@ -1110,7 +1110,7 @@ namespace App
                 if (rangeStart != MapToNative(para.MatchIndex))
                     return range;
 
-                int leadIn = Math.Max(0, para.MatchIndex - para.EditionNumber);
+                int leadIn = Math.Max(0, para.MatchIndex - para.ReplacementIndex);
                 int start = Math.Max(contentStart, rangeStart - leadIn);
                 int end = Math.Min(contentEnd, start + needle.Length);
                 object candidate = ComInvoke(document, StringDecoder.kD(), start, end);

@@ -1370,23 +1370,23 @@ namespace App
 
             BookMetadata metadata = new BookMetadata();
             metadata.MatchText = matchText;
-            metadata.Edition = matchText;
-            metadata.Author = matchText;
+            metadata.ReplacementText = matchText;
+            metadata.DisplayText = matchText;
             metadata.Publisher = record.Id;
             metadata.Summary = record.Id;
-            metadata.Locale = matchText;
+            metadata.BaseCode = matchText;
             metadata.MatchIndex = record.Position;
             metadata.MatchLength = record.MatchLength;
-            metadata.EditionNumber = record.Position;
-            metadata.Year = record.MatchLength;
+            metadata.ReplacementIndex = record.Position;
+            metadata.ReplacementLength = record.MatchLength;
             metadata.MatchOccurrence = record.Occurrence;
-            metadata.Month = record.Occurrence;
-            metadata.AuthorCount = record.Occurrence;
-            metadata.LocaleCode = record.Occurrence;
+            metadata.ReplacementOccurrence = record.Occurrence;
+            metadata.DisplayTextOccurrence = record.Occurrence;
+            metadata.BaseCodeOccurrence = record.Occurrence;
             metadata.MatchLine = -1;
-            metadata.Minute = -1;
+            metadata.ReplacementLine = -1;
             metadata.MatchColumn = -1;
-            metadata.Second = -1;
+            metadata.ReplacementColumn = -1;
             // Carriage return, line feed and the bell character in the matched text set IsArchived.
             metadata.IsArchived = matchText.IndexOfAny(new[] { '\r', '\n', '\u0007' }) >= 0;
             return metadata;
