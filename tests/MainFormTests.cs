@@ -173,7 +173,7 @@ public class MainFormTests
             Ui.Pump(() => check.Enabled);
             Assert.Equal(StringDecoder.GetString1217() + 1 + StringDecoder.GetString1218() + 0 + StringDecoder.GetString602() + StringDecoder.GetString1219() + 1 + StringDecoder.GetString602() + StringDecoder.GetString110(), Get<Label>(form, "StatusLabel").Text);
             ImportStatus found = (ImportStatus)Get<ListBox>(form, "itemList").Items.Cast<object>().Single();
-            Assert.Equal(citation, found.Metadata.Summary, ignoreCase: true);
+            Assert.Equal(citation, found.Metadata.Code, ignoreCase: true);
         }
     });
 }

@@ -75,7 +75,7 @@ public class ServiceTests : IClassFixture<ServiceFixture>
     [Fact]
     public async Task NameLookupPicksTheCurrentRecordWithAnotherCode()
     {
-        List<ImportRecord> found = await client.LookupNamesAsync(new[] { new BookMetadata { Summary = "GB/T 2000-2015", Publisher = "Sample drawing methods" }, new BookMetadata { Summary = "X 1" } });
+        List<ImportRecord> found = await client.LookupNamesAsync(new[] { new BookMetadata { Code = "GB/T 2000-2015", Name = "Sample drawing methods" }, new BookMetadata { Code = "X 1" } });
         Assert.Equal("GB/T 2100-2022", found.Single().Code);
     }
 

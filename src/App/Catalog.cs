@@ -194,12 +194,12 @@ namespace App
     internal sealed class BookMetadata
     {
         public string MatchText = null;
-        public string Summary = null;
+        public string Code = null;
         public string DisplayText = null;
         public int DisplayTextOccurrence = 0;
         public string BaseCode = null;
         public int BaseCodeOccurrence = 0;
-        public string Publisher = null;
+        public string Name = null;
         public int MatchIndex = 0;
         public int MatchLength = 0;
         public int MatchOccurrence = 0;
@@ -211,8 +211,8 @@ namespace App
         public int MatchColumn = 0;
         public int ReplacementLine = 0;
         public int ReplacementColumn = 0;
-        public bool IsArchived = false;
-        public string ArchiveNote = null;
+        public bool HasInvisibleChars = false;
+        public string AliasPrefix = null;
     }
 
     internal sealed class TimedRecord

@@ -505,7 +505,7 @@ namespace App
                 {
                     // Rebuilds the key in a fixed order: family, title, separator, year and
                     // optional amendment. This makes spelling variants of the same reference
-                    // produce the same Summary.
+                    // produce the same Code.
                     clean = parsed.Family + parsed.Title + StringDecoder.GetString323() + parsed.Year;
                     if (parsed.Amendment > 0)
                     {
@@ -629,12 +629,12 @@ namespace App
                     }
                     BookMetadata item = new BookMetadata();
                     item.MatchText = matchValue;
-                    item.Summary = clean;
+                    item.Code = clean;
                     item.DisplayText = display;
                     item.DisplayTextOccurrence = displayFamilyCount;
                     item.BaseCode = contextAfter;
                     item.BaseCodeOccurrence = cleanFamilyCount;
-                    item.Publisher = headingMatch.Success ? headingMatch.Groups[1].Value.Trim() : string.Empty;
+                    item.Name = headingMatch.Success ? headingMatch.Groups[1].Value.Trim() : string.Empty;
                     item.MatchIndex = match.Index;
                     item.MatchLength = matchValue.Length;
                     item.MatchOccurrence = keyCount;
@@ -646,8 +646,8 @@ namespace App
                     item.MatchColumn = matchColumn;
                     item.ReplacementLine = startLine;
                     item.ReplacementColumn = startColumn;
-                    item.IsArchived = hasInvisibleChars;
-                    item.ArchiveNote = GetPrefix(matchValue);
+                    item.HasInvisibleChars = hasInvisibleChars;
+                    item.AliasPrefix = GetPrefix(matchValue);
                     matches.Add(item);
                     // The position is advanced past the extended matchValue, not just
                     // match.Length, so absorbed year and amendment text is not counted twice.

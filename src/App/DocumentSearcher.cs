@@ -408,7 +408,7 @@ namespace App
                 string line = string.Format(StringDecoder.kH(),
                     DateTime.Now.ToString(StringDecoder.Gi()),
                     step ?? string.Empty,
-                    para == null ? string.Empty : para.Summary,
+                    para == null ? string.Empty : para.Code,
                     para == null ? string.Empty : para.DisplayText,
                     para == null ? -1 : para.DisplayTextOccurrence,
                     Environment.NewLine);
@@ -427,7 +427,7 @@ namespace App
                     DateTime.Now.ToString(StringDecoder.Gi()),
                     outcome,
                     foundText ?? StringDecoder.kI(),
-                    para == null ? string.Empty : para.Summary,
+                    para == null ? string.Empty : para.Code,
                     para == null ? string.Empty : para.DisplayText,
                     para == null ? -1 : para.DisplayTextOccurrence,
                     start,
@@ -441,12 +441,12 @@ namespace App
         }
 
         /// <summary>
-        /// Archived entries are never replaced. The write, selection and scroll are grouped in one
-        /// custom undo record so that a single undo reverts them.
+        /// Entries with invisible characters are never replaced. The write, selection and scroll
+        /// are grouped in one custom undo record so that a single undo reverts them.
         /// </summary>
         internal bool ReplaceText(BookMetadata para, string text)
         {
-            if (para == null || para.IsArchived)
+            if (para == null || para.HasInvisibleChars)
                 return false;
 
             string foundText;
@@ -587,9 +587,9 @@ namespace App
                 return exactRange;
             }
 
-            // Archived entries may only be resolved by the offset-based strategies above, never by
-            // text search.
-            if (para.IsArchived)
+            // Entries with invisible characters may only be resolved by the offset-based strategies
+            // above, never by text search.
+            if (para.HasInvisibleChars)
                 return null;
 
             string primaryNeedle = string.IsNullOrWhiteSpace(para.ReplacementText) ? para.MatchText : para.ReplacementText;
@@ -683,7 +683,7 @@ namespace App
 
                 // ReplacementText's span is used only when ReplacementLine equals MatchLine,
                 // ReplacementColumn is non-negative and the span fits in the paragraph.
-                bool useEdition = !para.IsArchived
+                bool useEdition = !para.HasInvisibleChars
                     && !string.IsNullOrWhiteSpace(para.ReplacementText)
                     && para.ReplacementLine == para.MatchLine
                     && para.ReplacementColumn >= 0

@@ -83,14 +83,14 @@ namespace App
         }
 
         /// <summary>
-        /// Looks up the cited name (Publisher) of each mention with a name, at most 20. The result is
+        /// Looks up the cited Name of each mention with a name, at most 20. The result is
         /// index-aligned with those mentions; a slot stays null when no record with another code
         /// matches the name.
         /// </summary>
         internal async Task<List<ImportRecord>> LookupNamesAsync(IEnumerable<BookMetadata> mentions)
         {
             List<BookMetadata> queries = (mentions ?? Enumerable.Empty<BookMetadata>())
-                .Where(item => item != null && !string.IsNullOrWhiteSpace(item.Publisher)).Take(20).ToList();
+                .Where(item => item != null && !string.IsNullOrWhiteSpace(item.Name)).Take(20).ToList();
             List<ImportRecord> result = Enumerable.Repeat<ImportRecord>(null, queries.Count).ToList();
             if (queries.Count == 0)
             {
@@ -98,7 +98,7 @@ namespace App
             }
             List<Dictionary<string, object>> items = queries.Select((query, i) => new Dictionary<string, object>
             {
-                { "id", i.ToString() }, { "code", query.Summary ?? string.Empty }, { "name", query.Publisher }, { "limit", 10 }
+                { "id", i.ToString() }, { "code", query.Code ?? string.Empty }, { "name", query.Name }, { "limit", 10 }
             }).ToList();
             Dictionary<string, object> results = GetDictionary(await SendAsync("api/standards/name-batch", new Dictionary<string, object> { { "queries", items } }), "results");
             for (int i = 0; i < queries.Count; i++)
@@ -108,13 +108,13 @@ namespace App
                 {
                     continue;
                 }
-                string code = CitationText.Normalize(queries[i].Summary);
+                string code = CitationText.Normalize(queries[i].Code);
                 List<ImportRecord> records = ((entry as IEnumerable) ?? new object[0]).Cast<object>()
-                    .Select(value => ParseRecord(queries[i].Summary, value as Dictionary<string, object>))
+                    .Select(value => ParseRecord(queries[i].Code, value as Dictionary<string, object>))
                     .Where(record => record.IsValid && !string.IsNullOrWhiteSpace(record.Code)
                         && !string.Equals(CitationText.Normalize(record.Code), code, StringComparison.OrdinalIgnoreCase))
                     .ToList();
-                string expectedName = CitationText.CleanQuotes(queries[i].Publisher);
+                string expectedName = CitationText.CleanQuotes(queries[i].Name);
                 List<ImportRecord> nameMatches = records.Where(record => string.Equals(CitationText.CleanQuotes(record.Name), expectedName, StringComparison.OrdinalIgnoreCase)).ToList();
                 // An exact name wins; only when none exists does containment either way count.
                 if (nameMatches.Count == 0)

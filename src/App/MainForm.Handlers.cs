@@ -253,7 +253,7 @@ namespace App
         /// </summary>
         private async void OnLookupOnlineClickedAsync(object sender, EventArgs e)
         {
-            List<string> missing = this.results.Where(this.IsUnresolved).Select(item => item.Metadata.Summary).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            List<string> missing = this.results.Where(this.IsUnresolved).Select(item => item.Metadata.Code).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             if (missing.Count == 0)
             {
                 this.LookupOnlineButton.Enabled = false;
@@ -269,7 +269,7 @@ namespace App
                 foreach (ImportStatus item in this.results)
                 {
                     ImportRecord record;
-                    if (records.TryGetValue(item.Metadata.Summary, out record))
+                    if (records.TryGetValue(item.Metadata.Code, out record))
                     {
                         item.PrimaryRecord = record;
                     }
@@ -464,7 +464,7 @@ namespace App
                 return;
             }
 
-            this.detailBox.Text = string.Join(Environment.NewLine, new[] { "文档原文：" + item.Metadata.MatchText, "识别编号：" + item.Metadata.Summary, "状态：" + this.GetItemState(item), this.ItemText(item), "建议采用：" + item.SuggestedReplacement() });
+            this.detailBox.Text = string.Join(Environment.NewLine, new[] { "文档原文：" + item.Metadata.MatchText, "识别编号：" + item.Metadata.Code, "状态：" + this.GetItemState(item), this.ItemText(item), "建议采用：" + item.SuggestedReplacement() });
             this.LocateButton.Enabled = true;
             this.CopySuggestionButton.Enabled = !string.IsNullOrWhiteSpace(item.SuggestedReplacement());
         }
@@ -690,7 +690,7 @@ namespace App
         /// </summary>
         private async Task LoadItemsAsync(List<ImportStatus> items)
         {
-            List<ImportStatus> candidates = items.Where(item => item.Metadata != null && this.IsUnresolved(item) && !string.IsNullOrWhiteSpace(item.Metadata.Publisher)).ToList();
+            List<ImportStatus> candidates = items.Where(item => item.Metadata != null && this.IsUnresolved(item) && !string.IsNullOrWhiteSpace(item.Metadata.Name)).ToList();
             try
             {
                 for (int offset = 0; offset < candidates.Count; offset += 20)

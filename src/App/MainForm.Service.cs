@@ -47,7 +47,7 @@ namespace App
                 HashSet<string> keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (BookMetadata item in metadata)
                 {
-                    keys.Add(CitationText.Normalize(item.Summary));
+                    keys.Add(CitationText.Normalize(item.Code));
                 }
 
                 await this.serviceClient.SyncStandardsAsync(record.IsEnabled, StringDecoder.GetString1195(), keys, metadata.Select(GetCaption));
@@ -96,7 +96,7 @@ namespace App
                 Dictionary<string, HashSet<string>> variants = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
                 foreach (BookMetadata item in metadata)
                 {
-                    string normalized = CitationText.Normalize(item.Summary);
+                    string normalized = CitationText.Normalize(item.Code);
                     if (Regex.IsMatch(normalized, StringDecoder.GetString801(), RegexOptions.IgnoreCase))
                     {
                         string key = Regex.Replace(normalized, StringDecoder.GetString801(), string.Empty, RegexOptions.IgnoreCase);
@@ -128,9 +128,9 @@ namespace App
                 {
                     ImportRecord found;
                     // The records were keyed by normalized text, so the lookup normalizes the
-                    // Summary the same way.
-                    records.TryGetValue(CitationText.Normalize(citation.Summary), out found);
-                    if (found != null && found.IsValid && CitationText.IsSameNameDifferentVariant(citation.Summary, found.Code))
+                    // Code the same way.
+                    records.TryGetValue(CitationText.Normalize(citation.Code), out found);
+                    if (found != null && found.IsValid && CitationText.IsSameNameDifferentVariant(citation.Code, found.Code))
                     {
                         return new ImportStatus
                         {
@@ -139,17 +139,17 @@ namespace App
                             SecondaryRecord = found,
                             IsNameMismatch = false,
                             IsOtherVariant = true,
-                            IsSuperseded = CitationText.IsSupersededBy(citation.Summary, found.Code),
-                            HasArchiveNote = !string.IsNullOrWhiteSpace(citation.ArchiveNote)
+                            IsSuperseded = CitationText.IsSupersededBy(citation.Code, found.Code),
+                            HasArchiveNote = !string.IsNullOrWhiteSpace(citation.AliasPrefix)
                         };
                     }
 
-                    bool hasNote = !string.IsNullOrWhiteSpace(citation.ArchiveNote);
+                    bool hasNote = !string.IsNullOrWhiteSpace(citation.AliasPrefix);
                     // The alias is tried only when the direct lookup failed or gave an invalid
                     // record, so a valid direct hit is never replaced by the base-key record.
                     if (found == null || !found.IsValid)
                     {
-                        string normalized = CitationText.Normalize(citation.Summary);
+                        string normalized = CitationText.Normalize(citation.Code);
                         string baseKey = Regex.Replace(normalized, StringDecoder.GetString801(), string.Empty, RegexOptions.IgnoreCase);
                         ImportRecord alias;
                         if (aliases.TryGetValue(baseKey, out alias))
@@ -162,7 +162,7 @@ namespace App
                     {
                         Metadata = citation,
                         PrimaryRecord = found,
-                        IsNameMismatch = found != null && found.IsValid && !string.IsNullOrWhiteSpace(citation.Publisher) && !string.IsNullOrWhiteSpace(found.Name) && !string.Equals(CitationText.CleanQuotes(citation.Publisher), CitationText.CleanQuotes(found.Name), StringComparison.OrdinalIgnoreCase),
+                        IsNameMismatch = found != null && found.IsValid && !string.IsNullOrWhiteSpace(citation.Name) && !string.IsNullOrWhiteSpace(found.Name) && !string.Equals(CitationText.CleanQuotes(citation.Name), CitationText.CleanQuotes(found.Name), StringComparison.OrdinalIgnoreCase),
                         HasArchiveNote = hasNote
                     };
                 }).ToList();

@@ -1372,8 +1372,8 @@ namespace App
             metadata.MatchText = matchText;
             metadata.ReplacementText = matchText;
             metadata.DisplayText = matchText;
-            metadata.Publisher = record.Id;
-            metadata.Summary = record.Id;
+            metadata.Name = record.Id;
+            metadata.Code = record.Id;
             metadata.BaseCode = matchText;
             metadata.MatchIndex = record.Position;
             metadata.MatchLength = record.MatchLength;
@@ -1387,8 +1387,8 @@ namespace App
             metadata.ReplacementLine = -1;
             metadata.MatchColumn = -1;
             metadata.ReplacementColumn = -1;
-            // Carriage return, line feed and the bell character in the matched text set IsArchived.
-            metadata.IsArchived = matchText.IndexOfAny(new[] { '\r', '\n', '\u0007' }) >= 0;
+            // A carriage return, line feed or bell character in the matched text sets HasInvisibleChars.
+            metadata.HasInvisibleChars = matchText.IndexOfAny(new[] { '\r', '\n', '\u0007' }) >= 0;
             return metadata;
         }
 
