@@ -408,9 +408,9 @@ namespace App
                 string line = string.Format(StringDecoder.kH(),
                     DateTime.Now.ToString(StringDecoder.Gi()),
                     step ?? string.Empty,
-                    para == null ? string.Empty : para.Summary,
-                    para == null ? string.Empty : para.Author,
-                    para == null ? -1 : para.AuthorCount,
+                    para == null ? string.Empty : para.Code,
+                    para == null ? string.Empty : para.DisplayText,
+                    para == null ? -1 : para.DisplayTextOccurrence,
                     Environment.NewLine);
                 File.AppendAllText(Path.Combine(folder, StringDecoder.GJ()), line);
             }
@@ -427,9 +427,9 @@ namespace App
                     DateTime.Now.ToString(StringDecoder.Gi()),
                     outcome,
                     foundText ?? StringDecoder.kI(),
-                    para == null ? string.Empty : para.Summary,
-                    para == null ? string.Empty : para.Author,
-                    para == null ? -1 : para.AuthorCount,
+                    para == null ? string.Empty : para.Code,
+                    para == null ? string.Empty : para.DisplayText,
+                    para == null ? -1 : para.DisplayTextOccurrence,
                     start,
                     end,
                     inTable,
@@ -441,12 +441,12 @@ namespace App
         }
 
         /// <summary>
-        /// Archived entries are never replaced. The write, selection and scroll are grouped in one
-        /// custom undo record so that a single undo reverts them.
+        /// Entries with invisible characters are never replaced. The write, selection and scroll
+        /// are grouped in one custom undo record so that a single undo reverts them.
         /// </summary>
         internal bool ReplaceText(BookMetadata para, string text)
         {
-            if (para == null || para.IsArchived)
+            if (para == null || para.HasInvisibleChars)
                 return false;
 
             string foundText;
@@ -558,12 +558,12 @@ namespace App
             if (_lengthCheckpoints == null)
                 BuildLengthCheckpoints(document);
 
-            if (para.PublisherCount >= 0 && para.PageCount > 0)
+            if (para.MatchIndex >= 0 && para.MatchLength > 0)
             {
                 try
                 {
-                    int preferred = MapToNative(para.PublisherCount);
-                    int preferredEnd = MapToNative(para.PublisherCount + para.PageCount);
+                    int preferred = MapToNative(para.MatchIndex);
+                    int preferredEnd = MapToNative(para.MatchIndex + para.MatchLength);
                     // Forces at least one position so that the range is never empty.
                     if (preferredEnd <= preferred)
                         preferredEnd = preferred + 1;
@@ -587,12 +587,12 @@ namespace App
                 return exactRange;
             }
 
-            // Archived entries may only be resolved by the offset-based strategies above, never by
-            // text search.
-            if (para.IsArchived)
+            // Entries with invisible characters may only be resolved by the offset-based strategies
+            // above, never by text search.
+            if (para.HasInvisibleChars)
                 return null;
 
-            string primaryNeedle = string.IsNullOrWhiteSpace(para.Edition) ? para.Title : para.Edition;
+            string primaryNeedle = string.IsNullOrWhiteSpace(para.ReplacementText) ? para.MatchText : para.ReplacementText;
 
             object fallbackRange = TryFindFallbackRange(document, content, para);
             if (fallbackRange != null)
@@ -609,16 +609,16 @@ namespace App
                 return fallbackRange;
             }
 
-            string inferredPrimary = !string.IsNullOrWhiteSpace(para.Author) ? para.Author : para.Locale;
+            string inferredPrimary = !string.IsNullOrWhiteSpace(para.DisplayText) ? para.DisplayText : para.BaseCode;
             if (string.IsNullOrWhiteSpace(inferredPrimary))
-                inferredPrimary = para.Title;
+                inferredPrimary = para.MatchText;
 
-            int orderedPreferred = !string.IsNullOrWhiteSpace(para.Author) ? para.AuthorCount : para.LocaleCode;
-            // The primary needle is searched for on its own only when it differs from Title. When
-            // it equals Title, the ordered search below covers it.
-            if (IsUsableNeedle(primaryNeedle) && !string.Equals(primaryNeedle, para.Title, StringComparison.Ordinal))
+            int orderedPreferred = !string.IsNullOrWhiteSpace(para.DisplayText) ? para.DisplayTextOccurrence : para.BaseCodeOccurrence;
+            // The primary needle is searched for on its own only when it differs from MatchText. When
+            // it equals MatchText, the ordered search below covers it.
+            if (IsUsableNeedle(primaryNeedle) && !string.Equals(primaryNeedle, para.MatchText, StringComparison.Ordinal))
             {
-                object primaryRange = FindOccurrence(document, content, primaryNeedle, Math.Max(0, para.Month));
+                object primaryRange = FindOccurrence(document, content, primaryNeedle, Math.Max(0, para.ReplacementOccurrence));
                 if (primaryRange != null)
                 {
                     foundText = StringDecoder.kN();
@@ -639,11 +639,11 @@ namespace App
                 return orderedMatch;
             }
 
-            // This last attempt is skipped when the locale was already the needle used in the
+            // This last attempt is skipped when the base code was already the needle used in the
             // ordered search.
-            if (!string.IsNullOrWhiteSpace(para.Locale) && !string.Equals(inferredPrimary, para.Locale, StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrWhiteSpace(para.BaseCode) && !string.Equals(inferredPrimary, para.BaseCode, StringComparison.OrdinalIgnoreCase))
             {
-                orderedMatch = FindOccurrence(document, content, para.Locale, Math.Max(0, para.LocaleCode));
+                orderedMatch = FindOccurrence(document, content, para.BaseCode, Math.Max(0, para.BaseCodeOccurrence));
                 if (orderedMatch != null)
                 {
                     foundText = StringDecoder.kO();
@@ -656,17 +656,17 @@ namespace App
 
         /// <summary>
         /// Builds a range from the paragraph that contains the anchor, using offsets relative to
-        /// that paragraph's start. A negative Day disables this strategy. Any COM failure returns
+        /// that paragraph's start. A negative MatchLine disables this strategy. Any COM failure returns
         /// null so the next strategy runs.
         /// </summary>
         private object TryFindExactRange(object document, object content, BookMetadata para)
         {
-            if (para == null || para.Day < 0)
+            if (para == null || para.MatchLine < 0)
                 return null;
 
             try
             {
-                int anchor = MapToNative(para.PublisherCount);
+                int anchor = MapToNative(para.MatchIndex);
                 object probe = ComInvoke(document, StringDecoder.kD(), Math.Max(0, anchor), Math.Max(0, anchor) + 1);
                 object paragraphs = ComAccess(probe, StringDecoder.ko());
                 object paragraph = ComInvoke(paragraphs, StringDecoder.ka(), 1);
@@ -678,20 +678,20 @@ namespace App
                 int paraEnd = Convert.ToInt32(ComAccess(paragraphRange, StringDecoder.kb()));
                 int paraLength = Math.Max(0, paraEnd - paraStart);
 
-                int startOffset = SpanWithLayout(paraStart, Math.Max(0, para.Hour));
-                int endOffset = SpanWithLayout(paraStart, para.Hour + Math.Max(1, para.PageCount));
+                int startOffset = SpanWithLayout(paraStart, Math.Max(0, para.MatchColumn));
+                int endOffset = SpanWithLayout(paraStart, para.MatchColumn + Math.Max(1, para.MatchLength));
 
-                // The Edition sub-span replaces the default span only when Minute equals Day,
-                // Second is non-negative and the span fits in the paragraph.
-                bool useEdition = !para.IsArchived
-                    && !string.IsNullOrWhiteSpace(para.Edition)
-                    && para.Minute == para.Day
-                    && para.Second >= 0
-                    && IsUsableNeedle(para.Edition);
+                // ReplacementText's span is used only when ReplacementLine equals MatchLine,
+                // ReplacementColumn is non-negative and the span fits in the paragraph.
+                bool useEdition = !para.HasInvisibleChars
+                    && !string.IsNullOrWhiteSpace(para.ReplacementText)
+                    && para.ReplacementLine == para.MatchLine
+                    && para.ReplacementColumn >= 0
+                    && IsUsableNeedle(para.ReplacementText);
                 if (useEdition)
                 {
-                    int editionStart = SpanWithLayout(paraStart, para.Second);
-                    int editionEnd = SpanWithLayout(paraStart, para.Second + Math.Max(1, para.Edition.Length));
+                    int editionStart = SpanWithLayout(paraStart, para.ReplacementColumn);
+                    int editionEnd = SpanWithLayout(paraStart, para.ReplacementColumn + Math.Max(1, para.ReplacementText.Length));
                     if (editionStart >= 0 && editionEnd <= paraLength)
                     {
                         startOffset = editionStart;
@@ -747,32 +747,32 @@ namespace App
 
         /// <summary>
         /// Searches a window of 6000 positions on each side of the mapped anchor and picks the hit
-        /// nearest the anchor. Edition is tried only when the main needle has no hit.
+        /// nearest the anchor. ReplacementText is tried only when the main needle has no hit.
         /// </summary>
         private object TryFindFallbackRange(object document, object content, BookMetadata para)
         {
             try
             {
-                if (para == null || para.PublisherCount < 0 || para.PageCount <= 0)
+                if (para == null || para.MatchIndex < 0 || para.MatchLength <= 0)
                     return null;
 
-                string needle = !string.IsNullOrWhiteSpace(para.Author) ? para.Author : para.Locale;
+                string needle = !string.IsNullOrWhiteSpace(para.DisplayText) ? para.DisplayText : para.BaseCode;
                 if (string.IsNullOrWhiteSpace(needle))
-                    needle = para.Title;
+                    needle = para.MatchText;
                 if (!IsUsableNeedle(needle))
                     return null;
 
-                int anchor = MapToNative(para.PublisherCount);
+                int anchor = MapToNative(para.MatchIndex);
                 int contentEnd = Convert.ToInt32(ComAccess(content, StringDecoder.kb()));
                 int windowStart = Math.Max(0, anchor - 6000);
-                int windowEnd = Math.Min(contentEnd, anchor + Math.Max(1, para.PageCount) + 6000);
+                int windowEnd = Math.Min(contentEnd, anchor + Math.Max(1, para.MatchLength) + 6000);
                 if (windowEnd <= windowStart)
                     return null;
 
                 object searchWindow = ComInvoke(document, StringDecoder.kD(), windowStart, windowEnd);
                 object match = FindBestMatchingRange(searchWindow, needle, anchor);
-                if (match == null && !string.IsNullOrWhiteSpace(para.Edition) && IsUsableNeedle(para.Edition))
-                    match = FindBestMatchingRange(searchWindow, para.Edition, anchor);
+                if (match == null && !string.IsNullOrWhiteSpace(para.ReplacementText) && IsUsableNeedle(para.ReplacementText))
+                    match = FindBestMatchingRange(searchWindow, para.ReplacementText, anchor);
                 return match;
             }
             catch
@@ -792,9 +792,9 @@ namespace App
             {
                 string rangeText = Convert.ToString(ComAccess(range, StringDecoder.KY())) ?? string.Empty;
                 string visible = StripInvisible(rangeText);
-                string expected = !string.IsNullOrWhiteSpace(para.Author) ? para.Author
-                    : !string.IsNullOrWhiteSpace(para.Locale) ? para.Locale
-                    : para.Title;
+                string expected = !string.IsNullOrWhiteSpace(para.DisplayText) ? para.DisplayText
+                    : !string.IsNullOrWhiteSpace(para.BaseCode) ? para.BaseCode
+                    : para.MatchText;
                 string expectedVisible = StripInvisible(expected);
                 if (string.IsNullOrEmpty(expectedVisible))
                     return false;
@@ -1096,21 +1096,21 @@ namespace App
 
         /// <summary>
         /// Applies only when the range starts exactly at the mapped anchor. It then backs up by
-        /// PublisherCount - EditionNumber and keeps the new range only if its text equals the
+        /// MatchIndex - ReplacementIndex and keeps the new range only if its text equals the
         /// needle. In every other case the input range is returned unchanged.
         /// </summary>
         private object RefineToNeedle(object document, int contentStart, int contentEnd, object range, BookMetadata para, string needle)
         {
-            if (range == null || string.IsNullOrWhiteSpace(needle) || string.Equals(needle, para.Title, StringComparison.Ordinal))
+            if (range == null || string.IsNullOrWhiteSpace(needle) || string.Equals(needle, para.MatchText, StringComparison.Ordinal))
                 return range;
 
             try
             {
                 int rangeStart = Convert.ToInt32(ComAccess(range, StringDecoder.kB()));
-                if (rangeStart != MapToNative(para.PublisherCount))
+                if (rangeStart != MapToNative(para.MatchIndex))
                     return range;
 
-                int leadIn = Math.Max(0, para.PublisherCount - para.EditionNumber);
+                int leadIn = Math.Max(0, para.MatchIndex - para.ReplacementIndex);
                 int start = Math.Max(contentStart, rangeStart - leadIn);
                 int end = Math.Min(contentEnd, start + needle.Length);
                 object candidate = ComInvoke(document, StringDecoder.kD(), start, end);

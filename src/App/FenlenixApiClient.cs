@@ -16,8 +16,8 @@ namespace App
         public bool IsValid = false;
         public bool IsSuccess = false;
         public string Message = null;
-        public string RawKey = null;
-        public string RawState = null;
+        public string Code = null;
+        public string Name = null;
         public string Status = null;
         public string ApprovalDept = null;
         public string ImplementDate = null;
@@ -83,14 +83,14 @@ namespace App
         }
 
         /// <summary>
-        /// Looks up the cited name (Publisher) of each mention with a name, at most 20. The result is
+        /// Looks up the cited Name of each mention with a name, at most 20. The result is
         /// index-aligned with those mentions; a slot stays null when no record with another code
         /// matches the name.
         /// </summary>
         internal async Task<List<ImportRecord>> LookupNamesAsync(IEnumerable<BookMetadata> mentions)
         {
             List<BookMetadata> queries = (mentions ?? Enumerable.Empty<BookMetadata>())
-                .Where(item => item != null && !string.IsNullOrWhiteSpace(item.Publisher)).Take(20).ToList();
+                .Where(item => item != null && !string.IsNullOrWhiteSpace(item.Name)).Take(20).ToList();
             List<ImportRecord> result = Enumerable.Repeat<ImportRecord>(null, queries.Count).ToList();
             if (queries.Count == 0)
             {
@@ -98,7 +98,7 @@ namespace App
             }
             List<Dictionary<string, object>> items = queries.Select((query, i) => new Dictionary<string, object>
             {
-                { "id", i.ToString() }, { "code", query.Summary ?? string.Empty }, { "name", query.Publisher }, { "limit", 10 }
+                { "id", i.ToString() }, { "code", query.Code ?? string.Empty }, { "name", query.Name }, { "limit", 10 }
             }).ToList();
             Dictionary<string, object> results = GetDictionary(await SendAsync("api/standards/name-batch", new Dictionary<string, object> { { "queries", items } }), "results");
             for (int i = 0; i < queries.Count; i++)
@@ -108,20 +108,20 @@ namespace App
                 {
                     continue;
                 }
-                string code = CitationText.Normalize(queries[i].Summary);
+                string code = CitationText.Normalize(queries[i].Code);
                 List<ImportRecord> records = ((entry as IEnumerable) ?? new object[0]).Cast<object>()
-                    .Select(value => ParseRecord(queries[i].Summary, value as Dictionary<string, object>))
-                    .Where(record => record.IsValid && !string.IsNullOrWhiteSpace(record.RawKey)
-                        && !string.Equals(CitationText.Normalize(record.RawKey), code, StringComparison.OrdinalIgnoreCase))
+                    .Select(value => ParseRecord(queries[i].Code, value as Dictionary<string, object>))
+                    .Where(record => record.IsValid && !string.IsNullOrWhiteSpace(record.Code)
+                        && !string.Equals(CitationText.Normalize(record.Code), code, StringComparison.OrdinalIgnoreCase))
                     .ToList();
-                string expectedName = CitationText.CleanQuotes(queries[i].Publisher);
-                List<ImportRecord> nameMatches = records.Where(record => string.Equals(CitationText.CleanQuotes(record.RawState), expectedName, StringComparison.OrdinalIgnoreCase)).ToList();
+                string expectedName = CitationText.CleanQuotes(queries[i].Name);
+                List<ImportRecord> nameMatches = records.Where(record => string.Equals(CitationText.CleanQuotes(record.Name), expectedName, StringComparison.OrdinalIgnoreCase)).ToList();
                 // An exact name wins; only when none exists does containment either way count.
                 if (nameMatches.Count == 0)
                 {
                     nameMatches = records.Where(record =>
                     {
-                        string actual = CitationText.CleanQuotes(record.RawState);
+                        string actual = CitationText.CleanQuotes(record.Name);
                         return actual.Contains(expectedName) || expectedName.Contains(actual);
                     }).ToList();
                 }
@@ -295,7 +295,7 @@ namespace App
         {
             if (row == null)
             {
-                return new ImportRecord { RequestedCode = requestedCode, RawKey = requestedCode };
+                return new ImportRecord { RequestedCode = requestedCode, Code = requestedCode };
             }
             bool found = GetString(row, "found", string.Empty).Equals(bool.TrueString, StringComparison.OrdinalIgnoreCase);
             return new ImportRecord
@@ -304,8 +304,8 @@ namespace App
                 IsValid = found,
                 IsSuccess = found,
                 Message = GetString(row, "error", null),
-                RawKey = GetString(row, "code", requestedCode),
-                RawState = GetString(row, "name", string.Empty),
+                Code = GetString(row, "code", requestedCode),
+                Name = GetString(row, "name", string.Empty),
                 Status = GetString(row, "status", string.Empty),
                 ApprovalDept = GetString(row, "approval_dept", GetString(row, "dept", string.Empty)),
                 ImplementDate = GetString(row, "implement_date", GetString(row, "idate", string.Empty)),
