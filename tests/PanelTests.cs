@@ -163,8 +163,8 @@ public class PanelTests
     {
         string data = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         LicenseStore access = new LicenseStore(data);
-        SessionClient catalogService = new SessionClient(access, new FenlenixApiClient(access));
-        return new SearchPanel(new DocumentSearcher(null), catalogService, new ApiClient(catalogService));
+        SessionClient sessionClient = new SessionClient(access, new FenlenixApiClient(access));
+        return new SearchPanel(new DocumentSearcher(null), sessionClient, new ApiClient(sessionClient));
     }
 
     private static void Parse(SearchPanel panel, string brief)

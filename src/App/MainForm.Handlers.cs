@@ -418,7 +418,7 @@ namespace App
 
             try
             {
-                if (!this.document.HighlightMatch(item.Metadata))
+                if (!this.searcher.HighlightMatch(item.Metadata))
                 {
                     MessageBox.Show(this, "未找到该条标准，文档可能已发生变化，请重新核查。", StringDecoder.GetString558(), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 }
@@ -565,7 +565,7 @@ namespace App
                 return StringDecoder.GetString628();
             }
 
-            if (item.IsOtherVariant || item.HasArchiveNote)
+            if (item.IsOtherVariant || item.HasAliasPrefix)
             {
                 return StringDecoder.GetString403();
             }
@@ -610,7 +610,7 @@ namespace App
 
             bool hasError = item.PrimaryRecord != null && !item.PrimaryRecord.IsSuccess && !string.IsNullOrWhiteSpace(item.PrimaryRecord.Message);
             string bucket = item.IsSuperseded ? StringDecoder.GetString580()
-                : item.IsOtherVariant || item.HasArchiveNote || item.IsNameMismatch || hasError ? StringDecoder.GetString17()
+                : item.IsOtherVariant || item.HasAliasPrefix || item.IsNameMismatch || hasError ? StringDecoder.GetString17()
                 : (item.PrimaryRecord == null || !item.PrimaryRecord.IsSuccess) && item.SecondaryRecord == null ? StringDecoder.GetString6()
                 : this.GetItemState(item) == StringDecoder.GetString315() ? StringDecoder.GetString312() : StringDecoder.GetString17();
             return bucket == this.activeFilter;
@@ -1119,7 +1119,7 @@ namespace App
         public bool IsNameMismatch = false;
         public bool IsOtherVariant = false;
         public bool IsSuperseded = false;
-        public bool HasArchiveNote = false;
+        public bool HasAliasPrefix = false;
 
         /// <summary>
         /// The suggested replacement: the newer code of the record found by name, or else of the

@@ -59,7 +59,7 @@ namespace App
             Button exportButton = LibraryTab.Controls.OfType<Button>().FirstOrDefault(IsExportButton);
             Button importButton = LibraryTab.Controls.OfType<Button>().FirstOrDefault(IsImportButton);
             // Runs only when all five action buttons are found by their text. If any is missing,
-            // the detail list and the lower buttons keep their old bounds.
+            // the library list and the lower buttons keep their old bounds.
             if (reloadButton != null && addButton != null && deleteButton != null && syncButton != null && cleanupButton != null)
             {
                 int rowHeight = MeasureButtonHeight(reloadButton);
@@ -417,7 +417,7 @@ namespace App
                 // Each entry lands in exactly one bucket, checked in this order: superseded, problem,
                 // missing, then ok or problem by state. The order matters because an entry can
                 // match more than one test.
-                if (item.IsOtherVariant || item.HasArchiveNote || item.IsNameMismatch || hasError)
+                if (item.IsOtherVariant || item.HasAliasPrefix || item.IsNameMismatch || hasError)
                 {
                     problemCount++;
                     continue;
@@ -468,8 +468,8 @@ namespace App
             List<ImportStatus> filtered = results.Where(ShouldShowItem).ToList();
             int suggestionCount = results.Count(HasSuggestion);
             SummaryLabel.Text = string.Format(StringDecoder.GetString629(), results.Count(HasMetadata), okCount, problemCount, missingCount, suggestionCount);
-            // Rebuilding clears the selection and search text, and disables both selection buttons
-            // until something is selected again.
+            // Rebuilding clears the selection and the detail box, and disables the locate and copy
+            // buttons until something is selected again.
             selectedEntry = null;
             detailBox.Clear();
             LocateButton.Enabled = (CopySuggestionButton.Enabled = false);

@@ -31,7 +31,7 @@ namespace App
             try
             {
                 this.ShowProgress(0, StringDecoder.GetString1204());
-                List<BookMetadata> metadata = this.document.FindAllMatches();
+                List<BookMetadata> metadata = this.searcher.FindAllMatches();
                 if (metadata.Count == 0)
                 {
                     this.results.Clear();
@@ -122,8 +122,8 @@ namespace App
                 }
 
                 // Citations whose lookup hit a same-name record under a different variant are
-                // flagged unknown, and the record goes in SecondaryRecord, not PrimaryRecord, so
-                // the view can show what replaced the cited edition.
+                // flagged as another variant, and the record goes in SecondaryRecord, not
+                // PrimaryRecord, so the view can show what replaced the cited edition.
                 this.results = metadata.Select(citation =>
                 {
                     ImportRecord found;
@@ -140,11 +140,11 @@ namespace App
                             IsNameMismatch = false,
                             IsOtherVariant = true,
                             IsSuperseded = CitationText.IsSupersededBy(citation.Code, found.Code),
-                            HasArchiveNote = !string.IsNullOrWhiteSpace(citation.AliasPrefix)
+                            HasAliasPrefix = !string.IsNullOrWhiteSpace(citation.AliasPrefix)
                         };
                     }
 
-                    bool hasNote = !string.IsNullOrWhiteSpace(citation.AliasPrefix);
+                    bool hasAliasPrefix = !string.IsNullOrWhiteSpace(citation.AliasPrefix);
                     // The alias is tried only when the direct lookup failed or gave an invalid
                     // record, so a valid direct hit is never replaced by the base-key record.
                     if (found == null || !found.IsValid)
@@ -163,7 +163,7 @@ namespace App
                         Metadata = citation,
                         PrimaryRecord = found,
                         IsNameMismatch = found != null && found.IsValid && !string.IsNullOrWhiteSpace(citation.Name) && !string.IsNullOrWhiteSpace(found.Name) && !string.Equals(CitationText.CleanQuotes(citation.Name), CitationText.CleanQuotes(found.Name), StringComparison.OrdinalIgnoreCase),
-                        HasArchiveNote = hasNote
+                        HasAliasPrefix = hasAliasPrefix
                     };
                 }).ToList();
                 await this.LoadItemsAsync(this.results);

@@ -12,7 +12,7 @@ namespace App
         const float FontScale = 1f;
         const float MinimumFontSize = 12f;
         const float ButtonFontSize = 12f;
-        readonly DocumentSearcher document;
+        readonly DocumentSearcher searcher;
         readonly LicenseStore access = new LicenseStore();
         readonly FenlenixApiClient serviceClient;
         readonly SessionClient sessionClient;
@@ -29,7 +29,7 @@ namespace App
         List<ImportStatus> results = new List<ImportStatus>(); ImportStatus selectedEntry; DateTime? serverDate; bool isCompact; float currentScale; int renderGeneration, lastLibraryWidth; bool libraryHeightsMeasured, isBusy; int lastClickIndex = -1; DateTime lastClickTime = DateTime.MinValue; int lastOpenedIndex = -1; bool isChecking;
         internal MainForm(object application)
         {
-            document = new DocumentSearcher(application); serviceClient = new FenlenixApiClient(access); sessionClient = new SessionClient(access, serviceClient);
+            searcher = new DocumentSearcher(application); serviceClient = new FenlenixApiClient(access); sessionClient = new SessionClient(access, serviceClient);
             Text = Localization.StringDecoder.GetString558(); StartPosition = FormStartPosition.CenterScreen; MinimumSize = new Size(900, 700); Size = new Size(1200, 850);
             // BuildTabPages has to run before BuildTabBar, because AddTabButton stores each page
             // in the button's Tag. Built earlier, those Tags would be null and RefreshTabButtons
@@ -174,7 +174,7 @@ namespace App
             LibraryTab = new TabPage(Localization.StringDecoder.GetString571()) { BackColor = BackColor, Padding = new Padding(18) };
             LicenseTab = new TabPage(Localization.StringDecoder.GetString573()) { BackColor = BackColor, Padding = new Padding(18) };
             lawTab = new TabPage(Localization.StringDecoder.GetString388()) { BackColor = BackColor, Padding = new Padding(8) };
-            lawView = new RecordsPanel(document, new FenlenixApiClient(access));
+            lawView = new RecordsPanel(searcher, new FenlenixApiClient(access));
             lawView.Loaded += OnCheckAccess;
             lawTab.Controls.Add(lawView);
             lawListTab = new TabPage(Localization.StringDecoder.GetString572()) { BackColor = BackColor, Padding = new Padding(8) };
@@ -183,7 +183,7 @@ namespace App
             substanceView = new LookupPanel(new ApiClient(sessionClient), sessionClient);
             substanceTab.Controls.Add(substanceView);
             hazardTab = new TabPage(Localization.StringDecoder.GetString570()) { BackColor = BackColor, Padding = new Padding(8), AutoScroll = true };
-            hazardView = new SearchPanel(document, sessionClient, new ApiClient(sessionClient));
+            hazardView = new SearchPanel(searcher, sessionClient, new ApiClient(sessionClient));
             hazardTab.Controls.Add(hazardView);
             CheckTab.AutoScroll = LibraryTab.AutoScroll = LicenseTab.AutoScroll = true;
             // The order of pages here matches the order of the buttons in BuildTabBar.
@@ -254,10 +254,10 @@ namespace App
         string BuildItemSubtitle(ImportStatus item)
         {
             // The checks run in a fixed order and the first match wins. Superseded or other-variant
-            // items with a secondary record come before an archive note, then the secondary record's
+            // items with a secondary record come before an alias prefix, then the secondary record's
             // flag, then the primary record. A primary record with a blank Name falls back to a
             // default text.
-            if(item.IsSuperseded&&item.SecondaryRecord!=null){return Localization.StringDecoder.GetString583()+item.SecondaryRecord.Code+Localization.StringDecoder.GetString110();}if(item.IsOtherVariant&&item.SecondaryRecord!=null){return Localization.StringDecoder.GetString584()+item.Metadata.Code+Localization.StringDecoder.GetString585()+item.SecondaryRecord.Code+Localization.StringDecoder.GetString110();} if(item.HasArchiveNote&&item.Metadata!=null){return Localization.StringDecoder.GetString586()+item.Metadata.Code+Localization.StringDecoder.GetString110();}if(item.SecondaryRecord!=null&&item.SecondaryRecord.IsValid){return Localization.StringDecoder.GetString587()+item.SecondaryRecord.Code;}if(item.PrimaryRecord!=null&&item.PrimaryRecord.IsValid){return string.IsNullOrWhiteSpace(item.PrimaryRecord.Name)?Localization.StringDecoder.GetString588():item.PrimaryRecord.Name;}if(item.PrimaryRecord!=null&&!string.IsNullOrWhiteSpace(item.PrimaryRecord.LatestCode)){return Localization.StringDecoder.GetString589()+item.PrimaryRecord.LatestCode+(string.IsNullOrWhiteSpace(item.PrimaryRecord.LatestName)?string.Empty:Localization.StringDecoder.GetString109()+item.PrimaryRecord.LatestName+Localization.StringDecoder.GetString110());}return Localization.StringDecoder.GetString590();
+            if(item.IsSuperseded&&item.SecondaryRecord!=null){return Localization.StringDecoder.GetString583()+item.SecondaryRecord.Code+Localization.StringDecoder.GetString110();}if(item.IsOtherVariant&&item.SecondaryRecord!=null){return Localization.StringDecoder.GetString584()+item.Metadata.Code+Localization.StringDecoder.GetString585()+item.SecondaryRecord.Code+Localization.StringDecoder.GetString110();} if(item.HasAliasPrefix&&item.Metadata!=null){return Localization.StringDecoder.GetString586()+item.Metadata.Code+Localization.StringDecoder.GetString110();}if(item.SecondaryRecord!=null&&item.SecondaryRecord.IsValid){return Localization.StringDecoder.GetString587()+item.SecondaryRecord.Code;}if(item.PrimaryRecord!=null&&item.PrimaryRecord.IsValid){return string.IsNullOrWhiteSpace(item.PrimaryRecord.Name)?Localization.StringDecoder.GetString588():item.PrimaryRecord.Name;}if(item.PrimaryRecord!=null&&!string.IsNullOrWhiteSpace(item.PrimaryRecord.LatestCode)){return Localization.StringDecoder.GetString589()+item.PrimaryRecord.LatestCode+(string.IsNullOrWhiteSpace(item.PrimaryRecord.LatestName)?string.Empty:Localization.StringDecoder.GetString109()+item.PrimaryRecord.LatestName+Localization.StringDecoder.GetString110());}return Localization.StringDecoder.GetString590();
         }
     }
 }
