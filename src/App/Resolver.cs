@@ -96,12 +96,12 @@ namespace App
                 return list;
             }
 
-            foreach (string text in Regex.Split(value, StringDecoder.GetString72()))
+            foreach (string part in Regex.Split(value, StringDecoder.GetString72()))
             {
-                string text2 = text.Trim();
-                if (text2.Length != 0)
+                string term = part.Trim();
+                if (term.Length != 0)
                 {
-                    list.Add(text2);
+                    list.Add(term);
                 }
             }
 
@@ -657,13 +657,13 @@ namespace App
             }
             // Version counts pages whose status IsMet accepts; SummarizeReport prints it only when
             // non-zero.
-            foreach (PageRecord item2 in report.Pages)
+            foreach (PageRecord page in report.Pages)
             {
-                if (IsMet(item2.Source))
+                if (IsMet(page.Source))
                 {
                     report.Version++;
                 }
-                report.Authors.AddRange(BuildNotices(item2));
+                report.Authors.AddRange(BuildNotices(page));
             }
             // Index must be built before Groups, and Groups before Path, because each step reads
             // the previous one.
@@ -846,23 +846,23 @@ namespace App
             List<ArticleInfo> orderedFindings = new List<ArticleInfo>();
             orderedFindings.AddRange(directFindings);
             orderedFindings.AddRange(groupedFindings);
-            StringBuilder stringBuilder = new StringBuilder();
-            foreach (ArticleInfo item2 in orderedFindings)
+            StringBuilder findingsText = new StringBuilder();
+            foreach (ArticleInfo finding in orderedFindings)
             {
-                if (stringBuilder.Length != 0)
+                if (findingsText.Length != 0)
                 {
-                    stringBuilder.Append(StringDecoder.GetString19());
+                    findingsText.Append(StringDecoder.GetString19());
                 }
-                stringBuilder.Append(FormatFinding(item2));
+                findingsText.Append(FormatFinding(finding));
             }
             // Findings with a status note are counted and listed again after the main text with
             // their original input.
             List<ArticleInfo> notedFindings = new List<ArticleInfo>();
-            foreach (ArticleInfo item3 in orderedFindings)
+            foreach (ArticleInfo finding in orderedFindings)
             {
-                if (!string.IsNullOrEmpty(item3.Outro))
+                if (!string.IsNullOrEmpty(finding.Outro))
                 {
-                    notedFindings.Add(item3);
+                    notedFindings.Add(finding);
                 }
             }
             StringBuilder legend = new StringBuilder();
@@ -874,21 +874,21 @@ namespace App
                 legend.Append(StringDecoder.GetString98()).Append(notedFindings.Count).Append(StringDecoder.GetString99());
             }
 
-            legend.Append(StringDecoder.GetString100()).Append(stringBuilder.ToString()).Append(StringDecoder.GetString101());
+            legend.Append(StringDecoder.GetString100()).Append(findingsText.ToString()).Append(StringDecoder.GetString101());
 
-            foreach (ArticleInfo item4 in notedFindings)
+            foreach (ArticleInfo finding in notedFindings)
             {
-                legend.Append(StringDecoder.GetString102()).Append(item4.Suffix).Append(StringDecoder.GetString103()).Append(item4.Outro);
+                legend.Append(StringDecoder.GetString102()).Append(finding.Suffix).Append(StringDecoder.GetString103()).Append(finding.Outro);
             }
 
             // Distinct group headings from grouped findings only, in first-seen order, for the
             // closing list.
             List<string> groupHeadings = new List<string>();
-            foreach (ArticleInfo item5 in groupedFindings)
+            foreach (ArticleInfo finding in groupedFindings)
             {
-                if (!string.IsNullOrEmpty(item5.Author))
+                if (!string.IsNullOrEmpty(finding.Author))
                 {
-                    string author = item5.Author;
+                    string author = finding.Author;
                     foreach (string heading in author.Split('、'))
                     {
                         if (heading.Length != 0 && !groupHeadings.Contains(heading))
