@@ -463,9 +463,9 @@ namespace App
         {
             List<BookMetadata> matches = new List<BookMetadata>();
             Dictionary<string, int> keyCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            Dictionary<string, int> contextFamilyCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            Dictionary<string, int> displayFamilyCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            Dictionary<string, int> cleanDisplayFamilyCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, int> replacementCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, int> displayTextCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, int> baseCodeCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             string body = text ?? string.Empty;
             int position = 0;
             int line = 0;
@@ -585,25 +585,25 @@ namespace App
                     {
                         clean = Normalize(clean + StringDecoder.GetString796() + headingYear + StringDecoder.GetString797());
                     }
-                    string contextAfter = Regex.Replace(clean, StringDecoder.GetString801(), string.Empty, RegexOptions.IgnoreCase);
+                    string baseCode = Regex.Replace(clean, StringDecoder.GetString801(), string.Empty, RegexOptions.IgnoreCase);
                     bool hasInvisibleChars = ContainsInvisibleChars(matchValue);
-                    int displayFamilyCount = 0;
-                    int cleanFamilyCount = 0;
+                    int displayTextOccurrence = 0;
+                    int baseCodeOccurrence = 0;
                     // Matches containing control or invisible characters are left out of the
                     // display and clean-family counts. Their ordinals stay 0.
                     if (!hasInvisibleChars)
                     {
-                        displayFamilyCount = displayFamilyCounts.ContainsKey(display) ? displayFamilyCounts[display] : 0;
-                        displayFamilyCounts[display] = displayFamilyCount + 1;
-                        cleanFamilyCount = cleanDisplayFamilyCounts.ContainsKey(contextAfter) ? cleanDisplayFamilyCounts[contextAfter] : 0;
-                        cleanDisplayFamilyCounts[contextAfter] = cleanFamilyCount + 1;
+                        displayTextOccurrence = displayTextCounts.ContainsKey(display) ? displayTextCounts[display] : 0;
+                        displayTextCounts[display] = displayTextOccurrence + 1;
+                        baseCodeOccurrence = baseCodeCounts.ContainsKey(baseCode) ? baseCodeCounts[baseCode] : 0;
+                        baseCodeCounts[baseCode] = baseCodeOccurrence + 1;
                     }
-                    string leadingSpace = chapterHeadingMatch.Success ? chapterHeadingMatch.Groups[1].Value : string.Empty;
-                    string replacementKey = leadingSpace + matchValue;
+                    string leadingText = chapterHeadingMatch.Success ? chapterHeadingMatch.Groups[1].Value : string.Empty;
+                    string replacementKey = leadingText + matchValue;
                     // When leading text was taken from the context, a closing parenthesis,
                     // full-width or ASCII, that follows the match is included in the replacement
                     // key.
-                    if (!string.IsNullOrEmpty(leadingSpace) && match.Index + matchValue.Length < body.Length)
+                    if (!string.IsNullOrEmpty(leadingText) && match.Index + matchValue.Length < body.Length)
                     {
                         char after = body[match.Index + matchValue.Length];
                         if (after == '）' || after == ')')
@@ -611,13 +611,13 @@ namespace App
                             replacementKey += after;
                         }
                     }
-                    int contextCount = contextFamilyCounts.ContainsKey(replacementKey) ? contextFamilyCounts[replacementKey] : 0;
-                    contextFamilyCounts[replacementKey] = contextCount + 1;
+                    int replacementOccurrence = replacementCounts.ContainsKey(replacementKey) ? replacementCounts[replacementKey] : 0;
+                    replacementCounts[replacementKey] = replacementOccurrence + 1;
                     int startLine = matchLine;
                     // Moving the start back by the leading text can cross line breaks. The loop
                     // borrows whole earlier line lengths until the column is non-negative, and
                     // clamps it to 0 at the first line.
-                    int startColumn = matchColumn - leadingSpace.Length;
+                    int startColumn = matchColumn - leadingText.Length;
                     while (startColumn < 0 && startLine > 0)
                     {
                         startLine--;
@@ -631,17 +631,17 @@ namespace App
                     item.MatchText = matchValue;
                     item.Code = clean;
                     item.DisplayText = display;
-                    item.DisplayTextOccurrence = displayFamilyCount;
-                    item.BaseCode = contextAfter;
-                    item.BaseCodeOccurrence = cleanFamilyCount;
+                    item.DisplayTextOccurrence = displayTextOccurrence;
+                    item.BaseCode = baseCode;
+                    item.BaseCodeOccurrence = baseCodeOccurrence;
                     item.Name = headingMatch.Success ? headingMatch.Groups[1].Value.Trim() : string.Empty;
                     item.MatchIndex = match.Index;
                     item.MatchLength = matchValue.Length;
                     item.MatchOccurrence = keyCount;
                     item.ReplacementText = replacementKey;
-                    item.ReplacementIndex = match.Index - leadingSpace.Length;
+                    item.ReplacementIndex = match.Index - leadingText.Length;
                     item.ReplacementLength = replacementKey.Length;
-                    item.ReplacementOccurrence = contextCount;
+                    item.ReplacementOccurrence = replacementOccurrence;
                     item.MatchLine = matchLine;
                     item.MatchColumn = matchColumn;
                     item.ReplacementLine = startLine;

@@ -367,19 +367,19 @@ namespace App
         /// Finds, selects and scrolls to the entry, logging each step. It returns false only when
         /// no range was found. Selection and scrolling failures are swallowed.
         /// </summary>
-        internal bool HighlightMatch(BookMetadata para)
+        internal bool HighlightMatch(BookMetadata citation)
         {
             Stopwatch watch = Stopwatch.StartNew();
-            LogStep(para, StringDecoder.kE());
+            LogStep(citation, StringDecoder.kE());
             string foundText;
-            object target = FindTargetRange(para, out foundText);
+            object target = FindTargetRange(citation, out foundText);
             if (target == null)
             {
-                LogResult(para, -1, -1, false, foundText, StringDecoder.ke(), watch.ElapsedMilliseconds);
+                LogResult(citation, -1, -1, false, foundText, StringDecoder.ke(), watch.ElapsedMilliseconds);
                 return false;
             }
 
-            LogStep(para, StringDecoder.kF() + foundText);
+            LogStep(citation, StringDecoder.kF() + foundText);
             int start = -1;
             int end = -1;
             // Start and end stay at -1 in the log if the range cannot report them.
@@ -390,14 +390,14 @@ namespace App
 
             bool inTable = IsInTable(target);
             SelectRange(target);
-            LogStep(para, StringDecoder.kf());
+            LogStep(citation, StringDecoder.kf());
             ScrollIntoView(target);
-            LogStep(para, StringDecoder.kG());
-            LogResult(para, start, end, inTable, foundText, StringDecoder.kg(), watch.ElapsedMilliseconds);
+            LogStep(citation, StringDecoder.kG());
+            LogResult(citation, start, end, inTable, foundText, StringDecoder.kg(), watch.ElapsedMilliseconds);
             return true;
         }
 
-        private static void LogStep(BookMetadata para, string step)
+        private static void LogStep(BookMetadata citation, string step)
         {
             if (!DiagnosticsEnabled)
                 return;
@@ -408,16 +408,16 @@ namespace App
                 string line = string.Format(StringDecoder.kH(),
                     DateTime.Now.ToString(StringDecoder.Gi()),
                     step ?? string.Empty,
-                    para == null ? string.Empty : para.Code,
-                    para == null ? string.Empty : para.DisplayText,
-                    para == null ? -1 : para.DisplayTextOccurrence,
+                    citation == null ? string.Empty : citation.Code,
+                    citation == null ? string.Empty : citation.DisplayText,
+                    citation == null ? -1 : citation.DisplayTextOccurrence,
                     Environment.NewLine);
                 File.AppendAllText(Path.Combine(folder, StringDecoder.GJ()), line);
             }
             catch { }
         }
 
-        private static void LogResult(BookMetadata para, int start, int end, bool inTable, string foundText, string outcome, long elapsedMs)
+        private static void LogResult(BookMetadata citation, int start, int end, bool inTable, string foundText, string outcome, long elapsedMs)
         {
             try
             {
@@ -427,9 +427,9 @@ namespace App
                     DateTime.Now.ToString(StringDecoder.Gi()),
                     outcome,
                     foundText ?? StringDecoder.kI(),
-                    para == null ? string.Empty : para.Code,
-                    para == null ? string.Empty : para.DisplayText,
-                    para == null ? -1 : para.DisplayTextOccurrence,
+                    citation == null ? string.Empty : citation.Code,
+                    citation == null ? string.Empty : citation.DisplayText,
+                    citation == null ? -1 : citation.DisplayTextOccurrence,
                     start,
                     end,
                     inTable,
@@ -444,13 +444,13 @@ namespace App
         /// Entries with invisible characters are never replaced. The write, selection and scroll
         /// are grouped in one custom undo record so that a single undo reverts them.
         /// </summary>
-        internal bool ReplaceText(BookMetadata para, string text)
+        internal bool ReplaceText(BookMetadata citation, string text)
         {
-            if (para == null || para.HasInvisibleChars)
+            if (citation == null || citation.HasInvisibleChars)
                 return false;
 
             string foundText;
-            object target = FindTargetRange(para, out foundText);
+            object target = FindTargetRange(citation, out foundText);
             if (target == null)
                 return false;
 
@@ -545,12 +545,12 @@ namespace App
         /// whole-document occurrences. The first range that passes its check wins. foundText names
         /// the strategy that succeeded, for the log.
         /// </summary>
-        private object FindTargetRange(BookMetadata para, out string foundText)
+        private object FindTargetRange(BookMetadata citation, out string foundText)
         {
             foundText = StringDecoder.kI();
             object document = ComAccess(_application, StringDecoder.KX());
             object content = ComAccess(document, StringDecoder.Kx());
-            if (para == null)
+            if (citation == null)
                 return null;
 
             // Checkpoints may have been dropped by an earlier failure, so they are rebuilt on
@@ -558,18 +558,18 @@ namespace App
             if (_lengthCheckpoints == null)
                 BuildLengthCheckpoints(document);
 
-            if (para.MatchIndex >= 0 && para.MatchLength > 0)
+            if (citation.MatchIndex >= 0 && citation.MatchLength > 0)
             {
                 try
                 {
-                    int preferred = MapToNative(para.MatchIndex);
-                    int preferredEnd = MapToNative(para.MatchIndex + para.MatchLength);
+                    int preferred = MapToNative(citation.MatchIndex);
+                    int preferredEnd = MapToNative(citation.MatchIndex + citation.MatchLength);
                     // Forces at least one position so that the range is never empty.
                     if (preferredEnd <= preferred)
                         preferredEnd = preferred + 1;
 
                     object metadataMatch = ComInvoke(document, StringDecoder.kD(), preferred, preferredEnd);
-                    if (RangeMatchesExpectedPreview(metadataMatch, para))
+                    if (RangeMatchesExpectedPreview(metadataMatch, citation))
                     {
                         foundText = StringDecoder.kl();
                         return metadataMatch;
@@ -580,7 +580,7 @@ namespace App
                 }
             }
 
-            object exactRange = TryFindExactRange(document, content, para);
+            object exactRange = TryFindExactRange(document, content, citation);
             if (exactRange != null)
             {
                 foundText = StringDecoder.kM();
@@ -589,12 +589,12 @@ namespace App
 
             // Entries with invisible characters may only be resolved by the offset-based strategies
             // above, never by text search.
-            if (para.HasInvisibleChars)
+            if (citation.HasInvisibleChars)
                 return null;
 
-            string primaryNeedle = string.IsNullOrWhiteSpace(para.ReplacementText) ? para.MatchText : para.ReplacementText;
+            string primaryNeedle = string.IsNullOrWhiteSpace(citation.ReplacementText) ? citation.MatchText : citation.ReplacementText;
 
-            object fallbackRange = TryFindFallbackRange(document, content, para);
+            object fallbackRange = TryFindFallbackRange(document, content, citation);
             if (fallbackRange != null)
             {
                 foundText = StringDecoder.km();
@@ -604,21 +604,21 @@ namespace App
                 {
                     int contentStart = Convert.ToInt32(ComAccess(content, StringDecoder.kB()));
                     int contentEnd = Convert.ToInt32(ComAccess(content, StringDecoder.kb()));
-                    fallbackRange = RefineToNeedle(document, contentStart, contentEnd, fallbackRange, para, primaryNeedle);
+                    fallbackRange = RefineToNeedle(document, contentStart, contentEnd, fallbackRange, citation, primaryNeedle);
                 }
                 return fallbackRange;
             }
 
-            string inferredPrimary = !string.IsNullOrWhiteSpace(para.DisplayText) ? para.DisplayText : para.BaseCode;
+            string inferredPrimary = !string.IsNullOrWhiteSpace(citation.DisplayText) ? citation.DisplayText : citation.BaseCode;
             if (string.IsNullOrWhiteSpace(inferredPrimary))
-                inferredPrimary = para.MatchText;
+                inferredPrimary = citation.MatchText;
 
-            int orderedPreferred = !string.IsNullOrWhiteSpace(para.DisplayText) ? para.DisplayTextOccurrence : para.BaseCodeOccurrence;
+            int orderedPreferred = !string.IsNullOrWhiteSpace(citation.DisplayText) ? citation.DisplayTextOccurrence : citation.BaseCodeOccurrence;
             // The primary needle is searched for on its own only when it differs from MatchText. When
             // it equals MatchText, the ordered search below covers it.
-            if (IsUsableNeedle(primaryNeedle) && !string.Equals(primaryNeedle, para.MatchText, StringComparison.Ordinal))
+            if (IsUsableNeedle(primaryNeedle) && !string.Equals(primaryNeedle, citation.MatchText, StringComparison.Ordinal))
             {
-                object primaryRange = FindOccurrence(document, content, primaryNeedle, Math.Max(0, para.ReplacementOccurrence));
+                object primaryRange = FindOccurrence(document, content, primaryNeedle, Math.Max(0, citation.ReplacementOccurrence));
                 if (primaryRange != null)
                 {
                     foundText = StringDecoder.kN();
@@ -633,7 +633,7 @@ namespace App
                 {
                     int contentStart = Convert.ToInt32(ComAccess(content, StringDecoder.kB()));
                     int contentEnd = Convert.ToInt32(ComAccess(content, StringDecoder.kb()));
-                    orderedMatch = RefineToNeedle(document, contentStart, contentEnd, orderedMatch, para, primaryNeedle);
+                    orderedMatch = RefineToNeedle(document, contentStart, contentEnd, orderedMatch, citation, primaryNeedle);
                 }
                 foundText = StringDecoder.kn();
                 return orderedMatch;
@@ -641,9 +641,9 @@ namespace App
 
             // This last attempt is skipped when the base code was already the needle used in the
             // ordered search.
-            if (!string.IsNullOrWhiteSpace(para.BaseCode) && !string.Equals(inferredPrimary, para.BaseCode, StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrWhiteSpace(citation.BaseCode) && !string.Equals(inferredPrimary, citation.BaseCode, StringComparison.OrdinalIgnoreCase))
             {
-                orderedMatch = FindOccurrence(document, content, para.BaseCode, Math.Max(0, para.BaseCodeOccurrence));
+                orderedMatch = FindOccurrence(document, content, citation.BaseCode, Math.Max(0, citation.BaseCodeOccurrence));
                 if (orderedMatch != null)
                 {
                     foundText = StringDecoder.kO();
@@ -659,14 +659,14 @@ namespace App
         /// that paragraph's start. A negative MatchLine disables this strategy. Any COM failure returns
         /// null so the next strategy runs.
         /// </summary>
-        private object TryFindExactRange(object document, object content, BookMetadata para)
+        private object TryFindExactRange(object document, object content, BookMetadata citation)
         {
-            if (para == null || para.MatchLine < 0)
+            if (citation == null || citation.MatchLine < 0)
                 return null;
 
             try
             {
-                int anchor = MapToNative(para.MatchIndex);
+                int anchor = MapToNative(citation.MatchIndex);
                 object probe = ComInvoke(document, StringDecoder.kD(), Math.Max(0, anchor), Math.Max(0, anchor) + 1);
                 object paragraphs = ComAccess(probe, StringDecoder.ko());
                 object paragraph = ComInvoke(paragraphs, StringDecoder.ka(), 1);
@@ -678,24 +678,24 @@ namespace App
                 int paraEnd = Convert.ToInt32(ComAccess(paragraphRange, StringDecoder.kb()));
                 int paraLength = Math.Max(0, paraEnd - paraStart);
 
-                int startOffset = SpanWithLayout(paraStart, Math.Max(0, para.MatchColumn));
-                int endOffset = SpanWithLayout(paraStart, para.MatchColumn + Math.Max(1, para.MatchLength));
+                int startOffset = SpanWithLayout(paraStart, Math.Max(0, citation.MatchColumn));
+                int endOffset = SpanWithLayout(paraStart, citation.MatchColumn + Math.Max(1, citation.MatchLength));
 
                 // ReplacementText's span is used only when ReplacementLine equals MatchLine,
                 // ReplacementColumn is non-negative and the span fits in the paragraph.
-                bool useEdition = !para.HasInvisibleChars
-                    && !string.IsNullOrWhiteSpace(para.ReplacementText)
-                    && para.ReplacementLine == para.MatchLine
-                    && para.ReplacementColumn >= 0
-                    && IsUsableNeedle(para.ReplacementText);
-                if (useEdition)
+                bool useReplacementSpan = !citation.HasInvisibleChars
+                    && !string.IsNullOrWhiteSpace(citation.ReplacementText)
+                    && citation.ReplacementLine == citation.MatchLine
+                    && citation.ReplacementColumn >= 0
+                    && IsUsableNeedle(citation.ReplacementText);
+                if (useReplacementSpan)
                 {
-                    int editionStart = SpanWithLayout(paraStart, para.ReplacementColumn);
-                    int editionEnd = SpanWithLayout(paraStart, para.ReplacementColumn + Math.Max(1, para.ReplacementText.Length));
-                    if (editionStart >= 0 && editionEnd <= paraLength)
+                    int replacementStart = SpanWithLayout(paraStart, citation.ReplacementColumn);
+                    int replacementEnd = SpanWithLayout(paraStart, citation.ReplacementColumn + Math.Max(1, citation.ReplacementText.Length));
+                    if (replacementStart >= 0 && replacementEnd <= paraLength)
                     {
-                        startOffset = editionStart;
-                        endOffset = editionEnd;
+                        startOffset = replacementStart;
+                        endOffset = replacementEnd;
                     }
                 }
 
@@ -736,7 +736,7 @@ namespace App
                     rangeEnd = rangeStart + 1;
 
                 object candidate = ComInvoke(document, StringDecoder.kD(), rangeStart, rangeEnd);
-                if (RangeMatchesExpectedPreview(candidate, para))
+                if (RangeMatchesExpectedPreview(candidate, citation))
                     return candidate;
             }
             catch
@@ -749,30 +749,30 @@ namespace App
         /// Searches a window of 6000 positions on each side of the mapped anchor and picks the hit
         /// nearest the anchor. ReplacementText is tried only when the main needle has no hit.
         /// </summary>
-        private object TryFindFallbackRange(object document, object content, BookMetadata para)
+        private object TryFindFallbackRange(object document, object content, BookMetadata citation)
         {
             try
             {
-                if (para == null || para.MatchIndex < 0 || para.MatchLength <= 0)
+                if (citation == null || citation.MatchIndex < 0 || citation.MatchLength <= 0)
                     return null;
 
-                string needle = !string.IsNullOrWhiteSpace(para.DisplayText) ? para.DisplayText : para.BaseCode;
+                string needle = !string.IsNullOrWhiteSpace(citation.DisplayText) ? citation.DisplayText : citation.BaseCode;
                 if (string.IsNullOrWhiteSpace(needle))
-                    needle = para.MatchText;
+                    needle = citation.MatchText;
                 if (!IsUsableNeedle(needle))
                     return null;
 
-                int anchor = MapToNative(para.MatchIndex);
+                int anchor = MapToNative(citation.MatchIndex);
                 int contentEnd = Convert.ToInt32(ComAccess(content, StringDecoder.kb()));
                 int windowStart = Math.Max(0, anchor - 6000);
-                int windowEnd = Math.Min(contentEnd, anchor + Math.Max(1, para.MatchLength) + 6000);
+                int windowEnd = Math.Min(contentEnd, anchor + Math.Max(1, citation.MatchLength) + 6000);
                 if (windowEnd <= windowStart)
                     return null;
 
                 object searchWindow = ComInvoke(document, StringDecoder.kD(), windowStart, windowEnd);
                 object match = FindBestMatchingRange(searchWindow, needle, anchor);
-                if (match == null && !string.IsNullOrWhiteSpace(para.ReplacementText) && IsUsableNeedle(para.ReplacementText))
-                    match = FindBestMatchingRange(searchWindow, para.ReplacementText, anchor);
+                if (match == null && !string.IsNullOrWhiteSpace(citation.ReplacementText) && IsUsableNeedle(citation.ReplacementText))
+                    match = FindBestMatchingRange(searchWindow, citation.ReplacementText, anchor);
                 return match;
             }
             catch
@@ -786,15 +786,15 @@ namespace App
         /// invisible characters. An expected value that becomes empty after stripping never
         /// matches.
         /// </summary>
-        private static bool RangeMatchesExpectedPreview(object range, BookMetadata para)
+        private static bool RangeMatchesExpectedPreview(object range, BookMetadata citation)
         {
             try
             {
                 string rangeText = Convert.ToString(ComAccess(range, StringDecoder.KY())) ?? string.Empty;
                 string visible = StripInvisible(rangeText);
-                string expected = !string.IsNullOrWhiteSpace(para.DisplayText) ? para.DisplayText
-                    : !string.IsNullOrWhiteSpace(para.BaseCode) ? para.BaseCode
-                    : para.MatchText;
+                string expected = !string.IsNullOrWhiteSpace(citation.DisplayText) ? citation.DisplayText
+                    : !string.IsNullOrWhiteSpace(citation.BaseCode) ? citation.BaseCode
+                    : citation.MatchText;
                 string expectedVisible = StripInvisible(expected);
                 if (string.IsNullOrEmpty(expectedVisible))
                     return false;
@@ -1099,18 +1099,18 @@ namespace App
         /// MatchIndex - ReplacementIndex and keeps the new range only if its text equals the
         /// needle. In every other case the input range is returned unchanged.
         /// </summary>
-        private object RefineToNeedle(object document, int contentStart, int contentEnd, object range, BookMetadata para, string needle)
+        private object RefineToNeedle(object document, int contentStart, int contentEnd, object range, BookMetadata citation, string needle)
         {
-            if (range == null || string.IsNullOrWhiteSpace(needle) || string.Equals(needle, para.MatchText, StringComparison.Ordinal))
+            if (range == null || string.IsNullOrWhiteSpace(needle) || string.Equals(needle, citation.MatchText, StringComparison.Ordinal))
                 return range;
 
             try
             {
                 int rangeStart = Convert.ToInt32(ComAccess(range, StringDecoder.kB()));
-                if (rangeStart != MapToNative(para.MatchIndex))
+                if (rangeStart != MapToNative(citation.MatchIndex))
                     return range;
 
-                int leadIn = Math.Max(0, para.MatchIndex - para.ReplacementIndex);
+                int leadIn = Math.Max(0, citation.MatchIndex - citation.ReplacementIndex);
                 int start = Math.Max(contentStart, rangeStart - leadIn);
                 int end = Math.Min(contentEnd, start + needle.Length);
                 object candidate = ComInvoke(document, StringDecoder.kD(), start, end);
