@@ -590,7 +590,7 @@ namespace App
                     int displayTextOccurrence = 0;
                     int baseCodeOccurrence = 0;
                     // Matches containing control or invisible characters are left out of the
-                    // display and clean-family counts. Their ordinals stay 0.
+                    // display-text and base-code counts. Their ordinals stay 0.
                     if (!hasInvisibleChars)
                     {
                         displayTextOccurrence = displayTextCounts.ContainsKey(display) ? displayTextCounts[display] : 0;

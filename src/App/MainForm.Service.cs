@@ -150,9 +150,9 @@ namespace App
                     if (found == null || !found.IsValid)
                     {
                         string normalized = CitationText.Normalize(citation.Code);
-                        string baseKey = Regex.Replace(normalized, StringDecoder.GetString801(), string.Empty, RegexOptions.IgnoreCase);
+                        string baseCode = Regex.Replace(normalized, StringDecoder.GetString801(), string.Empty, RegexOptions.IgnoreCase);
                         ImportRecord alias;
-                        if (aliases.TryGetValue(baseKey, out alias))
+                        if (aliases.TryGetValue(baseCode, out alias))
                         {
                             found = alias;
                         }

@@ -1387,7 +1387,8 @@ namespace App
             metadata.ReplacementLine = -1;
             metadata.MatchColumn = -1;
             metadata.ReplacementColumn = -1;
-            // A carriage return, line feed or bell character in the matched text sets HasInvisibleChars.
+            // A carriage return, line feed or bell character in the matched text sets
+            // HasInvisibleChars.
             metadata.HasInvisibleChars = matchText.IndexOfAny(new[] { '\r', '\n', '\u0007' }) >= 0;
             return metadata;
         }
