@@ -98,7 +98,7 @@ internal sealed class SearchPanel : UserControl
     ApplyCurrentStyle();
   }
 
-  internal bool HasLexicon { get { return _catalog != null; } }
+  internal bool HasCatalog { get { return _catalog != null; } }
 
   internal string InitError { get { return _initError; } }
 
@@ -1250,7 +1250,7 @@ internal sealed class SearchPanel : UserControl
 
   internal Catalog CurrentResult { get { return _lastBuild; } }
 
-  internal HazardCatalog Lexicon { get { return _catalog; } }
+  internal HazardCatalog Catalog { get { return _catalog; } }
 
   internal SessionClient Session { get { return _session; } }
 
